@@ -5,6 +5,7 @@
  * Start launches the loop. Dispose cancels the shared stop source and disposes the one HttpClient
  * that the stream, read marks, picture fetches and gift answers all use.
  */
+using System.IO;
 using System.Net.Http;
 using System.Text.Json;
 using Lanlevan.Core.Logging;

@@ -12,4 +12,4 @@ public sealed record MessageNotice(
 public sealed record MessageButton(string Label, string Url);
 
 /// <summary>How a gift-code call went.</summary>
-public sealed record GiftResult(bool Ok, bool Gone, bool Accepted, long? Until, string? Code);
+public sealed record GiftResult(bool Ok, bool Gone, bool Accepted, long? Until = null, string? Code = null);

@@ -380,6 +380,6 @@ public sealed class CustomEffect
         // Only a screen action covers the screen, and any action that injects input is exclusive;
         // the entry keeps this very object as its custom effect.
         return new EffectDefinition(Id, category, duration, cooldown,
-            covers: IsMedia, exclusive: injects, engageable: true, custom: this);
+            RequiresBorderlessWindow: IsMedia, InjectsInput: injects, AffectsRawInput: true, Custom: this);
     }
 }

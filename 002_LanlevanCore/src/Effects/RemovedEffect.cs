@@ -2,7 +2,6 @@
  * Turns a retired built-in effect, stored as its action, keys and duration, into an editable
  * custom effect, and carries its translated name over only when that name adds something.
  */
-using Lanlevan.Core.Config;
 using Lanlevan.Core.Localization;
 
 namespace Lanlevan.Core.Effects;

@@ -90,3 +90,6 @@ public static class SoundMicrophones
         return match.Success ? match.Groups[1].Value + " Input" : null;
     }
 }
+
+/// <summary>A capture device for the picker: its endpoint id (empty for automatic) and name.</summary>
+public sealed record SoundMicrophone(string Id, string Name);

@@ -5,6 +5,7 @@
  * than as exceptions. PointsHere compares the stored target with the running process path, and Add
  * and Remove report their outcome to the supplied log.
  */
+using System.IO;
 using Lanlevan.Core.Logging;
 
 namespace Lanlevan.Core.Interop;

@@ -7,6 +7,7 @@
  * Set read and write float parameters by name. With no DLL, a missing export or a failed login,
  * reads return 0 or empty and writes do nothing.
  */
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32;

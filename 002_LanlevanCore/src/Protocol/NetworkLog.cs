@@ -3,6 +3,7 @@
  * last lines. A single lock serialises writing, rotating and reading, and every error is
  * swallowed.
  */
+using System.IO;
 using Lanlevan.Core.Configuration;
 
 namespace Lanlevan.Core.Protocol;

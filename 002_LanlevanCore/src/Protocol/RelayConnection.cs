@@ -8,6 +8,7 @@
  * localised text. StopAsync cancels the shared token and waits for the loop, while SendAsync may
  * be called at any time and is serialised by _sendGate.
  */
+using System.IO;
 using Lanlevan.Core.Localization;
 using Lanlevan.Core.Logging;
 using System.Net.WebSockets;

@@ -11,10 +11,8 @@ using System.IO;
 using System.Net;
 using System.Net.Http.Headers;
 
-using Lanlevan.Core.Logging;
 
 using System;
-using System.IO;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;

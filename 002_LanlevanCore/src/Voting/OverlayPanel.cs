@@ -7,17 +7,9 @@ using System.Collections.Generic;
 
 namespace Lanlevan.Core.Voting;
 
-public sealed record DockEntry(string Person, string Target, long Points, string EmoteUrl);
-
 public sealed record DockClip(string State, string Text, string Url);
 
-public sealed record DockRelay(string Method, System.Collections.Generic.IReadOnlyList<int> Episodes,
-                               int Offset, int Pad);
-
 public sealed record DockPlayer(string Name, string Colour, string State);
-
-public sealed record DockStream(bool On, string Channel, string Login, string Target,
-                                double Progress, bool Silent, long Claimable);
 
 /// <summary>
 /// Only the first six values are required; the rest have defaults, so readers must handle null
