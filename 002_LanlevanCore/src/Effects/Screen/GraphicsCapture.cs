@@ -7,7 +7,6 @@
  */
 using System.Runtime.InteropServices;
 using System.Threading;
-using Lanlevan.Core.Interop;
 
 namespace Lanlevan.Core.Effects.Screen;
 
