@@ -12,7 +12,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Interop;
 using Lanlevan.Core.Effects;
-using Lanlevan.Core.Effects.FullscreenLeash;
 using Lanlevan.Core.Effects.Runtime;
 using Lanlevan.Core.Logging;
 using Lanlevan.Core.Resources;

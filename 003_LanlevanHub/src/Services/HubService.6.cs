@@ -9,7 +9,6 @@
  */
 using System.Text;
 using Lanlevan.Core.Accounts;
-using Lanlevan.Core.Effects.Profiles;
 using Lanlevan.Core.Effects.Runtime;
 using Lanlevan.Core.Logging;
 using Lanlevan.Core.Protocol;
