@@ -395,7 +395,7 @@ public partial class MainWindow
     {
         // Every language but the one singled out uses two forms: exactly 1 takes the one form, and
         // everything else, 0 included, takes the many form.
-        if (Strings.Current != Lanlevan.Core.Localization.Language.Latvian)
+        if (Strings.Current != Lanlevan.Core.Localization.Language.Russian)
             return count == 1 ? "widgets.updatesOne" : "widgets.updatesMany";
         // Example: 21 gives 21 and then 1, so the one form; 23 gives the few form; 112 gives 12,
         // which falls in the 11–14 band and takes the many form.

@@ -16,7 +16,7 @@ public static partial class Strings
     private static readonly IReadOnlyDictionary<Language, Dictionary<string, string>> Table =
         new Dictionary<Language, Dictionary<string, string>>
         {
-            [Language.English] = new(),
-            [Language.Russian] = new(),
+            [Language.English] = EnglishBundle(),
+            [Language.Russian] = RussianBundle(),
         };
 }
