@@ -1,9 +1,12 @@
 /*
  * Interface text lookup: language, then English, then the key itself; Format over the result;
- * and the starting language read off the system culture. The bundles may be empty, so only
- * what holds for any bundle contents is asserted.
+ * the starting language read off the system culture; the English and Russian bundles keeping the
+ * same keys and placeholders; retired effects staying without a name of their own; and every
+ * literal key that Core and the Companion ask for having English text.
  */
 using System.Globalization;
+using System.Text.RegularExpressions;
+using Lanlevan.Core.Effects;
 using Lanlevan.Core.Localization;
 
 namespace Lanlevan.Tests;
@@ -18,6 +21,16 @@ public class LocalizationTests
     {
         Assert.Equal("tests.no.such.key", Strings.Get("tests.no.such.key", language));
         Assert.Same(Strings.All(Language.English), Strings.All((Language)99));
+    }
+
+    [Fact]
+    public void A_key_is_looked_up_in_the_chosen_language_then_in_English()
+    {
+        Assert.Equal("Настройки", Strings.Get("Settings", Language.Russian));
+        Assert.Equal("Settings", Strings.Get("Settings", Language.English));
+        // A language without a bundle of its own reads the English text.
+        Assert.Equal("Settings", Strings.Get("Settings", (Language)99));
+        Assert.Equal("Игрок 3", string.Format(Strings.Get("target.player", Language.Russian), 3));
     }
 
     [Fact]
@@ -44,5 +57,40 @@ public class LocalizationTests
         {
             CultureInfo.CurrentUICulture = before;
         }
+    }
+
+    [Fact]
+    public void Russian_has_every_English_key_with_the_same_placeholders()
+    {
+        var english = Strings.All(Language.English);
+        var russian = Strings.All(Language.Russian);
+        Assert.Equal(english.Keys.OrderBy(k => k, StringComparer.Ordinal), russian.Keys.OrderBy(k => k, StringComparer.Ordinal));
+        static string Holes(string text) =>
+            string.Join(",", Regex.Matches(text, @"\{\d[^}]*\}").Select(m => m.Value).Distinct().Order());
+        Assert.All(english, pair => Assert.Equal(Holes(pair.Value), Holes(russian[pair.Key])));
+    }
+
+    [Theory]
+    [InlineData("gta_seatbelt")]
+    [InlineData("block_forward")]
+    public void A_retired_effect_keeps_only_the_name_its_action_gives_it(string id)
+    {
+        var custom = EffectCatalog.Removed[id].ToCustom(id, 5);
+        Assert.Null(custom.Name);
+        Assert.Null(custom.NameRu);
+    }
+
+    [Fact]
+    public void Every_literal_key_Core_and_the_Companion_ask_for_has_English_text()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Lanlevan.slnx"))) root = Path.GetDirectoryName(root)!;
+        var missing = new[] { "002_LanlevanCore", "001_LanlevanSplash" }
+            .SelectMany(part => Directory.EnumerateFiles(Path.Combine(root, part), "*.cs", SearchOption.AllDirectories))
+            .Where(file => !file.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}"))
+            .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"Strings\.(?:Get|Format)\(""([^""]+)""").Select(m => m.Groups[1].Value))
+            .Where(key => !Strings.All(Language.English).ContainsKey(key))
+            .Distinct();
+        Assert.Empty(missing);
     }
 }
