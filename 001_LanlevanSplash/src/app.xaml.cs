@@ -224,7 +224,7 @@ public partial class App : System.Windows.Application
             // window.
             StartUpdateNotice(log);
             //A version already found while booting is offered now, not again once the window is open.
-            if (awaited is not null) _ = _updateNotice!.Hold(updates, awaited);
+            if (awaited is not null) _updateNotice!.Hold(updates, awaited);
             else _ = OfferUpdateAsync(updates, updateCheck ?? updates.CheckAsync(), log);
         }, boot);
     }

@@ -179,7 +179,7 @@ public partial class MainWindow : Window
         // Answering no leaves the preset untouched.
         if (!Alert.Ask(this, Strings.Get("presets.reset"),
                        Strings.Get("presets.resetConfirm"),
-                       Strings.Get("presets.reset"), Strings.Get("alert.no"), AlertKind.Warn)) return;
+                       Strings.Get("presets.reset"), Strings.Get("alert.no"), AlertKind.Warning)) return;
         _hub.ResetPreset(p.Id);
         ShowPresetMenu();
     }
@@ -259,7 +259,7 @@ public partial class MainWindow : Window
     {
         if (PmUserPreset is not { } p) return;
         if (!Alert.Ask(this, Strings.Get("presets.delete"), string.Format(Strings.Get("presets.deleteConfirm"), p.Name),
-                       Strings.Get("presets.delete"), Strings.Get("alert.no"), AlertKind.Warn)) return;
+                       Strings.Get("presets.delete"), Strings.Get("alert.no"), AlertKind.Warning)) return;
         // When the hub refuses the delete, the selection and menu are left as they were.
         if (_hub.DeletePreset(p.Id)) { _pmSelected = null; ShowPresetMenu(); }
     }

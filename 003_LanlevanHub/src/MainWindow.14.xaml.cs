@@ -308,7 +308,7 @@ namespace Lanlevan.Hub
                 // done.
                 if (twitchAccount != null)
                 {
-                    Alert.Show(this, Strings.Get("app.title"), string.Format(Strings.Get("twitchLink.already"), twitchAccount), AlertKind.Information);
+                    Alert.Show(this, Strings.Get("app.title"), string.Format(Strings.Get("twitchLink.already"), twitchAccount), AlertKind.Info);
                     return;
                 }
                 if (!_hub.Account.IsLinked)

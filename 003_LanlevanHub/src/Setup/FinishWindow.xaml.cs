@@ -77,7 +77,7 @@ public partial class FinishWindow : Window
             ? mics.FirstOrDefault(m => m.IsDefault)
             : mics.FirstOrDefault(m => m.Id == config.MainMicrophoneId);
         var linked = _hub.Platforms.All.Where(p => p.Status.Linked).Select(p => p.Name).ToList();
-        var driver = InputDriver.State == DriverState.Absent ? Strings.Get("setup.driver.skip.title") : Strings.Get("setup.ready.installed");
+        var driver = InputDriver.State == DriverState.NotInstalled ? Strings.Get("setup.driver.skip.title") : Strings.Get("setup.ready.installed");
 
         Row(SetupStep.Theme, "setup.tab.theme", Strings.Get(config.Theme == AppTheme.Light ? "setup.theme.light.title" : "setup.theme.dark.title"));
         // Indexes are shown one-based, so index 0 at 1920 by 1080 reads as "1. 1920×1080".

@@ -458,7 +458,7 @@ public partial class SetupWindow
         }
         DriverChoices.Visibility = Visibility.Collapsed;
         DriverStateText.Visibility = Visibility.Visible;
-        DriverStateText.Text = Strings.Get(state == DriverState.RestartNeeded ? "setup.driver.pending" : "setup.driver.installed");
+        DriverStateText.Text = Strings.Get(state == DriverState.Pending ? "setup.driver.pending" : "setup.driver.installed");
     }
 
     #endregion
