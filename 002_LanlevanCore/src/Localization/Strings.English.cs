@@ -24,6 +24,7 @@ public static partial class Strings
         ["account.unreachable"] = "Couldn't reach lanlevan.gg. Check the internet connection and try again.",
 
         ["alert.no"] = "Cancel",
+        ["alert.ok"] = "OK",
         ["alert.replace"] = "Replace",
 
         ["api.renew"] = "Renew",
@@ -68,6 +69,10 @@ public static partial class Strings
         ["conn.relayDisconnected"] = "Not connected to the relay",
         ["conn.resting"] = "The relay connection is resting while nothing is happening",
 
+        ["crash.continue"] = "Carry on",
+        ["crash.exit"] = "Exit",
+        ["crash.text"] = "Lanlevan hit an unexpected error. The details are saved in the log. You can carry on or exit.",
+        ["crash.title"] = "Something went wrong",
         ["custom.action.DisableKey"] = "Disable a key",
         ["custom.action.HoldKey"] = "Hold a key",
         ["custom.action.PlaySound"] = "Play a sound",

@@ -24,6 +24,7 @@ public static partial class Strings
         ["account.unreachable"] = "Не удалось связаться с lanlevan.gg. Проверьте подключение к интернету и попробуйте снова.",
 
         ["alert.no"] = "Отмена",
+        ["alert.ok"] = "ОК",
         ["alert.replace"] = "Заменить",
 
         ["api.renew"] = "Обновить",
@@ -68,6 +69,10 @@ public static partial class Strings
         ["conn.relayDisconnected"] = "Нет подключения к ретранслятору",
         ["conn.resting"] = "Подключение к ретранслятору отдыхает, пока ничего не происходит",
 
+        ["crash.continue"] = "Продолжить",
+        ["crash.exit"] = "Выйти",
+        ["crash.text"] = "В Lanlevan произошла непредвиденная ошибка. Подробности сохранены в журнале. Можно продолжить или выйти.",
+        ["crash.title"] = "Что-то пошло не так",
         ["custom.action.DisableKey"] = "Отключить клавишу",
         ["custom.action.HoldKey"] = "Зажать клавишу",
         ["custom.action.PlaySound"] = "Проиграть звук",
