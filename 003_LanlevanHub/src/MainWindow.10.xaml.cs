@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using NAudio.Wave;
 using Microsoft.Win32;
-using Lanlevan.Core.Assistant;
 using Lanlevan.Core.Localization;
 using Lanlevan.Hub.Services;
 using Lanlevan.Hub.Widget;
@@ -24,9 +23,6 @@ using Lanlevan.Hub.Widget.Styles;
 using System.Windows.Media;
 using System.Text.Json;
 using System.Globalization;
-using CoreAssistantProfile = Lanlevan.Core.Assistant.AssistantProfile;
-using CoreAssistantLanguageOption = Lanlevan.Core.Assistant.AssistantLanguageOption;
-using CoreAssistantVoiceOption = Lanlevan.Core.Assistant.AssistantVoiceOption;
 
 namespace Lanlevan.Hub;
 

@@ -21,24 +21,13 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Wpf;
 using Lanlevan.Hub.Services;
-using Lanlevan.Hub.Updates;
-using Lanlevan.Hub.Accessibility;
-using Lanlevan.Hub.Diagnostics;
 using Lanlevan.Hub.Themes;
 using Lanlevan.Hub.Widget.Styles;
 using Lanlevan.Hub.Widget;
-using Lanlevan.Hub.Widget.Ui;
-using Lanlevan.Hub.Windowing;
-using Lanlevan.Hub.Actions;
-using Lanlevan.Hub.Ai;
-using Lanlevan.Hub.ActionCheck;
 using Lanlevan.Core.Localization;
 
 using System.Text.Json;
 using Lanlevan.Hub.Widget.Packs;
-using Lanlevan.Hub.Windowing.Web;
-using Lanlevan.Hub.Ai.Token;
-using Lanlevan.Core.Layout;
 using Lanlevan.Core.Ui;
 
 namespace Lanlevan.Hub;
@@ -309,7 +298,7 @@ public partial class MainWindow : Window
             _hub.Log.Info($"Style file {Path.GetFileName(path)} not installed: premium {premium}.");
             // Unknown gets a plain info alert, while NoKey and Rejected go through
             // ShowPremiumNeeded. Only NoKey also switches the tab control.
-            if (premium == PremiumStatus.Unknown) Alert.Show(this, title, Strings.Get(message), AlertKind.Info);
+            if (premium == PremiumStatus.Unreachable) Alert.Show(this, title, Strings.Get(message), AlertKind.Info);
             else ShowPremiumNeeded(message);
             if (premium == PremiumStatus.NoKey) Tabs.SelectedIndex = 6;
             return;

@@ -23,7 +23,6 @@ using Lanlevan.Core.Configuration;
 using Lanlevan.Core.Localization;
 using Lanlevan.Core.Ui;
 using Lanlevan.Hub.Services;
-using Lanlevan.Hub.Transcripts;
 using Lanlevan.Hub.Widget.Styles;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;

@@ -365,7 +365,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void RefreshAccountButton(string? code) => _accountButton?.Show(new PlatformStatus(
         "detogg", "lanlevan.gg", _accountLinkCts is not null ? PlatformState.Linking
-            : _hub.Account.IsLinked ? PlatformState.Linked : PlatformState.Off,
+            : _hub.Account.IsLinked ? PlatformState.Connected : PlatformState.NotLinked,
         _hub.Account.Info?.Name, null, null,
         _accountLinkCts is not null ? code : null, false, null));
 

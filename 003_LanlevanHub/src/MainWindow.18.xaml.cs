@@ -18,7 +18,6 @@ using Lanlevan.Core.Localization;
 using Lanlevan.Core.Slots;
 using Lanlevan.Core.Ui;
 using Lanlevan.Hub.Services;
-using Lanlevan.Hub.Ui;
 using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Controls;

@@ -7,6 +7,7 @@
  * falls back to a solid panel colour when it fails. The tour methods close any open menus first,
  * and their step actions switch tabs by index and send away the effect panel.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -18,9 +19,7 @@ using Lanlevan.Core.Effects;
 using Lanlevan.Core.Ui;
 using Lanlevan.Hub.Services;
 using Lanlevan.Hub.Themes;
-using Lanlevan.Hub.Updates;
 using Lanlevan.Hub.Widget.Styles;
-using Lanlevan.Hub.Widget.Translations;
 using Lanlevan.Core.Localization;
 
 namespace Lanlevan.Hub;

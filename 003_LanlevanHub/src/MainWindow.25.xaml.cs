@@ -50,6 +50,4 @@ public partial class MainWindow : Window
     }
 
     private delegate void OptionSink(string key, System.Text.Json.JsonElement value, bool save);
-
-    private enum ObsServer { On, TurnedOn, Declined, Missing, Failed }
 }

@@ -13,7 +13,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using Lanlevan.Core.Behaviors;
 using Lanlevan.Core.Localization;
 using Lanlevan.Core.Ui;
 using Lanlevan.Hub.Widget.Packs;

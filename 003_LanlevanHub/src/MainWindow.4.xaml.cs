@@ -8,6 +8,7 @@
  * name and size. A watcher's request for OBS frames waits in _obsAskPending until the window is
  * active, and LoadOverlayTab builds the Overlay page and follows later changes.
  */
+using System.IO;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;

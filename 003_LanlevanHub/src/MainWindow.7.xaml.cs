@@ -8,18 +8,17 @@
  * ApplyPackSetting, which raises _applyingPackSetting so that OnPackSettingChanged skips its own
  * echo and reacts only to changes made elsewhere.
  */
+using System.Windows;
+using System.Windows.Controls;
 using System.Net.Http;
 using System.Text.Json;
-using Lanlevan.Hub.Platform;
 using Lanlevan.Hub.Services;
 using Lanlevan.Hub.Widget;
 using Lanlevan.Hub.Widget.Packs;
-using Lanlevan.Hub.Widget.Source;
 using Lanlevan.Hub.Widget.Styles;
 using Lanlevan.Core.Localization;
 using Lanlevan.Core.Ui;
 using Lanlevan.Core.Updates;
-using Lanlevan.Core.Voice;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using NAudio.CoreAudioApi;

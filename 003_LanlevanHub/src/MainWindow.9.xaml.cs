@@ -21,7 +21,6 @@ using Lanlevan.Core.Ui;
 using Lanlevan.Hub.Services;
 using Lanlevan.Hub.Widget.Packs;
 using Lanlevan.Hub.Widget.Styles;
-using Lanlevan.Hub.Pages;
 using Cursors = System.Windows.Input.Cursors;
 using Button = System.Windows.Controls.Button;
 using MessageBox = Lanlevan.Core.Ui.Alert;
@@ -40,7 +39,6 @@ using TabItem = System.Windows.Controls.TabItem;
 using Page = System.Windows.Controls.Page;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using MouseEventHandler = System.Windows.Input.MouseEventHandler;
-using Lanlevan.Hub.Services.Translation;
 
 namespace Lanlevan.Hub;
 

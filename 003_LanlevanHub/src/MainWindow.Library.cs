@@ -78,7 +78,6 @@ public partial class MainWindow
     /// ellipsis.
     /// </summary>
     const double MarkerSize = 30;
-    private double _libraryCardWidth;
 
     private FrameworkElement LibraryCard(LibraryItem item)
     {

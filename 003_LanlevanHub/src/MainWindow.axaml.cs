@@ -214,27 +214,4 @@ public partial class MainWindow
     public sealed record ExtraKeyChoice(int Code, string Label);
 
     private sealed record OutputChoice(string Id, string Name);
-
-    /// <summary>One library tile.</summary>
-    private sealed partial record LibraryItem
-    {
-        /// <summary>
-        /// Each parameter shares its name with a property, so this. is needed to assign the
-        /// property and not the parameter.
-        /// </summary>
-        public LibraryItem(string Id, string Name, string Author, string? AuthorUrl, int Version, string? Blurb,
-            IReadOnlyList<StyleTag> Tags, InstalledPack? Pack, PackCatalogEntry? Listing, PackCatalogEntry? Offer)
-        {
-            this.Id = Id;
-            this.Name = Name;
-            this.Author = Author;
-            this.AuthorUrl = AuthorUrl;
-            this.Version = Version;
-            this.Blurb = Blurb;
-            this.Tags = Tags;
-            this.Pack = Pack;
-            this.Listing = Listing;
-            this.Offer = Offer;
-        }
-    }
 }

@@ -8,6 +8,7 @@
  * line with the sessions it found. The dictionaries, timers, flags and manager are shared under
  * one lock.
  */
+using System.IO;
 using Windows.Media.Control;
 using Windows.Storage.Streams;
 using Windows.Foundation;

@@ -10,7 +10,6 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Text.Json;
 using System.Windows.Threading;
-using Lanlevan.Hub.Core;
 
 namespace Lanlevan.Hub.Platforms;
 

@@ -11,7 +11,6 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using Lanlevan.Core.Logging;
-using Lanlevan.Core.Platform;
 using Lanlevan.Core.Updates;
 
 namespace Lanlevan.Hub.Platforms;

@@ -8,7 +8,6 @@
  * read, and StatusChanged fires when any of them moves.
  */
 using System.Text.Json;
-using Lanlevan.Core.Chat;
 using Lanlevan.Core.Logging;
 using Lanlevan.Hub.Configuration;
 

@@ -5,6 +5,7 @@
  * built-in presets with a stable id and revision, the streamer's own presets with their origin,
  * the local store with its active id, and the hand-shared file form.
  */
+using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Lanlevan.Core.Effects;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 
 namespace Lanlevan.Hub.Services;

@@ -15,26 +15,6 @@ public sealed partial class HubService : IAsyncDisposable
 {
     private sealed partial record RunningEffect;
 
-    /// <summary>
-    /// One moderation action: who took it, on whom, for how long and why,
-    /// and the message it answered.
-    /// </summary>
-    private sealed record ModAction(
-        string Id, string Action, string By, string UserId, string User,
-        string MessageId, int? Seconds, string Reason, string Text, long At)
-    {
-        /// <summary>
-        /// Builds an anonymous object whose lowercase property names become the payload keys;
-        /// platform is always "twitch", and UserId and MessageId are not sent.
-        /// </summary>
-        public object Payload() => new
-        {
-            type = "modaction", platform = "twitch", id = Action is null ? Id : Id, action = Action,
-            by = By, user = User, seconds = Seconds, reason = Reason,
-            text = Text, at = At
-        };
-    }
-
     private sealed class SiteEntry
     {
         public JsonObject? Answer;

@@ -5,6 +5,7 @@
  * image links. Smaller helpers look items up by id or key and record stream starts in the saved
  * config.
  */
+using System.Net.Http;
 using System.Diagnostics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -122,7 +123,7 @@ public sealed partial class HubService : IAsyncDisposable
         return removed.Removal.Type switch
         {
             "delete" => action.Action == "delete" && action.MessageId == removed.Removal.MessageId,
-            "timeout" => action.Action is "timeout" or "ban" && action.UserId == removed.Removal.UserId && near(action),
+            "timeout" => action.Action is "timeout" or "ban" && action.TargetId == removed.Removal.UserId && near(action),
             _ => action.Action == "clear" && near(action),
         };
     }

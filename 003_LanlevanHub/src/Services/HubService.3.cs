@@ -8,6 +8,7 @@
  * _relayHealth and _session. The sub-minute cooldown lockout is shared between redemption threads
  * and is guarded by _cooldownGate.
  */
+using System.IO;
 using System.Windows;
 
 using Lanlevan.Core.Accounts;

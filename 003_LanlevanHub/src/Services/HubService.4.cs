@@ -16,45 +16,29 @@ using Vortice.DXGI;
 using Point = System.Windows.Point;
 using Application = System.Windows.Application;
 using System.Windows.Threading;
-using Lanlevan.Core.Adapters;
 
 using Lanlevan.Core.Effects;
-using static Lanlevan.Core.Effects.TargetMode;
 
 using Lanlevan.Core.Localization;
 
-using Lanlevan.Core.Audio;
-using Lanlevan.Core.Camera;
 
 using Lanlevan.Hub;
 using Lanlevan.Hub.Activation;
 
 using Lanlevan.Hub.Widget;
 using Lanlevan.Hub.Widget.Packs;
-using Lanlevan.Hub.Widget.Scenes;
 using Lanlevan.Hub.Configuration;
-using Lanlevan.Hub.UI;
-using Lanlevan.Hub.UI.Area;
-using Lanlevan.Hub.UI.Profiler;
-using Lanlevan.Hub.Panel;
 using Lanlevan.Core.Logging;
-using Lanlevan.Core.Sessions;
 using Lanlevan.Core.Slots;
-using Lanlevan.Core.Stats;
 using Lanlevan.Core.Targeting;
-using Lanlevan.Core.Triggers;
 using Lanlevan.Core.Rewards;
 using Lanlevan.Hub.Twitch;
-using Lanlevan.Core.Twitch;
 
 using Lanlevan.Core.Voting;
-using Lanlevan.Hub.Keyboard;
 using Lanlevan.Hub.Input;
 using Lanlevan.Hub.Overlay;
-using Lanlevan.Core.Spatial;
 using Path = System.IO.Path;
 
-using Lanlevan.Core.Twitch.Scopes;
 
 namespace Lanlevan.Hub.Services;
 

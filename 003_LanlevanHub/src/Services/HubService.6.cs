@@ -7,6 +7,7 @@
  * goes through RunDockChatAsync to DockChatAsync, which maps the "do" field to a Helix call and
  * always sends some answer back.
  */
+using System.Net.Http;
 using System.Text;
 using Lanlevan.Core.Accounts;
 using Lanlevan.Core.Effects.Runtime;

@@ -3,6 +3,7 @@
 //
 // Every change checks `CanChange` before any request goes out to Twitch, so a
 // widget or a plugin can never alter a reward that is not a widget's own.
+using System.Windows;
 using System.Text.Json;
 using Lanlevan.Hub.Twitch;
 

@@ -1,6 +1,7 @@
 // The widget side of HubService: the PC feeds, the games the PC is running,
 // the widget packs at stream start, and the API widgets and plugins call.
 // Owned and wired up by HubService.
+using System.Windows;
 using System.Text.Json;
 using Lanlevan.Core.Configuration;
 using Lanlevan.Core.Slots;

@@ -8,6 +8,7 @@
  * feeds are refreshed by a timer only while a page uses them, and a per-game in-flight flag is
  * shared under one lock with each refresh task and the account-change handler.
  */
+using System.IO;
 using System.Globalization;
 using System.Threading;
 using System.Text.Json;
@@ -295,7 +296,7 @@ public sealed partial class HubService
                 if (entry.TargetFromInput && own is null)
                 {
                     Log.Warn("The reward \"" + entry.Title + "\" was for an effect taken out of lanlevan. "
-                             + (Config.RewardMode == RewardMode.Managed
+                             + (Config.RewardMode == RewardAutoMode.AutoManage
                                  ? "lanlevan deletes it at the next sync."
                                  : "Delete it in the Twitch dashboard; until then its redemptions are refunded."));
                 }

@@ -4,6 +4,8 @@
  * cache. When the request fails, it returns Confirmed if the same key was confirmed within the
  * last seven days, and Unreachable otherwise.
  */
+using System.IO;
+using System.Net.Http;
 using Lanlevan.Core.Configuration;
 using Lanlevan.Core.Logging;
 using Lanlevan.Core.Protocol;

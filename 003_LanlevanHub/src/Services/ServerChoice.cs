@@ -174,7 +174,7 @@ public sealed class ServerChoice
         return all.Servers
             .Where(s => s.Enabled && !all.IsUnreachable(s.Id))
             .OrderBy(s => all.PingOf(s.Id))
-            .FirstOrDefault() ?? p ?? current ?? all.Default;
+            .FirstOrDefault() ?? Picked ?? current ?? all.Default;
     }
 
     /// Whether a companion at this version can follow the room off the default server —

@@ -19,7 +19,7 @@ using System.Threading.Tasks;
 using Lanlevan.Core.Accounts;
 using Lanlevan.Core.Logging;
 using Lanlevan.Core.Updates;
-using Lanlevan.Hub.Platforms.LinkPreviews;
+using static Lanlevan.Hub.Platforms.LinkPreviews;
 
 namespace Lanlevan.Hub.Services;
 

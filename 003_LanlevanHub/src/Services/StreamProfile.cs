@@ -6,6 +6,7 @@
  * one lock, and process and disk work happen outside it. Now and ReportLines prune old entries and
  * fold the days into weekly hours, category hours and chat pace.
  */
+using System.IO;
 using System.Text.Json;
 using Lanlevan.Core.Configuration;
 using Lanlevan.Core.Logging;

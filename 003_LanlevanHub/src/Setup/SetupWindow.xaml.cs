@@ -510,7 +510,7 @@ public partial class SetupWindow
         _hub.Config.VoiceCommandsEnabled = true;
         _hub.Config.EffectsStartWithApp = ActivationStartup.IsChecked == true;
         // Any state without Automatic or CreateOnly checked is saved as DoNothing.
-        _hub.Config.RewardMode = RewardsAuto.IsChecked == true ? RewardAutoMode.Automatic
+        _hub.Config.RewardMode = RewardsAuto.IsChecked == true ? RewardAutoMode.AutoManage
             : RewardsCreate.IsChecked == true ? RewardAutoMode.CreateOnly : RewardAutoMode.DoNothing;
         AutoStart.SetEnabled("Lanlevan Hub", AutostartYes.IsChecked == true, _hub.Log, "");
         _hub.Config.CloseToTray = CloseTray.IsChecked == true;

@@ -6,12 +6,12 @@
  * set only right before Close, so it has meaning once the window has closed; closing with ✕ leaves
  * it at its initial value.
  */
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Interop;
 using System.Text.Json.Nodes;
 using Lanlevan.Hub.Services;
 using Lanlevan.Core.Localization;
-using Lanlevan.Core.Paths;
 
 namespace Lanlevan.Hub.Setup;
 

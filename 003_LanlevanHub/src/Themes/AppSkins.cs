@@ -405,6 +405,6 @@ internal static class AppSkins
     /// <summary>
     /// Returns the same instance it froze, so the call can wrap a constructor directly.
     /// </summary>
-    private static TBrush Frozen<TBrush>(TBrush brush) where TBrush : System.Windows.Media.Freezable
+    private static TBrush Frozen<TBrush>(TBrush brush) where TBrush : System.Windows.Freezable
     { brush.Freeze(); return brush; }
 }

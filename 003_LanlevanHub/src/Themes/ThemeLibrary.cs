@@ -7,6 +7,7 @@
  * cached in _installed, and _gate serialises the cache, the catalog and the folder swaps. Every
  * change raises Changed.
  */
+using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -14,6 +15,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Lanlevan.Core.Updates;
 using Lanlevan.Hub.Widget.Styles;
+using LocalizedText = Lanlevan.Hub.Widget.Styles.LocalizedText;
 
 namespace Lanlevan.Hub.Themes;
 

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text.Json;
-using Lanlevan.Hub.Storage;
 using Lanlevan.Hub.Widget.Packs;
 using Lanlevan.Hub.Widget.Styles;
 
@@ -29,7 +28,7 @@ public sealed record DockButton(string Id, string Label, string Color);
 // What a watching widget settles on: the lines of readouts and the buttons to show in the dock,
 // and whether the dock closes.
 public sealed record WatcherPanel(
-    string Widget, string Profile, string WidgetName,
+    string Widget, string? Profile, string WidgetName,
     System.Collections.Generic.IReadOnlyList<System.Collections.Generic.IReadOnlyList<DockSpan>> Lines,
     System.Collections.Generic.IReadOnlyList<DockButton> Buttons,
     bool Close);

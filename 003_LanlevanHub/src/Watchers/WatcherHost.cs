@@ -15,7 +15,6 @@ using System.Speech.Synthesis;
 using System.Text.Json;
 using Lanlevan.Core;
 using Lanlevan.Core.Localization;
-using Lanlevan.Hub.Widget.Effects;
 using Lanlevan.Hub.Widget.Packs;
 using Lanlevan.Hub.Widget.Styles;
 using Jint;

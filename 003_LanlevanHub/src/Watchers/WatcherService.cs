@@ -698,35 +698,3 @@ public sealed class WatcherService : IDisposable
         if (_saveLater.IsEnabled) { _saveLater.Stop(); _save(); }
     }
 }
-
-/// <summary>A script's settings panel on the dock, with the pack ids of where a press
-/// belongs; it persists nowhere and is gone when the behaviour is.</summary>
-public sealed record WatcherPanel(string Widget, string? Profile, string Name,
-    IReadOnlyList<IReadOnlyList<DockSpan>> Lines, IReadOnlyList<DockButton> Buttons, bool Close);
-
-/// <summary>A behaviour's question between its watchers and the user; kept per slot, and
-/// gone from the dock when answered — it came back with that answer, once, or not at all.</summary>
-public sealed class WatcherAsk
-{
-    /// <summary>
-    /// Unique per slot: Ask drops any pending ask with the same id before adding the new one.
-    /// </summary>
-    public string Id { get; set; } = "";
-    public LocalizedText Text { get; set; } = new();
-    /// <summary>
-    /// Must hold one to six choices, each with a non-empty value, or Ask throws.
-    /// </summary>
-    public List<WatcherChoice> Choices { get; set; } = [];
-    /// <summary>When it was asked (ms since the Unix epoch); for the dock's order.</summary>
-    public long At { get; set; }
-}
-
-/// <summary>
-/// One answer option. Value is what OnPrompt matches the user's tap against and passes to the host;
-/// Label is what the dock shows.
-/// </summary>
-public sealed class WatcherChoice
-{
-    public string Value { get; set; } = "";
-    public LocalizedText Label { get; set; } = new();
-}

@@ -33,7 +33,6 @@ using ToggleButton = System.Windows.Controls.Primitives.ToggleButton;
 using Window = System.Windows.Window;
 using Lanlevan.Core.Ui;
 using Lanlevan.Hub.Input;
-using Lanlevan.Hub.Scripts;
 using Lanlevan.Hub.Services;
 
 /// <summary>What the game's watchers see, for whoever is making widgets.

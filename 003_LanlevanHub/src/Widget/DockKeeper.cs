@@ -11,6 +11,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Net;
+using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using Lanlevan.Core.Configuration;
@@ -18,6 +19,7 @@ using Lanlevan.Core.Interop;
 using Lanlevan.Core.Localization;
 using Lanlevan.Core.Logging;
 using Lanlevan.Core.Ui;
+using Lanlevan.Hub.Configuration;
 using Lanlevan.Hub.Themes;
 
 namespace Lanlevan.Hub.Widget;
@@ -206,7 +208,7 @@ internal static class DockKeeper
 
         // The page the dock shows while the Hub is closed wears the Hub's logo and its light or dark look,
         // so the dock reads as the same window rather than a different one.
-        var light = JsonStore.Peek(LanlevanPaths.HubConfigFile, nameof(HubConfig.Theme)).GetValueOrDefault() == (int)ThemeKind.Light;
+        var light = JsonStore.Peek(LanlevanPaths.HubConfigFile, nameof(HubConfig.Theme)).GetValueOrDefault() == (int)AppTheme.Light;
         byte[] logo;
         try
         {

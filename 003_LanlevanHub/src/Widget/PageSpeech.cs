@@ -8,7 +8,6 @@
 using System.IO;
 using System.Text;
 using System.Text.Json;
-using Lanlevan.Hub.Native;
 using Windows.Foundation;
 using Windows.Media.SpeechSynthesis;
 

@@ -7,26 +7,12 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Threading.Channels;
-using Lanlevan.Hub.Core;
-using Lanlevan.Core.Storage;
 using Lanlevan.Core.Voting;
-using Lanlevan.Hub.Models;
 using Lanlevan.Hub.Platforms;
-using Lanlevan.Hub.Platforms.Connectors;
-using Lanlevan.Hub.Platforms.LinkPreviews;
 using Lanlevan.Hub.Services;
-using Lanlevan.Hub.Services.Library;
-using Lanlevan.Hub.Services.Library.Folder;
-using Lanlevan.Hub.Services.Library.More;
-using Lanlevan.Hub.Services.Library.Overlay;
-using Lanlevan.Hub.Services.Library.Stream;
-using Lanlevan.Hub.Services.Library.Youtube;
-using Lanlevan.Hub.ToolBar;
 using Lanlevan.Hub.Voting;
-using Lanlevan.Hub.Widget.Files;
 using Lanlevan.Hub.Widget.Packs;
 using Lanlevan.Hub.Widget.Styles;
-using Lanlevan.Core.Visibility;
 using Lanlevan.Hub.Watchers;
 
 namespace Lanlevan.Hub.Widget
