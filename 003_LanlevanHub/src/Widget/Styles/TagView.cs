@@ -5,7 +5,7 @@
  * create is frozen, so one tag can be shared across threads.
  */
 using System.Windows.Media;
-using Lanlevan.Core;
+using Ui = Lanlevan.Core.Ui;
 
 namespace Lanlevan.Hub.Widget.Styles;
 
