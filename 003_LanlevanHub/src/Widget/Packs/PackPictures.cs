@@ -75,7 +75,7 @@ public static class PackPictures
             if (!response.IsSuccessStatusCode || response.Content.Headers.ContentLength > MaxBytes) return null;
 
             var bytes = await response.Content.ReadAsByteArrayAsync();
-            if (bytes.Length is 0 or > MaxBytes) return null;
+            if (bytes.Length == 0 || bytes.Length > MaxBytes) return null;
 
             // Drop earlier pictures of this pack before writing the new one.
             Directory.CreateDirectory(Folder);
