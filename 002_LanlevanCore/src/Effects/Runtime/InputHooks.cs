@@ -123,9 +123,11 @@ internal sealed class InputHooks : IDisposable
         if (code >= 0)
         {
             var info = Marshal.PtrToStructure<KeyInfo>(lParam);
-            // LLKHF_INJECTED: what an effect (or anything else) sent passes untouched.
+            // LLKHF_INJECTED: what an effect (or anything else) sent passes untouched, and so does
+            // what an effect sent through the driver.
             var down = wParam is 0x100 or 0x104;
-            if ((info.Flags & 0x10) == 0 && Ask(new InputEvent(false, (int)info.Vk, down, 0, 0))) return 1;
+            if ((info.Flags & 0x10) == 0 && !InterceptionSender.Mine(KeyNames.Normalise((int)info.Vk), down)
+                && Ask(new InputEvent(false, (int)info.Vk, down, 0, 0))) return 1;
         }
         return CallNextHookEx(0, code, wParam, lParam);
     }
@@ -136,7 +138,7 @@ internal sealed class InputHooks : IDisposable
         {
             var info = Marshal.PtrToStructure<MouseInfo>(lParam);
             // LLMHF_INJECTED.
-            if ((info.Flags & 1) == 0 && Event(wParam, info) is { } e && Ask(e)) return 1;
+            if ((info.Flags & 1) == 0 && Event(wParam, info) is { } e && (e.Move || !InterceptionSender.Mine(e.Key, e.Down)) && Ask(e)) return 1;
         }
         return CallNextHookEx(0, code, wParam, lParam);
     }
@@ -182,6 +184,8 @@ internal static class SendKeys
     /// <summary>A key or mouse button (Win32 virtual-key code) down or up; a modifier goes as its left half.</summary>
     public static void Key(int key, bool down)
     {
+        // Through the Interception driver where it is installed; otherwise as injected input.
+        if (InterceptionSender.Send(key, down)) return;
         var input = new Input();
         if (KeyNames.IsMouse(key))
         {
