@@ -1,7 +1,7 @@
 /*
  * The suite's message box, drawn as a small card in the palette's colours: a title, the text and
  * one or two buttons. Ask waits for yes or no; Show waits for OK. Danger and Error draw the title
- * in the danger colour. The button styles come from Theme.xaml, parsed once.
+ * in the danger colour. The buttons are the update card's.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -22,9 +22,6 @@ public enum AlertKind
 
 public static class Alert
 {
-    private static readonly Lazy<ResourceDictionary> Theme = new(
-        () => new ResourceDictionary { Source = new Uri("pack://application:,,,/Lanlevan.Core;component/Ui/Theme.xaml") });
-
     /// <summary>Asks a yes-or-no question over <paramref name="owner"/>; true for yes.</summary>
     public static bool Ask(Window owner, string title, string text, string yes, string no, AlertKind kind = AlertKind.Question) =>
         Open(owner, title, text, yes, no, kind);
@@ -67,12 +64,12 @@ public static class Alert
         };
         if (no is not null)
         {
-            var noButton = Button(no, primary: false);
+            var noButton = UpdateWindow.Button(no, primary: false);
             noButton.IsCancel = true;
             noButton.Click += (_, _) => window.Close();
             buttons.Children.Add(noButton);
         }
-        var yesButton = Button(yes, primary: true);
+        var yesButton = UpdateWindow.Button(yes, primary: true);
         yesButton.IsDefault = true;
         if (kind == AlertKind.Danger) yesButton.Foreground = Badge.Danger;
         yesButton.Click += (_, _) => { answer = true; window.Close(); };
@@ -89,16 +86,4 @@ public static class Alert
         window.ShowDialog();
         return answer;
     }
-
-    /// <summary>A button in the shared outline style, as the cards draw them.</summary>
-    internal static Button Button(string content, bool primary) => new()
-    {
-        Content = content,
-        Resources = Theme.Value,
-        Style = (Style)Theme.Value[primary ? "OutlineButtonPrimary" : "OutlineButton"],
-        FontSize = 13,
-        Padding = new Thickness(16, 6, 16, 6),
-        Margin = new Thickness(4, 0, 4, 0),
-        MinWidth = 88,
-    };
 }

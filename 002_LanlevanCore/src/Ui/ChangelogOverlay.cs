@@ -87,7 +87,7 @@ public static class ChangelogOverlay
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 10, 0, 0),
         };
-        var ok = Alert.Button(Strings.Get("changelog.ok"), primary: true);
+        var ok = UpdateWindow.Button(Strings.Get("changelog.ok"), primary: true);
         ok.HorizontalAlignment = HorizontalAlignment.Right;
         ok.Margin = new Thickness(0, 14, 0, 0);
         ok.IsDefault = true;

@@ -22,9 +22,9 @@ public static class CrashCard
         window.ShowInTaskbar = true;
         window.Title = Strings.Get("crash.title");
 
-        var keep = Alert.Button(Strings.Get("crash.continue"), primary: false);
+        var keep = UpdateWindow.Button(Strings.Get("crash.continue"), primary: false);
         keep.Click += (_, _) => window.Close();
-        var quit = Alert.Button(Strings.Get("crash.exit"), primary: true);
+        var quit = UpdateWindow.Button(Strings.Get("crash.exit"), primary: true);
         quit.Click += (_, _) => { window.Close(); exit(); };
         var buttons = new StackPanel
         {

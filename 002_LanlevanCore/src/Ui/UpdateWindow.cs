@@ -378,7 +378,7 @@ public static class UpdateWindow
 
     // A button to match the card: the shared outline style, so nothing falls back to
     // platform chrome.
-    private static Button Button(string content, bool primary) => new()
+    internal static Button Button(string content, bool primary) => new()
     {
         Content = content,
         Resources = Theme.Value,
