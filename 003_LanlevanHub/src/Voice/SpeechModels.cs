@@ -155,7 +155,7 @@ public static class SpeechModels
         {
             for (var i = 0; i < model.Parts.Count; i++)
             {
-                var part = Path.Combine(model.Path, model.Parts[i].File);
+                var part = Path.Combine(model.Path, model.Parts[i].Path);
                 if (!File.Exists(part))
                     await DownloadFileAsync(model.Parts[i].Url, part, 0,
                         new Stretch(progress, i / (double)model.Parts.Count, 1.0 / model.Parts.Count), ct);

@@ -11,6 +11,7 @@
 using System.Collections.Concurrent;
 using Lanlevan.Core.Logging;
 using Lanlevan.Core.Localization;
+using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
