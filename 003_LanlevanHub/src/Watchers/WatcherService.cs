@@ -8,6 +8,7 @@
  * dock reads panels and prompts and sends presses and answers back through OnPanelPress and
  * OnPrompt.
  */
+using System.IO;
 using System.Text.Json;
 using System.Collections.Concurrent;
 using System.Windows.Threading;
