@@ -171,6 +171,24 @@ public sealed class WidgetPackSettings
 
     /// <summary>Game watchers' own saved state (JSON text), per slot.</summary>
     public Dictionary<string, string> WatcherState { get; set; } = [];
+
+    /// <summary>Setting values the streamer changed, per slot and key; a key not here has its default.</summary>
+    public Dictionary<string, Dictionary<string, JsonElement>> Values { get; set; } = [];
+
+    /// <summary>When each of those was last changed (Unix ms), per slot and key.</summary>
+    public Dictionary<string, Dictionary<string, long>> Changed { get; set; } = [];
+
+    /// <summary>The named profiles of each pack, in the order they were made.</summary>
+    public Dictionary<string, List<string>> Profiles { get; set; } = [];
+
+    /// <summary>Keys bound to settings, per slot.</summary>
+    public Dictionary<string, List<Widget.Packs.PackBinding>> Bindings { get; set; } = [];
+
+    /// <summary>Slots whose game watcher the streamer switched on.</summary>
+    public List<string> Watching { get; set; } = [];
+
+    /// <summary>Where the streamer moved each part, per slot and part id.</summary>
+    public Dictionary<string, Dictionary<string, Widget.Packs.PartPlace>> Layouts { get; set; } = [];
 }
 
 /// <summary>A VIP badge the Hub granted for a time and takes back when it runs out.</summary>

@@ -21,4 +21,6 @@ public sealed record InstalledPack(
     public string Id => Manifest.Id;
     public IReadOnlyList<StyleTag> Tags => Listing?.Tags ?? new List<StyleTag>();
     public IReadOnlyList<string> HiddenTags => Listing?.HiddenTags ?? new List<string>();
+    /// <summary>The streamer starred it; set by PackLibrary from the hub settings on each lookup.</summary>
+    public bool Starred { get; init; }
 }

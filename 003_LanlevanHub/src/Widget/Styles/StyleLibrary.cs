@@ -164,6 +164,13 @@ public sealed partial class StyleLibrary
       }, pack?.Html ?? "", null, null);
    }
 
+   /// <summary>
+   /// The widget's own setting that owns a key, when the widget's pack declares one: such a key is
+   /// the pack's control rather than a style option. Null when no pack is installed or it has none.
+   /// </summary>
+   public StyleOption? FindControlOwner(WidgetKind kind, string key) =>
+      _pack(kind.Id) is { } pack ? PackLibrary.OwnerAt(pack, key) : null;
+
    /// Whether a style may be drawn at the version the installed pack is now.
    /// Built-in styles always fit, and so does any style when no pack is installed.
    public bool Fits(WidgetKind kind, InstalledStyle style)

@@ -351,6 +351,21 @@ public sealed class StyleOption
     /// the styles store.
     /// </summary>
     public string? Display { get; set; }
+
+    /// <summary>A colour's original value, offered by the colour dialog to go back to.</summary>
+    public string? Original { get; set; }
+
+    /// <summary>Shows the option's rows as a list the streamer adds to and reorders.</summary>
+    public bool List { get; set; }
+
+    /// <summary>Which parts of a list fold away ("rows" folds each row under its header).</summary>
+    public List<string> Collapse { get; set; } = [];
+
+    /// <summary>The most rows a list takes; null leaves the editor's own cap.</summary>
+    public int? ListMax { get; set; }
+
+    /// <summary>The field a list's rows are told apart by.</summary>
+    public string? Field { get; set; }
 }
 
 /// <summary>When an option shows, in terms of the state the widget reports.</summary>
