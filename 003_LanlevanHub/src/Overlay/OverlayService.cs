@@ -223,7 +223,7 @@ public sealed class OverlayService : IDisposable
             _stage = new OverlayStage(new OverlayStage.Options(
                 Path.Combine(LanlevanPaths.DataDirectory, "webview-overlay"), true, true,
                 Screens: Screens,
-                ReactionsRunning: () => ScreenOverlay.AnyRunning,
+                EffectsRunning: () => ScreenOverlay.AnyRunning,
                 Texts: () => new OverlayEditor.Texts(Strings.Get("overlay.editorHint"),
                     Strings.Get("overlay.editorEmpty"), Strings.Get("overlay.editorDone"))),
                 _dispatcher);
@@ -298,6 +298,20 @@ public sealed class OverlayService : IDisposable
         if (Status == status) return;
         Status = status;
         StatusChanged?.Invoke(status);
+    }
+
+    /// <summary>
+    /// What already uses the chord, by name: a widget's key binding or one of the overlay's own
+    /// keys. Null when nothing does. Chords compare as text, ignoring case and spaces.
+    /// </summary>
+    public string? ChordConflict(string chord)
+    {
+        bool Same(string? other) => string.Equals(other?.Replace(" ", ""), chord.Replace(" ", ""), StringComparison.OrdinalIgnoreCase);
+        foreach (var (binding, pack, profile) in _packs.Bindings())
+            if (Same(binding.Chord)) return NameOf(pack.Id, profile);
+        if (Same(Settings.EditHotkey)) return Strings.Get("overlay.editHotkey");
+        if (Same(Settings.ToggleHotkey)) return Strings.Get("overlay.toggleHotkey");
+        return null;
     }
 
     public void Dispose()
