@@ -7,6 +7,7 @@
  * lock and saved by Keep. Calls into a platform that adopt or flag a refusal go through the
  * supplied UI callback.
  */
+using System.IO;
 using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
