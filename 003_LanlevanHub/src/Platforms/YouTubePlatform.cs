@@ -7,6 +7,7 @@
  * afterwards, so only one loop reads at a time. Status is rebuilt from the current fields on every
  * read, and StatusChanged fires when any of them moves.
  */
+using System.Net.Http;
 using System.Text.Json;
 using Lanlevan.Core.Logging;
 using Lanlevan.Hub.Configuration;
