@@ -129,6 +129,11 @@ public sealed class PlatformSettings
 
     /// <summary>Secret; never uploaded with the account's saved settings.</summary>
     public string? KickFeedToken { get; set; }
+
+    /// <summary>The linked Kick channel: its id, the name shown and its slug (empty when unlinked).</summary>
+    public string KickChannelId { get; set; } = "";
+    public string KickName { get; set; } = "";
+    public string KickLogin { get; set; } = "";
 }
 
 /// <summary>The streamer's choices about widget packs, keyed by pack id or slot ("pack/profile").</summary>
