@@ -173,6 +173,24 @@ public class PlatformsTests
         tags["source-room-id"] = "1";
         tags["room-id"] = "2";
         Assert.Null(TwitchPlatform.Map(new ChatMessage("9", "Viewer", "x", tags)).Tip);
+
+        // A USERNOTICE is a notice in chat and, while started, an event.
+        var twitch = new TwitchPlatform(() => "me", () => true, () => (true, 5), () => false, _ => Task.CompletedTask, () => Task.CompletedTask);
+        var heard = new List<object>();
+        twitch.ChatReceived += heard.Add;
+        twitch.EventReceived += heard.Add;
+        var gift = new ChatMessage("9", "Viewer", "", new Dictionary<string, string>
+        {
+            ["msg-id"] = "submysterygift", ["msg-param-mass-gift-count"] = "5", ["msg-param-sub-plan"] = "1000",
+            ["system-msg"] = @"Viewer\sis\sgifting\s5\ssubs!",
+        });
+        twitch.Receive(gift);
+        Assert.Empty(heard);
+        twitch.Start();
+        twitch.Receive(gift);
+        var (notice, e) = (Assert.IsType<LiveChatMessage>(heard[0]).Notice, Assert.IsType<LiveEvent>(heard[1]));
+        Assert.Equal(new LiveNotice("giftbomb", "Viewer is gifting 5 subs!", 5, Tier: "1000"), notice);
+        Assert.Equal(("gift", 5, "1000"), (e.Type, e.Count, e.Tier));
     }
 
     [Fact]

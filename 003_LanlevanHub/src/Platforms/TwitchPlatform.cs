@@ -2,8 +2,8 @@
  * Twitch as one platform of the merged chat room. The sign-in, chat client and event link belong
  * to the hub; this class reads their state through the callbacks it is built with and turns it
  * into a PlatformStatus, links and unlinks through the hub's own connect and sign-out, and maps
- * what the chat client receives (IRC messages and their tags, removals) into the room's records
- * while started. Channel-point titles for redemption notices come from SetRewards; the pinned
+ * what the chat client receives (IRC messages and their tags, USERNOTICE announcements, removals)
+ * into the room's records while started; cheers, subs, gifts and raids also go out as events. Channel-point titles for redemption notices come from SetRewards; the pinned
  * message, read from Helix by the hub, comes in through SetPin (mapped by MapPin).
  */
 using System.Globalization;
@@ -139,7 +139,27 @@ public sealed class TwitchPlatform : IStreamPlatform
     /// <summary>A chat message from the chat client, into the room while started.</summary>
     public void Receive(ChatMessage message)
     {
-        if (_running) ChatReceived?.Invoke(Map(message));
+        if (!_running) return;
+        var m = Map(message);
+        ChatReceived?.Invoke(m);
+        if (EventOf(m, message.Tags) is { } e) EventReceived?.Invoke(e);
+    }
+
+    /// <summary>What a message means for the event feed: a cheer is a tip; a sub, a gift (one
+    /// that is not part of a community gift) and a raid are events of their own.</summary>
+    private static LiveEvent? EventOf(LiveChatMessage m, IReadOnlyDictionary<string, string>? tags)
+    {
+        var words = m.Text.Length > 0 ? m.Text : null;
+        return m.Notice switch
+        {
+            null when m.Tip is { } tip => new LiveEvent("twitch", "tip", m.User, tip, Message: words, At: m.At),
+            { Type: "sub" } n => new LiveEvent("twitch", "subscribe", m.User, Count: n.Count, Tier: n.Tier, Message: words, At: m.At),
+            { Type: "subgift" } n when tags?.ContainsKey("msg-param-community-gift-id") != true =>
+                new LiveEvent("twitch", "gift", m.User, Count: 1, Tier: n.Tier, At: m.At),
+            { Type: "giftbomb" } n => new LiveEvent("twitch", "gift", m.User, Count: n.Count, Tier: n.Tier, At: m.At),
+            { Type: "raid" } n => new LiveEvent("twitch", "raid", m.User, Count: n.Count, At: m.At),
+            _ => null,
+        };
     }
 
     /// <summary>A removal from the chat client (CLEARMSG names one message, CLEARCHAT a person or
@@ -173,7 +193,7 @@ public sealed class TwitchPlatform : IStreamPlatform
             ? _rewards.TryGetValue(reward, out var r)
                 ? new LiveNotice("redemption", message.Text, Reward: r.Cost, Title: r.Title)
                 : new LiveNotice("redemption", message.Text)
-            : null;
+            : Notice(tags);
         var reply = tags.GetValueOrDefault("reply-parent-msg-id") is { Length: > 0 } parent
             ? new LiveReply(parent, tags.GetValueOrDefault("reply-parent-display-name") ?? "",
                 tags.GetValueOrDefault("reply-parent-user-login"), tags.GetValueOrDefault("reply-parent-msg-body") ?? "")
@@ -185,6 +205,43 @@ public sealed class TwitchPlatform : IStreamPlatform
             Highlighted: tags.GetValueOrDefault("msg-id") == "highlighted-message",
             Notice: notice, Action: message.Action, Reply: reply,
             Animation: tags.GetValueOrDefault("animation-id") is { Length: > 0 } animation ? animation : null);
+    }
+
+    /// <summary>What a USERNOTICE announces (its msg-id), with Twitch's own words for it; null
+    /// for an ordinary message.</summary>
+    private static LiveNotice? Notice(IReadOnlyDictionary<string, string> tags)
+    {
+        string? Tag(string name) => tags.GetValueOrDefault("msg-param-" + name);
+        int Number(string name) => int.TryParse(Tag(name), out var n) ? n : 0;
+        var id = tags.GetValueOrDefault("msg-id") ?? "";
+        var type = id switch
+        {
+            "sub" or "resub" => "sub",
+            "subgift" or "anonsubgift" => "subgift",
+            "submysterygift" or "anonsubmysterygift" => "giftbomb",
+            "giftpaidupgrade" or "anongiftpaidupgrade" or "primepaidupgrade" => "upgrade",
+            "paybackforward" or "communitypayforward" => "payforward",
+            "bitsbadgetier" => "bitsbadge",
+            "onetapgiftredeemed" => "onetap",
+            "charitydonation" => "charity",
+            "viewermilestone" => Tag("category") == "watch-streak" ? "watch-streak" : "milestone",
+            "rewardgift" or "raid" or "unraid" or "ritual" or "announcement" => id,
+            _ => null,
+        };
+        if (type is null) return null;
+        // Tag values escape spaces and the like (\s, \:, \\).
+        var text = (tags.GetValueOrDefault("system-msg") ?? "").Replace(@"\s", " ").Replace(@"\:", ";").Replace(@"\\", @"\");
+        var count = type switch
+        {
+            "sub" => Number("cumulative-months"),
+            "giftbomb" => Number("mass-gift-count"),
+            "raid" => Number("viewerCount"),
+            "bitsbadge" => Number("threshold"),
+            "watch-streak" or "milestone" => Number("value"),
+            _ => 0,
+        };
+        return new LiveNotice(type, text, count, Number("copoReward"), Color: Tag("color"), Tier: Tag("sub-plan"),
+            Recipient: Tag("recipient-display-name"), Anonymous: id.StartsWith("anon", StringComparison.Ordinal));
     }
 
     /// <summary>The text cut at the emotes tag's ranges ("25:0-4,12-16/1902:6-10"), which count
