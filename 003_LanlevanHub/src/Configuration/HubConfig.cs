@@ -204,4 +204,10 @@ public sealed class HubConfig
         var mean = clean.Average();
         return clean.Select(s => Math.Round(s / mean, 3)).ToList();
     }
+
+    /// <summary>
+    /// The client id of the Twitch application the Hub signs in with (dev.twitch.tv, a public
+    /// client with the device code flow); empty until set, and Twitch sign-in cannot start without it.
+    /// </summary>
+    public string TwitchClientId { get; set; } = "";
 }

@@ -346,7 +346,7 @@ public sealed partial class HubService : IAsyncDisposable
             // logged only when the call returns true.
             if (await _helix.UpdateRedemptionStatusAsync(
                     redemption.BroadcasterUserId, redemption.Reward.Id, redemption.Id,
-                    RedemptionStatus.Canceled, CancellationToken.None))
+                    RedemptionStatus.Cancelled, CancellationToken.None))
                 Log.Info($"   ↳ refunded {redemption.Reward.Cost} pts to {redemption.UserName}.");
         }
         catch (Exception ex)
