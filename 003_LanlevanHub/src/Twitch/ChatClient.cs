@@ -93,7 +93,7 @@ public sealed class ChatClient : IAsyncDisposable
                 delay = TimeSpan.FromSeconds(1);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
-            catch (Exception ex) when (ex is WebSocketException or InvalidOperationException or OperationCanceledException)
+            catch (Exception ex)
             {
                 _log.Warn($"Twitch chat link dropped: {ex.Message}");
             }

@@ -100,8 +100,7 @@ public sealed class EventSubClient : IAsyncDisposable
                 delay = TimeSpan.FromSeconds(1);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
-            catch (Exception ex) when (ex is WebSocketException or JsonException or OperationCanceledException
-                                           or InvalidOperationException)
+            catch (Exception ex)
             {
                 moveTo = null;
                 _log.Warn($"Twitch events link dropped: {ex.Message}");
