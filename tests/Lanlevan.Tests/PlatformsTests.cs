@@ -182,7 +182,7 @@ public class PlatformsTests
         var gift = new ChatMessage("9", "Viewer", "", new Dictionary<string, string>
         {
             ["msg-id"] = "submysterygift", ["msg-param-mass-gift-count"] = "5", ["msg-param-sub-plan"] = "1000",
-            ["system-msg"] = @"Viewer\sis\sgifting\s5\ssubs!",
+            ["system-msg"] = "Viewer is gifting 5 subs!",
         });
         twitch.Receive(gift);
         Assert.Empty(heard);

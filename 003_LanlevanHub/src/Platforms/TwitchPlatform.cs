@@ -2,8 +2,9 @@
  * Twitch as one platform of the merged chat room. The sign-in, chat client and event link belong
  * to the hub; this class reads their state through the callbacks it is built with and turns it
  * into a PlatformStatus, links and unlinks through the hub's own connect and sign-out, and maps
- * what the chat client receives (IRC messages and their tags, USERNOTICE announcements, removals)
- * into the room's records while started; cheers, subs, gifts and raids also go out as events. Channel-point titles for redemption notices come from SetRewards; the pinned
+ * what the chat client receives (IRC messages and their tags, removals; USERNOTICE announcements
+ * when it hands them on) into the room's records while started; cheers, subs, gifts and raids
+ * also go out as events. Channel-point titles for redemption notices come from SetRewards; the pinned
  * message, read from Helix by the hub, comes in through SetPin (mapped by MapPin).
  */
 using System.Globalization;
@@ -229,8 +230,7 @@ public sealed class TwitchPlatform : IStreamPlatform
             _ => null,
         };
         if (type is null) return null;
-        // Tag values escape spaces and the like (\s, \:, \\).
-        var text = (tags.GetValueOrDefault("system-msg") ?? "").Replace(@"\s", " ").Replace(@"\:", ";").Replace(@"\\", @"\");
+        var text = tags.GetValueOrDefault("system-msg") ?? "";
         var count = type switch
         {
             "sub" => Number("cumulative-months"),
