@@ -6,6 +6,7 @@
  * that thread are posted back to the UI dispatcher before they touch settings, status or the log.
  * Status text changes only through SetStatus.
  */
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Threading;
 using Lanlevan.Core.Configuration;
