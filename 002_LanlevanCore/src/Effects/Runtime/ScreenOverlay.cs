@@ -175,6 +175,7 @@ internal sealed class ScreenOverlay
 
     private void Run()
     {
+        Interlocked.Increment(ref _running);
         nint hwnd = 0;
         GraphicsCapture? capture = null;
         ScreenMirror.Feed? feed = null;
@@ -344,6 +345,13 @@ internal sealed class ScreenOverlay
             liveView?.Dispose(); live?.Dispose();
             for (var i = resources.Count - 1; i >= 0; i--) resources[i].Dispose();
             if (hwnd != 0) DestroyWindow(hwnd);
+            Interlocked.Decrement(ref _running);
         }
     }
+
+    /// <summary>Layers whose thread is drawing now, over any monitor.</summary>
+    private static int _running;
+
+    /// <summary>Whether a screen effect is on screen now, so other topmost windows stay below it.</summary>
+    public static bool AnyRunning => Volatile.Read(ref _running) > 0;
 }
