@@ -388,7 +388,7 @@ public sealed partial class HubService : IAsyncDisposable
                 string? profile = ProfileOfSlot(slot);
                 // Clone gives a JsonElement that no longer depends on the request's JsonDocument,
                 // so the stored value outlives the call.
-                SetPackSetting(widgetId, profile, key, value.Clone(), locked: false, persist: false);
+                SetPackSetting(widgetId, profile, key, value.Clone(), save: false, force: false);
                 SaveConfigSoon();
                 // The reply reads the setting back, giving the value as stored for that profile.
                 return new { key, value = Packs.SettingsFor(pack, profile)[key] };
@@ -571,7 +571,7 @@ public sealed partial class HubService : IAsyncDisposable
     /// Fetches every custom reward on the channel, marks which ones this app may change, attaches
     /// their effects and assignments, and replaces the cache.
     /// </summary>
-    public async Task<IReadOnlyList<ChannelReward>> ChannelRewardsAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<ChannelReward>> ChannelRewardsAsync(CancellationToken ct = default)
     {
         // The identifier is read once, so both Helix calls ask about the same broadcaster.
         string id = BroadcasterId;

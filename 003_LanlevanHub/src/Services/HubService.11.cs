@@ -285,7 +285,7 @@ public sealed partial class HubService : IAsyncDisposable
         return new { sections = DockSectionsOf(dock), sizes = DockSizesOf(dock) };
     }
 
-    internal static string StringProperty(JsonElement e, string name)
+    internal static string Str(JsonElement e, string name)
     {
         // Returns null for a missing or non-string property.
         if (!e.TryGetProperty(name, out JsonElement property) || property.ValueKind != JsonValueKind.String)
@@ -293,7 +293,7 @@ public sealed partial class HubService : IAsyncDisposable
         return property.GetString();
     }
 
-    TargetSlot DonationTarget(EffectDefinition effect, TargetSlot wanted)
+    TargetSlot EffectiveTarget(EffectDefinition effect, TargetSlot wanted)
     {
         // A streamer request, or an effect on the streamer-only list, always goes to the streamer
         // without checking who is online.
@@ -318,14 +318,14 @@ public sealed partial class HubService : IAsyncDisposable
 
     internal static string NonEmptyString(JsonElement e, string key)
     {
-        // Unlike StringProperty, this also returns null for an empty string.
+        // Unlike Str, this also returns null for an empty string.
         if (e.TryGetProperty(key, out JsonElement property) && property.ValueKind == JsonValueKind.String
             && property.GetString() is { Length: > 0 } text)
             return text;
         return null;
     }
 
-    internal static void CopyKey<T>(Dictionary<string, T> map, string from, string to)
+    internal static void CopySetting<T>(Dictionary<string, T> map, string from, string to)
     {
         // TryAdd keeps any value already under the target key, and a missing source key does
         // nothing.
@@ -354,7 +354,7 @@ public sealed partial class HubService : IAsyncDisposable
         }, null);
     }
 
-    internal static string AsString(JsonElement e)
+    internal static string SettingText(JsonElement e)
     {
         // Returns null for every non-string kind, including null and numbers.
         if (e.ValueKind != JsonValueKind.String)

@@ -22,7 +22,7 @@ public sealed partial class HubService : IAsyncDisposable
     /// One round of listening for tips: waits for the account's tip stream until it closes, then
     /// sets the state it ended in and when the next round may start.
     /// </summary>
-    private async Task ListenForDonationsOnceAsync(CancellationToken ct)
+    private async Task ListenForDonationsAsync(CancellationToken ct)
     {
         // Every path below assigns retry, so the final lock can always compute the next start
         // time.
@@ -133,7 +133,7 @@ public sealed partial class HubService : IAsyncDisposable
         => p.Type != "link" ? p with { Url = PlatformImages.Link(p.Url) } : p;
 
     /// <summary>One step of <see cref="LinkPictures"/>: goes deeper, or at the last step links the picture's name.</summary>
-    private static void LinkPictureStep(JsonNode child, Action<JsonNode> set, bool last, string[] path, int at)
+    private static void LinkPicture(JsonNode child, Action<JsonNode> set, string[] path, int at, bool last)
     {
         // Before the last path step, recurse with the next index.
         if (!last)
@@ -177,14 +177,14 @@ public sealed partial class HubService : IAsyncDisposable
         => options.FirstOrDefault(o => o.Key == key);
 
     /// <summary>A whole number, or 0 for anything else.</summary>
-    private static int IntOrZero(JsonElement value)
+    private static int Int(JsonElement value)
         => value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var n) ? n : 0;
 
     /// <summary>
     /// Remembers when this stream started; the very first one seen only sets the mark, later ones
     /// also raise <see cref="StreamStarted"/>.
     /// </summary>
-    private void MarkStreamStarted(StreamSession session)
+    private void OnSessionStarted(StreamSession session)
     {
         // A zero mark means no stream start has been recorded yet.
         var first = Config.WidgetPacks.LastStreamStart == 0L;

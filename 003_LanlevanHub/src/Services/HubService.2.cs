@@ -637,7 +637,7 @@ public sealed partial class HubService : IAsyncDisposable
             activation.Effect.NameKey, who, who2, who3,
             activation.Amount,
             Id: ++_historyId, Delivery: pending ? "pending" : "ok",
-            At: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            Since: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             Window: RelayService.DeliveryWindow.TotalSeconds));
         return _historyId;
     }
@@ -825,7 +825,7 @@ public sealed partial class HubService : IAsyncDisposable
     /// file. The keyboard path may pass save: false and ride the config's next
     /// write instead.
     /// </summary>
-    public void SetPackSetting(string id, string profile, string key, System.Text.Json.JsonElement value, bool save,
+    public void SetPackSetting(string id, string? profile, string key, System.Text.Json.JsonElement value, bool save = true,
         bool force = false)
     {
         // A key with a '#' in it addresses a reward field, not an option.

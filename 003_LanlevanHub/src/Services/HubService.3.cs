@@ -87,9 +87,9 @@ public sealed partial class HubService : IAsyncDisposable
             DockShows("players") ? DockPlayers() : null,
             DockSizesOf(0),
             Config.Theme == AppTheme.Light,
-            dockSkin: AppSkins.DockLook(),
-            dockMoments: DockShows("moments") ? Moments.ForDock() : null,
-            dockPages: docks.Select(d => (object)d).ToList()));
+            Look: AppSkins.DockLook(),
+            Moments: DockShows("moments") ? Moments.ForDock() : null,
+            Docks: docks.Select(d => (object)d).ToList()));
     }
 
     private List<object> DockEventsNow()

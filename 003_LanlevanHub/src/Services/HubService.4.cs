@@ -58,11 +58,13 @@ public sealed partial class HubService : IAsyncDisposable
         {
             // The third tuple item picks the condition's shape. For "moderator" the broadcaster is
             // sent as both broadcaster and moderator, for "to" only to_broadcaster_user_id is
-            // sent, and any other value gets a plain broadcaster_user_id.
+            // sent, for "User" the broadcaster is also the reading user, and any other value gets a
+            // plain broadcaster_user_id.
             object condition = cost switch
             {
                 "moderator" => new { broadcaster_user_id = BroadcasterId, moderator_user_id = BroadcasterId },
                 "to"        => new { to_broadcaster_user_id = BroadcasterId },
+                "User"      => new { broadcaster_user_id = BroadcasterId, user_id = BroadcasterId },
                 _           => new { broadcaster_user_id = BroadcasterId },
             };
 

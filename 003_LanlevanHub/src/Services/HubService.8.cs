@@ -292,7 +292,7 @@ public sealed partial class HubService : IAsyncDisposable
                     a.MessageId == removed.Removal.MessageId ||
                 removed.Removal.MessageId is null &&
                     (a.Action is "timeout" or "ban" or "unban") &&
-                    (a.TargetId == removed.Message.UserId || a.Target == removed.Message.Name));
+                    (a.TargetId == removed.Message.User.Id || a.Target == removed.Message.User.Name));
     }
 
     private object RemovedChatPayload(RemovedChat removed)

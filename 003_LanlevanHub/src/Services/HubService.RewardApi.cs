@@ -111,7 +111,7 @@ public sealed partial class HubService
         Widget.Refresh();
         // Kept by the cache the dock and the API read, so they show the change
         // without waiting for the list Twitch keeps to be asked again.
-        var saved = View(reward, editable: true);
+        var saved = View(reward, manageable: true);
         if (CachedRewards is { } shown)
         {
             // An id already in the cache is replaced where it stands. A new reward goes first in

@@ -111,8 +111,8 @@ public sealed partial class HubService : IAsyncDisposable
     public const int TwitchCooldownMinimum = 60;
 
     /// <summary>
-    /// Each entry gives the EventSub type, its version, and which condition kind ("User" or
-    /// "Broadcaster") the subscription uses.
+    /// Each entry gives the EventSub type, its version, and which condition kind ("User",
+    /// "Broadcaster" or "moderator") the subscription uses.
     /// </summary>
     private static readonly (string Type, string Version, string Condition)[] WidgetSubscriptions =
     {
@@ -126,6 +126,10 @@ public sealed partial class HubService : IAsyncDisposable
         ("channel.prediction.end", "1", "Broadcaster"),
         ("stream.online", "1", "Broadcaster"),
         ("stream.offline", "1", "Broadcaster"),
+        ("channel.update", "2", "Broadcaster"),
+        ("automod.message.hold", "2", "moderator"),
+        ("automod.message.update", "2", "moderator"),
+        (ModerateSubscriptionType, "2", "moderator"),
     };
 
     private const int RewardLimit = 50;

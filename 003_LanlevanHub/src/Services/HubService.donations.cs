@@ -113,7 +113,7 @@ public sealed partial class HubService
         lock (_donationEffectsRun)
             if (_donationEffectsRun.Contains(id)) return;
         QueueDonationEffects(id, name, display, amount,
-            effects.Select(b => (b.Id, b.Slot)).ToList(), fromQueue: false);
+            effects.Select(b => (b.Id, b.Slot)).ToList(), test: false);
     }
 
     /// <summary>

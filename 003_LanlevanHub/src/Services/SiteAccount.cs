@@ -223,7 +223,7 @@ public sealed class SiteAccount : AccountLink
     /// (absent when the site names none or it is not an http(s) url) and whether the page was
     /// opened token-only.
     /// </summary>
-    public async Task<(int Status, string? DonationPage, bool TokensOnly)> SendDonationMenuAsync(JsonObject menu, CancellationToken ct)
+    public async Task<(int Status, string? DonationPage, bool TokensOnly)> SendDonationMenuAsync(JsonObject menu, CancellationToken ct = default)
     {
         var token = Token;
         if (token is null) return (401, null, false);
