@@ -53,7 +53,7 @@ public static class SetupFlow
                 return new Result(Finished: true, OpenSettings: true);
             default:
                 // The full walkthrough starts with no step preselected.
-                var walkthrough = Place(new SetupWindow(hub, edit: null), centre);
+                var walkthrough = Place(new SetupWindow(hub, openAt: null), centre);
                 walkthrough.ShowDialog();
                 centre = Centre(walkthrough);
                 // A skipped run ends here; the walkthrough is still marked done
@@ -79,7 +79,7 @@ public static class SetupFlow
 
             // Opens the walkthrough on just the clicked step; the loop then builds a fresh summary
             // so it shows the new value.
-            var editor = Place(new SetupWindow(hub, edit: step), centre);
+            var editor = Place(new SetupWindow(hub, openAt: step), centre);
             editor.ShowDialog();
             centre = Centre(editor);
         }
