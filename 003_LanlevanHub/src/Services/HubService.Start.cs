@@ -5,21 +5,144 @@
  * here too: dock 0 is the main dock, 1 and 2 the extras.
  */
 using System.Collections.Concurrent;
+using System.Windows.Threading;
 using Lanlevan.Core.Configuration;
+using Lanlevan.Core.Effects.Runtime;
+using Lanlevan.Core.Localization;
+using Lanlevan.Core.Logging;
+using Lanlevan.Core.Rewards;
+using Lanlevan.Core.Slots;
 using Lanlevan.Core.Targeting;
 using Lanlevan.Core.Voting;
+using Lanlevan.Hub.Activation;
 using Lanlevan.Hub.Configuration;
+using Lanlevan.Hub.Elevated;
+using Lanlevan.Hub.Input;
+using Lanlevan.Hub.Media;
+using Lanlevan.Hub.Obs;
+using Lanlevan.Hub.Overlay;
+using Lanlevan.Hub.Platforms;
 using Lanlevan.Hub.Presets;
+using Lanlevan.Hub.Targeting;
+using Lanlevan.Hub.Twitch;
 using Lanlevan.Hub.Voice;
+using Lanlevan.Hub.Voting;
+using Lanlevan.Hub.Watchers;
+using Lanlevan.Hub.Widget;
+using Lanlevan.Hub.Widget.Packs;
+using Lanlevan.Hub.Widget.Styles;
 
 namespace Lanlevan.Hub.Services;
 
 public sealed partial class HubService
 {
+    /// <summary>
+    /// Loads the settings, plan and roster, creates every service and wires them together. Effects
+    /// and presets are prepared before the engine starts; the widget server starts last, once its
+    /// feeds are set.
+    /// </summary>
+    public HubService(AppLog log)
+    {
+        Log = log;
+        var ui = System.Windows.Application.Current.Dispatcher;
+        Config = JsonStore.Load<HubConfig>(LanlevanPaths.HubConfigFile);
+        Plan = JsonStore.Load<RewardPlan>(LanlevanPaths.HubRewardPlanFile);
+        Roster = JsonStore.Load<SlotRoster>(LanlevanPaths.HubSlotsFile);
+        Targets = new TargetRegistry(Roster);
+        Servers = new ServerChoice(log, () => Config, () => Account.Info?.Premium == true);
+        Account = new SiteAccount(log, () => Servers.Current.HttpBase);
+        LinkPreviews.Ask = Account.LinkPreviewAsync;
+        PrepareEffects();
+        Engine = new EffectEngine(log);
+        EffectsMirror = new EffectsMirror(log);
+
+        Packs = new PackLibrary(() => Config, () => Account.Info?.Premium == true);
+        Styles = new StyleLibrary(() => Config, id => Packs.Find(id));
+        Widget = new WidgetServer(log, () => Strings.Current, Styles, Packs, slot => Roster.IconPathFor((TargetSlot)slot));
+
+        _auth = new TwitchAuthService(log, () => Config.TwitchClientId);
+        _auth.AuthorizationPending += (uri, code) => TwitchAuthorizationPending?.Invoke(uri, code);
+        _helix = new HelixClient(log, _auth);
+        _eventSub = new EventSubClient(log);
+        _eventSub.SessionReady += OnSessionReadyAsync;
+        _eventSub.RedemptionReceived += OnRedemptionReceived;
+        _eventSub.ConnectionChanged += up =>
+        {
+            if (!up) _twitchLive = false;
+            ConnectionStateChanged?.Invoke(up);
+        };
+        Chat = new ChatClient(log, () => _auth.Tokens.Login);
+        Chat.StateChanged += up => ChatStateChanged?.Invoke(up);
+
+        Helper = new HelperClient(log);
+        Hotkeys = new HotkeyListener();
+        Hotkeys.Pressed += OnHotkey;
+        Pipeline = new ActivationPipeline(log);
+        Relay = new RelayService(log);
+        _ownerCommands = new OwnerCommandRunner(log, Pipeline, Engine.StopAll, () => TriggersArmed, FindPlayer, Roster.NameFor, NoteOwnerCommand);
+
+        Platforms = new PlatformHub();
+        _twitchPlatform = new TwitchPlatform(log);
+        Platforms.Add(_twitchPlatform);
+        var youTube = new YouTubePlatform(log, () => Config, SaveConfig);
+        var kick = new KickPlatform(log, () => Config, SaveConfig);
+        Platforms.Add(youTube);
+        Platforms.Add(kick);
+        _ = new DonateXListener(log, Account, Platforms.Raise);
+        _ = new DonationAlertsListener(log, Account, Platforms.Raise);
+        _ = new StreamElementsListener(log, Account, Platforms.Raise);
+
+        Polls = new PollService(log, Chat, Roster, Targets, Pipeline, () => Config, () => _session.Live, ViewerCount);
+        Overlay = new OverlayService(() => Config, Widget, Packs, log, SaveConfig, ui);
+        Clips = new ClipService(log, _helix, () => Config, () => BroadcasterId, () => CanClip);
+        Clips.StatusChanged += OnClipStatus;
+        Moments = new MomentService(log, Clips, _helix, () => Config, () => BroadcasterId, ui);
+        Watchers = new WatcherService(log, Packs, () => Config, ui,
+            (id, profile, key, value) => SetPackSetting(id, profile, key, value, true), SaveConfigSoon);
+        Media = new MediaService(log, Widget.ArtworkPath);
+        Voice = new VoiceListener(log);
+        Voice.Heard += NoteHeard;
+        Voice.ClipRequested += (_, at, heard) => Moments.Clip(at, $"voice \"{heard}\"");
+        Voice.MarkerRequested += (_, _, heard) => ui.BeginInvoke(() => Moments.Marker($"voice \"{heard}\""));
+        ObsQuality = new ObsQualitySync(() => WidgetSizes.QualityScale(Config.WidgetQuality), WidgetSizeOfPage, log);
+        Profile = new StreamProfile(log, () => (_session.Live, _session.Game), () => Packs.LastCatalog is { } catalog
+            ? catalog.Widgets.Concat(catalog.Premium).SelectMany(e => e.Recommend?.Apps ?? []).Distinct(StringComparer.OrdinalIgnoreCase).ToList()
+            : []);
+        Chat.MessageReceived += _ => Profile.ChatMessage();
+
+        WireAutoMod();
+        WireModLog();
+        WireDockChat();
+        WireWidgetLanlevan();
+        WireWidgetFeeds();
+        WireSiteData();
+        WireDonationsFeed();
+        WireLegacyFaceitFeeds();
+        WatchPremiumWidgets();
+        WireChannelSync(youTube, kick);
+        SeedBundledWidgets();
+
+        // Once a second the relay's health and the running effects' countdowns are republished.
+        _statusTicker = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) =>
+        {
+            PublishRelayHealth();
+            PublishEffectStatus();
+        }, ui);
+        _elevationTimer = new System.Threading.Timer(_ => CheckForegroundElevation(), null, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5));
+        _vipTimer = new System.Threading.Timer(_ => ui.BeginInvoke(TakeDueVips), null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
+
+        SaveConfig();
+        ApplyBindings();
+        Widget.Start(Config.WidgetPort);
+    }
+
+    /// <summary>Takes away the timed VIPs that ran out, once a minute.</summary>
+    private readonly System.Threading.Timer _vipTimer;
+
     // ---- State the other parts keep ----
 
     private readonly List<HeldMessage> _held = [];
-    private IReadOnlyList<BlockedTerm> _blockedTerms = [];
+    private IReadOnlyList<HelixClient.BlockedTerm> _blockedTerms = [];
     private readonly HashSet<string> _elevatedSeen = new(StringComparer.OrdinalIgnoreCase);
     private DateTimeOffset _lastClipKey, _lastMarkerKey;
     private readonly List<DockEntry> _history = [];
