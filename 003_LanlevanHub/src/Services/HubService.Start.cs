@@ -82,15 +82,24 @@ public sealed partial class HubService
         _ownerCommands = new OwnerCommandRunner(log, Pipeline, Engine.StopAll, () => TriggersArmed, FindPlayer, Roster.NameFor, NoteOwnerCommand);
 
         Platforms = new PlatformHub();
-        _twitchPlatform = new TwitchPlatform(log);
+        _twitchPlatform = new TwitchPlatform(() => TwitchAccount, () => Chat.IsConnected, () => (_session.Live, _session.Viewers),
+            () => _auth.Tokens.IsLegacy, ct => ConnectAsync(ct), SignOutAsync);
+        Chat.MessageReceived += _twitchPlatform.Receive;
+        Chat.ModerationReceived += _twitchPlatform.Remove;
+        Chat.StateChanged += _ => _twitchPlatform.NotifyChanged();
         Platforms.Add(_twitchPlatform);
         var youTube = new YouTubePlatform(log, () => Config, SaveConfig);
         var kick = new KickPlatform(log, () => Config, SaveConfig);
         Platforms.Add(youTube);
         Platforms.Add(kick);
-        _ = new DonateXListener(log, Account, Platforms.Raise);
-        _ = new DonationAlertsListener(log, Account, Platforms.Raise);
-        _ = new StreamElementsListener(log, Account, Platforms.Raise);
+        // The tip services the account names raise their tips as events of the room.
+        new DonateXListener(log, Account, Platforms.Raise).Start();
+        new DonationAlertsListener(log, Account, Platforms.Raise).Start();
+        new StreamElementsListener(log, Account, Platforms.Raise).Start();
+        // Chat counts for the dock; the bot count needs a chatter list, which no client reads yet.
+        _bots = new BotWatch(Platforms, _ => Task.FromResult<IReadOnlyList<Chatter>?>(null),
+            () => _session.Live ? _session.StartedAt : long.MaxValue);
+        _bots.Changed += PublishDock;
 
         Polls = new PollService(log, Chat, Roster, Targets, Pipeline, () => Config, () => _session.Live, ViewerCount);
         Overlay = new OverlayService(() => Config, Widget, Packs, log, SaveConfig, ui);
