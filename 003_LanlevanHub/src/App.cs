@@ -407,7 +407,7 @@ public partial class App : Application
         // discarded; only the standalone UpdateWindow path exits here when the update is accepted.
         if (_updateNotice is not null)
         {
-            _ = await _updateNotice.OfferAsync(updates, update);
+            await _updateNotice.OfferAsync(updates, update);
         }
         else if (await UpdateWindow.OfferAsync(updates, update, log))
         {

@@ -552,7 +552,7 @@ public sealed partial class HubService : IAsyncDisposable
         {
             "streamer" => TargetSlot.Streamer,
             "random" => TargetSlot.Random,
-            "everyone" => TargetSlot.All,
+            "everyone" => TargetSlot.Everyone,
             _ => throw new ArgumentException("Aim at whom? \"streamer\", \"random\", \"everyone\" or a player's slot number.")
         };
     }

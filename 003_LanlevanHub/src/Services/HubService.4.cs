@@ -683,7 +683,7 @@ public sealed partial class HubService : IAsyncDisposable
     {
         // Targets by number - a reward's prompt is capped at two hundred
         // characters.
-        var players = new[] { (TargetSlot.Primary, Roster.NameFor(TargetSlot.Primary)) }
+        var players = new[] { (TargetSlot.Streamer, Roster.NameFor(TargetSlot.Streamer)) }
             .Concat(Roster.Slots.Where(s => s.Enabled)
                                 .Select(s => (s.Slot, Roster.NameFor(s.Slot))))
             .Select(p => $"{(int)p.Item1} {p.Item2}");

@@ -50,15 +50,15 @@ public sealed partial class HubService : IAsyncDisposable
         // has something to match.
         var pool = new List<(TargetSlot slot, string name)>
         {
-            (TargetSlot.Player, Roster.NameFor(TargetSlot.Player)),
+            (TargetSlot.Streamer, Roster.NameFor(TargetSlot.Streamer)),
         };
         // Disabled slots are left out, so neither their number nor their name can be targeted.
         pool.AddRange(Roster.Slots.Where(s => s.Enabled)
                                   .Select(s => (s.Slot, Roster.NameFor(s.Slot))));
-        // The login becomes a second name for Player, so both the roster name and the login
+        // The login becomes a second name for the streamer, so both the roster name and the login
         // resolve to the streamer.
         if (!string.IsNullOrWhiteSpace(_auth.Tokens.Login))
-            pool.Add((TargetSlot.Player, _auth.Tokens.Login));
+            pool.Add((TargetSlot.Streamer, _auth.Tokens.Login));
 
         // A number counts only if some pool entry has that slot value; otherwise it is tried below
         // as a name.

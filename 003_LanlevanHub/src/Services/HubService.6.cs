@@ -177,7 +177,7 @@ public sealed partial class HubService : IAsyncDisposable
                 ("other sockets", $"{other} (dock, overlays)")
             };
             foreach (var page in pages)
-                rows.Add((page.Page, $"open since {page.Since:HH:mm:ss} in {(page.Profile.Length == 0 ? "unknown" : page.Profile)}"));
+                rows.Add((page.Slot, $"open since {page.Since:HH:mm:ss} in {(page.Agent.Length == 0 ? "unknown" : page.Agent)}"));
             // Stated explicitly when zero, since an absent row would look like the list failed.
             if (pages.Count == 0) rows.Add(("pages", "no widget page is open anywhere"));
 
@@ -237,7 +237,7 @@ public sealed partial class HubService : IAsyncDisposable
         Section(text, "Widgets", () =>
         {
             var rows = new List<(string, string)>();
-            var open = Widget.Connections().Pages.Select(p => p.Page).ToHashSet();
+            var open = Widget.Connections().Items.Select(p => p.Slot).ToHashSet();
             foreach (var pack in Packs.List())
             {
                 // A pending update is mentioned only when UpdateFor returns one. A pack with no

@@ -35,7 +35,7 @@ public sealed partial class HubService : IAsyncDisposable
     /// <summary>How many effects can be bought by streamer-tip now - the built-ins not switched off and the enabled effects of loaded packages - for the status line and the effects tab.</summary>
     public int DonationEffectsSold => BuildDonationMenu()["effects"]!.AsArray().Count;
     /// <summary>The squad online that a squad effect would reach - FriendSlots, linked.</summary>
-    public int SquadOnline => Targets.OnlineSlots().Count(s => s is not TargetSlot.Main);
+    public int SquadOnline => Targets.OnlineSlots().Count(s => s is not TargetSlot.Streamer);
 
     async Task<string?> SlashCommandAsync(string text, CancellationToken ct)
     {
@@ -310,10 +310,10 @@ public sealed partial class HubService : IAsyncDisposable
         };
         Widget.SendEvent(DonationsFeed, body);
         Log.Info("Donations: test tip of " + display + (effect is null ? "" : " for \"" + effect.DisplayName + "\"") + ".");
-        RememberDonation(sequence, donor, display, effect is null ? [] : [(effect.DisplayName, TargetSlot.Main)], body);
+        RememberDonation(sequence, donor, display, effect is null ? [] : [(effect.DisplayName, TargetSlot.Streamer)], body);
         // through the picker's own queue, so a picked test tip runs as the feature does
         if (effect is not null)
-            QueueDonationEffects(sequence, donor, display, amount, [(effect.Id, TargetSlot.Main)], true);
+            QueueDonationEffects(sequence, donor, display, amount, [(effect.Id, TargetSlot.Streamer)], true);
     }
 
     // --- donations: alerts (tokens + purchased effects) --------------------------------------

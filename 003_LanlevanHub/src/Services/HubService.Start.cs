@@ -75,10 +75,10 @@ public sealed partial class HubService
         Chat.StateChanged += up => ChatStateChanged?.Invoke(up);
 
         Helper = new HelperClient(log);
-        Hotkeys = new HotkeyListener();
+        Hotkeys = new HotkeyListener(ui);
         Hotkeys.Pressed += OnHotkey;
-        Pipeline = new ActivationPipeline(log);
-        Relay = new RelayService(log);
+        Pipeline = new ActivationPipeline(log, Targets, Roster, () => Config, IsTriggerOn);
+        Relay = new RelayService(log, Servers, () => Config, Roster, Targets, RunRelayOwnerCommandAsync, () => Account.Token);
         _ownerCommands = new OwnerCommandRunner(log, Pipeline, Engine.StopAll, () => TriggersArmed, FindPlayer, Roster.NameFor, NoteOwnerCommand);
 
         Platforms = new PlatformHub();
@@ -97,7 +97,7 @@ public sealed partial class HubService
         new DonationAlertsListener(log, Account, Platforms.Raise).Start();
         new StreamElementsListener(log, Account, Platforms.Raise).Start();
         // Chat counts for the dock; the bot count needs a chatter list, which no client reads yet.
-        _bots = new BotWatch(Platforms, _ => Task.FromResult<IReadOnlyList<Chatter>?>(null),
+        _bots = new BotWatch(Platforms, _ => Task.FromResult<IReadOnlyList<BotWatch.Chatter>?>(null),
             () => _session.Live ? _session.StartedAt : long.MaxValue);
         _bots.Changed += PublishDock;
 

@@ -75,7 +75,7 @@ public sealed partial class HubService
                 // AllCompanions.
                 var slot = x.TryGetProperty("target", out var tg) && tg.ValueKind == JsonValueKind.Number
                            && tg.TryGetInt32(out int ti) && TargetSlotExtensions.AllConcreteSlots.Contains((TargetSlot)ti)
-                    ? ti : (int)TargetSlot.AllCompanions;
+                    ? ti : (int)TargetSlot.EveryoneOthers;
                 effects.Add((eid, Str(x, "name") ?? eid, (TargetSlot)slot));
             }
 
@@ -172,7 +172,7 @@ public sealed partial class HubService
         var players = new JsonArray();
         // The enabled roster slots are listed except the all-companions group, each with its
         // current online state.
-        foreach (var slot in Roster.Slots.Where(s => s.Enabled && s.Slot != TargetSlot.AllCompanions))
+        foreach (var slot in Roster.Slots.Where(s => s.Enabled && s.Slot != TargetSlot.EveryoneOthers))
             players.Add(new JsonObject
             {
                 ["slot"] = (int)slot.Slot,
