@@ -119,7 +119,7 @@ public sealed class BackdropFeed : IDisposable
             return;
         }
         var found = await ObsPlacements.LocateAsync(obs, slots, _server);
-        _placements = found.Placements;
+        _placements = found.Found;
         _canvas = found.Canvas;
     }
 
