@@ -10,6 +10,8 @@ using System.Runtime.CompilerServices;
 using Lanlevan.Core.Logging;
 
 [assembly: InternalsVisibleTo("Lanlevan.Tests")]
+// The Hub's hotkeys and keyboard grab ride the same low-level hooks (InputHooks), and its elevated helper sends with SendKeys.
+[assembly: InternalsVisibleTo("Lanlevan.Hub")]
 
 namespace Lanlevan.Core.Effects.Runtime;
 
