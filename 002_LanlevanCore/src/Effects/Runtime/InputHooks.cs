@@ -3,7 +3,8 @@
  * hooks on a thread of their own, installed while at least one filter is in, and asks each filter
  * in turn whether to swallow an event the user made (injected events always pass, so what an
  * effect sends is never filtered again). SendKeys posts keys, buttons and movement through
- * SendInput, by scan code so games that read scan codes see them. The filters below are the
+ * SendInput, by scan code so games that read scan codes see them, or hands them to whoever is set
+ * to send them instead (the Hub's elevated helper). The filters below are the
  * effects: blocking, remapping, holding and scaling the pointer; each undoes what it holds on
  * Dispose.
  */
@@ -186,6 +187,7 @@ internal static class SendKeys
     {
         // Through the Interception driver where it is installed; otherwise as injected input.
         if (InterceptionSender.Send(key, down)) return;
+        if (KeyVia?.Invoke(key, down) == true) return;
         var input = new Input();
         if (KeyNames.IsMouse(key))
         {
@@ -218,6 +220,7 @@ internal static class SendKeys
     public static void Move(int dx, int dy)
     {
         if (dx == 0 && dy == 0) return;
+        if (MoveVia?.Invoke(dx, dy) == true) return;
         var input = new Input { Type = 0 };
         input.U.Mouse = new MouseInput { Dx = dx, Dy = dy, Flags = 1 };
         SendInput(1, [input], Marshal.SizeOf<Input>());
@@ -230,6 +233,15 @@ internal static class SendKeys
         Thread.Sleep(holdMs);
         foreach (var key in keys.Reverse()) Key(key, false);
     }
+
+    /// <summary>
+    /// Where keys go instead of SendInput while set (the Hub's elevated helper, so they reach
+    /// programs running as administrator); false from it sends them here after all.
+    /// </summary>
+    internal static Func<int, bool, bool>? KeyVia;
+
+    /// <summary>Where pointer movement goes instead of SendInput while set, as <see cref="KeyVia"/>.</summary>
+    internal static Func<int, int, bool>? MoveVia;
 }
 
 /// <summary>
