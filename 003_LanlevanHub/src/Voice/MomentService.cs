@@ -216,7 +216,7 @@ public sealed class MomentService
         var title = moment.Title;
         var (slug, url, error) = await _clips.MakeClipAsync(
             moment.At, trigger, title.Length > 0 ? title : null,
-            moment.Seconds, editQuote: true);
+            moment.Seconds, announce: true);
 
         List.Update(moment, m =>
         {
@@ -378,7 +378,7 @@ public sealed class MomentService
         List.Update(moment, m => { m.State = "making"; m.Seconds = seconds; m.Note = null; });
         var (slug, url, error) = await _clips.MakeClipAsync(
             moment.At, $"new length {seconds:0}s", moment.Title.Length > 0 ? moment.Title : null,
-            seconds, editQuote: false);
+            seconds, announce: false);
 
         _log.Info(url is null
             ? $"Could not clip again at {seconds:0}s: {error}"
