@@ -54,7 +54,7 @@ public static class HelperProcess
     {
         using var user = WindowsIdentity.GetCurrent();
         var security = new PipeSecurity();
-        security.AddAccessRule(new PipeAccessRule(user.User!, PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance,
+        security.AddAccessRule(new PipeAccessRule(user.User!, PipeAccessRights.ReadWrite | PipeAccessRights.Synchronize,
             AccessControlType.Allow));
         NamedPipeServerStream pipe;
         try

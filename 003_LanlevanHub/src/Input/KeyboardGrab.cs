@@ -41,10 +41,12 @@ public sealed class KeyboardGrab(Dispatcher dispatcher) : IDisposable
     }
 
     /// <summary>Hands the keyboard back (on the hook thread) and reports the end.</summary>
-    private void End(bool keep, string text)
+    private void End(InputFilter typing, bool keep, string text)
     {
         _active = false;
-        Interlocked.Exchange(ref _filter, null)?.Dispose();
+        // The filter itself is taken out, even if Start has not stored it yet.
+        typing.Dispose();
+        Interlocked.CompareExchange(ref _filter, null, typing);
         _dispatcher.BeginInvoke(() => Finished?.Invoke(keep, text));
     }
 
@@ -83,8 +85,8 @@ public sealed class KeyboardGrab(Dispatcher dispatcher) : IDisposable
                 case KeyNames.Ctrl: _ctrl = true; return true;
                 case KeyNames.Shift: _shift = true; return true;
                 case KeyNames.Alt: _alt = true; return true;
-                case 13: owner.End(true, _text.ToString()); return true;
-                case 27: owner.End(false, _text.ToString()); return true;
+                case 13: owner.End(this, true, _text.ToString()); return true;
+                case 27: owner.End(this, false, _text.ToString()); return true;
                 case 8:
                     if (_text.Length > 0) _text.Length--;
                     break;
