@@ -204,4 +204,7 @@ public sealed class HubConfig
         var mean = clean.Average();
         return clean.Select(s => Math.Round(s / mean, 3)).ToList();
     }
+
+    /// <summary>The key that holds this Hub's room on the relay; made at the first connection.</summary>
+    public string RoomKey { get; set; } = "";
 }

@@ -638,7 +638,7 @@ public sealed partial class HubService : IAsyncDisposable
         Title: r.Title,
         Cost: r.Cost,
         Prompt: r.Prompt,
-        Colour: r.BackgroundColor is { Length: 7 } c ? c.ToUpperInvariant() : "#9147FF",
+        Color: r.BackgroundColor is { Length: 7 } c ? c.ToUpperInvariant() : "#9147FF",
         Enabled: r.IsEnabled,
         Paused: r.IsPaused,
         NeedsInput: r.IsUserInputRequired,
@@ -646,7 +646,7 @@ public sealed partial class HubService : IAsyncDisposable
         CooldownSeconds: r.CooldownSeconds,
         PerStream: r.MaxPerStream is { IsEnabled: true } ms ? ms.Max : 0,
         PerPerson: r.MaxPerUser is { IsEnabled: true } mu ? mu.Max : 0,
-        Artwork: r.ImageUrl,
+        Image: r.ImageUrl,
         Editable: manageable,
         Widget: Config.WidgetPacks.Rewards.GetValueOrDefault(r.Id),
         Effect: effect);

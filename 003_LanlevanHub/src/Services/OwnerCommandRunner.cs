@@ -145,7 +145,7 @@ public sealed class OwnerCommandRunner
         var length = duration is TimeSpan d ? $" for {d.TotalSeconds:0}s" : "";
         // Any recipient other than the streamer's own Hub slot gets the caveat. A fire at the Hub
         // alone gets none.
-        var caution = slots.Any(s => s != TargetSlot.Hub)
+        var caution = slots.Any(s => s != TargetSlot.Streamer)
             ? " Players confirm on their own, so a refusal only shows in the Hub's log."
             : "";
         return new OwnerCommandResult(true, "fired", $"Fired {effect.DisplayName}{length} at {who}.{caution}");
@@ -157,7 +157,7 @@ public sealed class OwnerCommandRunner
     {
         // With no player word, the target defaults to the Hub.
         duration = null;
-        target = TargetSlot.Hub;
+        target = TargetSlot.Streamer;
         unknownWord = null;
 
         // Later words overwrite earlier ones. For "10s 20s bob alice", the duration is 20s and the
@@ -184,7 +184,7 @@ public sealed class OwnerCommandRunner
                 // These words select every player or a random one, and they are checked before
                 // player names.
                 case "all" or "everyone":
-                    target = TargetSlot.Broadcast;
+                    target = TargetSlot.Everyone;
                     continue;
                 case "random":
                     target = TargetSlot.Random;

@@ -361,7 +361,7 @@ public sealed class PollService : IDisposable
 
                     if (Settings.TargetMode == VoteTargetMode.All)
                     {
-                        FireAndShowResult(TargetSlot.All);
+                        FireAndShowResult(TargetSlot.Everyone);
                         break;
                     }
 
