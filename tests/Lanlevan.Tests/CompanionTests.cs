@@ -18,7 +18,8 @@ using Lanlevan.Splash.Services;
 
 namespace Lanlevan.Tests;
 
-public class CompanionTests(CompanionTests.LoopbackRelay relay) : IClassFixture<CompanionTests.LoopbackRelay>
+[Collection("loopback relay")]
+public class CompanionTests(CompanionTests.LoopbackRelay relay)
 {
     private static readonly TimeSpan Patience = TimeSpan.FromSeconds(15);
     private static string CacheFolder => Path.Combine(LanlevanPaths.DataDirectory, "streamer-files");
