@@ -490,13 +490,13 @@ public sealed class PollService : IDisposable
 
                 Current = new PollState(
                     _phase, promptLine, line, options,
-                    remaining: remaining, voters: _votes.Count,
-                    resultLine: _resultLine,
-                    resultEffectKey: _resultEffectKey,
-                    resultTargetName: _resultTargetName,
-                    resultSlots: _resultSlots,
-                    resultKey: key,
-                    winnerNumber: _phase == PollPhase.Result ? _winnerNumber : null);
+                    SecondsRemaining: remaining, TotalVotes: _votes.Count,
+                    ResultLine: _resultLine,
+                    ResultEffectKey: _resultEffectKey,
+                    ResultTargetName: _resultTargetName,
+                    ResultSlots: _resultSlots,
+                    QuestionArgKey: key,
+                    WinnerNumber: _phase == PollPhase.Result ? _winnerNumber : null);
             }
         }
         // Raised after the lock is released, so handlers run without holding _gate.
