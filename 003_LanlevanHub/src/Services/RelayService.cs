@@ -39,8 +39,8 @@ public sealed class RelayService : IAsyncDisposable
     private readonly RelayConnection _connection;
     /// <summary>Effects sent and not yet acked, by delivery id.</summary>
     private readonly ConcurrentDictionary<string, TaskCompletionSource<bool>> _pending = new(StringComparer.Ordinal);
-    /// <summary>Set once the start-up server choice has been made.</summary>
-    private bool _chosen;
+    /// <summary>The start-up server choice; every start connects once it is made.</summary>
+    private Task? _choosing;
     /// <summary>Set by StopAsync, so a start still waiting for the server choice does not connect.</summary>
     private volatile bool _stopped;
     private (int Position, int Length)? _queue;
@@ -57,6 +57,7 @@ public sealed class RelayService : IAsyncDisposable
         _targets = targets;
         _ownerCommand = ownerCommand;
         _accountToken = accountToken;
+        RoomKey();
         Files = new RelayFiles(log, () => config().CustomEffects, SendAsync);
         _connection = new RelayConnection(log, "hub", () => [_servers.Current.Url], Hello)
         {
@@ -90,18 +91,16 @@ public sealed class RelayService : IAsyncDisposable
     /// <summary>What the link is doing, for the status dot and the dock.</summary>
     public RelayHealth Health() => _connection.Health();
 
-    /// <summary>Connects, after the start-up server choice the first time.</summary>
+    /// <summary>Connects, once the start-up server choice has been made (the first start makes it).</summary>
     public void Start()
     {
         _stopped = false;
-        if (_chosen) { _connection.Start(); return; }
-        _chosen = true;
-        _ = Task.Run(async () =>
+        _choosing ??= Task.Run(async () =>
         {
             try { await _servers.ChooseAtStartAsync(); }
             catch (Exception e) { _log.Warn("Could not choose a relay server: " + e.Message); }
-            if (!_stopped) _connection.Start();
         });
+        _ = _choosing.ContinueWith(_ => { if (!_stopped) _connection.Start(); }, TaskScheduler.Default);
     }
 
     /// <summary>Closes the link; effects still waiting for an ack count as not delivered.</summary>
@@ -166,15 +165,21 @@ public sealed class RelayService : IAsyncDisposable
 
     private Task<bool> SendAsync(RelayMessage message) => _connection.SendAsync(message);
 
-    /// <summary>The hello each new link opens with: the room key (made once and kept in the config),
-    /// and a credential for every enabled companion slot.</summary>
-    private RelayMessage Hello()
+    /// <summary>The key that holds the room, made the first time and kept in the config (saved with it).</summary>
+    private string RoomKey()
     {
         var config = _config();
         if (string.IsNullOrEmpty(config.RoomKey)) config.RoomKey = SlotRoster.GenerateCode(32);
+        return config.RoomKey;
+    }
+
+    /// <summary>The hello each new link opens with: the room key, the account token, and a
+    /// credential for every enabled companion slot.</summary>
+    private RelayMessage Hello()
+    {
         var slots = _roster.Slots.Where(s => s.Enabled && s.PairingCode.Length > 0)
             .Select(s => new SlotCredential((int)s.Slot, s.PairingCode, _roster.NameFor(s.Slot))).ToList();
-        return RelayMessage.HubHello(config.RoomKey, slots, Environment.MachineName, AppVersion,
+        return RelayMessage.HubHello(RoomKey(), slots, Environment.MachineName, AppVersion,
             _accountToken(), ownerCommands: true);
     }
 
