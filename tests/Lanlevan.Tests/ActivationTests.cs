@@ -193,6 +193,36 @@ public class ActivationTests
     }
 }
 
+/// <summary>A reward being made or changed: what a widget's JSON lays over it, Twitch's rules, the request body.</summary>
+public class RewardDraftTests
+{
+    [Theory]
+    [InlineData("Hydrate", 100, 200, "#9147FF", null)]
+    [InlineData("  ", 100, 0, "#9147FF", "reward.err.title")]
+    [InlineData("A title that runs past the forty-five characters", 100, 0, "#9147FF", "reward.err.title")]
+    [InlineData("Hydrate", 0, 0, "#9147FF", "reward.err.cost")]
+    [InlineData("Hydrate", 100, 201, "#9147FF", "reward.err.prompt")]
+    [InlineData("Hydrate", 100, 0, "red", "reward.err.color")]
+    [InlineData("Hydrate", 100, 0, "#9147FF80", "reward.err.color")]
+    public void Problem_names_what_Twitch_would_refuse(string title, int cost, int promptLength, string color, string? problem) =>
+        Assert.Equal(problem, (RewardDraft.Blank with
+            { Title = title, Cost = cost, Prompt = new string('p', promptLength), Color = color }).Problem());
+
+    [Fact]
+    public void From_lays_the_named_fields_over_the_start_and_Body_switches_limits_on_only_when_set()
+    {
+        using var args = System.Text.Json.JsonDocument.Parse(
+            """{ "title": " Hydrate ", "cost": 250.4, "color": "#00ff88", "input": true, "cooldown": 90, "maxPerUser": 2, "enabled": "yes" }""");
+        var draft = RewardDraft.From(args.RootElement, RewardDraft.Blank with { Prompt = "Drink water" });
+
+        Assert.Equal(new RewardDraft("Hydrate", 250, "Drink water", "#00ff88", true, false, 90, 0, 2, true), draft);
+        var body = Assert.IsType<Dictionary<string, object?>>(draft.Body());
+        Assert.Equal(("#00FF88", true, 90, false, true, 2),
+            (body["background_color"], body["is_global_cooldown_enabled"], body["global_cooldown_seconds"],
+             body["is_max_per_stream_enabled"], body["is_max_per_user_per_stream_enabled"], body["max_per_user_per_stream"]));
+    }
+}
+
 /// <summary>One loopback relay for every test that dials it, run one after another.</summary>
 [CollectionDefinition("loopback relay")]
 public class LoopbackRelayCollection : ICollectionFixture<CompanionTests.LoopbackRelay>;
