@@ -5,16 +5,23 @@
  * answered.
  */
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
 using System.Security.Cryptography;
 using Lanlevan.Core.Effects;
 using Lanlevan.Core.Logging;
 using Lanlevan.Core.Protocol;
 using Lanlevan.Core.Slots;
 using Lanlevan.Core.Targeting;
+using Lanlevan.Core.Voting;
 using Lanlevan.Hub.Activation;
 using Lanlevan.Hub.Configuration;
 using Lanlevan.Hub.Services;
 using Lanlevan.Hub.Targeting;
+using Lanlevan.Hub.Twitch;
+using Lanlevan.Hub.Voting;
 
 namespace Lanlevan.Tests;
 
@@ -190,6 +197,77 @@ public class ActivationTests
         Assert.Equal("stopped", runner.Run("owner", ["stop"]).Code);
         Assert.Equal(1, stopped);
         Assert.Empty(room.Fired);
+    }
+}
+
+/// <summary>A chat vote from the first poll to the effect it fires, with chat read from a loopback IRC socket.</summary>
+public class PollServiceTests
+{
+    private static readonly TimeSpan Patience = TimeSpan.FromSeconds(20);
+
+    [Fact]
+    public async Task Chat_votes_pick_the_effect_and_the_winner_fires_through_the_pipeline()
+    {
+        var opened = new TaskCompletionSource<PollState>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var listener = new HttpListener();
+        var port = FreePort();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            var socket = (await (await listener.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+            var buffer = new byte[4096];
+            string nick = "";
+            while (socket.State == WebSocketState.Open)
+            {
+                var read = await socket.ReceiveAsync(buffer, CancellationToken.None);
+                foreach (var line in Encoding.UTF8.GetString(buffer, 0, read.Count).Split("\r\n", StringSplitOptions.RemoveEmptyEntries))
+                {
+                    if (line.StartsWith("NICK ")) nick = line[5..];
+                    if (line != "JOIN #chan") continue;
+                    await Say($":{nick}!{nick}@{nick}.tmi.twitch.tv JOIN #chan");
+                    await opened.Task;
+                    // Ann changes her mind, Bob and Cid agree with her, Dee only talks.
+                    foreach (var (user, text) in new[] { ("101", "1"), ("101", "2"), ("102", "!2"), ("103", " #2 "), ("104", "hello") })
+                        await Say($"@display-name=U{user};id=m{user}{text.Trim()};room-id=42;user-id={user} :u{user}!u{user}@u{user}.tmi.twitch.tv PRIVMSG #chan :{text}");
+                }
+            }
+            Task Say(string line) => socket.SendAsync(Encoding.UTF8.GetBytes(line + "\r\n"), WebSocketMessageType.Text, true, CancellationToken.None);
+        });
+
+        var log = new AppLog();
+        var roster = new SlotRoster();
+        var targets = new TargetRegistry(roster);
+        var config = new HubConfig();
+        config.Voting.IntervalSeconds = 60;
+        config.Voting.OptionCount = 2;
+        config.Voting.TargetMode = VoteTargetMode.All;
+        config.Voting.EnabledEffectIds = ["black_screen", "mute_audio"];
+        var pipeline = new ActivationPipeline(log, targets, roster, () => config, _ => true);
+        var fired = new TaskCompletionSource<ActivationEvent>(TaskCreationOptions.RunContinuationsAsynchronously);
+        pipeline.Activated += e => fired.TrySetResult(e);
+        await using var chat = new ChatClient(log, () => "#Chan", url: $"ws://127.0.0.1:{port}/irc");
+        using var polls = new PollService(log, chat, roster, targets, pipeline, () => config, () => true, () => 0);
+        polls.StateChanged += state => { if (state.Phase == PollPhase.Effect) opened.TrySetResult(state); };
+
+        chat.Start();
+
+        var poll = await opened.Task.WaitAsync(Patience);
+        Assert.Equal(2, poll.Options.Count);
+        var activation = await fired.Task.WaitAsync(Patience);
+        Assert.Equal(poll.Options.Single(o => o.Number == 2).LabelKey, activation.Effect.NameKey);
+        Assert.Equal((ActivationSource.ChatVote, "chat", 3), (activation.Source, activation.Instigator, activation.Amount));
+        Assert.Equal([TargetSlot.Streamer], activation.Targets);
+        Assert.Equal(PollPhase.Result, polls.Current.Phase);
+    }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 }
 
