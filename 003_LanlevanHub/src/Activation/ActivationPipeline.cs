@@ -96,7 +96,7 @@ public sealed class ActivationPipeline
     private IReadOnlyList<TargetSlot> Resolve(TargetSlot target, Func<TargetSlot, bool> fits)
     {
         if (target.IsConcrete())
-            return target != TargetSlot.None && _targets.IsOnline(target) && fits(target) ? [target] : [];
+            return _targets.IsOnline(target) && fits(target) ? [target] : [];
 
         var spared = target.Excluded();
         if (target.IsEveryone())
