@@ -205,6 +205,9 @@ public sealed class HubConfig
         return clean.Select(s => Math.Round(s / mean, 3)).ToList();
     }
 
+    /// <summary>The key that holds this Hub's room on the relay; made when the relay service is built.</summary>
+    public string RoomKey { get; set; } = "";
+
     /// <summary>
     /// The client id of the Twitch application the Hub signs in with (dev.twitch.tv, a public
     /// client with the device code flow); empty until set, and Twitch sign-in cannot start without it.
