@@ -75,10 +75,17 @@ public sealed partial class HubService
         Chat.StateChanged += up => ChatStateChanged?.Invoke(up);
 
         Helper = new HelperClient(log);
+        if (Config.RunAsAdministrator) _ = Helper.StartAsync();
         Hotkeys = new HotkeyListener(ui);
         Hotkeys.Pressed += OnHotkey;
         Pipeline = new ActivationPipeline(log, Targets, Roster, () => Config, IsTriggerOn);
         Relay = new RelayService(log, Servers, () => Config, Roster, Targets, RunRelayOwnerCommandAsync, () => Account.Token);
+        Relay.ConnectionStateChanged += up => RelayStateChanged?.Invoke(up);
+        Relay.QueueChanged += place => RelayQueueChanged?.Invoke(place);
+        Relay.RestingChanged += resting => RelayRestingChanged?.Invoke(resting);
+        Relay.AccessChanged += access => RelayAccessChanged?.Invoke(access);
+        Account.Changed += () => _ = Relay.RepublishAsync();
+        Pipeline.Activated += PublishActivation;
         _ownerCommands = new OwnerCommandRunner(log, Pipeline, Engine.StopAll, () => TriggersArmed, FindPlayer, Roster.NameFor, NoteOwnerCommand);
 
         Platforms = new PlatformHub();
