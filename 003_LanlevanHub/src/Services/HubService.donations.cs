@@ -100,7 +100,7 @@ public sealed partial class HubService
 
         if (!shown)
         {
-            Widget.SendEvent(DonationsFeed, donation, voice: null);
+            Widget.SendEvent(DonationsFeed, donation, allowed: null);
             Log.Info($"Donation: {display} from {name ?? "someone anonymous"}.");
             // A donation without an id cannot be remembered, and it is never queued either.
             if (id is not null)
