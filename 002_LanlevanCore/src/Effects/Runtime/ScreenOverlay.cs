@@ -28,11 +28,6 @@ internal sealed class ScreenOverlay
     private readonly Lock _gate = new();
     private readonly List<Shown> _shown = [];
     private bool _closed;
-    /// <summary>Looks on screen across every layer of this process.</summary>
-    private static int _looks;
-
-    /// <summary>Whether any layer draws a look now; the widget overlay keeps its windows above them.</summary>
-    public static bool AnyRunning => Volatile.Read(ref _looks) > 0;
 
     /// <summary>One look on the layer, with what the render thread made for it.</summary>
     private sealed class Shown(ScreenLook look, Action? ended, ScreenLook? fallback) : IDisposable
@@ -76,7 +71,6 @@ internal sealed class ScreenOverlay
             if (_closed) return null;
             var shown = new Shown(look, ended, fallback) { Owner = this };
             _shown.Add(shown);
-            Interlocked.Increment(ref _looks);
             return shown;
         }
     }
@@ -238,7 +232,6 @@ internal sealed class ScreenOverlay
                 {
                     gone = _shown.Where(s => s.Stopping is { } at && (now - at).TotalSeconds >= s.Look.RampOut).ToList();
                     _shown.RemoveAll(gone.Contains);
-                    Interlocked.Add(ref _looks, -gone.Count);
                     if (_shown.Count == 0) _closed = true;
                     shown = _shown.ToList();
                 }
@@ -344,7 +337,7 @@ internal sealed class ScreenOverlay
         finally
         {
             List<Shown> left;
-            lock (_gate) { _closed = true; left = _shown.ToList(); _shown.Clear(); Interlocked.Add(ref _looks, -left.Count); }
+            lock (_gate) { _closed = true; left = _shown.ToList(); _shown.Clear(); }
             foreach (var s in left) { s.Free(); s.Ended?.Invoke(); }
             feed?.Dispose();
             capture?.Dispose();
