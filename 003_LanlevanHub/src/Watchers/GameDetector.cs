@@ -34,7 +34,7 @@ public static class GameKeys
     /// <summary>
     /// An unknown name short-circuits to false before any key-state check runs.
     /// </summary>
-    public static bool IsDown(string name) => VirtualKeys.TryGetValue(name, out var vk) && (GetAsyncKeyState(vk) & 0x8000) != 0;
+    public static bool IsDown(string name) => VirtualKeys.TryGetValue(name, out var vk) && Input.KeyState.IsDown(vk);
 }
 
 /// <summary>

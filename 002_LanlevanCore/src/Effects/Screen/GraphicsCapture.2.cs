@@ -92,7 +92,7 @@ public sealed partial class GraphicsCapture
     /// arrived since the last take. When the captured content changed size the pool is recreated
     /// at the new size after the frame is used, and <see cref="Size"/> follows it.
     /// </summary>
-    public unsafe bool TryTake(Action<nint> use)
+    internal unsafe bool TryTake(Action<nint> use)
     {
         nint frame = 0;
         for (;;)

@@ -53,7 +53,7 @@ public sealed partial class GraphicsCapture : IDisposable
     /// <summary>Whether capture without a border is allowed; null until it has been tried.</summary>
     public static bool? BorderlessAllowed { get; private set; }
 
-    public static GraphicsCapture ForWindow(nint dxgiDevice, nint window) => new(dxgiDevice, window, false);
+    internal static GraphicsCapture ForWindow(nint dxgiDevice, nint window) => new(dxgiDevice, window, false);
     internal static GraphicsCapture ForMonitor(nint dxgiDevice, nint monitor) => new(dxgiDevice, monitor, true);
 
     public void Dispose()
