@@ -1,6 +1,7 @@
 /*
  * Pack watchers: the small picture classifier a watcher script runs (a lanlevan-cnn/1 model and
- * its weights written here), and the models it refuses.
+ * its weights written here), and the models it refuses; the picture sums behind LANLEVAN.find and
+ * the hue tests of LANLEVAN.match and colorStats.
  */
 using System.IO;
 using Lanlevan.Hub.Watchers;
@@ -55,4 +56,34 @@ public class WatcherTests
         try { Assert.Throws<InvalidDataException>(() => Model(folder, weights, layers)); }
         finally { Directory.Delete(folder, true); }
     }
+
+    /// <summary>A picture that changes smoothly but never repeats: red across, green down.</summary>
+    private static RegionImage Picture(int width, int height, int left = 0, int top = 0)
+    {
+        var pixels = new byte[width * height * 4];
+        for (var y = 0; y < height; y++)
+            for (var x = 0; x < width; x++)
+            {
+                int i = (y * width + x) * 4, gx = left + x, gy = top + y;
+                (pixels[i], pixels[i + 1], pixels[i + 2], pixels[i + 3]) = ((byte)(gx * 4), (byte)(gy * 6), (byte)(gx * gy % 256), 255);
+            }
+        return new RegionImage(width, height, pixels);
+    }
+
+    [Theory]
+    [InlineData("Colour")]
+    [InlineData("Gray")]
+    public void Find_LocatesAReferenceCutFromTheImage(string mode)
+    {
+        var found = ImageMath.Find(Picture(60, 40), Picture(12, 8, 37, 21), Enum.Parse<FindMode>(mode), 6, 10, null, 0);
+        Assert.Equal((37, 21, 12, 8), (found.X, found.Y, found.Width, found.Height));
+        Assert.Equal(1, found.Score, 0.001);
+    }
+
+    [Theory]
+    [InlineData(250, 10, 10, true)]    // red, in a range that wraps through 0
+    [InlineData(10, 250, 10, false)]   // green
+    [InlineData(120, 100, 100, false)] // reddish but too grey
+    public void Hue_AcceptsOnlySaturatedColoursInItsRange(byte r, byte g, byte b, bool passes) =>
+        Assert.Equal(passes, ImageMath.Hue(340, 20, 0.5, 0.3)(r, g, b));
 }

@@ -159,8 +159,8 @@ internal static class ImageMath
     /// Looks for the reference in the image: scaled to heights from minHeight to maxHeight (keeping
     /// its shape) and slid over the area (fractions of the image; all of it when null). The score
     /// is the best likeness in the mode's terms; <paramref name="radius"/> is how far (0..100 of
-    /// 255) two values may differ and still count as equal. Coarse steps first, then the best
-    /// place is searched again pixel by pixel.
+    /// 255) two values may differ and still count as equal. Coarse steps first, then the three
+    /// best places are searched again pixel by pixel.
     /// </summary>
     public static FindResult Find(RegionImage image, RegionImage reference, FindMode mode,
         int minHeight, int maxHeight, (double X, double Y, double W, double H)? within, int radius)
@@ -179,21 +179,22 @@ internal static class ImageMath
             if (width > right - left) continue;
             var template = Plane(Scale(reference, width, height), mode);
             var step = Math.Max(1, Math.Min(width, height) / 4);
-            FindResult here = new(-1, 0, 0, width, height);
+            // The three best coarse places, each searched again around itself one pixel at a time.
+            List<(double Score, int X, int Y)> coarse = [];
             for (var y = top; y + height <= bottom; y += step)
                 for (var x = left; x + width <= right; x += step)
                 {
-                    var score = Likeness(plane, image.Width, template, width, height, x, y, radius);
-                    if (score > here.Score) here = new(score, x, y, width, height);
+                    coarse.Add((Likeness(plane, image.Width, template, width, height, x, y, radius), x, y));
+                    if (coarse.Count > 3) coarse.Remove(coarse.MinBy(c => c.Score));
                 }
-            // The coarse best, searched again around itself one pixel at a time.
-            var (cx, cy) = (here.X, here.Y);
-            for (var y = Math.Max(top, cy - step); y <= Math.Min(bottom - height, cy + step); y++)
-                for (var x = Math.Max(left, cx - step); x <= Math.Min(right - width, cx + step); x++)
-                {
-                    var score = Likeness(plane, image.Width, template, width, height, x, y, radius);
-                    if (score > here.Score) here = new(score, x, y, width, height);
-                }
+            FindResult here = new(-1, 0, 0, width, height);
+            foreach (var (_, cx, cy) in coarse)
+                for (var y = Math.Max(top, cy - step); y <= Math.Min(bottom - height, cy + step); y++)
+                    for (var x = Math.Max(left, cx - step); x <= Math.Min(right - width, cx + step); x++)
+                    {
+                        var score = Likeness(plane, image.Width, template, width, height, x, y, radius);
+                        if (score > here.Score) here = new(score, x, y, width, height);
+                    }
             if (here.Score > best.Score) best = here;
         }
         return best;
