@@ -105,7 +105,7 @@ public static class FileAssociation
 
     /// <summary>The <c>.lanlevan</c> paths on a command line as full paths, with quotes trimmed and <c>lanlevan:</c> links skipped.</summary>
     public static IReadOnlyList<string> FilesIn(IEnumerable<string> args)
-        => args.Where(a => a.EndsWith(Extension, StringComparison.OrdinalIgnoreCase)
+        => args.Where(a => a.Trim('"').EndsWith(Extension, StringComparison.OrdinalIgnoreCase)
                         && !a.Trim('"').StartsWith("lanlevan:", StringComparison.OrdinalIgnoreCase))
                .Select(a => Path.GetFullPath(a.Trim('"')))
                .ToList();
