@@ -18,6 +18,7 @@ using Lanlevan.Splash.Services;
 
 namespace Lanlevan.Tests;
 
+[Collection("Relay servers")]
 public class CompanionTests(CompanionTests.LoopbackRelay relay) : IClassFixture<CompanionTests.LoopbackRelay>
 {
     private static readonly TimeSpan Patience = TimeSpan.FromSeconds(15);
