@@ -33,7 +33,7 @@ public sealed class RelayServers : IDisposable
 
     public RelayServers()
     {
-        var ports = new Dictionary<string, int> { ["slow"] = Serve(250), ["fast"] = Serve(0), ["dead"] = FreePort() };
+        var ports = new Dictionary<string, int> { ["slow"] = Serve(400), ["fast"] = Serve(0), ["dead"] = FreePort() };
         foreach (var (name, port) in ports) _ids[name] = name + port;
         File.WriteAllText(ServerDirectory.FilePath, "[" + string.Join(",", ports.Select(p =>
             $$"""{"id":"{{Id(p.Key)}}","name":"{{p.Key}}","url":"ws://127.0.0.1:{{p.Value}}/ws"}""")) + "]");
