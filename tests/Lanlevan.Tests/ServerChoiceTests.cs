@@ -6,6 +6,7 @@
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using Lanlevan.Core.Configuration;
 using Lanlevan.Core.Logging;
 using Lanlevan.Core.Protocol;
 using Lanlevan.Hub.Configuration;
@@ -13,13 +14,10 @@ using Lanlevan.Hub.Services;
 
 namespace Lanlevan.Tests;
 
-/// <summary>Tests that point the shared server directory at servers of their own run one class at a time.</summary>
-[CollectionDefinition("Relay servers")]
-public sealed class RelayServersCollection;
-
 /// <summary>
 /// A slow default server, a fast one and one that does not answer, written to relay-servers.json for
-/// one test class (the list the file held before is put back), with the directory's pings taken.
+/// one test class with the directory's pings taken; the list the file held before is put back and
+/// read again, for the other tests of the "loopback relay" collection that share the directory.
 /// </summary>
 public sealed class RelayServers : IDisposable
 {
@@ -38,11 +36,16 @@ public sealed class RelayServers : IDisposable
         File.WriteAllText(ServerDirectory.FilePath, "[" + string.Join(",", ports.Select(p =>
             $$"""{"id":"{{Id(p.Key)}}","name":"{{p.Key}}","url":"ws://127.0.0.1:{{p.Value}}/ws"}""")) + "]");
         var all = ServerDirectory.Shared;
+        Await(() => all.Default.Id == Id("slow") && all.PingOf(Id("slow")) is not null && all.PingOf(Id("fast")) is not null && all.IsUnreachable(Id("dead")));
+    }
+
+    /// <summary>Has the directory read its file again until the condition holds, for 15 seconds at most.</summary>
+    private static void Await(Func<bool> done)
+    {
         var until = DateTime.UtcNow + TimeSpan.FromSeconds(15);
-        while (!(all.Default.Id == Id("slow") && all.PingOf(Id("slow")) is not null && all.PingOf(Id("fast")) is not null && all.IsUnreachable(Id("dead")))
-               && DateTime.UtcNow < until)
+        while (!done() && DateTime.UtcNow < until)
         {
-            all.MeasureSoon();
+            ServerDirectory.Shared.MeasureSoon();
             Thread.Sleep(100);
         }
     }
@@ -90,11 +93,16 @@ public sealed class RelayServers : IDisposable
     {
         foreach (var listener in _listeners) listener.Close();
         if (_saved is null) File.Delete(ServerDirectory.FilePath);
-        else File.WriteAllText(ServerDirectory.FilePath, _saved);
+        else
+        {
+            File.WriteAllText(ServerDirectory.FilePath, _saved);
+            var saved = JsonStore.Load<List<RelayServerInfo>>(ServerDirectory.FilePath);
+            Await(() => ServerDirectory.Shared.Servers.SequenceEqual(saved));
+        }
     }
 }
 
-[Collection("Relay servers")]
+[Collection("loopback relay")]
 public class ServerChoiceTests(RelayServers servers) : IClassFixture<RelayServers>
 {
     private readonly HubConfig _config = new();

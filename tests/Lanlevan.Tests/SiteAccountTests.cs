@@ -16,7 +16,7 @@ using Lanlevan.Hub.Services;
 
 namespace Lanlevan.Tests;
 
-[Collection("Relay servers")]
+[Collection("loopback relay")]
 public class SiteAccountTests(RelayServers servers) : IClassFixture<RelayServers>
 {
     private static readonly string Cache = Path.Combine(LanlevanPaths.DataDirectory, "premium.json");
