@@ -537,7 +537,7 @@ public partial class MainWindow : Window
             {
                 Owner = this, Colour = picked,
                 OriginalColour = option.Original is { } original ? ParseColour(original) ?? picked : null,
-                Alpha = alpha ? ParseCss(code.Text)?.A : null,
+                Alpha = alpha ? ParseCss(code.Text)?.A / 255.0 : null,
                 Title = option.Label.Current,
                 InstantPreview = (c, a) => apply!(option.Key, JsonSerializer.SerializeToElement(alpha
                     ? $"rgba({c.R}, {c.G}, {c.B}, {Math.Round(a ?? 1, 2).ToString(System.Globalization.CultureInfo.InvariantCulture)})"
