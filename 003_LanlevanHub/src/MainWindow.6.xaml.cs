@@ -72,7 +72,7 @@ public partial class MainWindow : Window
         // The list is rebuilt after the tab is selected, so the filter and wanted widget set above
         // show on the widgets page.
         Tabs.SelectedIndex = index;
-        if (link.Page == "widgets") RebuildPackList(resetScroll: false);
+        if (link.Page == "widgets") RebuildPackList(true);
     }
 
     /// The row above the widget list while a tag filter is on: names the tags in force and
@@ -109,7 +109,7 @@ public partial class MainWindow : Window
         };
         // The handler empties the shared tag set and rebuilds the whole list instead of changing
         // this bar.
-        clear.Click += (_, _) => { _packTags.Clear(); RebuildPackList(resetScroll: false); };
+        clear.Click += (_, _) => { _packTags.Clear(); RebuildPackList(true); };
         // The clear button is added before the names. DockPanel docks children in order and lets
         // the last child fill what is left, so the names shrink while the button keeps its width.
         DockPanel.SetDock(clear, Dock.Right);
@@ -258,46 +258,9 @@ public partial class MainWindow : Window
                 _downloadCardButton = install;
             }
 
-            // downloading was captured when the card was built. A click on a downloading card only
-            // asks the packs service to cancel, and the state below is reset once the awaited
-            // install returns.
-            install.Click += async (_, _) =>
-            {
-                if (downloading)
-                {
-                    _hub.Packs.Cancel();
-                    return;
-                }
-                _downloadingPack = id;
-                _downloadPercent = 0;
-                // The star is read before installing so it can be put back after the install.
-                var wasStarred = _hub.Packs.IsStarred(id);
-                _hub.Packs.TokenSource = AccountStore.Load()["token"];
-                // A Progress created on the UI thread posts its callbacks back to that thread, so
-                // the button text can be set here. The percentage is also stored so that a card
-                // rebuilt mid-download starts at the current value.
-                var progress = new Progress<int>(p =>
-                {
-                    _downloadPercent = p;
-                    if (_downloadCardButton?.Content is TextBlock text) text.Text = $"{p}%";
-                });
-                var catalog = _hub.Packs.LastCatalog;
-                // Without a cached catalogue nothing is installed and installedPack is null. The
-                // download state is still cleared and the view refreshed.
-                var installedPack = catalog is not null ? await _hub.Packs.InstallAsync(id, catalog, progress) : null;
-                // These are cleared before the refresh so the rebuilt card no longer shows a
-                // download.
-                _downloadingPack = null; _downloadCardButton = null;
-                if (_selectedCategory == "Styles")
-                {
-                    // A pack keeps whatever star the user set. SelectCategory only replaces
-                    // the overrides when the user switches, so a fresh pack would come up
-                    // carrying the previous user's stars instead of its builder's.
-                    if (installedPack is not null) _hub.Packs.SetStar(installedPack.Id, wasStarred);
-                    SelectCategory(_selectedCategory);
-                }
-                else if (PackResult()?.Page == "widgets") RebuildPackList(resetScroll: false);
-            };
+            // Install, update and a click during download go through InstallPackAsync, which
+            // cancels when this pack is the one downloading.
+            install.Click += (_, _) => _ = InstallPackAsync(id);
             DockPanel.SetDock(install, Dock.Right);
             grid.Children.Add(install);
         }
@@ -336,10 +299,7 @@ public partial class MainWindow : Window
         Clicks.OnClick(star, (_, e) =>
         {
             if (e.ClickCount > 1) return;
-            var on = !IsStarred(id);
-            SetStarLocal(id, on);
-            _ = SyncStarAsync(id, on);
-            if (PackResult()?.Page == "widgets") RebuildPackList(resetScroll: false);
+            ToggleStar(id);
         });
         DockPanel.SetDock(star, Dock.Left);
         grid.Children.Add(star);

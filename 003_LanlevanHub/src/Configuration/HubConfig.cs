@@ -204,4 +204,12 @@ public sealed class HubConfig
         var mean = clean.Average();
         return clean.Select(s => Math.Round(s / mean, 3)).ToList();
     }
+
+    // ---- The main window's place (saved by the window, read when it opens) ----
+
+    public double WindowLeft { get; set; }
+    public double WindowTop { get; set; }
+    public double WindowWidth { get; set; }
+    public double WindowHeight { get; set; }
+    public bool WindowMaximized { get; set; }
 }
