@@ -32,7 +32,7 @@ public partial class MainWindow : Window
     private readonly HashSet<string> _libraryShows = new();
     private readonly HashSet<string> _packSources = new();
     private readonly HashSet<string> _packMarks = new();
-    private readonly Dictionary<string, (string, FrameworkElement)> _libraryCards = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (string Stamp, FrameworkElement Card)> _libraryCards = new(StringComparer.OrdinalIgnoreCase);
     private DateTime _widgetUpdatesCheckedAt = DateTime.MinValue;
     private readonly HashSet<string> _packTags = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, Action> _liveChoiceRedraws = new(StringComparer.Ordinal);

@@ -21,7 +21,11 @@ namespace Lanlevan.Hub;
 public partial class MainWindow : Window
 {
     private sealed partial record LibraryItem(string Id, string Name, string Author, string AuthorUrl, int Version, string Blurb,
-        IReadOnlyList<StyleTag> Tags, InstalledPack? Pack, PackCatalogEntry? Listing, PackCatalogEntry? Offer);
+        IReadOnlyList<StyleTag> Tags, InstalledPack? Pack, PackCatalogEntry? Listing, PackCatalogEntry? Offer)
+    {
+        /// <summary>Installed, with a newer listing on offer.</summary>
+        public bool HasUpdate => Pack != null && Offer != null;
+    }
 
     private sealed class Folds(MainWindow window, string widget)
     {

@@ -562,10 +562,10 @@ public partial class MainWindow
 
         var shelf = _packId;
 
-        // Installed covers both unlocked and locked packs, filtered by PackMatch on id, name,
-        // author, tags and both descriptions.
+        // Installed covers both unlocked and locked packs, filtered by PackFound on id, names,
+        // author, tags and descriptions.
         var installed = SortedPacks(_hub.Packs.List().Concat(_hub.Packs.ListLocked())
-            .Where(p => PackMatch(p.Id, p.Manifest.Name.Current, p.Manifest.Author, p.Manifest.Tags, p.Manifest.ShortDescription, p.Manifest.Description))
+            .Where(p => PackFound(p.Id))
         , p => p.Id).ToList();
 
         var fit = RecommendContext();
@@ -573,7 +573,7 @@ public partial class MainWindow
         // Catalog entries that are already installed are left out, so an installed pack is not
         // listed again as available; with no catalog yet, the available list is empty.
         var available = SortedPacks((_hub.Packs.LastCatalog?.Widgets ?? [])
-            .Where(e => !_hub.Packs.IsInstalled(e.Id) && PackMatch(e.Id, e.Name.Current, e.Author, e.Tags, e.ShortDescription, e.Description))
+            .Where(e => !_hub.Packs.IsInstalled(e.Id) && PackFound(e.Id))
             .OrderBy(e => e.Name.Current), e => e.Id)
             .ToList();
 
@@ -616,7 +616,7 @@ public partial class MainWindow
                     : Blurb(mf.ShortDescription, mf.Description);
 
                 PacksList.Children.Add(Tagged(installedPack.Id, PackCard(installedPack.Id, mf.Name.Current, mf.Author, AuthorUrlOf(installedPack), mf.Version, showsIn,
-                    PackKindTags(StylesOf(installedPack)) , installedPack.Locked ? null : _hub.Packs.UpdateFor(installedPack), installedPack.Locked)));
+                    installedPack.Tags, installedPack.Locked ? null : _hub.Packs.UpdateFor(installedPack), installedPack.Locked)));
             }
         }
 
