@@ -205,6 +205,12 @@ public sealed class HubConfig
         return clean.Select(s => Math.Round(s / mean, 3)).ToList();
     }
 
+    /// <summary>
+    /// The client id of the Twitch application the Hub signs in with (dev.twitch.tv, a public
+    /// client with the device code flow); empty until set, and Twitch sign-in cannot start without it.
+    /// </summary>
+    public string TwitchClientId { get; set; } = "";
+
     // ---- The main window's place (saved by the window, read when it opens) ----
 
     public double WindowLeft { get; set; }
