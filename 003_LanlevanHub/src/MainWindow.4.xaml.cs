@@ -142,6 +142,14 @@ public partial class MainWindow : Window
         // Text still collected at the end of the description is flushed here.
         FlushParagraph();
         return panel;
+
+        // The plain lines collected so far become one paragraph.
+        void FlushParagraph()
+        {
+            if (paragraph.Count == 0) return;
+            panel.Children.Add(DescriptionLines(paragraph, 13, System.Windows.FontWeights.Normal, "Text"));
+            paragraph.Clear();
+        }
     }
 
     /// <summary>Whether a link may be opened: a web link to one of the trusted hosts or to the author's own site.</summary>

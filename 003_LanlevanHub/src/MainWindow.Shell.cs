@@ -152,7 +152,7 @@ public partial class MainWindow
         {
             var voice = _hub.Config.Voice;
             ListenBox.IsChecked = _hub.Config.VoiceCommandsEnabled;
-            var languages = Enum.GetValues<Language>()
+            var languages = Enum.GetValues<Lanlevan.Core.Localization.Language>()
                 .Where(language => SpeechModels.EnginesFor(language).Count > 0)
                 .Select(language => new LanguageOption(language, Strings.NameOf(language))).ToList();
             ShownLanguageBox.ItemsSource = languages;
