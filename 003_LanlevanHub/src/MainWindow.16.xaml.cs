@@ -136,7 +136,7 @@ public partial class MainWindow : Window
         Wind();
 
         var row = new StackPanel { Orientation = Orientation.Horizontal };
-        row.Children.Add(Swatch(preview, hex => from = hex));
+        row.Children.Add(Swatch(preview, hex => { from = hex; Wind(); }));
         row.Children.Add(new Border
         {
             Width = 96,
@@ -148,9 +148,61 @@ public partial class MainWindow : Window
             BorderThickness = new Thickness(1),
             VerticalAlignment = VerticalAlignment.Center,
         });
-        row.Children.Add(Swatch(previewEnd, hex => to = hex));
+        row.Children.Add(Swatch(previewEnd, hex => { to = hex; Wind(); }));
         row.Children.Add(dial);
         return row;
+
+        // The hand was turned to a point: the angle from 12 o'clock, clockwise, in whole degrees.
+        void Turn(Point point)
+        {
+            angle = (int)Math.Round(Math.Atan2(point.X - 16, 16 - point.Y) * 180 / Math.PI);
+            if (angle < 0) angle += 360;
+            spin.Angle = angle;
+            Wind();
+        }
+
+        // Shows the angle in the tooltip and, once the control is on screen (not while it is
+        // built), writes {from, to, angle} as the option's value.
+        void Wind()
+        {
+            var turned = ((angle % 360) + 360) % 360;
+            dial.ToolTip = $"{turned}°  ·  {Strings.Get("widgets.gradientTurn")}";
+            if (dial.IsLoaded)
+                apply(option.Key, JsonSerializer.SerializeToElement(new { from, to, angle = turned }), true);
+        }
+    }
+
+    /// <summary>The "from" or "to" colour of a gradient value, or the fallback.</summary>
+    private static string GradientStop(JsonElement value, string key, string fallback) =>
+        value.ValueKind == JsonValueKind.Object && value.TryGetProperty(key, out var colour) && colour.ValueKind == JsonValueKind.String
+            ? colour.GetString()! : fallback;
+
+    /// <summary>One end of a gradient: a swatch of the stop's colour; a click picks another
+    /// (shown live on the strip) and hands it on as hex.</summary>
+    private UIElement Swatch(GradientStop stop, Action<string> setHex)
+    {
+        var brush = new SolidColorBrush(stop.Color);
+        var swatch = new Border
+        {
+            Width = 22, Height = 22, CornerRadius = Palette.Corner(5), Background = brush, Cursor = Cursors.Hand,
+            BorderBrush = (Brush)FindResource("Outline"), BorderThickness = new Thickness(1), VerticalAlignment = VerticalAlignment.Center,
+        };
+        Clicks.OnClick(swatch, (_, e) =>
+        {
+            e.Handled = true;
+            var start = stop.Color;
+            var dialog = new ColourPickerDialog
+            {
+                Owner = this, Colour = start,
+                InstantPreview = (c, _) => { stop.Color = c; brush.Color = c; },
+            };
+            ColourPickerLink.Attach(dialog);
+            if (dialog.ShowDialog() != true || dialog.Colour is not { } chosen) return;
+            stop.Color = chosen;
+            brush.Color = chosen;
+            setHex(Hex(chosen));
+        });
+        return swatch;
     }
 
     /// Trim the widget's font list while keeping the saved font even if it's not installed.
