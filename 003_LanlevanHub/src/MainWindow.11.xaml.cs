@@ -313,14 +313,14 @@ public partial class MainWindow : Window
                     // The refresh runs on the button's Loaded event. Example: a reward cached 90
                     // seconds ago shows its cached title at once and is then re-read. If the
                     // refresh returns null or lacks the id, the cached text or "…" stays.
-                    var fresh = (await _hub.RefreshRewardsAsync())?.FirstOrDefault(c => c.Id == current);
+                    var fresh = (await _hub.ChannelRewardsAsync(CancellationToken.None)).FirstOrDefault(c => c.Id == current);
                     if (fresh != null) Show(fresh);
                 };
         }
 
-        // Clicking opens the picker.
-        button.Click += (_, _) => Rewards.Pick(this, button,
-            ordered => PickerRow(pack, profile, option, current, ordered, apply));
+        // Clicking opens the reward menu; a reward chosen there is written to the option.
+        button.Click += (_, _) => OpenRewardMenu(pack, profile, option, current,
+            id => apply(option.Key, System.Text.Json.JsonSerializer.SerializeToElement(id), true));
         return button;
     }
 }

@@ -252,7 +252,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                var fetched = await Task.Run(() => _hub.Rewards());
+                var fetched = await _hub.ChannelRewardsAsync(CancellationToken.None);
                 // A null result keeps the list already held instead of clearing it.
                 rewards = fetched?.ToList() ?? rewards;
                 loaded = true;
@@ -288,12 +288,13 @@ public partial class MainWindow : Window
             // The preview waits behind its spinner until the rewards are in, and redraws only on a new pick.
             previewSpinner.Visibility = loaded ? Visibility.Collapsed : Visibility.Visible;
             preview.Root.Visibility = loaded ? Visibility.Visible : Visibility.Hidden;
-            // Comparing ids means preview.Set runs only when the pick changes; with nothing picked
+            // Comparing ids means the preview is redrawn only when the pick changes; with nothing picked
             // before or after, both sides are null and the preview is left alone.
             if (shown != picked?.Id)
             {
                 shown = picked?.Id;
-                preview.Set(picked);
+                if (picked is null) preview.Show(RewardDraft.Blank, null, true);
+                else preview.Show(RewardDraft.Of(picked), picked.Image);
             }
 
             body.Children.Clear();
@@ -354,7 +355,7 @@ public partial class MainWindow : Window
             status.Text = Strings.Get("reward.creating");
             try
             {
-                var made = await Task.Run(() => _hub.CreateReward(template));
+                var made = await _hub.SaveWidgetRewardAsync(pack.Id, null, template, CancellationToken.None);
                 // The new reward is appended locally rather than refetched, then chosen and
                 // reported at once.
                 rewards.Add(made);

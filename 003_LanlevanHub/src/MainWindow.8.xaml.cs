@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         // Both helpers capture profile once, so every control on this page writes to and reads
         // from the profile the page was built for; valueOf reads the settings afresh on each call,
         // while values below is a snapshot.
-        void setValue(string key, JsonElement value) => SetPackValue(pack, profile, key, value);
+        void setValue(string key, JsonElement value, bool save) => SetPackValue(pack, profile, key, value, save);
         JsonElement valueOf(string key) => _hub.Packs.SettingsFor(pack, profile)[key];
         try
         {
@@ -141,7 +141,7 @@ public partial class MainWindow : Window
                             !allowed.Contains(chosen.GetString() ?? ""))
                         {
                             _hub.SetPackSetting(pack.Id, profile, option.Key,
-                                JsonSerializer.SerializeToElement(narrowed.Choices[0].Value));
+                                JsonSerializer.SerializeToElement(narrowed.Choices[0].Value), true);
                             values = _hub.Packs.SettingsFor(pack, profile);
                         }
                     }
@@ -373,7 +373,7 @@ public partial class MainWindow : Window
                     key => BindOption(pack, profile, option, key),
                     bindButtons.Count == 0 ? null : new SettingMenuKeys(bindButtons,
                         action => _hub.Packs.Binding(pack, profile, option.Key, action),
-                        button => _ = CaptureBinding(pack, profile, option, button)),
+                        action => Unbind(pack, profile, option, action, bindButtons[action])),
                     setDock is null ? null : (() => _hub.Packs.IsOnDock(pack, profile, option.Key), setDock),
                     () => menuOption);
                 if (!active)

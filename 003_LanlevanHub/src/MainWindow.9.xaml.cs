@@ -343,7 +343,7 @@ public partial class MainWindow
     /// <summary>The card turning a declared process watcher on, behind a consent prompt: the
     /// switch lets the pack watch the game process it names, with the watcher's status below
     /// its label.</summary>
-    private UIElement WatchCard(InstalledPack pack, string profile, PackWatcher watcher)
+    private FrameworkElement WatchCard(InstalledPack pack, string profile, PackWatcher watcher)
     {
         // The switch starts from the stored watch state for this pack and profile.
         var box = new CheckBox

@@ -780,6 +780,14 @@ public static partial class Strings
         ["styleFile.title"] = "Install style",
         ["styleFile.unknown"] = "Premium couldn't be checked right now. Try again in a moment.",
 
+        ["tab.effects"] = "Effects",
+        ["tab.overlay"] = "Overlay",
+        ["tab.players"] = "Players",
+        ["tab.settings"] = "Settings",
+        ["tab.triggers"] = "Triggers",
+        ["tab.voice"] = "Voice",
+        ["tab.widgets"] = "Widgets",
+
         ["target.everyone"] = "Everyone",
         ["target.everyoneExcept"] = "Everyone except {0}",
         ["target.everyoneOthers"] = "Everyone but the streamer",
