@@ -780,6 +780,14 @@ public static partial class Strings
         ["styleFile.title"] = "Установка стиля",
         ["styleFile.unknown"] = "Не удалось проверить премиум. Попробуйте чуть позже.",
 
+        ["tab.effects"] = "Эффекты",
+        ["tab.overlay"] = "Оверлей",
+        ["tab.players"] = "Игроки",
+        ["tab.settings"] = "Настройки",
+        ["tab.triggers"] = "Триггеры",
+        ["tab.voice"] = "Голос",
+        ["tab.widgets"] = "Виджеты",
+
         ["target.everyone"] = "Все",
         ["target.everyoneExcept"] = "Все, кроме {0}",
         ["target.everyoneOthers"] = "Все, кроме стримера",
