@@ -264,7 +264,7 @@ public partial class MainWindow : Window
         // Back on the UI thread it is re-enabled and the status shows success or failure.
         PmCheck.IsEnabled = false;
         PmCheckStatus.Text = Strings.Get("presets.checking");
-        var ok = await _hub.RefreshLanlevanPresetsAsync();
+        var ok = await _hub.RefreshLanlevanPresetsAsync(CancellationToken.None);
         PmCheck.IsEnabled = true;
         PmCheckStatus.Text = Strings.Get(ok ? "presets.checked" : "presets.checkFailed");
     }

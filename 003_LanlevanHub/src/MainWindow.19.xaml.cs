@@ -189,7 +189,7 @@ public partial class MainWindow : Window
             DockScaleText.Text = DockScaleSlider.Value.ToString("0.00", CultureInfo.InvariantCulture) + "x";
             // The scale is applied live while dragging without saving, and the write is skipped
             // while _loadingSettings is set.
-            if (!_loadingSettings) _hub.SetDockScale(DockScaleSlider.Value);
+            if (!_loadingSettings) _hub.SetDockScale(DockScaleSlider.Value, save: false);
         };
         // The committed value is applied again, this time saved.
         DockScaleSlider.Committed += (_, _) => _hub.SetDockScale(DockScaleSlider.Value, save: true);
@@ -209,7 +209,7 @@ public partial class MainWindow : Window
             MasterVolumeText.Text = $"{MasterVolumeSlider.Value:0}%";
             // The volume is applied live without saving unless settings are loading, like the dock
             // scale above.
-            if (!_loadingSettings) _hub.SetMasterVolume((int)Math.Round(MasterVolumeSlider.Value));
+            if (!_loadingSettings) _hub.SetMasterVolume((int)Math.Round(MasterVolumeSlider.Value), save: false);
         };
         // Only the released value is saved.
         MasterVolumeSlider.Committed += (_, _) => _hub.SetMasterVolume((int)Math.Round(MasterVolumeSlider.Value), save: true);
