@@ -83,6 +83,44 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>The editor's delete button: the first click arms it, the second deletes the reward
+    /// on Twitch and goes back to the list.</summary>
+    private sealed class RewardDeletion
+    {
+        public RewardEditor editor;
+        public Button delete;
+        public bool armed;
+
+        internal async void OnDeleteClick(object sender, RoutedEventArgs e)
+        {
+            var menu = editor.menu;
+            if (!armed)
+            {
+                armed = true;
+                delete.Content = Lanlevan.Core.Localization.Strings.Get("reward.delete") + "?";
+                return;
+            }
+            delete.IsEnabled = false;
+            try
+            {
+                await menu.window._hub.DeleteWidgetRewardAsync(editor.editing.Id, CancellationToken.None);
+                menu.rewards.RemoveAll(r => r.Id == editor.editing.Id);
+                if (menu.chosen == editor.editing.Id)
+                {
+                    menu.chosen = "";
+                    menu.choose("");
+                }
+                menu.status.Text = "";
+                menu.ShowList(true);
+            }
+            catch (Exception ex)
+            {
+                delete.IsEnabled = true;
+                menu.ShowError(ex);
+            }
+        }
+    }
+
     // ----- reward menu and editor pieces -----
 
     /// <summary>One channel reward in the menu: its tile, title and cost; a click picks it, and an
