@@ -49,6 +49,14 @@ public partial class MainWindow
         _hub.RenameCustomEffect(custom.Id, name);
     }
 
+    /// <summary>A live choice's control at the setting's current value.</summary>
+    private UIElement ApplyPack(Lanlevan.Hub.Widget.Packs.InstalledPack pack, string? profile, Lanlevan.Hub.Widget.Styles.StyleOption option, OptionSink apply)
+    {
+        var current = _hub.Packs.SettingsFor(pack, profile).TryGetValue(option.Key, out var value) && value.ValueKind == JsonValueKind.String
+            ? value.GetString() ?? "" : "";
+        return ChoiceControl(option, current, apply);
+    }
+
     /// <summary>Text in the secondary colour.</summary>
     private TextBlock Secondary(string text, double size)
     {
@@ -126,6 +134,20 @@ public partial class MainWindow
             if (node is JsonArray array) return new JsonArray(array.Select(child => InLanguage(child?.DeepClone())).ToArray());
             return node;
         }
+    }
+}
+
+/// <summary>Controls whose choices change while they are shown, made so screen readers keep
+/// following them.</summary>
+internal static class AccessibleChoice
+{
+    /// <summary>Builds the control and names it for assistive technology by the option's text (or key).</summary>
+    public static UIElement Wire(string key, Lanlevan.Hub.Widget.Styles.LocalizedText text, Func<UIElement> build)
+    {
+        var control = build();
+        System.Windows.Automation.AutomationProperties.SetAutomationId(control, key);
+        System.Windows.Automation.AutomationProperties.SetName(control, text.Current.Length > 0 ? text.Current : key);
+        return control;
     }
 }
 

@@ -10,13 +10,29 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Lanlevan.Core.Ui;
+using Lanlevan.Hub.Input;
 using Lanlevan.Hub.Services;
+using Lanlevan.Hub.Widget.Packs;
 using Lanlevan.Hub.Widget.Styles;
 
 namespace Lanlevan.Hub;
 
 public partial class MainWindow
 {
+    /// <summary>What one key button of a setting binds: the window, the pack, profile, option and
+    /// action, the button and its label prefix, and the capture callback (kept once made).</summary>
+    private sealed partial class jp
+    {
+        public MainWindow dsl;
+        public InstalledPack pack;
+        public string profile;
+        public StyleOption option;
+        public string action;
+        public Button button;
+        public string prefix;
+        public Action<Chord?, bool> dsm;
+    }
+
     /// <summary>The timing shared by the parts of one cascade.</summary>
     private struct CascadeTo
     {

@@ -60,7 +60,7 @@ public partial class MainWindow : Window
             // A rule category counts only when the streamer has that category at 1% or more.
             // Example: rules ["Art"] with Art at 0.5% adds nothing, and Art at 3% adds 2. The
             // highest possible score is 2+2+1+1+1 = 7.
-            if (rules.Categories.Any(c => p.Categories.Any(s => s.Pct >= 1 && s.Category.Equals(c.Trim(), StringComparison.OrdinalIgnoreCase)))) score += 2;
+            if (rules.Categories.Any(c => p.Categories.Any(s => Pct(p, s) >= 1 && s.Name.Equals(c.Trim(), StringComparison.OrdinalIgnoreCase)))) score += 2;
             if (rules.Apps.Any(a => p.Apps.Contains(a, StringComparer.OrdinalIgnoreCase))) score += 2;
             // A null chat rate skips this rule. "busy" needs at least LibraryGap messages a minute
             // and "quiet" needs fewer than 2. Any other Chat value adds nothing.
@@ -155,9 +155,9 @@ public partial class MainWindow : Window
             if (rules == null) return null;
             StreamProfile.Summary p = fit.Profile;
             // Rule categories are tried in order, and the first one that finds a profile category
-            // at 1% or more wins. The name shown is the profile entry's Category, spelled as the
+            // at 1% or more wins. The name shown is the profile entry's Name, spelled as the
             // profile has it.
-            string category = rules.Categories.Select(c => p.Categories.FirstOrDefault(s => s.Pct >= 1 && s.Category.Equals(c.Trim(), StringComparison.OrdinalIgnoreCase)).Category).FirstOrDefault(n => n != null);
+            string category = rules.Categories.Select(c => p.Categories.FirstOrDefault(s => Pct(p, s) >= 1 && s.Name.Equals(c.Trim(), StringComparison.OrdinalIgnoreCase)).Name).FirstOrDefault(n => n != null);
             if (category != null) return string.Format(Strings.Get("packs.stat.youStream"), category);
             string app = rules.Apps.FirstOrDefault(a => p.Apps.Contains(a, StringComparer.OrdinalIgnoreCase));
             // Only the file name without its extension is shown, so "C:\Apps\obs64.exe" reads
@@ -447,6 +447,13 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
         };
 
+        /// <summary>A category's share of the streamed hours, in percent (0 with no hours).</summary>
+        private static double Pct(StreamProfile.Summary profile, (string Name, double Hours) category)
+        {
+            var total = profile.Categories.Sum(c => c.Hours);
+            return total > 0 ? category.Hours * 100 / total : 0;
+        }
+
         /// <summary>
         /// True when every query word turns up in the pack's id, its names, descriptions, author or tags,
         /// taken from both the installed pack and its catalog listing.
@@ -463,13 +470,13 @@ public partial class MainWindow : Window
             PackCatalogEntry entry = _hub.Packs.Listed(id) ?? installed?.Listing;
             var texts = new List<string> { id };
             void add(string text) { if (text != null) texts.Add(text); }
-            add(installed?.Manifest.Name);
-            add(installed?.Manifest.ShortDescription);
-            add(installed?.Manifest.Description);
+            add(installed?.Manifest.Name?.Current);
+            add(installed?.Manifest.ShortDescription?.Current);
+            add(installed?.Manifest.Description?.Current);
             texts.Add(installed?.Manifest.Author ?? "");
-            add(entry?.Name);
-            add(entry?.ShortDescription);
-            add(entry?.Description);
+            add(entry?.Name?.Current);
+            add(entry?.ShortDescription?.Current);
+            add(entry?.Description?.Current);
             texts.Add(entry?.Author ?? "");
             foreach (StyleTag tag in entry?.Tags ?? new List<StyleTag>())
             {
