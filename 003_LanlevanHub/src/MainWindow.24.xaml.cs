@@ -32,7 +32,7 @@ public partial class MainWindow
     /// <summary>The editor for a list option's rows.</summary>
     private void RowEditor(List<System.Text.Json.Nodes.JsonObject> rows, InstalledPack? pack,
             string profile, System.Windows.Controls.StackPanel host,
-            StyleOption? option = null)
+            StyleOption? option = null, OptionSink? apply = null)
     {
         // The option's ListMax caps the rows, falling back to ListOption.MaxRows; the add button
         // and duplicate are offered only below it.
@@ -40,7 +40,7 @@ public partial class MainWindow
         bool folds = option is not null && ListFolds(option, ListOption.Rows);
 
         // A fresh id on every row that has none; saved rows keep theirs.
-        bool rowIds = option is not null && ListOption.GetRowIds(option.Field ?? "");
+        bool rowIds = option is not null && PackLibrary.HasRowIds(option);
         // Ids are given once per editor, before the first build, so each rebuild sees the same
         // ids.
         if (rowIds)
@@ -400,8 +400,72 @@ public partial class MainWindow
             }
         }
 
+        // The rows' own keys and values, and their save (through apply), as the list keeps them.
+        var list = new lb { option = option!, rowIds = rowIds, apply = apply!, rows = rows };
+
         // The first build; every later one comes from a handler.
         RebuildRows();
+
+        // Saves the whole list as the option's value.
+        void RaiseActive() { if (apply is not null) list.Save(); }
+
+        // A new row: each field at its default (or taken from a stored row).
+        System.Text.Json.Nodes.JsonObject RowDefaults(System.Text.Json.JsonElement? from) => list.NewRow(from);
+
+        // The key a button or reward field of one row is told apart by.
+        string RowFieldKey(System.Text.Json.Nodes.JsonObject row, StyleOption field) => list.FieldKey(row, field);
+
+        // A button field of a row, pressed under the row's own key.
+        System.Windows.UIElement RowButton(StyleOption field, string key, Func<System.Text.Json.JsonElement> value, OptionSink changed) =>
+            PressControl(field.WithKey(key), value, changed);
+
+        // The row's title: the option's RowTitle with each {field} replaced by the row's value.
+        string RowTitle(System.Text.Json.Nodes.JsonObject row)
+        {
+            var text = option!.RowTitle.Current;
+            foreach (var field in option.Fields)
+            {
+                var token = "{" + field.Key + "}";
+                if (!text.Contains(token, StringComparison.Ordinal)) continue;
+                var node = row[field.Key];
+                var shown = node is System.Text.Json.Nodes.JsonValue value && value.TryGetValue<string>(out var str) ? str : node?.ToJsonString() ?? "";
+                if (field.Type is "choice" or "dropdown" or "cycle" && field.Choices.FirstOrDefault(c => c.Value == shown) is { } choice)
+                    shown = choice.Label.Current;
+                text = text.Replace(token, shown, StringComparison.Ordinal);
+            }
+            return text.Trim();
+        }
+
+        // The collapsed row's glance: a swatch of its first colour field, or the name of its first picture.
+        object? GlanceFor(System.Text.Json.Nodes.JsonObject row)
+        {
+            foreach (var field in option!.Fields)
+            {
+                if (row[field.Key] is not System.Text.Json.Nodes.JsonValue value || !value.TryGetValue<string>(out var text) || text.Length == 0) continue;
+                if (field.Type == "color" && ParseColour(text) is { } colour)
+                    return new System.Windows.Controls.Border
+                    {
+                        Width = 14, Height = 14, CornerRadius = Palette.Corner(4), Margin = new System.Windows.Thickness(8, 0, 0, 0),
+                        Background = new System.Windows.Media.SolidColorBrush(colour),
+                    };
+                if (field.Type == "image")
+                    return Secondary(System.IO.Path.GetFileName(text), 12);
+            }
+            return null;
+        }
+    }
+
+    /// <summary>A list option: its rows edited in place (see RowEditor), saved as one array.</summary>
+    private System.Windows.UIElement ListControl(StyleOption option, System.Text.Json.JsonElement current, OptionSink apply,
+        InstalledPack pack, string? profile)
+    {
+        var rows = current.ValueKind == System.Text.Json.JsonValueKind.Array
+            ? current.EnumerateArray().Where(r => r.ValueKind == System.Text.Json.JsonValueKind.Object)
+                .Select(r => (System.Text.Json.Nodes.JsonObject)System.Text.Json.Nodes.JsonNode.Parse(r.GetRawText())!).ToList()
+            : new List<System.Text.Json.Nodes.JsonObject>();
+        var host = new System.Windows.Controls.StackPanel();
+        RowEditor(rows, pack, profile ?? "", host, option, apply);
+        return host;
     }
 
     /// <summary>

@@ -157,3 +157,13 @@ internal static class Setting
     /// <summary>A reward option with no reward chosen.</summary>
     public const string None = "";
 }
+
+/// <summary>The list editor's fixed parts.</summary>
+internal static class ListOption
+{
+    /// <summary>The most rows a list takes when the option names no limit.</summary>
+    public const int MaxRows = 50;
+
+    /// <summary>The Collapse entry that folds each row under its header.</summary>
+    public const string Rows = "rows";
+}
