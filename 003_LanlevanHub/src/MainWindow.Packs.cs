@@ -42,16 +42,24 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>The library is first set up when the widgets page is loaded: the library shows, and
-    /// its width follows the window.</summary>
+    /// <summary>The widgets page's bars: the library's back button and search row, the list's
+    /// library button and search row; the library shows first, and its cards follow its width.</summary>
     private void InitPackLibrary()
     {
-        LibrarySearchBox.TextChanged += (_, _) => { _packQuery = LibrarySearchBox.Text; ShowPacksContent(false); };
-        LibrarySearchBox.PreviewKeyDown += (_, e) =>
-        {
-            if (e.Key == Key.Down) e.Handled = PickFirstCard();
-            else if (e.Key == Key.Enter) e.Handled = OpenFirstCard();
-        };
+        // The list's row is made first: the tour points at the second refresh button, the library's.
+        var listSearch = SearchBox(_ => { });
+        PackListBar.Children.Add(listSearch);
+        var open = new Button { Style = (Style)FindResource("BtnAccent"), Content = Strings.Get("widgets.available") };
+        open.Click += (_, _) => SetLibrary(true);
+        PackLibraryButtonHost.Child = open;
+
+        var back = new Button { Style = (Style)FindResource("Btn"), Content = "← " + Strings.Get("tour.widgets.back.title"), Margin = new Thickness(0, 0, 8, 0) };
+        back.Click += (_, _) => SetLibrary(false);
+        DockPanel.SetDock(back, Dock.Left);
+        PackLibraryBar.Children.Add(back);
+        _libraryBack = back;
+        PackLibraryBar.Children.Add(SearchBox(box => LibrarySearchBox = box));
+
         PackLibraryScroller.SizeChanged += (_, _) => FitLibraryCards();
         _libraryOn = true;
         PackLibraryView.Visibility = Visibility.Visible;
