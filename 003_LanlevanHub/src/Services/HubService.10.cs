@@ -388,7 +388,7 @@ public sealed partial class HubService : IAsyncDisposable
                 string? profile = ProfileOfSlot(slot);
                 // Clone gives a JsonElement that no longer depends on the request's JsonDocument,
                 // so the stored value outlives the call.
-                SetPackSetting(widgetId, profile, key, value.Clone(), locked: false, persist: false);
+                SetPackSetting(widgetId, profile, key, value.Clone(), save: false, force: false);
                 SaveConfigSoon();
                 // The reply reads the setting back, giving the value as stored for that profile.
                 return new { key, value = Packs.SettingsFor(pack, profile)[key] };
@@ -552,7 +552,7 @@ public sealed partial class HubService : IAsyncDisposable
         {
             "streamer" => TargetSlot.Streamer,
             "random" => TargetSlot.Random,
-            "everyone" => TargetSlot.All,
+            "everyone" => TargetSlot.Everyone,
             _ => throw new ArgumentException("Aim at whom? \"streamer\", \"random\", \"everyone\" or a player's slot number.")
         };
     }
@@ -571,7 +571,7 @@ public sealed partial class HubService : IAsyncDisposable
     /// Fetches every custom reward on the channel, marks which ones this app may change, attaches
     /// their effects and assignments, and replaces the cache.
     /// </summary>
-    public async Task<IReadOnlyList<ChannelReward>> ChannelRewardsAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<ChannelReward>> ChannelRewardsAsync(CancellationToken ct = default)
     {
         // The identifier is read once, so both Helix calls ask about the same broadcaster.
         string id = BroadcasterId;
@@ -638,7 +638,7 @@ public sealed partial class HubService : IAsyncDisposable
         Title: r.Title,
         Cost: r.Cost,
         Prompt: r.Prompt,
-        Colour: r.BackgroundColor is { Length: 7 } c ? c.ToUpperInvariant() : "#9147FF",
+        Color: r.BackgroundColor is { Length: 7 } c ? c.ToUpperInvariant() : "#9147FF",
         Enabled: r.IsEnabled,
         Paused: r.IsPaused,
         NeedsInput: r.IsUserInputRequired,
@@ -646,7 +646,7 @@ public sealed partial class HubService : IAsyncDisposable
         CooldownSeconds: r.CooldownSeconds,
         PerStream: r.MaxPerStream is { IsEnabled: true } ms ? ms.Max : 0,
         PerPerson: r.MaxPerUser is { IsEnabled: true } mu ? mu.Max : 0,
-        Artwork: r.ImageUrl,
+        Image: r.ImageUrl,
         Editable: manageable,
         Widget: Config.WidgetPacks.Rewards.GetValueOrDefault(r.Id),
         Effect: effect);
