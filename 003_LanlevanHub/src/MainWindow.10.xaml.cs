@@ -341,7 +341,7 @@ public partial class MainWindow : Window
         // Resolves the entry's preview path against the catalog index address, so a relative path
         // lands beside the index. The result must be HTTPS on the index's own host, or the preview
         // is stopped and nothing is shown.
-        if (!Uri.TryCreate(new Uri("https://cdn.packs.example/widgets/index.json"), entry.Preview, out var picture) || picture.Scheme != Uri.UriSchemeHttps || picture.Host != new Uri("https://cdn.packs.example/widgets/index.json").Host)
+        if (!Uri.TryCreate(new Uri(PackLibrary.DefaultCatalogUrl), entry.Preview, out var picture) || picture.Scheme != Uri.UriSchemeHttps || picture.Host != new Uri(PackLibrary.DefaultCatalogUrl).Host)
         {
             StopPackPreview();
             return;
