@@ -8,6 +8,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Lanlevan.Core.Effects;
+using Lanlevan.Core.Effects.Runtime;
+using Lanlevan.Core.Interop;
 using Lanlevan.Core.Localization;
 using Lanlevan.Core.Logging;
 using Lanlevan.Core.Targeting;
@@ -135,9 +137,56 @@ public partial class MainWindow
         }
         finally { _loadingSettings = false; }
         RefreshRunAsAdminHint();
+        LoadDevices();
         BuildThemeTiles();
         ShowThemeBackground();
         ThemeLibrary.Shared.Changed += () => Dispatcher.BeginInvoke(BuildThemeTiles);
+    }
+
+    /// <summary>The effects' monitor and the input driver, as the setup offers them.</summary>
+    private void LoadDevices()
+    {
+        var monitors = MonitorCatalog.All();
+        MonitorPicker.ItemsSource = monitors;
+        MonitorPicker.SelectedItem = monitors.FirstOrDefault(m => m.Index == _hub.Config.PunishmentMonitorIndex)
+            ?? monitors.FirstOrDefault(m => m.IsPrimary) ?? monitors.FirstOrDefault();
+        MonitorPicker.SelectionChanged += (_, _) =>
+        {
+            if (MonitorPicker.SelectedItem is not MonitorInfo monitor || monitor.Index == _hub.Config.PunishmentMonitorIndex) return;
+            _hub.Config.PunishmentMonitorIndex = monitor.Index;
+            _hub.SaveConfig();
+        };
+        ShowDriverState();
+        DriverButton.Click += async (_, _) =>
+        {
+            DriverButton.IsEnabled = false;
+            DriverButton.Content = Strings.Get("setup.driver.installing");
+            try
+            {
+                await InterceptionInstaller.InstallAsync();
+                _hub.Log.Info("Input driver installed - it starts after a Windows restart.");
+                Alert.Show(this, Strings.Get("setup.tab.driver"), Strings.Get("setup.driver.done"));
+            }
+            catch (Exception ex)
+            {
+                _hub.Log.Warn($"Input driver: {ex.Message}");
+                Alert.Show(this, Strings.Get("setup.tab.driver"), string.Format(Strings.Get("setup.driver.failed"), ex.Message), AlertKind.Warning);
+            }
+            ShowDriverState();
+        };
+
+        // Installing is offered only while the driver is missing.
+        void ShowDriverState()
+        {
+            var state = InputDriver.State;
+            DriverButton.IsEnabled = state == DriverState.NotInstalled;
+            DriverButton.Content = Strings.Get(state switch
+            {
+                DriverState.NotInstalled => "setup.tab.driver",
+                DriverState.Pending => "setup.driver.pending",
+                _ => "setup.driver.installed",
+            });
+        }
     }
 
     /// <summary>The label of a widget quality step.</summary>
