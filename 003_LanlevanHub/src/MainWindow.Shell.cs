@@ -295,6 +295,13 @@ public partial class MainWindow
         return TargetChoices;
     }
 
+    /// <summary>The manual panel's run button: the picked effect on the picked target, now.</summary>
+    private void OnManualRunClick(object sender, RoutedEventArgs e)
+    {
+        if (ManualEffectPicker.SelectedItem is EffectDefinition effect && ManualTargetPicker.SelectedItem is TargetOption target)
+            _hub.FireManually(effect, target.Slot);
+    }
+
     // ----- rewards -----
 
     /// <summary>The channel-point rewards list on the effects page and the refund switch.</summary>
