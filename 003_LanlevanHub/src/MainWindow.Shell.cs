@@ -25,6 +25,9 @@ public partial class MainWindow
     /// <summary>Most log lines the window keeps.</summary>
     private const int LogLineLimit = 500;
 
+    /// <summary>True while ConnectTwitchAsync runs.</summary>
+    private bool _twitchConnecting;
+
     /// <summary>True when the window was maximized before it was minimized (the tray shows it so again).</summary>
     public bool WasMaximized { get; private set; }
 
@@ -330,6 +333,7 @@ public partial class MainWindow
     {
         _connectCts?.Cancel();
         var cts = _connectCts = new CancellationTokenSource();
+        _twitchConnecting = true;
         RefreshConnectionButtons();
         try
         {
@@ -347,6 +351,7 @@ public partial class MainWindow
         {
             if (_connectCts == cts) _connectCts = null;
             cts.Dispose();
+            _twitchConnecting = false;
         }
         RefreshTwitchAccount();
         RefreshConnectionButtons();
@@ -372,7 +377,8 @@ public partial class MainWindow
     /// <summary>The connect buttons and badges after a connection change.</summary>
     private void RefreshConnectionButtons()
     {
-        TwitchButton.IsEnabled = _connectCts is null || _hub.TwitchAccount is null;
+        // A second connect is not started while one runs (the badge cancels it instead).
+        TwitchButton.IsEnabled = !_twitchConnecting;
         RefreshPlatformButtons();
         RefreshVoteButton();
     }
