@@ -8,6 +8,7 @@
  * Dispose sets the stop flag, or raises Stopped if a capture call fails.
  */
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using Lanlevan.Core.Logging;
@@ -376,6 +377,17 @@ internal sealed partial class AppLoopback : IDisposable
         public void ActivateCompleted(IActivateAudioInterfaceAsyncOperation operation) => _done.Set();
 
         public bool Wait(TimeSpan timeout) => _done.Wait(timeout);
+    }
+
+    /// <summary>
+    /// Marks the completion handler as free-threaded, so Windows calls it straight from its own
+    /// thread instead of marshalling the call to an apartment this process may never pump.
+    /// </summary>
+    [ComImport]
+    [Guid("94EA2B94-E9CC-49E0-C0FF-EE64CA8F5B90")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    private interface IAgileObject
+    {
     }
 
     [ComImport]

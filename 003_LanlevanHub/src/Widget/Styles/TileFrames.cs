@@ -163,13 +163,6 @@ public static partial class TileFrames
         return true;
     }
 
-    private sealed class Api
-    {
-        public Api()
-        {
-        }
-    }
-
     /// <summary>A decoded frame and how long it stays on screen.</summary>
     public sealed record Frame(BitmapSource Image, TimeSpan Delay);
 
