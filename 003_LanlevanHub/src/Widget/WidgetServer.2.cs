@@ -54,7 +54,7 @@ public sealed partial class WidgetServer : IAsyncDisposable
             // Exact match, so only this one path upgrades to a socket. The dock opens it as
             // "/ws?dock=1", and the query is not part of the path.
             if (path.Equals("/ws", StringComparison.OrdinalIgnoreCase))
-            { await AcceptWebSocketAsync(context, ct); return; }
+            { await Connection(context, ct); return; }
             // path[5..] drops "/api/"; then the outer slashes go and the rest is lowercased.
             // "/api/Chat/Send/" becomes "chat/send", and "/api/" alone becomes an empty name that
             // SendApiAsync receives as it is. Inner slashes stay, so the API helper sees the whole
@@ -159,11 +159,11 @@ public sealed partial class WidgetServer : IAsyncDisposable
                         // above.
                         WidgetKind? kind = WidgetKinds.Parse(Uri.UnescapeDataString(bits[0]));
                         // Three steps must all succeed: the kind, a thumbnail style for the name,
-                        // and a page built from it with activeSpot and showName both true. A null
+                        // and a page built from it with preview and thumbnail both true. A null
                         // at any step falls through to the 404, never to another route.
                         if (kind is { } tileStyleKind
                             && ThumbnailStyle(tileStyleKind, Uri.UnescapeDataString(bits[1])) is { } style
-                            && StylePage(tileStyleKind, style, activeSpot: true, showName: true) is { } thumb)
+                            && StylePage(tileStyleKind, style, preview: true, thumbnail: true) is { } thumb)
                         { await SendHtmlAsync(context, thumb, StylePolicy(false), ct); return; }
                     }
                 }
@@ -228,13 +228,13 @@ public sealed partial class WidgetServer : IAsyncDisposable
             }
             // path[9..] drops "/preview/", and TrimEnd removes a trailing slash, so
             // "/preview/<kind>/" reads the same as without the slash. The kind's active style,
-            // asked for with null as the second argument, is drawn with activeSpot true and
-            // showName false.
+            // asked for with null as the second argument, is drawn with preview true and
+            // thumbnail false.
             if (path.StartsWith("/preview/", StringComparison.OrdinalIgnoreCase))
             {
                 // The page a style's own Setup preview shows: the widget at full size in its own size.
                 if (WidgetKinds.Parse(Uri.UnescapeDataString(path[9..].TrimEnd('/'))) is { } previewKind
-                    && StylePage(previewKind, _styles.Active(previewKind, null), activeSpot: true, showName: false) is { } page)
+                    && StylePage(previewKind, _styles.Active(previewKind, null), preview: true, thumbnail: false) is { } page)
                 { await SendHtmlAsync(context, page, StylePolicy(false), ct); return; }
                 // Covers both an unknown kind and a style that yields no page.
                 context.Response.StatusCode = 404; context.Response.Close(); return;

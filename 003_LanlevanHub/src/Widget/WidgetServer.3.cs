@@ -9,6 +9,7 @@
  */
 namespace Lanlevan.Hub.Widget;
 
+using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -442,6 +443,12 @@ public sealed partial class WidgetServer : IAsyncDisposable
 			// The last one it did show, in case the application can not be asked.
 			else if (_feeds.TryGetValue(feed, out var last))
 				feeds[feed] = last;
+		}
+		// What the widget kept last time (its "store"), which every page may read back.
+		if (PageStorage.Read(slot) is { } stored)
+		{
+			try { feeds["storage"] = JsonSerializer.Deserialize<JsonElement>(stored); }
+			catch (JsonException) { }
 		}
 		return feeds;
 	}

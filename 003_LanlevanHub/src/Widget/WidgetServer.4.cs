@@ -10,7 +10,6 @@ using System.Threading.Channels;
 using Lanlevan.Core.Voting;
 using Lanlevan.Hub.Platforms;
 using Lanlevan.Hub.Services;
-using Lanlevan.Hub.Voting;
 using Lanlevan.Hub.Widget.Packs;
 using Lanlevan.Hub.Widget.Styles;
 using Lanlevan.Hub.Watchers;

@@ -9,6 +9,7 @@
  * whose latest value is kept for pages that join late.
  */
 using System.Collections.Concurrent;
+using System.IO;
 using System.Net;
 using System.Net.WebSockets;
 using System.Runtime.CompilerServices;
