@@ -97,7 +97,7 @@ public sealed partial class WidgetServer : IAsyncDisposable
             if (path.Equals("/title-logo.png", StringComparison.OrdinalIgnoreCase))
             {
                 // The title bar's logo.
-                byte[] title = Lanlevan.Core.Ui.Logo.TitleBytes;
+                byte[] title = TitleLogo();
                 // The bytes are sent exactly as Logo.TitleBytes holds them, marked as PNG.
                 context.Response.ContentType = "image/png";
                 // no-store stops the browser from reusing an older copy, so when the dock asks

@@ -62,6 +62,14 @@ public sealed partial class WidgetServer : IAsyncDisposable
         return [];
     });
 
+    /// <summary>
+    /// The title bar's logo, <see cref="Lanlevan.Core.Ui.Logo.TitleBytes"/>. Read here rather than
+    /// inline in the router, so the router itself loads no WPF-backed type until this route is
+    /// asked for.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static byte[] TitleLogo() => Lanlevan.Core.Ui.Logo.TitleBytes;
+
     /// <summary>A connected widget page: the widget and slot it was served for, and what it may hear.</summary>
     private sealed class PageClient(string widget, string slot, HashSet<string> uses)
     {
