@@ -58,11 +58,13 @@ public sealed partial class HubService : IAsyncDisposable
         {
             // The third tuple item picks the condition's shape. For "moderator" the broadcaster is
             // sent as both broadcaster and moderator, for "to" only to_broadcaster_user_id is
-            // sent, and any other value gets a plain broadcaster_user_id.
+            // sent, for "User" the broadcaster is also the reading user, and any other value gets a
+            // plain broadcaster_user_id.
             object condition = cost switch
             {
                 "moderator" => new { broadcaster_user_id = BroadcasterId, moderator_user_id = BroadcasterId },
                 "to"        => new { to_broadcaster_user_id = BroadcasterId },
+                "User"      => new { broadcaster_user_id = BroadcasterId, user_id = BroadcasterId },
                 _           => new { broadcaster_user_id = BroadcasterId },
             };
 
@@ -346,7 +348,7 @@ public sealed partial class HubService : IAsyncDisposable
             // logged only when the call returns true.
             if (await _helix.UpdateRedemptionStatusAsync(
                     redemption.BroadcasterUserId, redemption.Reward.Id, redemption.Id,
-                    RedemptionStatus.Canceled, CancellationToken.None))
+                    RedemptionStatus.Cancelled, CancellationToken.None))
                 Log.Info($"   ↳ refunded {redemption.Reward.Cost} pts to {redemption.UserName}.");
         }
         catch (Exception ex)
@@ -681,7 +683,7 @@ public sealed partial class HubService : IAsyncDisposable
     {
         // Targets by number - a reward's prompt is capped at two hundred
         // characters.
-        var players = new[] { (TargetSlot.Primary, Roster.NameFor(TargetSlot.Primary)) }
+        var players = new[] { (TargetSlot.Streamer, Roster.NameFor(TargetSlot.Streamer)) }
             .Concat(Roster.Slots.Where(s => s.Enabled)
                                 .Select(s => (s.Slot, Roster.NameFor(s.Slot))))
             .Select(p => $"{(int)p.Item1} {p.Item2}");
