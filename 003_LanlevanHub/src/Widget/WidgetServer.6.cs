@@ -203,16 +203,16 @@ public sealed partial class WidgetServer : IAsyncDisposable
                 case "widget":
                     // {widget, profile, key, value}: a widget control on the dock was set.
                     if (!root.TryGetProperty("value", out var value)) break;
-                    PackCommandReceived?.Invoke(Text(root, "widget") ?? "", Text(root, "profile") ?? "", Text(root, "key") ?? "", value.Clone());
+                    PackCommandReceived?.Invoke(Text(root, "widget") ?? "", Text(root, "profile")!, Text(root, "key") ?? "", value.Clone());
                     break;
 
                 case "prompt":
-                    PromptReceived?.Invoke(Text(root, "widget") ?? "", Text(root, "profile") ?? "", Text(root, "id") ?? "",
+                    PromptReceived?.Invoke(Text(root, "widget") ?? "", Text(root, "profile")!, Text(root, "id") ?? "",
                         root.TryGetProperty("value", out var choice) ? choice.ValueKind == JsonValueKind.String ? choice.GetString()! : choice.GetRawText() : "");
                     break;
 
                 case "panel":
-                    PanelReceived?.Invoke(Text(root, "widget") ?? "", Text(root, "profile") ?? "", Text(root, "id") ?? "");
+                    PanelReceived?.Invoke(Text(root, "widget") ?? "", Text(root, "profile")!, Text(root, "id") ?? "");
                     break;
             }
         }
