@@ -236,7 +236,8 @@ public sealed partial class WidgetServer : IAsyncDisposable
         catch (JsonException) { return; }
         if (root.ValueKind != JsonValueKind.Object) return;
 
-        var id = root.TryGetProperty("id", out var i) ? i.Clone() : default;
+        // Every answer carries the ask's id back, null when the ask had none.
+        var id = root.TryGetProperty("id", out var i) ? i.Clone() : JsonSerializer.SerializeToElement<object?>(null);
         switch (Text(root, "cmd"))
         {
             case "call":
