@@ -213,4 +213,12 @@ public sealed class HubConfig
     /// client with the device code flow); empty until set, and Twitch sign-in cannot start without it.
     /// </summary>
     public string TwitchClientId { get; set; } = "";
+
+    // ---- The main window's place (saved by the window, read when it opens) ----
+
+    public double WindowLeft { get; set; }
+    public double WindowTop { get; set; }
+    public double WindowWidth { get; set; }
+    public double WindowHeight { get; set; }
+    public bool WindowMaximized { get; set; }
 }
