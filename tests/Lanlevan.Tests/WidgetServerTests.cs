@@ -165,6 +165,41 @@ public sealed class WidgetServerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task What_a_page_stores_comes_back_to_its_next_page_as_the_storage_feed()
+    {
+        // A widget of its own, so the kept file is this test's alone.
+        var id = "store" + Guid.NewGuid().ToString("N")[..8];
+        var folder = Directory.CreateDirectory(Path.Combine(_root, id)).FullName;
+        File.WriteAllText(Path.Combine(folder, "widget.json"), $$"""{"id":"{{id}}","uses":[]}""");
+        File.WriteAllText(Path.Combine(folder, "widget.html"), "<html><head></head></html>");
+        var config = new HubConfig();
+        var packs = new PackLibrary(() => config, () => false, _root, _root);
+        await using var server = new WidgetServer(new AppLog(), () => Language.English, new StyleLibrary(() => config, packs.Find), packs, _ => "");
+        var port = FreePort();
+        server.Start(port);
+        var kept = Path.Combine(Lanlevan.Core.Configuration.LanlevanPaths.DataDirectory, "page-storage", id + ".json");
+        try
+        {
+            using (var first = new ClientWebSocket())
+            {
+                await first.ConnectAsync(new Uri($"ws://localhost:{port}/ws?slot={id}&key={server.PageKey(id)}"), CancellationToken.None);
+                await ReceiveAsync(first);
+                await SendAsync(first, """{"cmd":"store","value":{"best":42}}""");
+                for (var i = 0; i < 100 && !File.Exists(kept); i++) await Task.Delay(50);
+            }
+
+            using var next = new ClientWebSocket();
+            await next.ConnectAsync(new Uri($"ws://localhost:{port}/ws?slot={id}&key={server.PageKey(id)}"), CancellationToken.None);
+            await ReceiveAsync(next);
+            var storage = await ReceiveAsync(next);
+
+            Assert.Equal("storage", storage.GetProperty("feed").GetString());
+            Assert.Equal(42, storage.GetProperty("data").GetProperty("best").GetInt32());
+        }
+        finally { File.Delete(kept); }
+    }
+
+    [Fact]
     public async Task A_dock_chat_command_is_raised_and_answered_on_its_socket()
     {
         string? asked = null;
