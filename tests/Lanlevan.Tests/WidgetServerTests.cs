@@ -134,6 +134,29 @@ public sealed class WidgetServerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_widget_shown_through_a_skin_hears_the_revision_its_page_was_built_with()
+    {
+        // The vote widget wears a skin (its built-in one here), whose id and version join its revision.
+        var folder = Directory.CreateDirectory(Path.Combine(_root, "effects-voting")).FullName;
+        File.WriteAllText(Path.Combine(folder, "widget.json"), """{"id":"effects-voting","uses":[],"styles":true}""");
+        File.WriteAllText(Path.Combine(folder, "widget.html"), "<html><head></head></html>");
+        var config = new HubConfig();
+        var packs = new PackLibrary(() => config, () => false, _root, _root);
+        await using var server = new WidgetServer(new AppLog(), () => Language.English, new StyleLibrary(() => config, packs.Find), packs, _ => "");
+        var port = FreePort();
+        server.Start(port);
+
+        var page = await Http.GetStringAsync($"http://localhost:{port}/w/effects-voting");
+        var built = System.Text.RegularExpressions.Regex.Match(page, "\"revision\":\\s*\"([^\"]+)\"").Groups[1].Value;
+        using var socket = new ClientWebSocket();
+        await socket.ConnectAsync(new Uri($"ws://localhost:{port}/ws?slot=effects-voting&key={server.PageKey("effects-voting")}"), CancellationToken.None);
+        var heard = (await ReceiveAsync(socket)).GetProperty("packs").GetProperty("effects-voting").GetProperty("revision").GetString();
+
+        Assert.Contains("/", built);
+        Assert.Equal(built, heard);
+    }
+
+    [Fact]
     public async Task A_wrong_key_makes_a_socket_the_dock_not_a_page()
     {
         using var socket = await OpenAsync("?slot=clock&key=guess");

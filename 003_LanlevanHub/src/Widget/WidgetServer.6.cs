@@ -137,17 +137,23 @@ public sealed partial class WidgetServer : IAsyncDisposable
     /// <summary>
     /// What a page hears of the state: its own widget's slots only (its profile, and whether the
     /// widget is still there at all), the volume, the language, its design size and the build.
+    /// Each slot's revision is the one its page was built with (the skin's id and version added
+    /// for a widget shown through one), so a page starts over only when that really changed.
     /// </summary>
-    private string PagePayload(PageClient page, IReadOnlyDictionary<string, PackState> snapshot) =>
-        JsonSerializer.Serialize(new
+    private string PagePayload(PageClient page, IReadOnlyDictionary<string, PackState> snapshot)
+    {
+        var pack = _packs.Find(page.Widget);
+        return JsonSerializer.Serialize(new
         {
             Packs = snapshot.Where(s => s.Key == page.Widget || s.Key.StartsWith(page.Widget + "/", StringComparison.Ordinal))
-                .ToDictionary(s => s.Key, s => s.Value),
+                .ToDictionary(s => s.Key, s => pack is null ? s.Value
+                    : s.Value with { Revision = ShownRevision(pack, s.Value.Revision, s.Key == page.Widget ? null : s.Key[(page.Widget.Length + 1)..]) }),
             Volume = SoundEffects.Master,
             Language = _language().ToString(),
             Design = DesignOf(page.Slot),
             Build,
         }, Json);
+    }
 
     /// <summary>
     /// What a legacy style page hears: the poll and effect state it draws and the styles it
