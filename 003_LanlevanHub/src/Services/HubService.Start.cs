@@ -155,6 +155,22 @@ public sealed partial class HubService
     /// <summary>Takes away the timed VIPs that ran out, once a minute.</summary>
     private readonly System.Threading.Timer _vipTimer;
 
+    /// <summary>
+    /// Reads one chord pressed anywhere for a key binding, for at most <paramref name="timeout"/>:
+    /// <paramref name="done"/> gets it in its stored form, or null when it was cancelled, cleared or
+    /// not pressed in time. The task ends with the read.
+    /// </summary>
+    public async Task CaptureShared(TimeSpan timeout, Action<string?> done)
+    {
+        var read = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Hotkeys.Capture((chord, _) => read.TrySetResult(chord?.ToString()));
+        if (await Task.WhenAny(read.Task, Task.Delay(timeout)) != read.Task) Hotkeys.CancelCapture();
+        done(read.Task.IsCompleted ? read.Task.Result : null);
+    }
+
+    /// <summary>A window changed a pack's setting itself (a dock switch): the listeners hear of it.</summary>
+    public void OnPackSettingChanged(string id, string key) => PackSettingChanged?.Invoke(id, null, key);
+
     // ---- State the other parts keep ----
 
     private readonly List<HeldMessage> _held = [];

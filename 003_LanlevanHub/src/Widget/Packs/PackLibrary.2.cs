@@ -713,8 +713,23 @@ public sealed partial class PackLibrary
         return InstallPackage(package, entry);
     }
 
+    /// <summary>
+    /// Installs a widget package file opened with or dropped on the Hub, replacing the same widget;
+    /// the caller has checked premium. A file has no catalog listing.
+    /// </summary>
+    public InstalledPack InstallFile(string path)
+    {
+        string id;
+        using (var zip = ZipFile.OpenRead(path))
+        using (var manifest = (StyleLibrary.EntryNamed(zip, ManifestFile) ?? throw new InvalidOperationException("The file holds no widget.")).Open())
+            id = JsonSerializer.Deserialize<PackManifest>(manifest, StyleLibrary.Json)?.Id ?? "";
+        if (!StyleLibrary.IsValidId(id)) throw new InvalidOperationException("The widget in the file has no usable id.");
+        using var file = File.OpenRead(path);
+        return InstallPackage(file, new PackCatalogEntry { Id = id }, listed: false);
+    }
+
     /// <summary>Unpacks into a hidden working folder, checks it is the pack expected, and moves it into place.</summary>
-    private InstalledPack InstallPackage(Stream package, PackCatalogEntry listing)
+    private InstalledPack InstallPackage(Stream package, PackCatalogEntry listing, bool listed = true)
     {
         Directory.CreateDirectory(Root);
         var working = Path.Combine(Root, "." + Guid.NewGuid().ToString("N"));
@@ -724,7 +739,7 @@ public sealed partial class PackLibrary
             var manifest = JsonSerializer.Deserialize<PackManifest>(File.ReadAllText(Path.Combine(working, ManifestFile)), StyleLibrary.Json);
             if (manifest?.Id != listing.Id || !File.Exists(Path.Combine(working, PageFile)))
                 throw new InvalidOperationException("The package does not contain the widget the catalog described.");
-            TryWriteListing(working, listing);
+            if (listed) TryWriteListing(working, listing);
             var target = Path.Combine(Root, listing.Id);
             if (Directory.Exists(target)) Directory.Delete(target, true);
             Directory.Move(working, target);
