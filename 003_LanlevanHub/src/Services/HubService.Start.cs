@@ -126,6 +126,35 @@ public sealed partial class HubService
             : []);
         Chat.MessageReceived += _ => Profile.ChatMessage();
 
+        // What the dock and the pages ask of the hub arrives on the server's threads; it is done on
+        // the UI thread, where the settings live.
+        Widget.Media = Media;
+        Media.Watched = () => Widget.AnyPageUses("media");
+        Widget.DesignSize = WidgetSize;
+        Widget.Prompts = Watchers.DockPrompts;
+        Widget.Panels = Watchers.DockPanels;
+        Watchers.PromptsChanged += PublishDock;
+        Moments.Changed += () => { if (DockShows("moments")) PublishDock(); };
+        Widget.CommandReceived += (command, on) => ui.BeginInvoke(() => OnDockCommand(command, on));
+        Widget.DockSizesReceived += (dock, sizes) => ui.BeginInvoke(() => SetDockSizes(dock, sizes));
+        Widget.PackCommandReceived += (id, profile, key, value) => ui.BeginInvoke(() => SetPackSetting(id, profile, key, value, true));
+        Widget.PromptReceived += (id, profile, prompt, value) => ui.BeginInvoke(() => Watchers.OnPrompt(id, profile, prompt, value));
+        Widget.PanelReceived += (id, profile, panel) => ui.BeginInvoke(() => Watchers.OnPanelPress(id, profile, panel));
+        Widget.MomentReceived += (id, action, seconds, title) => ui.BeginInvoke(() =>
+        {
+            switch (action)
+            {
+                case "open": Moments.Open(id); break;
+                case "delete": Moments.Delete(id); break;
+                case "dismiss": Moments.Dismiss(id); break;
+                case "clear": Moments.ClearDone(); break;
+                default:
+                    if (title is not null) Moments.Rename(id, title);
+                    if (seconds is { } length) Moments.SetLength(id, length);
+                    break;
+            }
+        });
+
         WireAutoMod();
         WireModLog();
         WireDockChat();
@@ -143,6 +172,8 @@ public sealed partial class HubService
         {
             PublishRelayHealth();
             PublishEffectStatus();
+            // The media sessions are read only while a page shows them.
+            Media.SetWanted(Widget.AnyPageUses("media"));
         }, ui);
         _elevationTimer = new System.Threading.Timer(_ => CheckForegroundElevation(), null, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5));
         _vipTimer = new System.Threading.Timer(_ => ui.BeginInvoke(TakeDueVips), null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
