@@ -17,14 +17,16 @@ namespace Lanlevan.Tests;
 public class ObsTests
 {
     [Theory]
+    // The refusal is named, not given as the Hub's enum: rows holding a Hub enum are not discovered.
     [InlineData("secret", null)]
-    [InlineData("wrong", ObsException.Reason.Auth)]
-    [InlineData(null, ObsException.Reason.Auth)]
-    public async Task Connect_answers_the_challenge_and_requests_get_their_own_reply(string? password, ObsException.Reason? refused)
+    [InlineData("wrong", "Auth")]
+    [InlineData(null, "Auth")]
+    public async Task Connect_answers_the_challenge_and_requests_get_their_own_reply(string? password, string? refused)
     {
         await using var fake = new FakeObs("secret");
-        if (refused is { } why)
+        if (refused is not null)
         {
+            var why = Enum.Parse<ObsException.Reason>(refused);
             var e = await Assert.ThrowsAsync<ObsException>(() => ObsSocket.ConnectAsync(fake.Port, password));
             Assert.Equal(why, e.Why);
             return;
