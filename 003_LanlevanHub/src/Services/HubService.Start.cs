@@ -178,9 +178,16 @@ public sealed partial class HubService
         _elevationTimer = new System.Threading.Timer(_ => CheckForegroundElevation(), null, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5));
         _vipTimer = new System.Threading.Timer(_ => ui.BeginInvoke(TakeDueVips), null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
 
+        // The watchers follow the packs: started for the packs that watch, stopped for the rest.
+        Packs.Changed += () => ui.BeginInvoke(Watchers.Sync);
+
         SaveConfig();
         ApplyBindings();
         Widget.Start(Config.WidgetPort);
+        // The keeper waits for this process to end and then holds the dock's port while the Hub is closed.
+        DockKeeper.Arrange(Config.KeepDockReady, log);
+        Watchers.Sync();
+        Overlay.Apply();
     }
 
     /// <summary>Takes away the timed VIPs that ran out, once a minute.</summary>
