@@ -191,6 +191,18 @@ public partial class MainWindow : Window
 
     void OnWatcherViewClick(object sender, RoutedEventArgs e)
     {
+        // The switch opens the watchers' dev view, or closes the one that is open.
+        if (WatcherViewBox.IsChecked != true)
+        {
+            _watcherView?.Close();
+            return;
+        }
+        if (_watcherView is null)
+        {
+            _watcherView = new Watchers.WatcherViewWindow(_hub) { Owner = this };
+            _watcherView.Closed += OnWatcherViewClosed;
+        }
+        _watcherView.Show();
     }
 
     void BuildDockMock()
