@@ -49,8 +49,8 @@ public sealed partial class HubService
         Plan = JsonStore.Load<RewardPlan>(LanlevanPaths.HubRewardPlanFile);
         Roster = JsonStore.Load<SlotRoster>(LanlevanPaths.HubSlotsFile);
         Targets = new TargetRegistry(Roster);
-        Servers = new ServerChoice(log, () => Config, () => Account.Info?.Premium == true);
         Account = new SiteAccount(log, () => Servers.Current.HttpBase);
+        Servers = new ServerChoice(log, () => Config, () => Account.Info?.Premium == true);
         LinkPreviews.Ask = Account.LinkPreviewAsync;
         PrepareEffects();
         Engine = new EffectEngine(log);
@@ -103,10 +103,6 @@ public sealed partial class HubService
         new DonateXListener(log, Account, Platforms.Raise).Start();
         new DonationAlertsListener(log, Account, Platforms.Raise).Start();
         new StreamElementsListener(log, Account, Platforms.Raise).Start();
-        // Chat counts for the dock; the bot count needs a chatter list, which no client reads yet.
-        _bots = new BotWatch(Platforms, _ => Task.FromResult<IReadOnlyList<BotWatch.Chatter>?>(null),
-            () => _session.Live ? _session.StartedAt : long.MaxValue);
-        _bots.Changed += PublishDock;
 
         Polls = new PollService(log, Chat, Roster, Targets, Pipeline, () => Config, () => _session.Live, ViewerCount);
         Overlay = new OverlayService(() => Config, Widget, Packs, log, SaveConfig, ui);
@@ -125,6 +121,10 @@ public sealed partial class HubService
             ? catalog.Widgets.Concat(catalog.Premium).SelectMany(e => e.Recommend?.Apps ?? []).Distinct(StringComparer.OrdinalIgnoreCase).ToList()
             : []);
         Chat.MessageReceived += _ => Profile.ChatMessage();
+        // Chat counts for the dock; the bot count needs a chatter list, which no client reads yet.
+        _bots = new BotWatch(Platforms, _ => Task.FromResult<IReadOnlyList<BotWatch.Chatter>?>(null),
+            () => _session.Live ? _session.StartedAt : long.MaxValue);
+        _bots.Changed += PublishDock;
 
         // What the dock and the pages ask of the hub arrives on the server's threads; it is done on
         // the UI thread, where the settings live.
