@@ -13,7 +13,7 @@ using Lanlevan.Core.Logging;
 
 namespace Lanlevan.Hub.Twitch;
 
-public sealed class ChatClient : IAsyncDisposable
+public sealed class ChatClient : TwitchLink
 {
     private const string DefaultUrl = "wss://irc-ws.chat.twitch.tv:443";
     private static readonly TimeSpan LongestWait = TimeSpan.FromMinutes(1);
@@ -22,9 +22,6 @@ public sealed class ChatClient : IAsyncDisposable
     private readonly Func<string?> _channel;
     private readonly Func<CancellationToken, Task<(string Login, string Token)?>>? _credentials;
     private readonly string _url;
-    private readonly Lock _gate = new();
-    private CancellationTokenSource? _stop;
-    private Task _run = Task.CompletedTask;
 
     /// <param name="channel">The channel's login, read at each connection.</param>
     /// <param name="credentials">The login and access token to read chat with; null or a null answer reads anonymously.</param>
@@ -50,38 +47,7 @@ public sealed class ChatClient : IAsyncDisposable
     /// <summary>Raised when the channel is joined (true) or the link drops (false).</summary>
     public event Action<bool>? StateChanged;
 
-    /// <summary>Starts reading chat; a second call while it runs does nothing.</summary>
-    public void Start()
-    {
-        lock (_gate)
-        {
-            if (_stop is not null) return;
-            _stop = new CancellationTokenSource();
-            var token = _stop.Token;
-            _run = Task.Run(() => RunAsync(token));
-        }
-    }
-
-    /// <summary>Leaves chat and waits for the loop to finish.</summary>
-    public async Task StopAsync()
-    {
-        Task run;
-        lock (_gate)
-        {
-            if (_stop is null) return;
-            _stop.Cancel();
-            _stop.Dispose();
-            _stop = null;
-            run = _run;
-        }
-        try { await run; }
-        catch (OperationCanceledException) { }
-        SetConnected(false);
-    }
-
-    public async ValueTask DisposeAsync() => await StopAsync();
-
-    private async Task RunAsync(CancellationToken ct)
+    protected override async Task RunAsync(CancellationToken ct)
     {
         var delay = TimeSpan.FromSeconds(1);
         while (!ct.IsCancellationRequested)
@@ -244,7 +210,7 @@ public sealed class ChatClient : IAsyncDisposable
     private static Task SendAsync(ClientWebSocket socket, string line, CancellationToken ct) =>
         socket.SendAsync(Encoding.UTF8.GetBytes(line + "\r\n"), WebSocketMessageType.Text, true, ct);
 
-    private void SetConnected(bool connected)
+    protected override void SetConnected(bool connected)
     {
         if (IsConnected == connected) return;
         IsConnected = connected;

@@ -16,7 +16,7 @@ using Lanlevan.Core.Logging;
 
 namespace Lanlevan.Hub.Twitch;
 
-public sealed class EventSubClient : IAsyncDisposable
+public sealed class EventSubClient : TwitchLink
 {
     private const string DefaultUrl = "wss://eventsub.wss.twitch.tv/ws";
     private const string RedemptionType = "channel.channel_points_custom_reward_redemption.add";
@@ -26,9 +26,6 @@ public sealed class EventSubClient : IAsyncDisposable
 
     private readonly AppLog _log;
     private readonly string _url;
-    private readonly Lock _gate = new();
-    private CancellationTokenSource? _stop;
-    private Task _run = Task.CompletedTask;
 
     /// <param name="url">The EventSub WebSocket address; Twitch's own by default.</param>
     public EventSubClient(AppLog log, string url = DefaultUrl)
@@ -55,39 +52,8 @@ public sealed class EventSubClient : IAsyncDisposable
     /// <summary>Raised when the link comes up (true) or drops (false).</summary>
     public event Action<bool>? ConnectionChanged;
 
-    /// <summary>Starts the link; a second call while it runs does nothing.</summary>
-    public void Start()
-    {
-        lock (_gate)
-        {
-            if (_stop is not null) return;
-            _stop = new CancellationTokenSource();
-            var token = _stop.Token;
-            _run = Task.Run(() => RunAsync(token));
-        }
-    }
-
-    /// <summary>Ends the link and waits for the loop to finish.</summary>
-    public async Task StopAsync()
-    {
-        Task run;
-        lock (_gate)
-        {
-            if (_stop is null) return;
-            _stop.Cancel();
-            _stop.Dispose();
-            _stop = null;
-            run = _run;
-        }
-        try { await run; }
-        catch (OperationCanceledException) { }
-        SetConnected(false);
-    }
-
-    public async ValueTask DisposeAsync() => await StopAsync();
-
     /// <summary>Keeps a session open until stopped, waiting longer after each failure (1 s up to a minute).</summary>
-    private async Task RunAsync(CancellationToken ct)
+    protected override async Task RunAsync(CancellationToken ct)
     {
         var delay = TimeSpan.FromSeconds(1);
         string? moveTo = null;
@@ -212,7 +178,7 @@ public sealed class EventSubClient : IAsyncDisposable
         catch (OperationCanceledException) when (!ct.IsCancellationRequested) { return null; }
     }
 
-    private void SetConnected(bool connected)
+    protected override void SetConnected(bool connected)
     {
         if (IsConnected == connected) return;
         IsConnected = connected;
