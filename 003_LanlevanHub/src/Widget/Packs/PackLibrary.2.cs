@@ -119,13 +119,6 @@ public sealed partial class PackLibrary
 
     public bool IsStarred(string id) => Settings.Starred.Contains(id);
 
-    public void SetStar(string id, bool on)
-    {
-        var starred = Settings.Starred;
-        if (on && !starred.Contains(id)) starred.Add(id);
-        else if (!on) starred.Remove(id);
-    }
-
     /// <summary>The revision pages compare: the files', plus each ForceReload.</summary>
     public string RevisionOf(InstalledPack pack) =>
         _reloads.TryGetValue(pack.Id, out var count) ? pack.Revision + "." + count : pack.Revision;
