@@ -210,7 +210,7 @@ public class PollServiceTests
     {
         var opened = new TaskCompletionSource<PollState>(TaskCreationOptions.RunContinuationsAsynchronously);
         using var listener = new HttpListener();
-        var port = FreePort();
+        var port = Loopback.FreePort();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
         _ = Task.Run(async () =>
@@ -261,14 +261,6 @@ public class PollServiceTests
         Assert.Equal(PollPhase.Result, polls.Current.Phase);
     }
 
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 }
 
 /// <summary>A reward being made or changed: what a widget's JSON lays over it, Twitch's rules, the request body.</summary>

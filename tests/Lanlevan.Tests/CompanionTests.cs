@@ -181,10 +181,7 @@ public class CompanionTests(CompanionTests.LoopbackRelay relay)
 
         public LoopbackRelay()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = Loopback.FreePort();
             _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             _listener.Start();
             _ = AcceptAsync();

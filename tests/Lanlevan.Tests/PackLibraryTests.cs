@@ -89,10 +89,7 @@ public class PackLibraryTests
 
         public Store()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
+            Url = $"http://127.0.0.1:{Loopback.FreePort()}/";
             Listener.Prefixes.Add(Url);
             Listener.Start();
             _ = Task.Run(async () =>

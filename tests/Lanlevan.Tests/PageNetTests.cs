@@ -18,10 +18,7 @@ public sealed class PageNetTests : IDisposable
 
     public PageNetTests()
     {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        _port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        _port = Loopback.FreePort();
         _site.Prefixes.Add($"http://localhost:{_port}/");
         _site.Prefixes.Add($"http://127.0.0.1:{_port}/");
         _site.Start();

@@ -258,10 +258,7 @@ public class PlatformsTests
 
         public LoopbackApi(string verify, string outcome)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = Loopback.FreePort();
             Base = $"http://127.0.0.1:{port}";
             _listener.Prefixes.Add(Base + "/");
             _listener.Start();

@@ -31,7 +31,7 @@ public sealed class RelayServers : IDisposable
 
     public RelayServers()
     {
-        var ports = new Dictionary<string, int> { ["slow"] = Serve(400), ["fast"] = Serve(0), ["dead"] = FreePort() };
+        var ports = new Dictionary<string, int> { ["slow"] = Serve(400), ["fast"] = Serve(0), ["dead"] = Loopback.FreePort() };
         foreach (var (name, port) in ports) _ids[name] = name + port;
         File.WriteAllText(ServerDirectory.FilePath, "[" + string.Join(",", ports.Select(p =>
             $$"""{"id":"{{Id(p.Key)}}","name":"{{p.Key}}","url":"ws://127.0.0.1:{{p.Value}}/ws"}""")) + "]");
@@ -52,19 +52,11 @@ public sealed class RelayServers : IDisposable
 
     public string Id(string name) => _ids[name];
 
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 
     /// <summary>A server whose /health answers after the given delay.</summary>
     private int Serve(int delay)
     {
-        var port = FreePort();
+        var port = Loopback.FreePort();
         var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();

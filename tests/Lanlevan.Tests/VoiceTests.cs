@@ -209,10 +209,7 @@ public class VoiceTests
 
         public Server(Dictionary<string, byte[]> files)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
+            Url = $"http://127.0.0.1:{Loopback.FreePort()}/";
             _listener.Prefixes.Add(Url);
             _listener.Start();
             _ = Task.Run(async () =>
