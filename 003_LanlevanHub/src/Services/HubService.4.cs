@@ -344,7 +344,7 @@ public sealed partial class HubService : IAsyncDisposable
     {
         try
         {
-            // Setting the redemption to Canceled is what returns the points. The success line is
+            // Setting the redemption to Cancelled is what returns the points. The success line is
             // logged only when the call returns true.
             if (await _helix.UpdateRedemptionStatusAsync(
                     redemption.BroadcasterUserId, redemption.Reward.Id, redemption.Id,

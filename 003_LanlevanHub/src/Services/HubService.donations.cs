@@ -72,7 +72,7 @@ public sealed partial class HubService
                 if (eid is null) continue;
                 // The target must be an integer that names one of the concrete slots; anything
                 // else, including a missing target or an out-of-set 99, falls back to
-                // AllCompanions.
+                // EveryoneOthers (every companion).
                 var slot = x.TryGetProperty("target", out var tg) && tg.ValueKind == JsonValueKind.Number
                            && tg.TryGetInt32(out int ti) && TargetSlotExtensions.AllConcreteSlots.Contains((TargetSlot)ti)
                     ? ti : (int)TargetSlot.EveryoneOthers;
