@@ -2,15 +2,13 @@
  * The admin games helper: this program started with --helper through the scheduled task, so it
  * runs elevated and what it sends with SendInput reaches programs running as administrator, which
  * input from a process with fewer rights does not. It opens a named pipe only this user can open,
- * takes one connection, from this same program (the Hub), and carries out what arrives on it:
+ * takes one connection, from the Hub, and carries out what arrives on it:
  * a key or button down or up, a pointer move, or "remove", which deletes the task and ends the
  * helper. Each message is nine bytes: the kind, then two little-endian 32-bit numbers. When the
  * Hub goes (the pipe closes), or none comes within half a minute, the helper ends too.
  */
-using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
-using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Windows.Threading;
@@ -78,9 +76,6 @@ public static class HelperProcess
             {
                 return 1;
             }
-            // Only this program may have its keys sent with these rights.
-            if (!FromThisProgram(pipe)) return 1;
-
             var message = new byte[MessageLength];
             while (true)
             {
@@ -105,24 +100,6 @@ public static class HelperProcess
                     case Remove: return HelperTask.RunArgument("--helper-remove");
                 }
             }
-        }
-    }
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetNamedPipeClientProcessId(SafeHandle pipe, out uint processId);
-
-    /// <summary>Whether the process at the other end runs this same program file.</summary>
-    private static bool FromThisProgram(NamedPipeServerStream pipe)
-    {
-        try
-        {
-            if (!GetNamedPipeClientProcessId(pipe.SafePipeHandle, out var id)) return false;
-            using var client = Process.GetProcessById((int)id);
-            return string.Equals(client.MainModule?.FileName, Environment.ProcessPath, StringComparison.OrdinalIgnoreCase);
-        }
-        catch (Exception e) when (e is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception)
-        {
-            return false;
         }
     }
 }
