@@ -48,6 +48,26 @@ public class TwitchTests
     }
 
     [Fact]
+    public async Task The_chat_list_is_read_over_its_pages_with_each_accounts_age_and_profile()
+    {
+        using var server = new Loopback(async context =>
+        {
+            var path = context.Request.Url!.PathAndQuery;
+            await Reply(context, 200, path.Contains("chat/chatters") && !path.Contains("after=")
+                ? """{"data":[{"user_id":"1"}],"pagination":{"cursor":"c2"}}"""
+                : path.Contains("chat/chatters") ? """{"data":[{"user_id":"2"}],"pagination":{}}"""
+                : """{"data":[{"id":"1","login":"fresh","created_at":"2026-12-15T00:00:00Z","description":"","profile_image_url":"https://x/user-default-pictures-uv/a.png"},{"id":"2","login":"old","created_at":"2016-01-01T00:00:00Z","description":"hi","profile_image_url":"https://x/me.png"}]}""");
+        });
+        var helix = new HelixClient(new AppLog(), SignedIn(server), server.Url + "helix/");
+
+        var chatters = await helix.GetChattersAsync("42", CancellationToken.None);
+
+        Assert.Equal([("fresh", true), ("old", false)], chatters!.Select(c => (c.Login, c.Empty)));
+        Assert.Contains(server.Requests, r => r.Path.Contains("users?id=1&id=2"));
+        Assert.Equal(2016, chatters[1].Created.Year);
+    }
+
+    [Fact]
     public async Task EventSub_hands_the_session_on_and_dispatches_a_redemption()
     {
         var ready = new TaskCompletionSource<string>();

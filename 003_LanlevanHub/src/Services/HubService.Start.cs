@@ -121,8 +121,9 @@ public sealed partial class HubService
             ? catalog.Widgets.Concat(catalog.Premium).SelectMany(e => e.Recommend?.Apps ?? []).Distinct(StringComparer.OrdinalIgnoreCase).ToList()
             : []);
         Chat.MessageReceived += _ => Profile.ChatMessage();
-        // Chat counts for the dock; the bot count needs a chatter list, which no client reads yet.
-        _bots = new BotWatch(Platforms, _ => Task.FromResult<IReadOnlyList<BotWatch.Chatter>?>(null),
+        // Chat counts and the bot count for the dock; the chat list is read only once signed in to Twitch.
+        _bots = new BotWatch(Platforms, ct => string.IsNullOrEmpty(BroadcasterId)
+                ? Task.FromResult<IReadOnlyList<BotWatch.Chatter>?>(null) : _helix.GetChattersAsync(BroadcasterId, ct),
             () => _session.Live ? _session.StartedAt : long.MaxValue);
         _bots.Changed += PublishDock;
 

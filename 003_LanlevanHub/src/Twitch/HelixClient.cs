@@ -15,6 +15,7 @@ using System.Text.Json;
 using Lanlevan.Core.Logging;
 using Lanlevan.Core.Updates;
 using Lanlevan.Hub.Configuration;
+using Lanlevan.Hub.Platforms;
 
 namespace Lanlevan.Hub.Twitch;
 
@@ -294,6 +295,43 @@ public sealed class HelixClient
         }
         while (after is not null);
         return terms;
+    }
+
+    /// <summary>
+    /// Who is in the channel's chat now, each with when the account was made and whether its
+    /// profile is empty (no description, Twitch's default picture); null when Twitch refuses.
+    /// </summary>
+    public async Task<IReadOnlyList<BotWatch.Chatter>?> GetChattersAsync(string broadcasterId, CancellationToken ct)
+    {
+        var ids = new List<string>();
+        string? after = null;
+        do
+        {
+            var answer = await SendAsync(HttpMethod.Get,
+                $"chat/chatters?broadcaster_id={E(broadcasterId)}&moderator_id={E(_auth.Tokens.UserId)}&first=1000"
+                + (after is null ? "" : "&after=" + E(after)), null, ct);
+            using (answer.Data)
+            {
+                if (!Ok(answer.Status)) return null;
+                ids.AddRange(Items(answer.Data).Select(c => Str(c, "user_id")).OfType<string>());
+                after = Cursor(answer.Data);
+            }
+        }
+        while (after is not null);
+
+        var chatters = new List<BotWatch.Chatter>();
+        foreach (var chunk in ids.Chunk(100))
+        {
+            var answer = await SendAsync(HttpMethod.Get, "users?" + string.Join('&', chunk.Select(id => "id=" + E(id))), null, ct);
+            using (answer.Data)
+            {
+                if (!Ok(answer.Status)) return null;
+                chatters.AddRange(Items(answer.Data).Select(u => new BotWatch.Chatter(Str(u, "id") ?? "", Str(u, "login") ?? "",
+                    DateTimeOffset.TryParse(Str(u, "created_at"), CultureInfo.InvariantCulture, out var made) ? made : DateTimeOffset.UtcNow,
+                    string.IsNullOrEmpty(Str(u, "description")) && (Str(u, "profile_image_url") ?? "").Contains("user-default-pictures"))));
+            }
+        }
+        return chatters;
     }
 
     /// <summary>Lets a message AutoMod held through, or rejects it.</summary>

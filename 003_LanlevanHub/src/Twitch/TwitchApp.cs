@@ -33,6 +33,7 @@ public static class TwitchApp
         "channel:read:polls",
         "channel:read:predictions",
         "moderator:read:followers",
+        "moderator:read:chatters",
         "channel:read:subscriptions",
     ];
 
