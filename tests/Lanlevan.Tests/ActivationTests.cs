@@ -2,7 +2,7 @@
  * The Hub's activation pipeline (gates, targets, selectors), the delivery receipt, owner commands
  * through the real OwnerCommandRunner and pipeline, and RelayService's hub link against the
  * loopback relay: hello, slot state, an effect with its file delivered and acked, an owner command
- * answered.
+ * answered, and the panic's StopAll to a companion online.
  */
 using System.IO;
 using System.Net;
@@ -365,5 +365,32 @@ public class RelayServiceTests(CompanionTests.LoopbackRelay relay)
             Assert.Equal(["stop"], commands);
         }
         finally { File.Delete(sound); }
+    }
+
+    [Fact]
+    public async Task Panic_tells_each_companion_online_to_stop_its_effects()
+    {
+        var log = new AppLog();
+        var roster = new SlotRoster
+        {
+            Slots = [new CompanionSlot { Slot = TargetSlot.Player3, Name = "Zed", PairingCode = "Q4TR8WNM" }],
+        };
+        var config = new HubConfig();
+        var targets = new TargetRegistry(roster);
+        await using var service = new RelayService(log, new ServerChoice(log, () => config, () => false), () => config,
+            roster, targets, _ => Task.FromResult(new OwnerCommandResult(true, "", "")), () => null);
+        var up = new TaskCompletionSource();
+        service.ConnectionStateChanged += yes => { if (yes) up.TrySetResult(); };
+        service.Start();
+        await relay.NextAsync(RelayMessageType.HubHello);
+        await relay.SendAsync(RelayMessage.Welcome(true));
+        await up.Task.WaitAsync(Patience);
+        await relay.SendAsync(RelayMessage.SlotState(3, true, "ZED-PC"));
+        var until = DateTime.UtcNow + Patience;
+        while (!targets.IsOnline(TargetSlot.Player3) && DateTime.UtcNow < until) await Task.Delay(20);
+
+        await service.StopAllAsync();
+
+        Assert.Equal(3, (await relay.NextAsync(RelayMessageType.StopAll)).Slot);
     }
 }

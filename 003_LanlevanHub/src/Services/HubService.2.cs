@@ -478,12 +478,13 @@ public sealed partial class HubService : IAsyncDisposable
         PublishDock();
     }
 
-    /// <summary>Stops everything running and switches lanlevan off - the widget page's Panic.</summary>
+    /// <summary>Stops everything running, here and on the companions, and switches lanlevan off - the widget page's Panic.</summary>
     public void Panic()
     {
         // Effects are stopped before disarming, so Panic halts running effects even when triggers
         // were already off and SetTriggersArmed does nothing.
         Engine.StopAll();
+        _ = Relay.StopAllAsync();
         SetTriggersArmed(false);
     }
 

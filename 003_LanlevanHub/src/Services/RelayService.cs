@@ -6,8 +6,9 @@
  * the relay is full, resting and waking, each companion's slot state (online, takes files, its
  * version for ServerChoice), effect acks, owner commands and file requests. RunEffectAsync sends
  * one effect to a slot and waits, up to DeliveryWindow, for the companion's ack with the same
- * delivery id. When ServerChoice moves the room, the companions are told where to follow and the
- * link is started again there. Nothing here touches WPF.
+ * delivery id; StopAllAsync tells every companion online to stop its effects. When ServerChoice
+ * moves the room, the companions are told where to follow and the link is started again there.
+ * Nothing here touches WPF.
  */
 using System.Collections.Concurrent;
 using Lanlevan.Core.Effects;
@@ -161,6 +162,13 @@ public sealed class RelayService : IAsyncDisposable
             return await ack.Task;
         }
         finally { _pending.TryRemove(deliveryId, out _); }
+    }
+
+    /// <summary>Tells every companion online to stop all its running effects (the streamer's panic).</summary>
+    public async Task StopAllAsync()
+    {
+        foreach (var slot in TargetSlotExtensions.CompanionSlots.Where(_targets.IsOnline))
+            await SendAsync(RelayMessage.StopAll((int)slot));
     }
 
     private Task<bool> SendAsync(RelayMessage message) => _connection.SendAsync(message);
