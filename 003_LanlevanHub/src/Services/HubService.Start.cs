@@ -46,6 +46,8 @@ public sealed partial class HubService
         Log = log;
         var ui = System.Windows.Application.Current.Dispatcher;
         Config = JsonStore.Load<HubConfig>(LanlevanPaths.HubConfigFile);
+        // "Start armed": the triggers are on from the start when the streamer chose so.
+        TriggersArmed = Config.EffectsStartWithApp;
         Plan = JsonStore.Load<RewardPlan>(LanlevanPaths.HubRewardPlanFile);
         Roster = JsonStore.Load<SlotRoster>(LanlevanPaths.HubSlotsFile);
         Targets = new TargetRegistry(Roster);
