@@ -144,6 +144,15 @@ public partial class MainWindow
         BuildThemeTiles();
         ShowThemeBackground();
         ThemeLibrary.Shared.Changed += () => Dispatcher.BeginInvoke(BuildThemeTiles);
+        _ = AskThemeCatalogAsync();
+    }
+
+    /// <summary>Fetches the theme catalog, whose Changed redraws the tiles; a failure is only logged
+    /// and the page keeps what it has.</summary>
+    private async Task AskThemeCatalogAsync()
+    {
+        try { await ThemeLibrary.Shared.RefreshAsync(CancellationToken.None); }
+        catch (Exception ex) { _hub.Log.Warn("Theme catalog: " + ex.Message); }
     }
 
     /// <summary>The effects' monitor and the input driver, as the setup offers them.</summary>
