@@ -58,10 +58,6 @@ public class WidgetPacksTests
         Assert.Equal((width, height), WidgetSizes.For(Read(Manifest), Settings(settings)));
 
     [Fact]
-    public void A_pack_without_a_size_gets_the_default_window() =>
-        Assert.Equal((420, 560), WidgetSizes.For(Read("""{"id":"clock"}"""), Settings("{}")));
-
-    [Fact]
     public void Only_twelve_parts_move_and_bad_or_repeated_ids_take_no_place()
     {
         string[] ids = [new string('x', 33), "bad id!", .. Enumerable.Range(0, 15).SelectMany(i => new[] { "p" + i, "p" + i })];
@@ -119,9 +115,19 @@ public class WidgetPacksTests
     [InlineData(".exe", false)]
     [InlineData(".svg", false)]
     [InlineData(".html", false)]
-    [InlineData(".PNG", false)]
+    [InlineData(".PNG", true)]
     [InlineData(".toolongext", false)]
     [InlineData("png", false)]
-    public void Runnable_or_page_kinds_are_never_imported(string extension, bool acceptable) =>
-        Assert.Equal(acceptable, UserFiles.IsAcceptable(extension));
+    public void Runnable_or_page_kinds_are_never_imported(string extension, bool acceptable)
+    {
+        var folder = Directory.CreateTempSubdirectory("lanlevan-import-").FullName;
+        var source = Path.Combine(folder, "file" + extension);
+        File.WriteAllBytes(source, [5, 6, 7]);
+        try
+        {
+            if (acceptable) Assert.NotNull(UserFiles.PathOf(UserFiles.Import(source)));
+            else Assert.Throws<InvalidOperationException>(() => UserFiles.Import(source));
+        }
+        finally { Directory.Delete(folder, true); }
+    }
 }

@@ -450,6 +450,7 @@ public static partial class Strings
         ["packs.failed"] = "The widget list couldn't be loaded.",
         ["packs.fileFiles"] = "Files",
         ["packs.fileImages"] = "Images",
+        ["packs.fileRefused"] = "This kind of file can't be imported.",
         ["packs.fileSounds"] = "Sounds",
         ["packs.fileTitle"] = "Widget",
         ["packs.filterClear"] = "Clear",

@@ -450,6 +450,7 @@ public static partial class Strings
         ["packs.failed"] = "Не удалось загрузить список виджетов.",
         ["packs.fileFiles"] = "Файлы",
         ["packs.fileImages"] = "Изображения",
+        ["packs.fileRefused"] = "Файл такого типа нельзя импортировать.",
         ["packs.fileSounds"] = "Звуки",
         ["packs.fileTitle"] = "Виджет",
         ["packs.filterClear"] = "Сбросить",

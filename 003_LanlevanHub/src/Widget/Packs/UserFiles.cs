@@ -2,8 +2,9 @@
  * Copies an imported file into Root under the lowercased first 16 hex digits of its SHA-256 plus
  * its lowercased extension, and skips the copy when a file of that name already exists. PathOf
  * turns a name back into a path only if the name matches NamePattern and the file exists.
- * IsAcceptable and the Suits overloads decide which extensions a caller may take. Root, the
- * patterns and the extension sets are static state that all of these read.
+ * Import refuses what IsAcceptable refuses, and the Suits overloads decide which extensions a
+ * caller may take. Root, the patterns and the extension sets are static state that all of these
+ * read.
  */
 using System;
 using System.Collections.Generic;
@@ -11,6 +12,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Lanlevan.Core.Configuration;
+using Lanlevan.Core.Localization;
 using Lanlevan.Hub.Widget.Styles;
 
 namespace Lanlevan.Hub.Widget.Packs;
@@ -87,6 +89,7 @@ public static partial class UserFiles
 
         // The path's own extension, lowercased, goes after the hash.
         string ext = Path.GetExtension(path).ToLowerInvariant();
+        if (!IsAcceptable(ext)) throw new InvalidOperationException(Strings.Get("packs.fileRefused"));
         string name;
         // The hash reads the file as a stream; its 64 hex digits are cut to 16 and lowercased so
         // the name fits NamePattern.
