@@ -3,8 +3,9 @@
  * the query, working out the new value and storing it through SetPackSetting. It also turns live
  * chat messages and raw Twitch IRC tags into anonymous payloads for widgets, and rebuilds the
  * session's list of linked platforms under _sessionGate before republishing it. Tips go to the
- * wanted slot only when that slot is online, and otherwise to the streamer. TwitchSync reports the
- * signed-in Twitch identity and signs out here when the linked web account names another channel.
+ * wanted slot while it (or, for a group, a companion it covers) is online, and otherwise to the
+ * streamer. TwitchSync reports the signed-in Twitch identity and signs out here when the linked
+ * web account names another channel.
  */
 using System;
 using System.Collections.Generic;
@@ -299,9 +300,12 @@ public sealed partial class HubService : IAsyncDisposable
         // without checking who is online.
         if (wanted == TargetSlot.Streamer || Config.DonationStreamerOnly.Contains(effect.Id))
             return TargetSlot.Streamer;
-        if (Targets.IsOnline(wanted))
+        // A group target stands while a companion it covers is online; the activation resolves it.
+        if (Targets.IsOnline(wanted) || !wanted.IsConcrete() &&
+            Targets.OnlineSlots().Any(s => s != TargetSlot.Streamer && s != wanted.Excluded()))
             return wanted;
-        // An offline target is logged and sent to the streamer instead.
+        // An offline target, or a group with no companion online, is logged and sent to the streamer
+        // instead.
         Log.Info($"Donations: {Roster.NameFor(wanted)} is offline - \"{effect.DisplayName}\" goes to the streamer.");
         return TargetSlot.Streamer;
     }
