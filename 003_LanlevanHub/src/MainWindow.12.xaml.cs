@@ -246,8 +246,8 @@ public partial class MainWindow : Window
             barButtons.IsEnabled = !on;
         }
 
-        // Fetches on the thread pool so the UI thread stays free, and returns true only when the
-        // fetch succeeded. The finally block always ends the loading state, even on failure.
+        // Fetches without holding the UI thread, and returns true only when the fetch succeeded.
+        // The finally block always ends the loading state, even on failure.
         async Task<bool> Load(bool quiet)
         {
             try

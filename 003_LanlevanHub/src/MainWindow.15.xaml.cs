@@ -296,7 +296,7 @@ public partial class MainWindow : Window
                 _ => "styleFile.unknown"
             };
             _hub.Log.Info($"Style file {Path.GetFileName(path)} not installed: premium {premium}.");
-            // Unknown gets a plain info alert, while NoKey and Rejected go through
+            // Unreachable gets a plain info alert, while NoKey and Rejected go through
             // ShowPremiumNeeded. Only NoKey also switches the tab control.
             if (premium == PremiumStatus.Unreachable) Alert.Show(this, title, Strings.Get(message), AlertKind.Info);
             else ShowPremiumNeeded(message);

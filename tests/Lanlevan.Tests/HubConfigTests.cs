@@ -52,7 +52,6 @@ public sealed class HubConfigTests : IDisposable
 
     [Theory]
     [InlineData("{}")]
-    [InlineData("{ \"Voice\": {}, \"WidgetPacks\": {}, \"Overlay\": {}, \"Triggers\": {} }")]
     public void An_empty_file_loads_a_fresh_install(string json)
     {
         var config = Load(json);

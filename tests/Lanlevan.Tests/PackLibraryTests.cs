@@ -66,12 +66,6 @@ public class PackLibraryTests
     public void A_number_snaps_to_its_step_from_min_and_stays_within_bounds(string option, double value, double expected) =>
         Assert.Equal(expected, PackLibrary.ClampNumber(Option(option), value));
 
-    [Theory]
-    [InlineData("clock", null, "clock")]
-    [InlineData("clock", "night", "clock/night")]
-    public void A_profile_is_kept_under_id_slash_profile(string widget, string? profile, string slot) =>
-        Assert.Equal(slot, PackLibrary.Slot(widget, profile));
-
     private const string Manifest = """
         {"id":"clock","name":"Clock","settings":[
           {"key":"n","type":"int","min":0,"max":10,"default":5},

@@ -447,8 +447,7 @@ public partial class SetupWindow
 
     private void ShowDriverState()
     {
-        // Only NotInstalled offers the choice; RestartNeeded and any other state show a status
-        // line instead.
+        // Only NotInstalled offers the choice; Pending and Installed show a status line instead.
         var state = InputDriver.State;
         if (state == DriverState.NotInstalled)
         {
@@ -509,7 +508,7 @@ public partial class SetupWindow
         _hub.Config.StreamerEffectsEnabled = true;
         _hub.Config.VoiceCommandsEnabled = true;
         _hub.Config.EffectsStartWithApp = ActivationStartup.IsChecked == true;
-        // Any state without Automatic or CreateOnly checked is saved as DoNothing.
+        // Any state without RewardsAuto or RewardsCreate checked is saved as DoNothing.
         _hub.Config.RewardMode = RewardsAuto.IsChecked == true ? RewardAutoMode.AutoManage
             : RewardsCreate.IsChecked == true ? RewardAutoMode.CreateOnly : RewardAutoMode.DoNothing;
         AutoStart.SetEnabled("Lanlevan Hub", AutostartYes.IsChecked == true, _hub.Log, "");

@@ -61,7 +61,6 @@ public sealed partial class PackLibrary
     /// <summary>Choices a page offers for its live settings, per slot and key; not kept between runs.</summary>
     private readonly ConcurrentDictionary<(string Slot, string Key), List<PackControlChoice>> _live = new();
     private readonly Lock _seedGate = new();
-    private CancellationTokenSource? _installing;
 
     /// <param name="config">The hub settings the values, profiles and bindings are kept in.</param>
     /// <param name="premium">Whether the account has premium now.</param>
@@ -94,9 +93,6 @@ public sealed partial class PackLibrary
 
     /// <summary>The games running now, as the game detector names them; read by showWhen rules.</summary>
     public IReadOnlySet<string> RunningGames { get; set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-
-    /// <summary>The account token the card's install button downloads with.</summary>
-    public string? TokenSource { get; set; }
 
     private WidgetPackSettings Settings => _config().WidgetPacks;
 
@@ -642,23 +638,6 @@ public sealed partial class PackLibrary
     public PackCatalogEntry? UpdateFor(InstalledPack pack) =>
         !pack.Locked && Listed(pack.Id) is { } entry && entry.Version > pack.Manifest.Version && StyleLibrary.CanRun(entry.MinAppVersion)
             ? entry : null;
-
-    /// <summary>Stops the install the card's button started.</summary>
-    public void Cancel() => _installing?.Cancel();
-
-    /// <summary>
-    /// The card's install: the entry the catalog lists under this id, with TokenSource. Null when
-    /// it is not listed or the install fails, is cancelled or needs premium.
-    /// </summary>
-    public async Task<InstalledPack?> InstallAsync(string id, PackCatalog catalog, IProgress<int>? progress)
-    {
-        if (Listed(catalog, id) is not { } entry) return null;
-        using var cancel = new CancellationTokenSource();
-        _installing = cancel;
-        try { return await InstallAsync(entry, TokenSource, cancel.Token, progress); }
-        catch (Exception) { return null; }
-        finally { _installing = null; }
-    }
 
     /// <summary>
     /// Downloads a catalog pack, checks its size and SHA-256, unpacks it beside the others and
