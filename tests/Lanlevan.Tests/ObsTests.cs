@@ -2,7 +2,8 @@
  * The Hub's OBS side against a loopback obs-websocket 5 server in the test (FakeObs on 127.0.0.1):
  * the handshake with the SHA-256 challenge and a request answered past an event; adding a widget as
  * a browser source through ObsScenes (created, then refreshed under another loopback spelling, then
- * added to a second scene); widget quality through ObsQuality; and SameWidget's address rules.
+ * added to a second scene); widget quality through ObsQuality; a blind game's frames taken from
+ * OBS's capture of its window (GameCapture.FromObsAsync); and SameWidget's address rules.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -10,7 +11,9 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using Lanlevan.Core.Logging;
 using Lanlevan.Hub.Obs;
+using Lanlevan.Hub.Watchers;
 
 namespace Lanlevan.Tests;
 
@@ -80,6 +83,50 @@ public class ObsTests
         Assert.Equal(0.5, clock["sceneItemTransform"]!["scaleX"]!.GetValue<double>());
         // A second run finds nothing to do.
         Assert.Equal(0, await ObsQuality.ApplyAllAsync(obs, url => url.Contains("/w/") ? (400, 200) : null, 2));
+    }
+
+    [Fact]
+    public async Task A_blind_game_takes_its_frames_from_the_OBS_capture_of_its_window()
+    {
+        await using var fake = new FakeObs(null);
+        // A 2x1 screenshot, red then blue (BGRA); the stand-in decoder below reads it as it is.
+        byte[] shot = [0, 0, 255, 255, 255, 0, 0, 255];
+        fake.Inputs["Chat"] = new JsonObject { ["kind"] = "browser_source", ["settings"] = new JsonObject { ["url"] = "http://127.0.0.1:7800/w/chat" } };
+        fake.Inputs["Notes"] = new JsonObject { ["kind"] = "window_capture", ["settings"] = new JsonObject { ["window"] = "Notes:Notepad:notepad.exe" } };
+        fake.Inputs["Game"] = new JsonObject
+        {
+            ["kind"] = "game_capture", ["settings"] = new JsonObject { ["window"] = "My Game:UnityWndClass:Game.exe" },
+            ["shot"] = Convert.ToBase64String(shot)
+        };
+        await using var obs = await ObsSocket.ConnectAsync(fake.Port, null);
+        static (byte[], int, int) Decode(byte[] png) => (png, 2, 1);
+
+        using var game = new GameCapture(new AppLog(), "game.exe");
+        var sink = new Sink([new WatchRegion("right", 0.5, 0, 0.5, 1, 1, 1)]);
+        game.Subscribe(sink);
+        Assert.True(await game.FromObsAsync(obs, Decode));
+        var frame = Assert.Single(sink.Frames);
+        Assert.Equal((2, 1), (frame.WindowWidth, frame.WindowHeight));
+        Assert.Equal([0, 0, 255, 255], frame.Regions["right"].Pixels);
+
+        // A game OBS has no capture of gets nothing.
+        using var other = new GameCapture(new AppLog(), "other.exe");
+        var none = new Sink([new WatchRegion("all", 0, 0, 1, 1, 1, 1)]);
+        other.Subscribe(none);
+        Assert.False(await other.FromObsAsync(obs, Decode));
+        Assert.Empty(none.Frames);
+    }
+
+    /// <summary>A watcher that keeps the frames it is given, one a minute at most.</summary>
+    private sealed class Sink(IReadOnlyList<WatchRegion> regions) : IGameSink
+    {
+        public List<GameFrame> Frames { get; } = [];
+        public IReadOnlyList<WatchRegion> Regions => regions;
+        public TimeSpan Interval => TimeSpan.FromMinutes(1);
+        public IReadOnlyList<string> Keys => [];
+        public void OnFrame(GameFrame frame) => Frames.Add(frame);
+        public void OnGameState(GameState state) { }
+        public void OnKey(string key, bool down) { }
     }
 
     [Theory]
@@ -201,6 +248,9 @@ public class ObsTests
                     Inputs[S("inputName")] = new JsonObject { ["kind"] = S("inputKind"), ["settings"] = data["inputSettings"]!.DeepClone() };
                     return AddItem(S("sceneName"), S("inputName"));
                 case "CreateSceneItem": return AddItem(S("sceneName"), S("sourceName"));
+                case "GetSourceScreenshot":
+                    return Inputs[S("sourceName")]["shot"] is { } shot
+                        ? new JsonObject { ["imageData"] = "data:image/png;base64," + shot.GetValue<string>() } : null;
                 case "GetSceneItemList":
                     return new JsonObject { ["sceneItems"] = new JsonArray([.. Scenes[S("sceneName")].Select(i => i.DeepClone())]) };
                 case "SetSceneItemEnabled":

@@ -6,13 +6,17 @@
  * it (fractions of the window, averaged down to the region's output size, as RGBA bytes), plus a
  * preview of the whole window while the dev view looks. The same thread polls the keys the
  * watchers asked for. A window that yields no frame within a few seconds of opening, or cannot be
- * captured at all, raises Blind once.
+ * captured at all, raises Blind once; from then, while UseObs is set and the window still gives no
+ * frame, the thread asks OBS for a screenshot of its window or game capture of that window and cuts
+ * the regions out of that instead.
  */
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Text.Json.Nodes;
 using Lanlevan.Core.Effects.Screen;
 using Lanlevan.Core.Logging;
+using Lanlevan.Hub.Obs;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
@@ -26,6 +30,8 @@ internal sealed class GameCapture : IDisposable
     private const int MaxSide = 1024;
     /// <summary>How long an open window may go without a first frame before it counts as blind.</summary>
     private static readonly TimeSpan BlindAfter = TimeSpan.FromSeconds(5);
+    /// <summary>How long OBS is left alone after it failed or had no capture of the game.</summary>
+    private static readonly TimeSpan ObsRetry = TimeSpan.FromSeconds(5);
 
     private readonly AppLog _log;
     /// <summary>Guards the sinks, their due times and key states, and the window fields.</summary>
@@ -43,6 +49,11 @@ internal sealed class GameCapture : IDisposable
     /// <summary>Why the window could not be captured, until it is captured again.</summary>
     private volatile string? _failure;
     private bool _blindRaised;
+    /// <summary>The capture thread's connection to OBS, kept while OBS supplies the frames.</summary>
+    private ObsSocket? _obs;
+    /// <summary>Stopwatch tick before which OBS is not asked again; whether its failure is logged.</summary>
+    private long _obsRetryAt;
+    private bool _obsTold;
 
     /// <summary>Window capture (GraphicsCaptureItem.CreateForWindow) arrived in Windows 10 1903.</summary>
     public static bool IsSupported => OperatingSystem.IsWindowsVersionAtLeast(10, 0, 18362);
@@ -59,8 +70,8 @@ internal sealed class GameCapture : IDisposable
     /// <summary>Width of the whole-window preview added to each frame; 0 for none.</summary>
     public int PreviewWidth { get; set; }
     /// <summary>
-    /// The user's choice to let OBS supply frames of windows this capture cannot see. Frames still
-    /// come from the window itself: the OBS source is not wired in yet.
+    /// The user's choice to let OBS supply frames of windows this capture cannot see: once the
+    /// window is blind, and until it gives a frame of its own.
     /// </summary>
     public bool UseObs { get; set; }
     /// <summary>The window is open but gives no frames.</summary>
@@ -227,6 +238,7 @@ internal sealed class GameCapture : IDisposable
                 });
 
                 if (staging is not null) Deliver(context, staging);
+                else if (UseObs && Blinded) FromObs();
                 Thread.Sleep(5);
             }
         }
@@ -239,6 +251,8 @@ internal sealed class GameCapture : IDisposable
         {
             capture?.Dispose();
             staging?.Dispose();
+            _obs?.DisposeAsync().AsTask().GetAwaiter().GetResult();
+            _obs = null;
             dxgi?.Dispose();
             context?.Dispose();
             device?.Dispose();
@@ -267,6 +281,26 @@ internal sealed class GameCapture : IDisposable
     /// <summary>Cuts a frame for every sink whose interval has passed, from the kept picture.</summary>
     private unsafe void Deliver(ID3D11DeviceContext context, ID3D11Texture2D staging)
     {
+        var due = Due();
+        if (due.Count == 0) return;
+
+        int width = (int)staging.Description.Width, height = (int)staging.Description.Height;
+        var mapped = context.Map(staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
+        List<(IGameSink Sink, GameFrame Frame)> frames;
+        try
+        {
+            frames = Frames(due, new Picture((byte*)mapped.DataPointer, (int)mapped.RowPitch, width, height), width, height);
+        }
+        finally
+        {
+            context.Unmap(staging, 0);
+        }
+        foreach (var (sink, frame) in frames) sink.OnFrame(frame);
+    }
+
+    /// <summary>The sinks whose interval has passed, each given its next due time.</summary>
+    private List<IGameSink> Due()
+    {
         var now = Stopwatch.GetTimestamp();
         List<IGameSink> due;
         lock (_gate)
@@ -275,31 +309,116 @@ internal sealed class GameCapture : IDisposable
             foreach (var sink in due)
                 _next[sink] = now + (long)(sink.Interval.TotalSeconds * Stopwatch.Frequency);
         }
-        if (due.Count == 0) return;
+        return due;
+    }
 
-        int width = (int)staging.Description.Width, height = (int)staging.Description.Height;
-        var mapped = context.Map(staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
+    /// <summary>Each due sink's regions (and the preview) cut from a picture of the window.</summary>
+    private List<(IGameSink Sink, GameFrame Frame)> Frames(List<IGameSink> due, Picture source, int width, int height)
+    {
         List<(IGameSink Sink, GameFrame Frame)> frames = [];
+        var at = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        RegionImage? preview = PreviewWidth > 0
+            ? source.Cut(0, 0, 1, 1, PreviewWidth, Math.Max(1, PreviewWidth * height / Math.Max(1, width)))
+            : null;
+        foreach (var sink in due)
+        {
+            var regions = new Dictionary<string, RegionImage>();
+            foreach (var r in sink.Regions)
+                regions[r.Name] = source.Cut(r.X, r.Y, r.Width, r.Height, r.OutWidth, r.OutHeight);
+            frames.Add((sink, new GameFrame(at, width, height, regions, preview)));
+        }
+        return frames;
+    }
+
+    // --- Frames from OBS ---------------------------------------------------
+
+    /// <summary>Blind was raised for this opening of the window.</summary>
+    private bool Blinded
+    {
+        get { lock (_gate) return _blindRaised; }
+    }
+
+    /// <summary>
+    /// Takes the due frames from OBS, keeping one connection (from <see cref="ObsConfig.Read"/>)
+    /// while it answers. A failure, or OBS having no capture of the game, is logged once and leaves
+    /// OBS alone for <see cref="ObsRetry"/>.
+    /// </summary>
+    private void FromObs()
+    {
+        if (Stopwatch.GetTimestamp() < _obsRetryAt) return;
         try
         {
-            var source = new Picture((byte*)mapped.DataPointer, (int)mapped.RowPitch, width, height);
-            var at = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            RegionImage? preview = PreviewWidth > 0
-                ? source.Cut(0, 0, 1, 1, PreviewWidth, Math.Max(1, PreviewWidth * height / Math.Max(1, width)))
-                : null;
-            foreach (var sink in due)
+            if (_obs is null)
             {
-                var regions = new Dictionary<string, RegionImage>();
-                foreach (var r in sink.Regions)
-                    regions[r.Name] = source.Cut(r.X, r.Y, r.Width, r.Height, r.OutWidth, r.OutHeight);
-                frames.Add((sink, new GameFrame(at, width, height, regions, preview)));
+                var settings = ObsConfig.Read();
+                if (settings is not { Enabled: true })
+                    throw new ObsException("OBS's WebSocket server is not on.", ObsException.Reason.Unreachable);
+                using var timeout = new CancellationTokenSource(ObsRetry);
+                _obs = ObsSocket.ConnectAsync(settings.Port, settings.Password, timeout.Token).GetAwaiter().GetResult();
+            }
+            if (!FromObsAsync(_obs, DecodeBgra).GetAwaiter().GetResult())
+                throw new ObsException($"OBS has no window or game capture of {ProcessName}.", ObsException.Reason.Failed);
+            _obsTold = false;
+        }
+        catch (Exception e) when (e is ObsException or OperationCanceledException or FormatException or NotSupportedException)
+        {
+            if (!_obsTold) _log.Warn($"No frames of {ProcessName} from OBS: {e.Message}");
+            _obsTold = true;
+            _obs?.DisposeAsync().AsTask().GetAwaiter().GetResult();
+            _obs = null;
+            _obsRetryAt = Stopwatch.GetTimestamp() + (long)(ObsRetry.TotalSeconds * Stopwatch.Frequency);
+        }
+    }
+
+    /// <summary>
+    /// Gives each due sink its regions of OBS's screenshot of the first window or game capture
+    /// whose window ("title:class:exe") is this process's. False when OBS has no such capture.
+    /// </summary>
+    /// <param name="decode">The screenshot's PNG into BGRA pixels and their size.</param>
+    internal async Task<bool> FromObsAsync(ObsSocket obs, Func<byte[], (byte[] Bgra, int Width, int Height)> decode)
+    {
+        var due = Due();
+        if (due.Count == 0) return true;
+        string? source = null;
+        foreach (var input in (await obs.CallAsync("GetInputList"))["inputs"] as JsonArray ?? [])
+        {
+            if (input?["inputKind"]?.GetValue<string>() is not ("window_capture" or "game_capture") ||
+                input["inputName"]?.GetValue<string>() is not { } name) continue;
+            var window = (await obs.CallAsync("GetInputSettings", new JsonObject { ["inputName"] = name }))
+                ["inputSettings"]?["window"]?.GetValue<string>();
+            if (window is not null && string.Equals(Path.GetFileNameWithoutExtension(window.Split(':')[^1]),
+                    Path.GetFileNameWithoutExtension(ProcessName), StringComparison.OrdinalIgnoreCase))
+            {
+                source = name;
+                break;
             }
         }
-        finally
+        if (source is null) return false;
+
+        // A data URI: "data:image/png;base64,…".
+        var data = (await obs.CallAsync("GetSourceScreenshot",
+            new JsonObject { ["sourceName"] = source, ["imageFormat"] = "png" }))["imageData"]?.GetValue<string>() ?? "";
+        var (bgra, width, height) = decode(Convert.FromBase64String(data[(data.IndexOf(',') + 1)..]));
+        List<(IGameSink Sink, GameFrame Frame)> frames;
+        unsafe
         {
-            context.Unmap(staging, 0);
+            fixed (byte* pixels = bgra) frames = Frames(due, new Picture(pixels, width * 4, width, height), width, height);
         }
         foreach (var (sink, frame) in frames) sink.OnFrame(frame);
+        return true;
+    }
+
+    /// <summary>A picture file's pixels as BGRA, decoded as the watchers' reference pictures are.</summary>
+    private static (byte[] Bgra, int Width, int Height) DecodeBgra(byte[] image)
+    {
+        var frame = System.Windows.Media.Imaging.BitmapDecoder.Create(new MemoryStream(image),
+            System.Windows.Media.Imaging.BitmapCreateOptions.None,
+            System.Windows.Media.Imaging.BitmapCacheOption.OnLoad).Frames[0];
+        var converted = new System.Windows.Media.Imaging.FormatConvertedBitmap(frame,
+            System.Windows.Media.PixelFormats.Bgra32, null, 0);
+        var pixels = new byte[converted.PixelWidth * converted.PixelHeight * 4];
+        converted.CopyPixels(pixels, converted.PixelWidth * 4, 0);
+        return (pixels, converted.PixelWidth, converted.PixelHeight);
     }
 
     /// <summary>A mapped BGRA picture, read only while it stays mapped.</summary>
