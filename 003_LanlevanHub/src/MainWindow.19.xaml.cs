@@ -243,7 +243,12 @@ public partial class MainWindow : Window
 
     private void OpenEffectSettings(EffectTile tile)
     {
-        var effect = tile.Effect;
+        // The "+" tile of a section carries no effect: it opens the editor of a new one.
+        if (tile.Effect is not { } effect)
+        {
+            OpenCustomEditor(tile.AddGroup);
+            return;
+        }
         // _editing is set before the fields are filled so the Commit and Save methods know which
         // effect they belong to once loading ends.
         _editing = effect;
@@ -257,6 +262,7 @@ public partial class MainWindow : Window
             EsDescription.Text = effect.Description;
 
             ShowEffectName(effect);
+            EsDelete.Visibility = tile.IsCustom ? Visibility.Visible : Visibility.Collapsed;
 
             // An effect with no default duration is instant. It shows the instant label instead of
             // the duration slider.
