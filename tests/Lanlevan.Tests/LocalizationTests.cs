@@ -2,7 +2,8 @@
  * Interface text lookup: language, then English, then the key itself; Format over the result;
  * the starting language read off the system culture; the English and Russian bundles keeping the
  * same keys and placeholders; retired effects staying without a name of their own; and every
- * literal key that Core and the Companion ask for having English text.
+ * literal key that Core and the Companion ask for, and every {local:Text} label of the Hub's main
+ * window, having English text.
  */
 using System.Globalization;
 using System.Text.RegularExpressions;
@@ -81,14 +82,16 @@ public class LocalizationTests
     }
 
     [Fact]
-    public void Every_literal_key_Core_and_the_Companion_ask_for_has_English_text()
+    public void Every_literal_key_Core_the_Companion_and_the_Hub_window_ask_for_has_English_text()
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "Lanlevan.slnx"))) root = Path.GetDirectoryName(root)!;
+        var window = File.ReadAllText(Path.Combine(root, "003_LanlevanHub", "src", "MainWindow.xaml"));
         var missing = new[] { "002_LanlevanCore", "001_LanlevanSplash" }
             .SelectMany(part => Directory.EnumerateFiles(Path.Combine(root, part), "*.cs", SearchOption.AllDirectories))
             .Where(file => !file.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}"))
             .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"Strings\.(?:Get|Format)\(""([^""]+)""").Select(m => m.Groups[1].Value))
+            .Concat(Regex.Matches(window, @"\{local:Text ([^}\s]+)\}").Select(m => m.Groups[1].Value))
             .Where(key => !Strings.All(Language.English).ContainsKey(key))
             .Distinct();
         Assert.Empty(missing);
