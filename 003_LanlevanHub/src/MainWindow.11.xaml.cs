@@ -312,8 +312,11 @@ public partial class MainWindow : Window
                 {
                     // The refresh runs on the button's Loaded event. Example: a reward cached 90
                     // seconds ago shows its cached title at once and is then re-read. If the
-                    // refresh returns null or lacks the id, the cached text or "…" stays.
-                    var fresh = (await _hub.ChannelRewardsAsync(CancellationToken.None)).FirstOrDefault(c => c.Id == current);
+                    // refresh fails or lacks the id, the cached text or "…" stays.
+                    ChannelReward? fresh;
+                    // Twitch not connected yet, or an HTTP error: the lookup gives nothing.
+                    try { fresh = (await _hub.ChannelRewardsAsync(CancellationToken.None)).FirstOrDefault(c => c.Id == current); }
+                    catch (Exception) { return; }
                     if (fresh != null) Show(fresh);
                 };
         }

@@ -1,11 +1,11 @@
 /*
  * Builds and runs the overlay that binds one style option to a channel reward: a scrim over the
  * widget menu holding a card with the chosen reward's preview on the left and the channel's reward
- * list on the right. OpenRewardMenu keeps its state in locals (the chosen id, the reward list, a
- * loaded flag and the previewed id) that the nested Loading, Load and Build functions and the
- * button handlers all share. Every pick, clear or create updates the chosen id, reports it through
- * the choose callback, then rebuilds the view. A cached list shows at once while a background
- * fetch refreshes it. CloseRewardMenu undoes what opening set up.
+ * list on the right. OpenRewardMenu builds the card's parts and hands them to a RewardMenu
+ * (MainWindow.Rewards.cs), which keeps the state (the chosen id, the reward list, a loaded flag and
+ * the previewed id), draws the list and the preview, and swaps the list for its RewardEditor to
+ * create or edit a reward. A cached list shows at once while a background fetch refreshes it.
+ * CloseRewardMenu undoes what opening set up.
  */
 using System;
 using System.Collections.Generic;
@@ -35,15 +35,13 @@ public partial class MainWindow : Window
     /// <summary>
     /// The current argument is the bound reward id or Setting.None, and choose receives each new
     /// id. The template is built from the option's reward and a blank draft titled with the
-    /// option's label, and is what the create button sends.
+    /// option's label, and is what the create button's editor starts from.
     /// </summary>
     private void OpenRewardMenu(InstalledPack pack, string profile, StyleOption option, string current, Action<string> choose)
     {
         // Closing first keeps to one overlay and one Escape handler, since _rewardMenu holds a
         // single menu.
         CloseRewardMenu();
-        // A mutable copy that the handlers below update; current itself is never reassigned.
-        var chosen = current;
         var template = RewardDraft.From(Localized(option.Reward), RewardDraft.Blank with { Title = option.Label.Current });
 
         // Shares the overlay chassis with the setup menu: the scrim spans the menu's own cells.
@@ -159,8 +157,6 @@ public partial class MainWindow : Window
         DockPanel.SetDock(editChosen, Dock.Bottom);
         activeBody.Children.Add(editChosen);
         ToolTipService.SetShowOnDisabled(editChosen, true);
-        Action editChosenClick = () => { };
-        editChosen.Click += (_, _) => editChosenClick();
         // The preview and its spinner share one grid cell, so the spinner sits over the preview
         // while rewards load.
         var preview = new RewardPreview();
@@ -230,169 +226,35 @@ public partial class MainWindow : Window
         listSpinner.Children.Add(listLoading);
         stack.Children.Add(listSpinner);
 
-        // The rewards list is replaced wholesale by Load and appended to by the create button;
-        // Build reads it every time.
         var rewards = new List<ChannelReward>();
         var loaded = false;
-        string? shown = null; // the reward the preview currently shows, by id
-
-        // The list's loading state: its spinner in place of the list, and no bar actions meanwhile.
-        void Loading(bool on)
-        {
-            SetSpinner(listSpinner, on);
-            // Hidden rather than Collapsed keeps the list's layout space, so the panel does not
-            // resize while loading.
-            scroll.Visibility = on ? Visibility.Hidden : Visibility.Visible;
-            barButtons.IsEnabled = !on;
-        }
-
-        // Fetches on the thread pool so the UI thread stays free, and returns true only when the
-        // fetch succeeded. The finally block always ends the loading state, even on failure.
-        async Task<bool> Load(bool quiet)
-        {
-            try
-            {
-                var fetched = await _hub.ChannelRewardsAsync(CancellationToken.None);
-                // A null result keeps the list already held instead of clearing it.
-                rewards = fetched?.ToList() ?? rewards;
-                loaded = true;
-                status.Text = "";
-                return true;
-            }
-            catch (Exception ex)
-            {
-                // A list already on show keeps standing; only a first load reports the failure.
-                if (!quiet) status.Text = ex.Message;
-                return false;
-            }
-            finally
-            {
-                Loading(false);
-            }
-        }
-
-        // Rebuilds every row from scratch on each call; first is true only for the opening build,
-        // which also scrolls the list to the top.
-        void Build(bool first)
-        {
-            var picked = rewards.FirstOrDefault(reward => reward.Id == chosen);
-            heading.Text = Strings.Get("reward.selection");
-            // The missing hint shows only once a list is loaded and a real id is chosen that the
-            // list lacks. For example, chosen "abc" with no reward of that id gives the hint;
-            // Setting.None or an unloaded list gives none.
-            hint.Text = loaded && picked == null && chosen != Setting.None ? Strings.Get("reward.missing") : "";
-            none.IsEnabled = chosen != Setting.None;
-            // Editing needs the chosen reward to be in the list, not just a chosen id.
-            editChosen.IsEnabled = picked != null;
-
-            // The preview waits behind its spinner until the rewards are in, and redraws only on a new pick.
-            previewSpinner.Visibility = loaded ? Visibility.Collapsed : Visibility.Visible;
-            preview.Root.Visibility = loaded ? Visibility.Visible : Visibility.Hidden;
-            // Comparing ids means the preview is redrawn only when the pick changes; with nothing picked
-            // before or after, both sides are null and the preview is left alone.
-            if (shown != picked?.Id)
-            {
-                shown = picked?.Id;
-                if (picked is null) preview.Show(RewardDraft.Blank, null, true);
-                else preview.Show(RewardDraft.Of(picked), picked.Image);
-            }
-
-            body.Children.Clear();
-            foreach (var reward in rewards)
-            {
-                // Copied to a local so each row's click handler captures its own reward's id.
-                var id = reward.Id;
-                var isChosen = id == chosen;
-                var row = new Grid { Margin = new Thickness(0, 0, 0, 8) };
-                row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                // The chosen row is marked by a different background and a disabled "chosen"
-                // button.
-                row.SetResourceReference(Panel.BackgroundProperty, isChosen ? "Inactive" : "Bg");
-                row.Children.Add(new TextBlock
-                {
-                    Text = reward.Title,
-                    FontWeight = FontWeights.Bold,
-                    TextTrimming = TextTrimming.CharacterEllipsis,
-                    Margin = new Thickness(10, 8, 10, 8),
-                    VerticalAlignment = VerticalAlignment.Center
-                });
-                var pick = new Button
-                {
-                    Style = (Style)FindResource("Btn"),
-                    Content = Strings.Get(isChosen ? "reward.chosen" : "reward.choose"),
-                    IsEnabled = !isChosen,
-                    Margin = new Thickness(0, 0, 8, 0),
-                    VerticalAlignment = VerticalAlignment.Center
-                };
-                Grid.SetColumn(pick, 1);
-                pick.Click += (_, _) =>
-                {
-                    // The order matters: chosen is updated before it is reported and before Build,
-                    // so the rebuilt rows highlight the new pick.
-                    chosen = id;
-                    choose(chosen);
-                    Build(false);
-                };
-                row.Children.Add(pick);
-                body.Children.Add(row);
-            }
-            if (first) scroll.ScrollToTop();
-        }
-
-        // Loading(true) hides the list and disables the bar; the list is rebuilt only after a
-        // successful fetch, so a failed refresh leaves the previous rows and shows the error.
-        refresh.Click += async (_, _) =>
-        {
-            Loading(true);
-            if (await Load(false)) Build(false);
-        };
-        make.Click += async (_, _) =>
-        {
-            // Disabled while the request is in flight so repeated clicks cannot create several
-            // rewards.
-            make.IsEnabled = false;
-            status.Text = Strings.Get("reward.creating");
-            try
-            {
-                var made = await _hub.SaveWidgetRewardAsync(pack.Id, null, template, CancellationToken.None);
-                // The new reward is appended locally rather than refetched, then chosen and
-                // reported at once.
-                rewards.Add(made);
-                chosen = made.Id;
-                choose(chosen);
-                status.Text = Strings.Get("reward.created");
-                Build(false);
-            }
-            catch (Exception ex)
-            {
-                status.Text = ex.Message;
-            }
-            finally
-            {
-                make.IsEnabled = true;
-            }
-        };
-        // Setting.None stands for no reward bound; the button is disabled while it is already the
-        // choice.
-        none.Click += (_, _) =>
-        {
-            chosen = Setting.None;
-            choose(chosen);
-            Build(false);
-        };
 
         // A cached list shows at once and is refreshed quietly behind it.
         var cached = _hub.CachedRewards;
-        // With a cached list the menu counts as loaded, so Loading(false) shows the list at once;
-        // without one the spinner stands in until the fetch ends.
+        // With a cached list the menu counts as loaded, so the list shows at once; without one the
+        // spinner stands in until the fetch ends.
         if (cached != null)
         {
             rewards = cached.ToList();
             loaded = true;
         }
-        Loading(!loaded);
-        Build(true);
+        // The menu holds the state and draws the list, the preview and the editor into the parts
+        // built above. With a cached list on show, a failed refresh stays silent (quietly).
+        var menu = new RewardMenu
+        {
+            overlay = overlay, window = this, card = card, pack = pack, profile = profile, option = option,
+            choose = choose, chosen = current, template = template, rewards = rewards, loaded = loaded,
+            quietly = loaded, status = status, listSpinner = listSpinner, previewSpinner = previewSpinner,
+            preview = preview, none = none, editChosen = editChosen, editChosenClick = () => { },
+            barButtons = barButtons, refresh = refresh, make = make, heading = heading, hint = hint,
+            body = body, scroll = scroll
+        };
+        editChosen.Click += menu.OnEditChosenClick;
+        refresh.Click += menu.OnRefreshClick;
+        make.Click += menu.OnMakeClick;
+        none.Click += menu.OnNoneClick;
+        menu.SetBusy(!loaded);
+        menu.ShowList(true);
 
         ((Panel)WidgetMenu.Parent).Children.Add(overlay);
         // The continuation below and CloseRewardMenu use this field to tell whether this overlay
@@ -410,16 +272,10 @@ public partial class MainWindow : Window
             PackPreview.Visibility = Visibility.Hidden;
         }
 
-        // With a cached list on show, a failed refresh stays silent.
-        var quietly = loaded;
-        // The continuation runs on the UI context. It rebuilds only if this overlay is still open,
-        // and either the fetch succeeded or it was a first load, so a first-load failure still
-        // updates the view. Load catches every exception, so reading task.Result does not throw.
-        Load(quietly).ContinueWith(task =>
-        {
-            if (_rewardMenu == overlay && (task.Result || !quietly))
-                Build(false);
-        }, TaskScheduler.FromCurrentSynchronizationContext());
+        // The continuation runs on the UI context; OnLoaded redraws only while this overlay is
+        // still open with its list on show. LoadAsync catches every exception, so reading the
+        // result does not throw.
+        menu.LoadAsync(menu.quietly).ContinueWith(menu.OnLoaded, TaskScheduler.FromCurrentSynchronizationContext());
     }
 
     /// <summary>
