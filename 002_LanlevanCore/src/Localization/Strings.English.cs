@@ -1036,6 +1036,7 @@ public static partial class Strings
         ["watch.closed"] = "{0} isn't running",
         ["watch.consent"] = "{0} wants to watch {1}: whether it runs and what is on its screen. Allow it?",
         ["watch.consentTitle"] = "Allow watching a game",
+        ["watch.devView"] = "Show what the watchers see",
         ["watch.failed"] = "Watching failed: {0}",
         ["watch.minimized"] = "{0} is minimized",
         ["watch.open"] = "{0} is open",

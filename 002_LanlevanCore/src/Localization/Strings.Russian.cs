@@ -1036,6 +1036,7 @@ public static partial class Strings
         ["watch.closed"] = "{0} не запущена",
         ["watch.consent"] = "{0} хочет следить за {1}: запущена ли она и что у неё на экране. Разрешить?",
         ["watch.consentTitle"] = "Разрешить следить за игрой",
+        ["watch.devView"] = "Показывать, что видят наблюдатели",
         ["watch.failed"] = "Не удалось следить: {0}",
         ["watch.minimized"] = "{0} свёрнута",
         ["watch.open"] = "{0} открыта",
