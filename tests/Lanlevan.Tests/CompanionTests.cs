@@ -1,8 +1,9 @@
 /*
  * The Companion's relay session through SplashService as the app builds it, against a loopback
  * relay on 127.0.0.1 (named in relay-servers.json in the data folder): pairing and refusal, an
- * effect answered with an ack, a streamer file fetched into the cache, logs on request. Then
- * CompanionFiles' own rules: in-order chunks with a re-ask after silence, and the cache trim.
+ * effect answered with an ack (one that could not start, with the reason), a streamer file
+ * fetched into the cache, logs on request. Then CompanionFiles' own rules: in-order chunks with a
+ * re-ask after silence, and the cache trim.
  */
 using System.IO;
 using System.Net;
@@ -86,6 +87,26 @@ public class CompanionTests(CompanionTests.LoopbackRelay relay)
         Assert.Equal(("logs-1", 3), (logs.RequestId, logs.Slot));
         Assert.Contains("Paired as Mira.", logs.Text);
         Assert.Contains("--- network.log ---", logs.Text);
+    }
+
+    [Fact]
+    public async Task An_effect_that_fails_to_start_is_acked_as_failed_with_the_reason()
+    {
+        await using var splash = await PairAsync();
+        // The streamer's sound, fetched over the relay, is no WAVE file: the engine cannot start it.
+        var bytes = RandomNumberGenerator.GetBytes(1000);
+        var file = Describe(bytes, ".wav");
+        var wire = new CustomEffectWire { Id = "custom_badsound", Action = "PlaySound", Seconds = 5, Volume = 1, File = file };
+
+        await relay.SendAsync(RelayMessage.RunEffect(3, wire.Id, 5, deliveryId: "d-18", custom: wire));
+        await relay.NextAsync(RelayMessageType.FileRequest);
+        await relay.SendAsync(RelayMessage.FileChunk(3, file.Hash!, 0, bytes.Length, Convert.ToBase64String(bytes)));
+        var ack = await relay.NextAsync(RelayMessageType.EffectAck);
+        File.Delete(Path.Combine(CacheFolder, file.Hash + file.Ext));
+
+        Assert.Equal(("custom_badsound", "d-18", false), (ack.EffectId, ack.DeliveryId, ack.Ok));
+        Assert.False(string.IsNullOrWhiteSpace(ack.Error));
+        Assert.Empty(splash.Engine.ActiveEffectIds);
     }
 
     [Fact]

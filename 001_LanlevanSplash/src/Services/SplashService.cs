@@ -243,8 +243,8 @@ public sealed class SplashService : IAsyncDisposable
             else
             {
                 var duration = TimeSpan.FromSeconds(RelayLimits.CleanSeconds(message.DurationSeconds));
-                Engine.Run(effect, duration);
-                Log.Info(duration > TimeSpan.Zero ? $"▶ {effect.DisplayName} ({duration.TotalSeconds:0} s)" : $"▶ {effect.DisplayName}");
+                if ((error = Engine.Run(effect, duration)) is null)
+                    Log.Info(duration > TimeSpan.Zero ? $"▶ {effect.DisplayName} ({duration.TotalSeconds:0} s)" : $"▶ {effect.DisplayName}");
             }
         }
         catch (Exception e) { error = e.Message; }

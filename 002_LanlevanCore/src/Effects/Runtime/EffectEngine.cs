@@ -68,14 +68,15 @@ public sealed class EffectEngine : IDisposable
 
     /// <summary>
     /// Starts <paramref name="effect"/> for <paramref name="duration"/>; an effect whose default is
-    /// zero fires once. A lasting effect sent with no time runs its default time.
+    /// zero fires once. A lasting effect sent with no time runs its default time. Gives back why
+    /// the effect did not start, or null when it did.
     /// </summary>
-    public void Run(EffectDefinition effect, TimeSpan duration)
+    public string? Run(EffectDefinition effect, TimeSpan duration)
     {
         if (effect.InjectsInput && !AllowInjection)
         {
             _log.Warn($"\"{effect.Id}\" sends keys or mouse input, which is turned off in Settings.");
-            return;
+            return "keys and mouse input are turned off in Settings";
         }
         var once = effect.DefaultDuration <= TimeSpan.Zero;
         if (!once && duration <= TimeSpan.Zero) duration = effect.DefaultDuration;
@@ -84,7 +85,7 @@ public sealed class EffectEngine : IDisposable
         List<IDisposable?> replaced;
         lock (_gate)
         {
-            if (_disposed) return;
+            if (_disposed) return "the app is closing";
             replaced = _running.Where(r => r.Key == effect.Id || Clashes(r.Value.Effect, effect))
                 .Select(r => r.Key).ToList().Select(Take).ToList();
         }
@@ -98,10 +99,10 @@ public sealed class EffectEngine : IDisposable
         catch (Exception e)
         {
             _log.Warn($"\"{effect.Id}\" could not run: {e.Message}");
-            return;
+            return e.Message;
         }
         // Fired once: whatever it left going (a key being let go, a fling) finishes by itself.
-        if (once || handle is null) return;
+        if (once || handle is null) return null;
 
         IDisposable? stale;
         lock (_gate)
@@ -120,6 +121,7 @@ public sealed class EffectEngine : IDisposable
         }
         End(stale);
         _log.Info($"Running \"{effect.Id}\" for {duration.TotalSeconds:0.#} s.");
+        return null;
     }
 
     /// <summary>Ends one effect at once and puts back what it changed; nothing if it is not running.</summary>
