@@ -47,6 +47,13 @@ public partial class SetupWindow : Window
         _firstRun = firstRun;
         InitializeComponent();
         VersionText.Text = "1.8.0";
+        RescanButton.Content = Strings.Get("setup.devices.rescan");
+        DriverInstall.Content = Strings.Get("setup.driver.install.title");
+        DriverSkip.Content = Strings.Get("setup.driver.skip.title");
+        AutostartYes.Content = Strings.Get("setup.autostart.yes.title");
+        AutostartNo.Content = Strings.Get("setup.autostart.no.title");
+        CloseTray.Content = Strings.Get("setup.close.tray.title");
+        CloseQuit.Content = Strings.Get("setup.close.quit.title");
 
         _steps = new List<Step>
         {
