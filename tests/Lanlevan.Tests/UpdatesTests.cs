@@ -1,7 +1,13 @@
 /*
  * The release manifest's changelog block as the update card reads it: short and long text,
- * English and Russian, each a string or an array of lines.
+ * English and Russian, each a string or an array of lines; the same in the manifest the update
+ * check reads. Then the update download from a loopback server on 127.0.0.1.
  */
+using System.Net;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Text.Json;
+using Lanlevan.Core.Logging;
 using Lanlevan.Core.Updates;
 
 namespace Lanlevan.Tests;
@@ -41,5 +47,58 @@ public sealed class UpdatesTests : IDisposable
         var changelog = ChangelogFile.Read(_file);
         Assert.Null(changelog.Short);
         Assert.Null(changelog.Long);
+    }
+
+    [Fact]
+    public void The_manifest_of_the_update_check_takes_its_changelog_texts_as_a_string_or_lines()
+    {
+        var manifest = JsonSerializer.Deserialize("""
+            { "version": "1.9.0", "changelog": { "short": { "en": "Faster boot", "ru": ["Строка 1", "Строка 2"] } } }
+            """, UpdateManifestJson.Default.UpdateManifest)!;
+
+        Assert.Equal("Faster boot", manifest.Changelog!.Short!.En);
+        Assert.Equal("Строка 1\nСтрока 2", manifest.Changelog.Short.Ru);
+    }
+
+    [Fact]
+    public async Task A_file_left_by_an_earlier_download_does_not_block_the_next()
+    {
+        var release = RandomNumberGenerator.GetBytes(4096);
+        var name = $"lanlevan-tests-{Guid.NewGuid():N}.exe";
+        var left = Path.Combine(Path.GetTempPath(), "Lanlevan-update", name);
+        Directory.CreateDirectory(Path.GetDirectoryName(left)!);
+        // An older build of the same size: a resumed download would ask past the end and be refused.
+        File.WriteAllBytes(left, RandomNumberGenerator.GetBytes(release.Length));
+        using var server = new HttpListener();
+        var url = $"http://127.0.0.1:{Loopback.FreePort()}/";
+        server.Prefixes.Add(url);
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var context = await server.GetContextAsync();
+                var range = RangeHeaderValue.Parse(context.Request.Headers["Range"]).Ranges.Single();
+                long from = range.From ?? 0, to = Math.Min(range.To ?? long.MaxValue, release.Length - 1);
+                if (from >= release.Length) context.Response.StatusCode = 416;
+                else
+                {
+                    context.Response.StatusCode = 206;
+                    context.Response.AddHeader("Content-Range", $"bytes {from}-{to}/{release.Length}");
+                    await context.Response.OutputStream.WriteAsync(release.AsMemory((int)from, (int)(to - from + 1)));
+                }
+                context.Response.Close();
+            }
+        });
+        try
+        {
+            var update = new AvailableUpdate("9.0.0",
+                new ManifestFile { Name = name, Url = url + name, Sha256 = Convert.ToHexString(SHA256.HashData(release)) }, null, false);
+            var path = await new UpdateService(new AppLog()).DownloadAsync(update, new Progress<DownloadProgress>(), CancellationToken.None);
+
+            Assert.Equal(left, path);
+            Assert.Equal(release, File.ReadAllBytes(left));
+        }
+        finally { File.Delete(left); }
     }
 }

@@ -1,12 +1,13 @@
 /*
  * Loads a release manifest and pulls out its short and long changelog blocks in English and
  * Russian: Read parses, Localized picks each block, TryGet matches keys ignoring case, and Text
- * flattens values.
+ * flattens values, for UpdateManifest's texts as well (TextConverter).
  */
 using System;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Lanlevan.Core.Updates;
 
@@ -53,6 +54,19 @@ public static class ChangelogFile
         JsonValueKind.Array => string.Join("\n", value.EnumerateArray().Select(line => line.GetString() ?? "")),
         _ => "",
     };
+
+    /// <summary>A changelog text of the manifest UpdateService reads, taken as Text takes it.</summary>
+    internal sealed class TextConverter : JsonConverter<string>
+    {
+        public override string Read(ref Utf8JsonReader reader, Type type, JsonSerializerOptions options)
+        {
+            using var value = JsonDocument.ParseValue(ref reader);
+            return Text(value.RootElement);
+        }
+
+        public override void Write(Utf8JsonWriter writer, string value, JsonSerializerOptions options) =>
+            writer.WriteStringValue(value);
+    }
 
     static bool TryGet(JsonElement node, string name, out JsonElement value)
     {

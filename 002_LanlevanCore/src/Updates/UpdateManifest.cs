@@ -36,7 +36,9 @@ public sealed class ManifestChangelog
 
 public sealed class LocalizedText
 {
+    [JsonConverter(typeof(ChangelogFile.TextConverter))]
     public string En { get; set; } = "";
+    [JsonConverter(typeof(ChangelogFile.TextConverter))]
     public string Ru { get; set; } = "";
 
     /// <summary>The language the interface is showing, falling back to the other when that one is empty.</summary>

@@ -68,13 +68,11 @@ public sealed class UpdateService(AppLog log)
         var pieces = new PieceDownloader(() => _client, () => { _client.Dispose(); _client = DownloadClient.Create(); }, log.Info, log.Warn);
         try
         {
-            var result = await pieces.DownloadAsync(update.File.Url, path, progress, resume: true, ct);
+            // A file an earlier download left is used only when it is this build; else it starts fresh.
+            if (File.Exists(path) && await MatchesAsync(path, update, ct)) return path;
+            var result = await pieces.DownloadAsync(update.File.Url, path, progress, resume: false, ct);
             if (!result.Complete) { log.Warn($"Update download stopped at {result.Received} of {result.Total} bytes."); return null; }
-            await using (var file = File.OpenRead(path))
-            {
-                var digest = Convert.ToHexString(await SHA256.HashDataAsync(file, ct));
-                if (digest.Equals(update.File.Sha256, StringComparison.OrdinalIgnoreCase)) return path;
-            }
+            if (await MatchesAsync(path, update, ct)) return path;
             log.Warn($"Update {update.Version} does not match its SHA-256; discarded.");
             File.Delete(path);
         }
@@ -83,6 +81,14 @@ public sealed class UpdateService(AppLog log)
             log.Warn($"Update download failed: {ex.Message}");
         }
         return null;
+    }
+
+    /// <summary>Whether the file's SHA-256 is the one the manifest gives.</summary>
+    private static async Task<bool> MatchesAsync(string path, AvailableUpdate update, CancellationToken ct)
+    {
+        await using var file = File.OpenRead(path);
+        var digest = Convert.ToHexString(await SHA256.HashDataAsync(file, ct));
+        return digest.Equals(update.File.Sha256, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>Moves the running executable aside, puts the new one in its place and starts it.</summary>
