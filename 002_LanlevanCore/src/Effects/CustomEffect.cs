@@ -373,12 +373,12 @@ public sealed class CustomEffect
         // A press lasts zero; anything else lasts at least a second, so Seconds of 0 becomes one
         // second.
         var duration = TimeSpan.FromSeconds(IsInstant ? 0 : Math.Max(1, Seconds));
-        // Every custom reward gets this same cooldown, in the slot the built-in entries also fill
-        // with a number.
+        // Every custom reward gets this same SuggestedCost, the number the built-in entries also
+        // give there.
         var cooldown = 1500;
         var injects = InjectsInput;
-        // Only a screen action covers the screen, and any action that injects input is exclusive;
-        // the entry keeps this very object as its custom effect.
+        // Only a screen action RequiresBorderlessWindow, and any action that injects input says so
+        // (InjectsInput); the entry keeps this very object as its custom effect.
         return new EffectDefinition(Id, category, duration, cooldown,
             RequiresBorderlessWindow: IsMedia, InjectsInput: injects, AffectsRawInput: true, Custom: this);
     }

@@ -173,7 +173,7 @@ public static class EffectCatalog
 
     /// <summary>
     /// Fixed for the process's lifetime; _all starts as this list until SetCustom adds customs. The
-    /// number after each duration sits in the cooldown slot that ToDefinition fills with 1500 for
+    /// number after each duration is the SuggestedCost, which ToDefinition sets to 1500 for
     /// customs, and a zero duration marks an effect that fires once.
     /// </summary>
     public static IReadOnlyList<EffectDefinition> Builtin { get; } = new List<EffectDefinition>
