@@ -16,6 +16,7 @@ using Lanlevan.Core.Effects.Runtime;
 using Lanlevan.Core.Localization;
 using Lanlevan.Core.Logging;
 using Lanlevan.Core.Protocol;
+using Lanlevan.Core.Updates;
 
 namespace Lanlevan.Splash.Services;
 
@@ -25,8 +26,6 @@ namespace Lanlevan.Splash.Services;
 /// </summary>
 public sealed class SplashService : IAsyncDisposable
 {
-    private const string AppVersion = "1.8.0";
-
     /// <summary>Failed dials and drops a link survives before it gives up and says why.</summary>
     private const int MaxAttempts = 10;
 
@@ -118,7 +117,7 @@ public sealed class SplashService : IAsyncDisposable
     {
         _wanted = false;
         if (IsConnected)
-            await Send(RelayMessage.SlotState(_slot, false, Environment.MachineName, RelayProtocol.Version, AppVersion, takesFiles: true));
+            await Send(RelayMessage.SlotState(_slot, false, Environment.MachineName, RelayProtocol.Version, UpdateService.CurrentVersion, takesFiles: true));
         await SwitchAsync(start: false);
         if (SlotName is not null) Log.Info("Disconnected from the streamer.");
         SlotName = null;
@@ -145,7 +144,7 @@ public sealed class SplashService : IAsyncDisposable
             if (!start || !_wanted) return;
 
             var relay = new RelayConnection(Log, "companion", () => [_serverUrl ?? Server.Url],
-                () => RelayMessage.CompanionHello(Config.PairingCode.Trim(), Environment.MachineName, AppVersion, takesFiles: true),
+                () => RelayMessage.CompanionHello(Config.PairingCode.Trim(), Environment.MachineName, UpdateService.CurrentVersion, takesFiles: true),
                 MaxAttempts)
             {
                 ServerName = () => Server.Name,

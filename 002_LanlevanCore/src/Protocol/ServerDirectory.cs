@@ -2,9 +2,9 @@
  * The relay servers this PC may use and how far away each one is. The list is a setting: the file
  * relay-servers.json in the data folder, a JSON array of servers, for example
  *     [ { "id": "eu", "name": "Europe", "url": "wss://eu.relay.lanlevan.example/ws", "enabled": true } ]
- * ("enabled" may be left out and means true). The first entry is the default server. When the
- * file is missing, unreadable or empty the built-in list below is used. The file is read again at
- * every measuring round, so an edited list takes effect without a restart.
+ * ("enabled" may be left out and means true). The first enabled entry is the default server.
+ * When the file is missing, unreadable or empty the built-in list below is used. The file is read
+ * again at every measuring round, so an edited list takes effect without a restart.
  * Latency is measured in the background: every enabled server gets GET {HttpBase}/health twice and
  * the faster answer counts; a failed request or an error status marks the server unreachable.
  * A round runs when Shared is first used, every minute after that, and on MeasureSoon. Changed is
@@ -51,8 +51,8 @@ public sealed class ServerDirectory
 
     public IReadOnlyList<RelayServerInfo> Servers { get; private set; }
 
-    /// <summary>The server the room falls back to: the first on the list.</summary>
-    public RelayServerInfo Default => Servers[0];
+    /// <summary>The server the room falls back to: the first enabled one on the list.</summary>
+    public RelayServerInfo Default => Servers.FirstOrDefault(s => s.Enabled) ?? Servers[0];
 
     /// <summary>Raised when the list or a server's ping or reachability changed.</summary>
     public event Action? Changed;

@@ -15,6 +15,7 @@ using Lanlevan.Core.Logging;
 using Lanlevan.Core.Protocol;
 using Lanlevan.Core.Slots;
 using Lanlevan.Core.Targeting;
+using Lanlevan.Core.Updates;
 using Lanlevan.Hub.Configuration;
 using Lanlevan.Hub.Targeting;
 
@@ -23,8 +24,6 @@ namespace Lanlevan.Hub.Services;
 /// <summary>Carries effects, owner commands and files between the Hub and the companions over the relay.</summary>
 public sealed class RelayService : IAsyncDisposable
 {
-    private const string AppVersion = "1.8.0";
-
     /// <summary>How long a sent effect may take to be confirmed before it counts as not delivered;
     /// the dock's pending bar runs for the same time.</summary>
     public static TimeSpan DeliveryWindow { get; } = TimeSpan.FromSeconds(15);
@@ -179,7 +178,7 @@ public sealed class RelayService : IAsyncDisposable
     {
         var slots = _roster.Slots.Where(s => s.Enabled && s.PairingCode.Length > 0)
             .Select(s => new SlotCredential((int)s.Slot, s.PairingCode, _roster.NameFor(s.Slot))).ToList();
-        return RelayMessage.HubHello(RoomKey(), slots, Environment.MachineName, AppVersion,
+        return RelayMessage.HubHello(RoomKey(), slots, Environment.MachineName, UpdateService.CurrentVersion,
             _accountToken(), ownerCommands: true);
     }
 
