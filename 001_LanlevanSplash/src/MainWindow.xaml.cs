@@ -59,6 +59,8 @@ public partial class MainWindow : Window
         InitializeComponent();
         // Written into VersionText, the small label beside the relay icon in the title strip.
         VersionText.Text = "1.8.0";
+        StopAllButton.Content = Strings.Get("tray.stopAll");
+        DisconnectButton.Content = Strings.Get("splash.disconnect");
 
         // Both are delegates rather than values, so the icon reads fresh health and server id each
         // time it asks.
