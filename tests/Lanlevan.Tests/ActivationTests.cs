@@ -303,7 +303,7 @@ public class RelayServiceTests(CompanionTests.LoopbackRelay relay)
     private static readonly TimeSpan Patience = TimeSpan.FromSeconds(15);
 
     [Fact]
-    public async Task The_hub_link_delivers_an_effect_with_its_file_and_answers_owner_commands()
+    public async Task The_hub_link_delivers_an_effect_with_its_file_answers_owner_commands_and_passes_on_a_panic()
     {
         var log = new AppLog();
         var roster = new SlotRoster
@@ -363,34 +363,11 @@ public class RelayServiceTests(CompanionTests.LoopbackRelay relay)
             var answer = await relay.NextAsync(RelayMessageType.OwnerCommandResult);
             Assert.Equal(("req-7", true, "stopped", "Stopped."), (answer.RequestId, answer.Ok, answer.Outcome, answer.Text));
             Assert.Equal(["stop"], commands);
+
+            // The streamer's panic reaches each companion online.
+            await service.StopAllAsync();
+            Assert.Equal(2, (await relay.NextAsync(RelayMessageType.StopAll)).Slot);
         }
         finally { File.Delete(sound); }
-    }
-
-    [Fact]
-    public async Task Panic_tells_each_companion_online_to_stop_its_effects()
-    {
-        var log = new AppLog();
-        var roster = new SlotRoster
-        {
-            Slots = [new CompanionSlot { Slot = TargetSlot.Player3, Name = "Zed", PairingCode = "Q4TR8WNM" }],
-        };
-        var config = new HubConfig();
-        var targets = new TargetRegistry(roster);
-        await using var service = new RelayService(log, new ServerChoice(log, () => config, () => false), () => config,
-            roster, targets, _ => Task.FromResult(new OwnerCommandResult(true, "", "")), () => null);
-        var up = new TaskCompletionSource();
-        service.ConnectionStateChanged += yes => { if (yes) up.TrySetResult(); };
-        service.Start();
-        await relay.NextAsync(RelayMessageType.HubHello);
-        await relay.SendAsync(RelayMessage.Welcome(true));
-        await up.Task.WaitAsync(Patience);
-        await relay.SendAsync(RelayMessage.SlotState(3, true, "ZED-PC"));
-        var until = DateTime.UtcNow + Patience;
-        while (!targets.IsOnline(TargetSlot.Player3) && DateTime.UtcNow < until) await Task.Delay(20);
-
-        await service.StopAllAsync();
-
-        Assert.Equal(3, (await relay.NextAsync(RelayMessageType.StopAll)).Slot);
     }
 }
