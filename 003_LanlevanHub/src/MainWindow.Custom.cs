@@ -44,6 +44,8 @@ public partial class MainWindow
     {
         if (CeAction.SelectedItem is not CustomActionChoice choice) return;
         _customDraft.Action = choice.Action;
+        // A mouse button chosen for a press or a disable is no key for the other actions.
+        if (KeyNames.IsMouse(_customDraft.Key) && !CustomMouseAllowed) _customDraft.Key = 0;
         ShowCustomDraft();
     }
 
@@ -62,7 +64,11 @@ public partial class MainWindow
 
     private static string CustomKeyText(int key) => key == 0 ? Strings.Get("bind.none") : KeyNames.Label(key);
 
-    /// <summary>Captures the key (or a swap's second key) the way a pack setting's key is captured.</summary>
+    /// <summary>Only a press or a disable may take a mouse button.</summary>
+    private bool CustomMouseAllowed => _customDraft.Action is CustomAction.PressKey or CustomAction.DisableKey;
+
+    /// <summary>Captures the key (or a swap's second key) the way a pack setting's key is captured, but
+    /// a modifier pressed alone is the key, and a press or a disable takes a mouse button pressed on it.</summary>
     private void OnCustomKeyClick(object sender, RoutedEventArgs e)
     {
         var button = (Button)sender;
@@ -71,7 +77,15 @@ public partial class MainWindow
             var code = KeyNames.Normalise(KeyInterop.VirtualKeyFromKey(key));
             if (button == CeKey2) _customDraft.Key2 = code;
             else _customDraft.Key = code;
-        }, () => button.Content = CustomKeyText(button == CeKey2 ? _customDraft.Key2 : _customDraft.Key));
+        }, () => button.Content = CustomKeyText(button == CeKey2 ? _customDraft.Key2 : _customDraft.Key), modifierAlone: true,
+            onMouse: button == CeKey && CustomMouseAllowed ? mouse => _customDraft.Key = mouse switch
+            {
+                MouseButton.Left => KeyNames.MouseLeft,
+                MouseButton.Right => KeyNames.MouseRight,
+                MouseButton.Middle => KeyNames.MouseMiddle,
+                MouseButton.XButton1 => KeyNames.MouseBack,
+                _ => KeyNames.MouseForward,
+            } : null);
     }
 
     /// <summary>Picks the sound, or the picture or video, the draft plays.</summary>

@@ -48,17 +48,27 @@ public partial class MainWindow
         or Key.LeftShift or Key.RightShift or Key.LWin or Key.RWin or Key.System;
 
     /// <summary>Captures one key for <paramref name="button"/>: modifiers alone wait for the key held
-    /// with them, Escape or leaving the window gives up; <paramref name="restore"/> redraws the button after.</summary>
-    private void BeginCapture(Button button, Action<Key> onKey, Func<object> restore)
+    /// with them unless <paramref name="modifierAlone"/>, Escape or leaving the window gives up; with
+    /// <paramref name="onMouse"/> a mouse button pressed on the button is taken; <paramref name="restore"/>
+    /// redraws the button after.</summary>
+    private void BeginCapture(Button button, Action<Key> onKey, Func<object> restore, bool modifierAlone = false,
+        Action<MouseButton>? onMouse = null)
     {
         button.Content = Strings.Get("packs.capturing");
         void OnKey(object sender, KeyEventArgs e)
         {
             e.Handled = true;
             var key = e.Key == Key.System ? e.SystemKey : e.Key;
-            if (IsModifier(key)) return;
+            if (IsModifier(key) && !modifierAlone) return;
             End();
             if (key != Key.Escape) onKey(key);
+            restore();
+        }
+        void OnMouse(object sender, MouseButtonEventArgs e)
+        {
+            e.Handled = true;
+            End();
+            onMouse!(e.ChangedButton);
             restore();
         }
         void OnLeft(object? sender, EventArgs e)
@@ -70,9 +80,11 @@ public partial class MainWindow
         {
             PreviewKeyDown -= OnKey;
             Deactivated -= OnLeft;
+            button.PreviewMouseDown -= OnMouse;
         }
         PreviewKeyDown += OnKey;
         Deactivated += OnLeft;
+        if (onMouse is not null) button.PreviewMouseDown += OnMouse;
     }
 }
 
