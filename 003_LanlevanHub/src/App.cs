@@ -245,6 +245,8 @@ public partial class App : Application
                     return;
                 }
                 openSettings = result.OpenSettings;
+                // The hub was armed from the setting before the setup chose it.
+                _hub!.SetTriggersArmed(_hub.Config.EffectsStartWithApp);
             }
 
             _window = new MainWindow(_hub) { StartOnSettings = openSettings };
