@@ -33,7 +33,7 @@ namespace Lanlevan.Hub;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// The current argument is the bound reward id or Setting.None, and choose receives each new
+    /// The current argument is the bound reward id or "", and choose receives each new
     /// id. The template is built from the option's reward and a blank draft titled with the
     /// option's label, and is what the create button's editor starts from.
     /// </summary>

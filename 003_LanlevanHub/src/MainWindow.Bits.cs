@@ -151,13 +151,6 @@ internal static class AccessibleChoice
     }
 }
 
-/// <summary>Values of widget settings.</summary>
-internal static class Setting
-{
-    /// <summary>A reward option with no reward chosen.</summary>
-    public const string None = "";
-}
-
 /// <summary>The list editor's fixed parts.</summary>
 internal static class ListOption
 {
