@@ -81,11 +81,11 @@ public static partial class UserFiles
     public static string Import(string path, long maxBytes = MaxBytes)
     {
         var info = new FileInfo(path);
-        if (!info.Exists) throw new InvalidOperationException("The file is not there any more.");
+        if (!info.Exists) throw new InvalidOperationException(Strings.Get("packs.fileGone"));
         // The message uses integer division, so the default cap shows as 25 MB and any cap below 1
         // MB shows as 0 MB.
         if (info.Length > maxBytes)
-            throw new InvalidOperationException($"The file is larger than {maxBytes / 1024 / 1024} MB.");
+            throw new InvalidOperationException(string.Format(Strings.Get("packs.fileTooLarge"), maxBytes / 1024 / 1024));
 
         // The path's own extension, lowercased, goes after the hash.
         string ext = Path.GetExtension(path).ToLowerInvariant();
