@@ -248,7 +248,12 @@ public class PollServiceTests
         pipeline.Activated += e => fired.TrySetResult(e);
         await using var chat = new ChatClient(log, () => "#Chan", url: $"ws://127.0.0.1:{port}/irc");
         using var polls = new PollService(log, chat, roster, targets, pipeline, () => config, () => true, () => 0);
-        polls.StateChanged += state => { if (state.Phase == PollPhase.Effect) opened.TrySetResult(state); };
+        var shown = new TaskCompletionSource<PollState>(TaskCreationOptions.RunContinuationsAsynchronously);
+        polls.StateChanged += state =>
+        {
+            if (state.Phase == PollPhase.Effect) opened.TrySetResult(state);
+            if (state.Phase == PollPhase.Result) shown.TrySetResult(state);
+        };
 
         chat.Start();
 
@@ -258,7 +263,8 @@ public class PollServiceTests
         Assert.Equal(poll.Options.Single(o => o.Number == 2).LabelKey, activation.Effect.NameKey);
         Assert.Equal((ActivationSource.ChatVote, "chat", 3), (activation.Source, activation.Instigator, activation.Amount));
         Assert.Equal([TargetSlot.Streamer], activation.Targets);
-        Assert.Equal(PollPhase.Result, polls.Current.Phase);
+        // The result is published after the pipeline fired.
+        Assert.Equal(2, (await shown.Task.WaitAsync(Patience)).WinnerNumber);
     }
 
 }
