@@ -1,9 +1,10 @@
 /*
  * The Companion's relay session through SplashService as the app builds it, against a loopback
- * relay on 127.0.0.1 (named in relay-servers.json in the data folder): pairing and refusal, an
- * effect answered with an ack (one that could not start, with the reason), a streamer file
- * fetched into the cache, logs on request. Then CompanionFiles' own rules: in-order chunks with a
- * re-ask after silence, and the cache trim.
+ * relay on 127.0.0.1 (named in relay-servers.json in the data folder): pairing and refusal, a
+ * paired Companion's move that gets there before the Hub's room, an effect answered with an ack
+ * (one that could not start, with the reason), a streamer file fetched into the cache, logs on
+ * request. Then CompanionFiles' own rules: in-order chunks with a re-ask after silence, and the
+ * cache trim.
  */
 using System.IO;
 using System.Net;
@@ -54,6 +55,24 @@ public class CompanionTests(CompanionTests.LoopbackRelay relay)
             Assert.Equal(ConnectionProblem.Refusal("unknown_code"), error);
             Assert.Null(splash.SlotName);
         }
+    }
+
+    [Fact]
+    public async Task A_paired_companion_that_moves_before_the_Hub_redials_until_its_room_is_there()
+    {
+        await using var splash = await PairAsync();
+        var paired = new TaskCompletionSource<(string Name, string? Error)>();
+        splash.Paired += (name, error) => paired.TrySetResult((name, error));
+
+        await relay.SendAsync(RelayMessage.MoveServer("loopback", ServerDirectory.Shared.Default.Url));
+        await relay.NextAsync(RelayMessageType.CompanionHello);
+        // No room for the code there yet: refused and closed, as the relay stand-in does.
+        await relay.SendAsync(RelayMessage.Welcome(false, "The Hub is offline.", refusal: "hub_offline"));
+        await relay.CloseAsync();
+        await relay.NextAsync(RelayMessageType.CompanionHello);
+        await relay.SendAsync(RelayMessage.Welcome(true, slot: 3, name: "Mira"));
+
+        Assert.Equal(("Mira", (string?)null), await paired.Task.WaitAsync(Patience));
     }
 
     [Fact]
@@ -270,6 +289,9 @@ public class CompanionTests(CompanionTests.LoopbackRelay relay)
                 if (message.Type == type) return message;
             }
         }
+
+        /// <summary>Closes the current websocket from the relay's side.</summary>
+        public Task CloseAsync() => _socket!.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
 
         public Task SendAsync(RelayMessage message) =>
             _socket!.SendAsync(Encoding.UTF8.GetBytes(RelayProtocol.Serialize(message)), WebSocketMessageType.Text, true, CancellationToken.None);

@@ -2,7 +2,8 @@
  * The Companion's runtime: its settings, its account link, its effect engine, the streamer-file
  * cache and one relay link at a time. Connect replaces the link with a new one that says hello
  * with the saved pairing code; every message the relay passes on goes through OnMessage. A
- * Welcome becomes Paired (a refusal is put into words and ends the link), RunEffect runs on the
+ * Welcome becomes Paired (a refusal is put into words and ends the link, save a paired link's
+ * redial that finds no room yet, which the link retries), RunEffect runs on the
  * engine and is answered with an EffectAck, StopAll stops the engine, FileList and FileChunk feed
  * CompanionFiles, RequestLogs is answered with the log and the network log's tail, and MoveServer
  * moves the link to the named relay. Links are swapped one at a time under _switching, and events
@@ -207,7 +208,15 @@ public sealed class SplashService : IAsyncDisposable
             return;
         }
 
-        // A refused code is not retried: the person has to change it and connect again.
+        // A paired link that redialled or moved may get there before the Hub's room (or find a
+        // restarted relay empty): the link redials with its backoff until MaxAttempts.
+        if (SlotName is not null && message.Refusal is "hub_offline" or "unknown_code")
+        {
+            Log.Info($"The relay has no room for this code yet ({message.Refusal}); trying again.");
+            return;
+        }
+
+        // A refused first pairing is not retried: the person has to change the code and connect again.
         var why = ConnectionProblem.Refusal(message.Refusal ?? "");
         Log.Info($"The relay refused the code: {message.Refusal ?? message.Error}.");
         _wanted = false;
