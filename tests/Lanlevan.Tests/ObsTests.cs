@@ -3,7 +3,8 @@
  * the handshake with the SHA-256 challenge and a request answered past an event; adding a widget as
  * a browser source through ObsScenes (created, then refreshed under another loopback spelling, then
  * added to a second scene); widget quality through ObsQuality; a blind game's frames taken from
- * OBS's capture of its window (GameCapture.FromObsAsync); and SameWidget's address rules.
+ * OBS's capture of its window, found once until a call fails (GameCapture.FromObsAsync); and
+ * SameWidget's address rules.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -109,6 +110,19 @@ public class ObsTests
         Assert.Equal((2, 1), (frame.WindowWidth, frame.WindowHeight));
         Assert.Equal([0, 0, 255, 255], frame.Regions["right"].Pixels);
 
+        // The capture found is kept: the next due frame asks for the screenshot alone, until a call fails.
+        fake.Requests.Clear();
+        game.Subscribe(new Sink(sink.Regions));
+        Assert.True(await game.FromObsAsync(obs, Decode));
+        Assert.Equal(["GetSourceScreenshot"], fake.Requests);
+        fake.Inputs["Game"].Remove("shot");
+        game.Subscribe(new Sink(sink.Regions));
+        await Assert.ThrowsAsync<ObsException>(() => game.FromObsAsync(obs, Decode));
+        fake.Inputs["Game"]["shot"] = Convert.ToBase64String(shot);
+        game.Subscribe(new Sink(sink.Regions));
+        Assert.True(await game.FromObsAsync(obs, Decode));
+        Assert.Equal("GetInputList", fake.Requests[2]);
+
         // A game OBS has no capture of gets nothing.
         using var other = new GameCapture(new AppLog(), "other.exe");
         var none = new Sink([new WatchRegion("all", 0, 0, 1, 1, 1, 1)]);
@@ -151,6 +165,8 @@ public class ObsTests
         public int Port { get; }
         public string Program { get; set; } = "Scene";
         public Dictionary<string, JsonObject> Inputs { get; } = new();
+        /// <summary>The request types asked, in order.</summary>
+        public List<string> Requests { get; } = [];
         public Dictionary<string, List<JsonObject>> Scenes { get; } = new() { ["Scene"] = [], ["Game"] = [] };
 
         public FakeObs(string? password)
@@ -190,6 +206,7 @@ public class ObsTests
             {
                 var d = request["d"]!;
                 var type = d["requestType"]!.GetValue<string>();
+                Requests.Add(type);
                 var reply = new JsonObject { ["requestType"] = type, ["requestId"] = d["requestId"]!.GetValue<string>() };
                 if (Handle(type, d["requestData"] as JsonObject ?? []) is { } data)
                 {

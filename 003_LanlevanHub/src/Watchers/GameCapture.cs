@@ -8,7 +8,7 @@
  * watchers asked for. A window that yields no frame within a few seconds of opening, or cannot be
  * captured at all, raises Blind once; from then, while UseObs is set and the window still gives no
  * frame, the thread asks OBS for a screenshot of its window or game capture of that window and cuts
- * the regions out of that instead.
+ * the regions out of that instead. An OBS that does not answer within ObsRetry counts as failed.
  */
 using System.Diagnostics;
 using System.IO;
@@ -54,6 +54,8 @@ internal sealed class GameCapture : IDisposable
     /// <summary>Stopwatch tick before which OBS is not asked again; whether its failure is logged.</summary>
     private long _obsRetryAt;
     private bool _obsTold;
+    /// <summary>The OBS capture of the window found last, kept until a call to OBS fails.</summary>
+    private string? _obsSource;
 
     /// <summary>Window capture (GraphicsCaptureItem.CreateForWindow) arrived in Windows 10 1903.</summary>
     public static bool IsSupported => OperatingSystem.IsWindowsVersionAtLeast(10, 0, 18362);
@@ -340,8 +342,8 @@ internal sealed class GameCapture : IDisposable
 
     /// <summary>
     /// Takes the due frames from OBS, keeping one connection (from <see cref="ObsConfig.Read"/>)
-    /// while it answers. A failure, or OBS having no capture of the game, is logged once and leaves
-    /// OBS alone for <see cref="ObsRetry"/>.
+    /// while it answers. A failure, no answer within <see cref="ObsRetry"/>, or OBS having no capture
+    /// of the game, is logged once and leaves OBS alone for <see cref="ObsRetry"/>.
     /// </summary>
     private void FromObs()
     {
@@ -356,11 +358,11 @@ internal sealed class GameCapture : IDisposable
                 using var timeout = new CancellationTokenSource(ObsRetry);
                 _obs = ObsSocket.ConnectAsync(settings.Port, settings.Password, timeout.Token).GetAwaiter().GetResult();
             }
-            if (!FromObsAsync(_obs, DecodeBgra).GetAwaiter().GetResult())
+            if (!FromObsAsync(_obs, DecodeBgra).WaitAsync(ObsRetry).GetAwaiter().GetResult())
                 throw new ObsException($"OBS has no window or game capture of {ProcessName}.", ObsException.Reason.Failed);
             _obsTold = false;
         }
-        catch (Exception e) when (e is ObsException or OperationCanceledException or FormatException or NotSupportedException)
+        catch (Exception e) when (e is ObsException or OperationCanceledException or TimeoutException or FormatException or NotSupportedException)
         {
             if (!_obsTold) _log.Warn($"No frames of {ProcessName} from OBS: {e.Message}");
             _obsTold = true;
@@ -372,15 +374,18 @@ internal sealed class GameCapture : IDisposable
 
     /// <summary>
     /// Gives each due sink its regions of OBS's screenshot of the first window or game capture
-    /// whose window ("title:class:exe") is this process's. False when OBS has no such capture.
+    /// whose window ("title:class:exe") is this process's. False when OBS has no such capture. The
+    /// capture found is asked for again only after a call fails.
     /// </summary>
     /// <param name="decode">The screenshot's PNG into BGRA pixels and their size.</param>
     internal async Task<bool> FromObsAsync(ObsSocket obs, Func<byte[], (byte[] Bgra, int Width, int Height)> decode)
     {
         var due = Due();
         if (due.Count == 0) return true;
-        string? source = null;
-        foreach (var input in (await obs.CallAsync("GetInputList"))["inputs"] as JsonArray ?? [])
+        // Cleared until the calls below succeed, so a failed one has the capture looked for again.
+        var source = _obsSource;
+        _obsSource = null;
+        foreach (var input in source is null ? (await obs.CallAsync("GetInputList"))["inputs"] as JsonArray ?? [] : [])
         {
             if (input?["inputKind"]?.GetValue<string>() is not ("window_capture" or "game_capture") ||
                 input["inputName"]?.GetValue<string>() is not { } name) continue;
@@ -405,6 +410,7 @@ internal sealed class GameCapture : IDisposable
             fixed (byte* pixels = bgra) frames = Frames(due, new Picture(pixels, width * 4, width, height), width, height);
         }
         foreach (var (sink, frame) in frames) sink.OnFrame(frame);
+        _obsSource = source;
         return true;
     }
 
