@@ -124,7 +124,9 @@ public class CompanionTests(CompanionTests.LoopbackRelay relay)
         File.Delete(Path.Combine(CacheFolder, file.Hash + file.Ext));
 
         Assert.Equal(("custom_badsound", "d-18", false), (ack.EffectId, ack.DeliveryId, ack.Ok));
-        Assert.False(string.IsNullOrWhiteSpace(ack.Error));
+        // The engine's own reason: the decoder's refusal of those bytes.
+        var reason = Assert.ThrowsAny<Exception>(() => new NAudio.Wave.WaveFileReader(new MemoryStream(bytes))).Message;
+        Assert.Equal(reason, ack.Error);
         Assert.Empty(splash.Engine.ActiveEffectIds);
     }
 

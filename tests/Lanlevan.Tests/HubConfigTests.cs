@@ -50,11 +50,10 @@ public sealed class HubConfigTests : IDisposable
     public void Section_sizes_that_were_never_dragged_are_equal() =>
         Assert.Equal([1.0, 1.0], HubConfig.CleanDockSectionSizes(null, 2));
 
-    [Theory]
-    [InlineData("{}")]
-    public void An_empty_file_loads_a_fresh_install(string json)
+    [Fact]
+    public void An_empty_file_loads_a_fresh_install()
     {
-        var config = Load(json);
+        var config = Load("{}");
 
         Assert.Equal((4747, 100, 1, 1.0, true), (config.WidgetPort, config.MasterVolume, config.WidgetQuality, config.DockScale, config.KeepDockReady));
         Assert.Equal(["live", "viewers", "bots", "warnings"], config.DockSlots);

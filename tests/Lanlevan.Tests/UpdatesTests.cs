@@ -61,13 +61,13 @@ public sealed class UpdatesTests : IDisposable
     }
 
     [Fact]
-    public async Task A_file_left_by_an_earlier_download_does_not_block_the_next()
+    public async Task A_file_left_by_an_earlier_download_is_used_only_when_its_SHA256_matches()
     {
         var release = RandomNumberGenerator.GetBytes(4096);
         var name = $"lanlevan-tests-{Guid.NewGuid():N}.exe";
         var left = Path.Combine(Path.GetTempPath(), "Lanlevan-update", name);
         Directory.CreateDirectory(Path.GetDirectoryName(left)!);
-        // An older build of the same size: a resumed download would ask past the end and be refused.
+        // A left file of the release's size but another SHA-256 (an older build): downloaded afresh.
         File.WriteAllBytes(left, RandomNumberGenerator.GetBytes(release.Length));
         using var server = new HttpListener();
         var url = $"http://127.0.0.1:{Loopback.FreePort()}/";

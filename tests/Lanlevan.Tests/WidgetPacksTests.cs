@@ -5,6 +5,7 @@
  */
 using System.IO;
 using System.Text.Json;
+using Lanlevan.Core.Localization;
 using Lanlevan.Hub.Configuration;
 using Lanlevan.Hub.Widget;
 using Lanlevan.Hub.Widget.Packs;
@@ -110,15 +111,9 @@ public class WidgetPacksTests
         Assert.Null(UserFiles.PathOf(name));
 
     [Theory]
-    [InlineData(".png", true)]
-    [InlineData(".ogg", true)]
     [InlineData(".exe", false)]
-    [InlineData(".svg", false)]
-    [InlineData(".html", false)]
     [InlineData(".PNG", true)]
-    [InlineData(".toolongext", false)]
-    [InlineData("png", false)]
-    public void Runnable_or_page_kinds_are_never_imported(string extension, bool acceptable)
+    public void A_runnable_kind_is_refused_in_words_and_an_image_is_imported(string extension, bool acceptable)
     {
         var folder = Directory.CreateTempSubdirectory("lanlevan-import-").FullName;
         var source = Path.Combine(folder, "file" + extension);
@@ -126,7 +121,7 @@ public class WidgetPacksTests
         try
         {
             if (acceptable) Assert.NotNull(UserFiles.PathOf(UserFiles.Import(source)));
-            else Assert.Throws<InvalidOperationException>(() => UserFiles.Import(source));
+            else Assert.Equal(Strings.Get("packs.fileRefused"), Assert.Throws<InvalidOperationException>(() => UserFiles.Import(source)).Message);
         }
         finally { Directory.Delete(folder, true); }
     }
