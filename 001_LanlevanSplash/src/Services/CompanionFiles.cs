@@ -233,13 +233,12 @@ public sealed class CompanionFiles
 
     private void Finish(Download download, bool ok)
     {
-        // Removing the download first lets a later FetchAsync for the same hash start a new
-        // download, even while this one is still being verified.
-        lock (_downloads) _downloads.Remove(download.File.Hash);
-
         string? kept = null;
         lock (download)
         {
+            // Only the first call finishes a download; a later one would touch a part file that
+            // may already belong to a newer download of the same hash.
+            if (download.Done.Task.IsCompleted) return;
             try
             {
                 if (ok)
@@ -272,6 +271,14 @@ public sealed class CompanionFiles
                 // stays in the folder.
                 if (kept is null) TryDelete(download.Part);
             }
+
+            // Removing the download only after its part file is verified, moved or deleted means a
+            // later FetchAsync for the same hash starts a new download with its own part file.
+            lock (_downloads) _downloads.Remove(download.File.Hash);
+
+            // TrySetResult tolerates a second completion. Continuations run asynchronously, so
+            // awaiting code never runs on the thread that finished the download.
+            download.Done.TrySetResult(kept);
         }
 
         if (kept is not null)
@@ -279,10 +286,6 @@ public sealed class CompanionFiles
             _log.Info("Got the streamer's file.");
             Trim();
         }
-
-        // TrySetResult tolerates a second completion. Continuations run asynchronously, so
-        // awaiting code never runs on the thread that finished the download.
-        download.Done.TrySetResult(kept);
     }
 
     /// <summary>Keeps the kept folder no bigger than it needs to be - the least recently used go first,
