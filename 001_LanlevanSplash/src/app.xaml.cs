@@ -206,7 +206,7 @@ public partial class App : System.Windows.Application
                 // exists.
                 if (!setup.Finished)
                 {
-                    _splash.DisposeAsync();
+                    await _splash.DisposeAsync();
                     Shutdown();
                     return;
                 }
