@@ -567,8 +567,9 @@ public static class SoundEffects
             }
             catch
             {
-                // A throwing constructor means Dispose is never called, so the open file is closed
-                // here.
+                // A throwing constructor means Dispose is never called, so the output and the open
+                // file are closed here.
+                _output?.Dispose();
                 _reader.Dispose();
                 throw;
             }
