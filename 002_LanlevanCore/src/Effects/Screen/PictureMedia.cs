@@ -262,8 +262,9 @@ internal sealed class PictureMedia : MediaSource
     {
         // Decided by extension alone, as IsVideoFile is.
         if (!file.EndsWith(".gif", StringComparison.OrdinalIgnoreCase)) return null;
+        using var stream = File.OpenRead(file);
         var decoder = BitmapDecoder.Create(
-            new Uri(file), BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
+            stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
         if (decoder.Frames.Count < 2) return null;
         // Three frames saying 0, 5 and 1 hundredths play 100, 50 and 100 ms, so 250 ms in all.
         return TimeSpan.FromTicks(decoder.Frames.Sum(f => FrameInfo.Of(f).Delay.Ticks));
