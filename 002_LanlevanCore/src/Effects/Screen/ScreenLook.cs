@@ -325,7 +325,7 @@ public sealed record ScreenLook(
 
             // A turn that never stops, rippling across the screen.
             float wave = sin(uv.x * 7.0 + t * 1.7) + cos(uv.y * 5.0 - t * 1.3) + sin((uv.x + uv.y) * 4.0 + t * 2.3);
-            float angle = Params.x + a * (t * 3.2 + wave * 1.1);
+            float angle = a * (Params.x + t * 3.2 + wave * 1.1);
 
             // Colour pushed way past natural, more the further in it is.
             float boost = 1 + 1.8 * a;
