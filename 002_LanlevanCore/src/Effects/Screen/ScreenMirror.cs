@@ -229,7 +229,11 @@ public static partial class ScreenMirror
             // The one test a file can answer for the peer on a shared name: whoever else owns it
             // is not the endpoint, and the handle area in it is not ours to read.
             if (_view.ReadInt32(AtMagic) != Magic)
+            {
+                _view.Dispose();
+                _file.Dispose();
                 throw new InvalidOperationException("not a Lanlevan effects channel");
+            }
         }
 
         public State Read()
