@@ -289,9 +289,9 @@ internal sealed class VideoMedia : MediaSource
         }
     }
 
-    internal static void Seek(IMFSourceReader reader, TimeSpan at) // A start of zero needs no seek at all.
+    internal static void Seek(IMFSourceReader reader, TimeSpan at) // A negative position needs no seek at all.
     {
-        if (at <= TimeSpan.Zero)
+        if (at < TimeSpan.Zero)
         {
             return;
         }
@@ -361,9 +361,17 @@ internal sealed class VideoMedia : MediaSource
             attributes.SetUINT32(EnableVideoProcessing, 1);
         }
 
-        MediaFoundationInterop.MFCreateSourceReaderFromURL(file, attributes, out IMFSourceReader reader);
-        // The reader has been created by this point, so the attributes are no longer needed.
-        Marshal.ReleaseComObject(attributes);
+        IMFSourceReader reader;
+        try
+        {
+            MediaFoundationInterop.MFCreateSourceReaderFromURL(file, attributes, out reader);
+        }
+        finally
+        {
+            // Whether or not the reader was created, the attributes are no longer needed.
+            Marshal.ReleaseComObject(attributes);
+        }
+        IMFMediaType? type = null;
         try
         {
             // Deselecting every stream first leaves only video being decoded, so audio samples
@@ -371,7 +379,7 @@ internal sealed class VideoMedia : MediaSource
             reader.SetStreamSelection(AllStreams, false);
             reader.SetStreamSelection(FirstVideoStream, true);
 
-            IMFMediaType type = MediaFoundationApi.CreateMediaType();
+            type = MediaFoundationApi.CreateMediaType();
             type.SetGUID(MajorType, VideoMajor);
             type.SetGUID(SubType, Rgb32);
             // The native size is needed to keep the aspect ratio, and this request is only made
@@ -404,6 +412,7 @@ internal sealed class VideoMedia : MediaSource
 
             reader.SetCurrentMediaType(FirstVideoStream, IntPtr.Zero, type);
             Marshal.ReleaseComObject(type);
+            type = null;
 
             // The actual output format is read back, since the size and stride the reader settles
             // on can differ from the request.
@@ -440,6 +449,11 @@ internal sealed class VideoMedia : MediaSource
         {
             // On any failure the reader is released before rethrowing, so a failed open leaves no
             // COM object behind; the attributes were already released.
+            if (type != null)
+            {
+                Marshal.ReleaseComObject(type);
+            }
+
             Marshal.ReleaseComObject(reader);
             throw;
         }
