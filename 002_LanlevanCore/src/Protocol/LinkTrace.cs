@@ -42,7 +42,12 @@ internal sealed class LinkTrace
     /// up.
     /// </summary>
     public DateTimeOffset Opened { get; } = DateTimeOffset.UtcNow;
-    public DateTimeOffset? Connected { get; set; }
+    private DateTimeOffset? _connected;
+    public DateTimeOffset? Connected
+    {
+        get { using (_gate.EnterScope()) return _connected; }
+        set { using (_gate.EnterScope()) _connected = value; }
+    }
 
     public void Received(int bytes, bool isPing)
     {
