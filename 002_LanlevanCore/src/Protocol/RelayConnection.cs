@@ -86,7 +86,8 @@ public sealed class RelayConnection : IAsyncDisposable
     private int? _pingMs;
     /// <summary>
     /// Set once the hello has gone out and cleared after a failure. Health uses it to judge
-    /// steadiness and RunAsync uses it to reset the backoff; it is not held under the gate.
+    /// steadiness and RunAsync uses it to reset the backoff and the attempts; it is not held under
+    /// the gate.
     /// </summary>
     private DateTimeOffset? _connectedAt;
 
@@ -290,8 +291,8 @@ public sealed class RelayConnection : IAsyncDisposable
     /// <summary>Starts the connect-and-reconnect loop in the background.</summary>
     public void Start()
     {
-        // A second Start is ignored while the loop task is set.
-        if (_loop != null) return;
+        // A second Start is ignored while the loop task is still running.
+        if (_loop is { IsCompleted: false }) return;
         // Measured from here, not from a first connect: a link that has not come up yet is
         // down the same as one that dropped.
         lock (_healthGate)
@@ -374,13 +375,16 @@ public sealed class RelayConnection : IAsyncDisposable
             {
                 SetConnected(false);
                 attempts++;
-                // A link that stayed up more than 30 seconds restarts the delay at 1 second, while
-                // a flapping link keeps growing it.
+                // A link that stayed up more than 30 seconds restarts the delay at 1 second and the
+                // count from its drop, while a flapping or refused link keeps growing both.
                 if (_connectedAt is { } at && DateTimeOffset.UtcNow - at > TimeSpan.FromSeconds(30))
+                {
                     backoff = TimeSpan.FromSeconds(1);
+                    attempts = 1;
+                }
                 _connectedAt = null;
-                // attempts counts drops of established links as well as failed dials, and a
-                // successful connection does not reset it.
+                // attempts counts drops of established links as well as failed dials; only a link
+                // that stayed up restarts it.
                 if (_maxAttempts > 0 && attempts >= _maxAttempts)
                 {
                     _log.Error($"Could not reach the network at {endpoint}: {ex.Message}");
