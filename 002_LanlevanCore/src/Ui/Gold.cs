@@ -39,7 +39,7 @@ public static partial class Gold
 	/// либо готовый TextBlock с Inlines. Вызывающий сам кладёт результат в Content.</summary>
 	public static object? Content(string? text)
 	{
-		if (!Word().IsMatch(text!))
+		if (string.IsNullOrEmpty(text) || !Word().IsMatch(text))
 			return text;
 		var block = new TextBlock();
 		AddTo(block.Inlines, text!);
