@@ -44,7 +44,7 @@ public sealed class MagnetSlider : FrameworkElement
 
     public static readonly DependencyProperty CheckpointsProperty =
         DependencyProperty.Register(nameof(Checkpoints), typeof(DoubleCollection), typeof(MagnetSlider),
-            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender | FrameworkPropertyMetadataOptions.AffectsMeasure));
 
     /// <summary>
     /// These are layout sizes in device-independent pixels. The thumb is inset by ThumbRadius at
@@ -89,8 +89,8 @@ public sealed class MagnetSlider : FrameworkElement
     {
         var lo = Minimum;
         var hi = Maximum;
-        value = Math.Clamp(value, lo, hi);
         if (hi <= lo) return 0;
+        value = Math.Clamp(value, lo, hi);
         if (Logarithmic && lo > 0) return Math.Log(value / lo) / Math.Log(hi / lo);
         return (value - lo) / (hi - lo);
     }
