@@ -1,6 +1,6 @@
 /*
  * Install overrides FocusVisualStyle metadata for ScrollViewer and ItemsControl with metadata that
- * carries no change callback.
+ * defaults to no style, so neither draws a focus frame.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -21,6 +21,6 @@ public static class NoFocusFrames
         _installed = true;
         foreach (var type in new[] { typeof(ScrollViewer), typeof(ItemsControl) })
             FrameworkElement.FocusVisualStyleProperty.OverrideMetadata(type,
-                new FrameworkPropertyMetadata((PropertyChangedCallback?)null));
+                new FrameworkPropertyMetadata((Style?)null));
     }
 }
