@@ -57,6 +57,9 @@ public sealed class RelayHealthIcon : Border
     /// an open picker is rebuilt only on change.
     /// </summary>
     private string _pickerShown = "";
+    // Set when the picker closed because the badge itself was pressed, so that click's release
+    // does not reopen it.
+    private bool _closedByPress;
 
     // Surface brushes come from Palette; the probe colours below are fixed.
     private static Brush Panel => Palette.Get("Active");
@@ -133,6 +136,7 @@ public sealed class RelayHealthIcon : Border
             e.Handled = true;
             // A second click while the picker is open only closes it.
             if (_picker.IsOpen) { _picker.IsOpen = false; return; }
+            if (_closedByPress) { _closedByPress = false; return; }
             if (ToolTip is ToolTip tip) tip.IsOpen = false; // one panel at a time
             // Starts a fresh latency measurement, so the state words fill in on later ticks
             // through the signature check in Refresh.
@@ -164,6 +168,9 @@ public sealed class RelayHealthIcon : Border
         // The picker opens directly below the badge; the 4px top margin on its border leaves a
         // gap.
         _picker.PlacementTarget = this;
+        _picker.Closed += (_, _) => _closedByPress =
+            System.Windows.Input.Mouse.LeftButton == System.Windows.Input.MouseButtonState.Pressed
+            && new Rect(RenderSize).Contains(System.Windows.Input.Mouse.GetPosition(this));
         _picker.Child = new Border
         {
             Background = Panel, BorderBrush = Outline, BorderThickness = new Thickness(1),
@@ -172,6 +179,7 @@ public sealed class RelayHealthIcon : Border
         };
 
         _timer = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => Refresh(), Dispatcher);
+        _timer.Stop();
         // Refreshing on load paints the state at once instead of after the first tick; stopping on
         // unload ends the polling while the badge is out of the tree.
         Loaded += (_, _) => { Refresh(); _timer.Start(); };
