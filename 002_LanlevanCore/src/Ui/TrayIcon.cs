@@ -46,6 +46,10 @@ public static class TrayIcon
     [DllImport("user32.dll")]
     private static extern uint GetDpiForSystem();
 
+    /// <summary>Frees an icon handle this class created.</summary>
+    [DllImport("user32.dll")]
+    private static extern bool DestroyIcon(IntPtr handle);
+
     /// <summary>
     /// An icon for the exact tray size in effect, value-copied and GDI-owned, so the caller
     /// frees it. Corners come out of the logo's alpha channel and clamp to that size.
@@ -88,7 +92,13 @@ public static class TrayIcon
 
         // GetHicon: the bitmap's own alpha channel survived the round-trip
         // (FromHbitmap mangles it to black, which is why the window icon uses HICON)
-        return Icon.FromHandle(window.GetHicon());
+        IntPtr hicon = window.GetHicon();
+        try
+        {
+            using var borrowed = Icon.FromHandle(hicon);
+            return (Icon)borrowed.Clone();
+        }
+        finally { DestroyIcon(hicon); }
     }
 
     /// <summary>
