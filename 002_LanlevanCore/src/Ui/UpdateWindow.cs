@@ -79,7 +79,7 @@ public static class UpdateWindow
     {
         // Completed only through Resolve; TrySetResult ignores a second resolution.
         var answer = new TaskCompletionSource<bool>();
-        var version = Badge.Version("1.8.0  →  " + update.Version);
+        var version = Badge.Version(UpdateService.CurrentVersion + "  →  " + update.Version);
         // The title line doubles as the status line: Download overwrites it with progress, and
         // FallBack with the error.
         var status = Badge.Caption(Strings.Get(update.Required
