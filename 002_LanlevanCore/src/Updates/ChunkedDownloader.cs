@@ -25,7 +25,7 @@ namespace Lanlevan.Core.Updates;
 public readonly record struct PieceDownloadResult(long Received, long Total)
 {
 	/// <summary>
-	/// False while the total is still zero, so a download whose length was never reported never
+	/// False while the total is still zero, so a download whose length is not yet known never
 	/// counts as complete.
 	/// </summary>
 	public bool Complete
@@ -176,10 +176,11 @@ public sealed class PieceDownloader(
 			from = 0;
 		}
 
-		// Prefers the full length from Content-Range; failing that, a body length is added to the
-		// start offset; failing both, the previously known total is kept.
-		var total = response.Content.Headers.ContentRange?.Length
-			?? (response.Content.Headers.ContentLength is { } whole ? from + whole : knownTotal);
+		// Prefers the full length from Content-Range; without a Content-Range, a body length is added
+		// to the start offset; failing those, the previously known total is kept.
+		var total = response.Content.Headers.ContentRange is { } range
+			? range.Length ?? knownTotal
+			: (response.Content.Headers.ContentLength is { } whole ? from + whole : knownTotal);
 
 		// Logged only once, on the first piece of a fresh download.
 		if (from == 0 && knownTotal == 0)
@@ -230,6 +231,6 @@ public sealed class PieceDownloader(
 		progress?.Report(new DownloadProgress(from + received, total));
 		// received counts only this piece's bytes, so zero means the server answered with an empty
 		// body.
-		return new Piece(total, received);
+		return new Piece(total == 0 && response.StatusCode != HttpStatusCode.PartialContent ? from + received : total, received);
 	}
 }
