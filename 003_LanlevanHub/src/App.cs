@@ -236,11 +236,11 @@ public partial class App : Application
             {
                 boot.Hide();
                 SetupFlow.Result result = SetupFlow.Run(_hub!, centre);
-                // When setup is left unfinished, the hub is disposed without awaiting and the app
+                // When setup is left unfinished, the hub's disposal is awaited and the app
                 // shuts down; no main window, tray or shell registration is created.
                 if (!result.Finished)
                 {
-                    _ = _hub!.DisposeAsync();
+                    await _hub!.DisposeAsync();
                     Shutdown();
                     return;
                 }
@@ -474,7 +474,9 @@ public partial class App : Application
         {
             if (_tray is not null && !_exiting)
             {
+                System.Drawing.Icon? previous = _tray.Icon;
                 _tray.Icon = LoadTrayIcon();
+                if (previous is not null && !ReferenceEquals(previous, System.Drawing.SystemIcons.Application)) { previous.Dispose(); }
             }
         };
     }
