@@ -532,7 +532,7 @@ public partial class MainWindow : Window
         {
             // The picker starts from the code text, which holds the last chosen value rather than
             // the initial hex.
-            var picked = ParseColour(code.Text) ?? Colors.White;
+            var picked = (alpha ? ParseCss(code.Text) : null) ?? ParseColour(code.Text) ?? Colors.White;
             var dialog = new ColourPickerDialog
             {
                 Owner = this, Colour = picked,
