@@ -445,7 +445,7 @@ public partial class MainWindow : Window
     /// page media start without a click.
     /// </summary>
     private Task<CoreWebView2Environment> WebViewEnvironmentAsync() =>
-        _webViewEnvironment ??= CoreWebView2Environment.CreateAsync(
+        _webViewEnvironment = _webViewEnvironment is { IsFaulted: false, IsCanceled: false } cached ? cached : CoreWebView2Environment.CreateAsync(
             null,
             System.IO.Path.Combine(LanlevanPaths.DataDirectory, "webview"),
             new CoreWebView2EnvironmentOptions("--autoplay-policy=no-user-gesture-required"));
