@@ -98,10 +98,13 @@ public partial class MainWindow : Window
         }
         // Disconnected gives the disconnected text, connected and resting gives the resting text,
         // otherwise connected; only connected and not resting gets the primary text brush.
-        RelayStatusText.Text = Strings.Get(connected == false ? "conn.relayDisconnected"
-            : _hub.Relay.IsResting ? "conn.resting" : "conn.relayConnected");
-        RelayStatusText.Foreground = connected && !_hub.Relay.IsResting
-            ? Palette.Text : Palette.TextSecondary;
+        if (_queuePlace == null)
+        {
+            RelayStatusText.Text = Strings.Get(connected == false ? "conn.relayDisconnected"
+                : _hub.Relay.IsResting ? "conn.resting" : "conn.relayConnected");
+            RelayStatusText.Foreground = connected && !_hub.Relay.IsResting
+                ? Palette.Text : Palette.TextSecondary;
+        }
 
         // The cards read online state and RelayShaky, so a relay change has to rebuild them.
         RebuildSlotCards();
