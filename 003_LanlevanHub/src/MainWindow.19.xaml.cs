@@ -572,7 +572,7 @@ public partial class MainWindow : Window
         var priorTarget = (ManualTargetPicker.SelectedItem as TargetOption)?.Slot;
 
         // Effects that inject input are listed only when input injection is allowed in config.
-        var effects = EffectCatalog.All.Where(e => !e.InjectsInput || _hub.Config.AllowInputInjection).ToList();
+        var effects = EffectCatalog.All.Where(e => (!e.InjectsInput || _hub.Config.AllowInputInjection) && !_hub.Config.DisabledEffectIds.Contains(e.Id)).ToList();
         // The slots themselves don't depend on effect filters, so rebuilding from
         // scratch is the simplest way to keep them (and their order) current.
         var targets = BuildTargetOptions();
