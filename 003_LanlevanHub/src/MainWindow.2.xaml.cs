@@ -93,8 +93,8 @@ namespace Lanlevan.Hub
                 Cursor = Cursors.Hand,
                 ToolTip = Strings.Get("dock.section." + kind + ".desc")
             };
-            header.MouseEnter += (_, _) => { if (_dockSectionOpen != -1) header.Background = DockHover; };
-            header.MouseLeave += (_, _) => { if (_dockSectionOpen != -1) header.Background = Brushes.Transparent; };
+            header.MouseEnter += (_, _) => { if (_dockSectionOpen == -1) header.Background = DockHover; };
+            header.MouseLeave += (_, _) => { if (_dockSectionOpen == -1) header.Background = Brushes.Transparent; };
             // The lambda captures this header, index and kind, so the chooser anchors under this
             // header and knows which slot and current kind it is editing.
             Clicks.OnClick(header, (_, _) => OpenDockSectionChoices(header, index, kind));
