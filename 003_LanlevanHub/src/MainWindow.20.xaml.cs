@@ -278,6 +278,7 @@ public partial class MainWindow: Window
             if (e.Key != Key.Enter) return;
 
             string typed = box.Text.Trim();
+            box.Text = "";
             if (typed.Length > 0) ChangePhrases(() => phrases.Add(typed));
         };
         box.LostFocus += (_, _) =>
