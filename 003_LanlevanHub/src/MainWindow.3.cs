@@ -506,13 +506,16 @@ public partial class MainWindow
 	if (canvas.TemplatedParent is not FrameworkElement item) return;
 	// Shared by the hover handlers below: the clip that is currently streaming, if any.
 	StreamPlayback? playing = null;
-		// `playing` is set only after the stream starts, so a leave that comes before that finds
-		// nothing to stop.
+		// `playing` is set only after the stream starts, so a stream that starts once the pointer
+		// has left is stopped at once, and a newer stream replaces an older one.
 		item.MouseEnter += async (_, _) =>
 		{
 			try
 			{
-				playing = await TileFrames.StreamInto(still, url, width, height, _hub.Log);
+				StreamPlayback? started = await TileFrames.StreamInto(still, url, width, height, _hub.Log);
+				if (!item.IsMouseOver) { started?.Stop(); still.Source = picture; return; }
+				playing?.Stop();
+				playing = started;
 			}
 			catch (Exception ex)	// fires as async void - a failure mustn't crash the menu
 			{
