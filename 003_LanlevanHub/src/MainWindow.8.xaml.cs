@@ -572,12 +572,16 @@ public partial class MainWindow : Window
             _binding = button;
             refreshLabel();
             // Reading lasts up to five seconds; the callback clears the capture state only while
-            // the button is still loaded, since a rebuild of the page may have replaced it.
+            // the button is still loaded and still capturing, since a rebuild of the page may have
+            // replaced it and another button may have taken the capture.
             var keepReading = _hub.CaptureShared(TimeSpan.FromSeconds(5), bound =>
             {
                 if (button.IsLoaded)
                 {
-                    _binding = null;
+                    if (_binding == button)
+                    {
+                        _binding = null;
+                    }
                     refreshLabel();
                 }
             });
