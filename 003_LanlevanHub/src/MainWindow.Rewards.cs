@@ -475,9 +475,10 @@ namespace Lanlevan.Hub
                 // Runs once before any control exists so the preview and status reflect the
                 // starting draft.
                 editor.Update(editor.draft);
-                // Fades the preview only when shown is already null; setting it to null afterwards
-                // makes the next ShowPreview see a change and fade in.
-                if (shown == null)
+                // Fades the preview only when shown is not already null, or when it was hidden before
+                // the first load; setting it to null afterwards makes the next ShowPreview see a
+                // change and fade in.
+                if (shown != null || preview.Root.Opacity == 0d)
                     FadeInUp(preview.Root, TimeSpan.Zero, LibraryGap, 320d);
                 shown = null;
 
