@@ -105,7 +105,7 @@ public sealed class MediaService : IDisposable
         {
             // Reads only the cache; an id with no stored cover, or one dropped on stop, returns
             // null.
-            return _artwork.TryGetValue(id, out var item) ? (item.Bytes, item.Type) : null;
+            return _artwork.TryGetValue(id, out var item) && item.Bytes.Length > 0 ? (item.Bytes, item.Type) : null;
         }
     }
 
@@ -129,7 +129,7 @@ public sealed class MediaService : IDisposable
             {
                 // The request is awaited outside the lock, and the service may have been turned
                 // off in the meantime; returning here leaves nothing hooked.
-                if (!_wanted) return;
+                if (!_wanted || _manager is not null) return;
                 _manager = manager;
                 manager.SessionsChanged += OnSessionsChanged;
                 manager.CurrentSessionChanged += OnCurrentSessionChanged;
@@ -278,6 +278,7 @@ public sealed class MediaService : IDisposable
 
             lock (_gate)
             {
+                if (_manager != manager) return;
                 // A session that is gone must be let go of, or its events keep
                 // arriving for a player that is no longer listed.
                 foreach (var session in _subscribed.Keys.Where(s => !ids.ContainsKey(s)).ToList())
@@ -289,7 +290,7 @@ public sealed class MediaService : IDisposable
                 {
                     // TryAdd fails for a session that is already tracked, so handlers are attached
                     // only once per session, whatever the number of reads.
-                    if (!_subscribed.TryAdd(session, id)) continue;
+                    if (!_subscribed.TryAdd(session, id)) { _subscribed[session] = id; continue; }
                     session.MediaPropertiesChanged += OnSessionEvent;
                     session.PlaybackInfoChanged += OnSessionEvent;
                     session.TimelinePropertiesChanged += OnSessionEvent;
@@ -371,7 +372,7 @@ public sealed class MediaService : IDisposable
             // A cover counts as the same when its key matches, so the cached version and colours
             // are reused without opening the stream.
             if (_artwork.TryGetValue(id, out var cached) && cached.Key == key)
-                return ($"{_artworkUrl(id)}?v={cached.Version}", cached.Colors);
+                return cached.Bytes.Length == 0 ? (null, null) : ($"{_artworkUrl(id)}?v={cached.Version}", cached.Colors);
         }
 
         if (thumbnail is null)
@@ -387,7 +388,7 @@ public sealed class MediaService : IDisposable
             using var stream = await thumbnail.OpenReadAsync();
 
             // Empty, or larger than 8 MB — not a cover worth keeping.
-            if (stream.Size is 0 or > 8 * 1024 * 1024) return (null, null);
+            if (stream.Size is 0 or > 8 * 1024 * 1024) { NoArtwork(id, key); return (null, null); }
 
             using var memory = new MemoryStream();
             await stream.AsStreamForRead().CopyToAsync(memory);
@@ -402,6 +403,7 @@ public sealed class MediaService : IDisposable
             {
                 // The number is taken and the entry stored in one locked step, so two reads for
                 // the same id never share a version.
+                if (_manager is null) return (null, null);
                 version = ++_artworkVersion;
                 _artwork[id] = (key, bytes, type, version, colors);
             }
@@ -409,7 +411,16 @@ public sealed class MediaService : IDisposable
         }
         catch (Exception)
         {
+            NoArtwork(id, key);
             return (null, null);
+        }
+    }
+
+    private void NoArtwork(string id, string key)
+    {
+        lock (_gate)
+        {
+            if (_manager is not null) _artwork[id] = (key, Array.Empty<byte>(), "", 0, Array.Empty<string>());
         }
     }
 
