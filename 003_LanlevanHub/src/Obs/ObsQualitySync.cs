@@ -21,7 +21,7 @@ public sealed class ObsQualitySync : IDisposable
     private readonly System.Threading.Timer _poll;
     private bool _obsWasRunning;
     private readonly SemaphoreSlim _gate = new(1, 1);
-    private bool _again;
+    private volatile bool _again;
     private volatile bool _disposed;
 
     public ObsQualitySync(Func<double> scale, Func<string, (int W, int H)?> designOf, AppLog log)
@@ -51,7 +51,12 @@ public sealed class ObsQualitySync : IDisposable
         if (_disposed) return;
         // WaitAsync(0) never blocks. A busy gate returns false at once, so overlapping calls only
         // mark a follow-up.
-        if (!await _gate.WaitAsync(0)) { _again = true; return; } // in flight: re-run once after
+        if (!await _gate.WaitAsync(0))
+        {
+            _again = true; // in flight: re-run once after
+            // The run may have released and checked the flag just before it was set; try once more.
+            if (!await _gate.WaitAsync(0)) return;
+        }
         try
         {
             // Cleared at the start rather than the end, so a trigger arriving during this run
