@@ -134,7 +134,10 @@ internal sealed class OverlayStage : IDisposable
 
         // One engine for the lot: every window is a view of its own page in it.
         if (wanted.Count > 0)
+        {
             _browser ??= await OverlayBrowser.StartAsync(_options.DataFolder);
+            if (_disposed) { _browser?.Dispose(); _browser = null; return; }
+        }
         else if (_browser is not null)
         {
             // On but with no items: the engine is released and measuring stops.
@@ -158,6 +161,7 @@ internal sealed class OverlayStage : IDisposable
             if (!_windows.TryGetValue(item.Id, out OverlayWindow? window))
             {
                 window = await OverlayWindow.CreateAsync(_browser, _options.Topmost);
+                if (_disposed) { window.Dispose(); return; }
                 _windows[item.Id] = window;
             }
 
