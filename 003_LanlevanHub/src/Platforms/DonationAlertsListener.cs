@@ -365,15 +365,15 @@ public sealed class DonationAlertsListener
                             return Refused();
                         }
                         // The channel from the second reply wins when present, falling back to the
-                        // first; pushes below are matched against the channel from the first
-                        // reply.
+                        // first; pushes below are matched against the channel subscribed to.
+                        channel = (string?)sub?["channel"] ?? channel;
                         await Send(new JsonObject
                         {
                             ["method"] = 1, // subscribe
                             ["id"] = 2,
                             ["params"] = new JsonObject
                             {
-                                ["channel"] = (string?)sub?["channel"] ?? channel,
+                                ["channel"] = channel,
                                 ["token"] = subscribeToken,
                             },
                         }, life.Token);
