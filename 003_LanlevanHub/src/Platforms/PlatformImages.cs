@@ -123,9 +123,10 @@ public static class PlatformImages
 				// With no Content-Length, the lifted comparison above is false, so the body is
 				// read and its size is checked afterwards.
 				var b = await response.Content.ReadAsByteArrayAsync(ct);
-				// Only images are served: a response whose header doesn't say so must carry
-				// an image signature.
-				if (!type.StartsWith("image/", StringComparison.OrdinalIgnoreCase))
+				// Only raster images are served: a response whose header doesn't say so, or says
+				// SVG, must carry an image signature.
+				if (!type.StartsWith("image/", StringComparison.OrdinalIgnoreCase) ||
+					type.Contains("svg", StringComparison.OrdinalIgnoreCase))
 					type = Sniff(b) ?? "";
 				// An empty type means neither the header nor Sniff identified an image.
 				if (b.Length > MaxBytes || type.Length == 0)
