@@ -368,7 +368,7 @@ public sealed class StreamElementsListener
         if ((!string.IsNullOrEmpty(status) && status != "success") ||
             (!string.IsNullOrEmpty(approved) && approved != "allowed"))
         {
-            _log.Info($"StreamElements: left out a tip that is {(status != "success" ? status : approved)}.");
+            _log.Info($"StreamElements: left out a tip that is {(!string.IsNullOrEmpty(status) && status != "success" ? status : approved)}.");
             return;
         }
 
