@@ -498,12 +498,13 @@ public sealed partial class HubService : IAsyncDisposable
         // Manual short-circuits before the master switch. For every other source, TriggersArmed
         // must be true and the switch expression then decides. With triggers armed and Donations
         // off, ChannelPoints follows its own switch, Donation gives false and Owner gives true.
-        // Unlisted sources such as TipPlugin are always refused.
+        // TipPlugin follows the Donations switch; unlisted sources are always refused.
         return source == ActivationSource.Manual || TriggersArmed && source switch
         {
             ActivationSource.ChannelPoints => Config.Triggers.ChannelPoints,
             ActivationSource.ChatVote => Config.Triggers.Voting,
             ActivationSource.Donation => Config.Triggers.Donations,
+            ActivationSource.TipPlugin => Config.Triggers.Donations,
             // An owner's own command fires what it names: the per-source switches
             // do not ask. The master switch still answers.
             ActivationSource.Owner => true,
