@@ -165,7 +165,7 @@ public sealed partial class HubService : IAsyncDisposable
         // Clears a finished status after one minute. The ReferenceEquals check leaves a newer clip
         // status alone, even if this timer fires after it arrived.
         _ = Task.Delay(TimeSpan.FromMinutes(1)).ContinueWith(
-            _ => { if (ReferenceEquals(_clip, clip)) { _clip = null; PublishDock(); } },
+            _ => { Application.Current?.Dispatcher.BeginInvoke(() => { if (ReferenceEquals(_clip, clip)) { _clip = null; PublishDock(); } }); },
             TaskScheduler.Default);
     }
 
