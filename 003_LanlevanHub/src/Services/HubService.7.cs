@@ -164,6 +164,8 @@ public sealed partial class HubService : IAsyncDisposable
                 // Removed under the lock before running outside it, so RunPaidNow or SkipPaid
                 // cannot take the same tip too.
                 _paidQueue.Remove(tip);
+                // Stamped before the lock is left, so no other run judges these effects cooled.
+                foreach (var entry in tip.Effects) _donationLastRun[entry.Effect.Id] = now;
             }
             RunTip(tip);
         }
