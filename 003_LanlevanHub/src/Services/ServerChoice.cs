@@ -134,10 +134,11 @@ public sealed class ServerChoice
     public void CompanionGone(int slot)
     {
         var cfg = _config();
-        // Remove is false for a slot that was never recorded, and nothing moves while another
-        // holder remains. For example, with slots 1 and 3 both old, dropping 1 leaves the room on
-        // the default server.
-        if (cfg.CompanionVersions.Remove(slot) && HeldBy.Count == 0)
+        var held = HeldBy.Contains(slot);
+        // Remove is false for a slot that was never recorded, and nothing moves for a slot that
+        // could follow or while another holder remains. For example, with slots 1 and 3 both old,
+        // dropping 1 leaves the room on the default server.
+        if (cfg.CompanionVersions.Remove(slot) && held && HeldBy.Count == 0)
             Reconsider(why: $"slot {slot} no longer holds the room on the main server", closest: true);
     }
 
