@@ -292,7 +292,10 @@ public sealed class StreamProfile : IDisposable
     public void Dispose()
     {
         // Stops the timer first so no new tick starts, then writes any unsaved changes.
-        _timer.Dispose();
+        using (var done = new ManualResetEvent(false))
+        {
+            if (_timer.Dispose(done)) done.WaitOne();
+        }
         if (_dirty) Save();
     }
 
