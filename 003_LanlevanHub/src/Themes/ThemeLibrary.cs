@@ -401,7 +401,7 @@ public sealed partial class ThemeLibrary
         foreach (var name in new[] { "preview.jpg", "preview.png" })
             if (StyleLibrary.EntryNamed(zip, name) is { } preview && preview.Length <= MaxPreviewBytes)
             {
-                preview.ExtractToFile(Path.Combine(staging, name));
+                preview.ExtractToFile(Path.Combine(staging, name), true);
                 break;
             }
 
