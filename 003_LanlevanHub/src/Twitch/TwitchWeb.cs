@@ -203,12 +203,16 @@ public sealed class TwitchWeb
                 // removed without throwing.
                 void done2(object? s, CoreWebView2NavigationCompletedEventArgs e) => loaded.TrySetResult(e.IsSuccess);
                 page.NavigationCompleted += done2;
-                page.Navigate(HomePage);
-                // After 20 seconds WaitAsync throws TimeoutException, which the outer catch turns
-                // into the generic failure message; a navigation that completes unsuccessfully
-                // returns the unreachable message instead.
-                var ok = await loaded.Task.WaitAsync(TimeSpan.FromSeconds(20));
-                page.NavigationCompleted -= done2;
+                bool ok;
+                try
+                {
+                    page.Navigate(HomePage);
+                    // After 20 seconds WaitAsync throws TimeoutException, which the outer catch turns
+                    // into the generic failure message; a navigation that completes unsuccessfully
+                    // returns the unreachable message instead.
+                    ok = await loaded.Task.WaitAsync(TimeSpan.FromSeconds(20));
+                }
+                finally { page.NavigationCompleted -= done2; }
                 if (!ok) return Strings.Get("twitchWeb.unreachable");
             }
 
