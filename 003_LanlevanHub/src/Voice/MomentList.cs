@@ -55,6 +55,7 @@ public sealed class MomentList
     private const int Limit = 30;
 
     private readonly object _gate = new();
+    private readonly object _saveGate = new();
     private readonly string _file = Path.Combine(LanlevanPaths.DataDirectory, "moments.json");
     private readonly List<Moment> _items;
 
@@ -147,18 +148,21 @@ public sealed class MomentList
     {
         try
         {
-            string json;
-            lock (_gate)
+            lock (_saveGate)
             {
-                // Only serialization holds the lock, so file I/O does not block readers.
-                json = JsonSerializer.Serialize(_items);
+                string json;
+                lock (_gate)
+                {
+                    // Only serialization holds _gate, so file I/O does not block readers.
+                    json = JsonSerializer.Serialize(_items);
+                }
+                Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
+                // Writing a temp file and moving it over the old one leaves the previous moments.json
+                // whole if the write fails.
+                var tmp = _file + ".tmp";
+                File.WriteAllText(tmp, json);
+                File.Move(tmp, _file, true);
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
-            // Writing a temp file and moving it over the old one leaves the previous moments.json
-            // whole if the write fails.
-            var tmp = _file + ".tmp";
-            File.WriteAllText(tmp, json);
-            File.Move(tmp, _file, true);
         }
         catch (Exception)
         {
