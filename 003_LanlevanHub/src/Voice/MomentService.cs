@@ -343,6 +343,9 @@ public sealed class MomentService
             m.State = "ready";
             m.Note = error;
         });
+        // A title given while this one was saving goes out next.
+        if (error is null && moment.Title != title)
+            await RenameOnTwitchAsync(moment);
     }
 
     /// <summary>
