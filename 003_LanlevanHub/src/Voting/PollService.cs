@@ -506,5 +506,9 @@ public sealed class PollService : IDisposable
     private sealed record VoteOption(int Number, string Label, string? EffectId, TargetSlot? Slot,
         string? LabelKey = null);
 
-    public void Dispose() => _timer.Dispose();
+    public void Dispose()
+    {
+        _chat.MessageReceived -= OnChatMessage;
+        _timer.Dispose();
+    }
 }
