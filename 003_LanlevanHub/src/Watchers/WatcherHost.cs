@@ -674,6 +674,8 @@ internal sealed partial class WatcherHost : IGameSink, IDisposable
         // Locked because Dispose clears the same dictionary from another thread.
         lock (_timers)
         {
+            // Once Dispose has closed the queue, a new timer could never be cleared or delivered.
+            if (_queue.IsAddingCompleted) return;
             if (_timers.Count >= MaxTimers)
             {
                 throw new InvalidOperationException($"A watcher can have up to {MaxTimers} timers at once.");
