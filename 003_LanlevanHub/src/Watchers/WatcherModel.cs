@@ -373,6 +373,9 @@ public sealed class WatcherModel
         // This is the population standard deviation. For a flat picture of all 100s, ss is 0, the
         // divisor is 8 and every value becomes 0.
         float divisor = (float)Math.Sqrt(ss / x.Length) + stdFloor;
+        // With no spread and no floor every deviation is 0, so any non-zero divisor gives 0.
+        if (divisor == 0)
+            divisor = 1;
         for (int i = 0; i < x.Length; i++)
             x[i] = (float)((x[i] - mean) / divisor);
     }
