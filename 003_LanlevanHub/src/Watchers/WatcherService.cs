@@ -345,11 +345,9 @@ public sealed class WatcherService : IDisposable
             changed |= game.State != before;
             // Checked after the poll, so a capture that has been unsubscribed still gets one last
             // poll before it is removed.
-            if (!game.HasSinks)
-            {
-                lock (_gate) _games.Remove(game.ProcessName);
-                game.Dispose();
-            }
+            bool retire;
+            lock (_gate) retire = !game.HasSinks && _games.Remove(game.ProcessName);
+            if (retire) game.Dispose();
         }
         if (changed) _ui.BeginInvoke(() => StatusChanged?.Invoke());
     }
@@ -360,7 +358,7 @@ public sealed class WatcherService : IDisposable
     {
         // Runs on the host's thread. CaptureFor takes _gate, so hosts of the same process starting
         // at once on their own threads end up sharing one capture.
-        CaptureFor(host.Watcher.Process).Subscribe(host);
+        lock (_gate) CaptureFor(host.Watcher.Process).Subscribe(host);
         _ui.BeginInvoke(() => StatusChanged?.Invoke());
     }
 
