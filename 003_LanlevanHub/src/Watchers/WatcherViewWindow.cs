@@ -160,7 +160,7 @@ internal sealed class WatcherViewWindow : Window
         {
             // The folder path is quoted so that a path with spaces reaches explorer as one
             // argument; with nothing shown the button does nothing.
-            if (_shown is not null) Process.Start(new ProcessStartInfo("explorer.exe", $"\"{_shown.Folder}\"") { UseShellExecute = true });
+            if (_shown is not null) Process.Start(new ProcessStartInfo("explorer.exe", $"\"{_shown.Folder}\"") { UseShellExecute = true })?.Dispose();
         }));
         actions.Children.Add(SmallButton("Reload widget", () => _hub.Packs.Rescan()));
         // Both rows share the grid's single cell, so the right-aligned actions sit on the same
@@ -467,8 +467,8 @@ internal sealed class WatcherViewWindow : Window
         // which calls EndDrag again and then returns at once.
         _drag = null;
         if (_overlay.IsMouseCaptured) _overlay.ReleaseMouseCapture();
-        // A finished drag has written an override, so the notice about overrides is shown.
-        _moved.Visibility = Visibility.Visible;
+        // The notice about overrides is shown when the hub holds overrides for the shown slot.
+        if (_shown is not null && _hub.Watchers.HasRegionOverrides(_shown.Slot)) _moved.Visibility = Visibility.Visible;
     }
 
     /// <summary>Sets the output size from one of its sides, keeping the region's shape on
