@@ -119,6 +119,8 @@ internal static class DockKeeper
         // this process has at most one keeper.
         var running = _child;
         if (running is { HasExited: false }) return;
+        _child = null;
+        running?.Dispose();
 
         try
         {
