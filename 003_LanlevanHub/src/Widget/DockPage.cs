@@ -833,7 +833,7 @@ function T(key) {
 }
 
 function fill(template, ...values) {
-  return values.reduce((text, value, i) => text.replace('{' + i + '}', value), template);
+  return template.replace(/\{(\d+)\}/g, (match, i) => +i < values.length ? values[+i] : match);
 }
 
 el('version').textContent = VERSION;
@@ -958,6 +958,7 @@ function render() {
   el('votingLabel').textContent = T('trigger.voting');
   el('rewardsLabel').textContent = T('trigger.rewards');
   el('donateLabel').textContent = T('trigger.donate');
+  el('chatInput').placeholder = T('dock.chat.placeholder');
 
   const relay = state.relay || { level: 'off', text: '' };
   el('relay').className = 'relay ' + relay.level;
@@ -1163,6 +1164,8 @@ function showGoneDock(empty) {
   if (shownSections === '-') return;
   shownSections = '-';
   for (const kind of KINDS) el('parked').appendChild(PARTS[kind]);
+  const controls = PARTS.controls;
+  for (const node of ASKS.slice().reverse()) controls.insertBefore(node, controls.firstChild);
   sectionNodes = [];
   const box = el('sections');
   box.textContent = '';
@@ -2647,11 +2650,12 @@ function controlFor(c) {
     const duration = c.type === 'duration';
     node = document.createElement('input');
     node.spellcheck = false;
-    let value = 0;
-    const show = () => { node.value = duration ? formatDuration(value) : String(value); node.classList.remove('bad'); };
+    let value = 0, edited = false;
+    const show = () => { node.value = duration ? formatDuration(value) : String(value); node.classList.remove('bad'); edited = false; };
     set = v => { value = v; if (document.activeElement !== node) show(); };
 
     const commit = () => {
+      if (!edited) { show(); return; }
       const parsed = duration ? parseDuration(node.value) : (/^-?\d+$/.test(node.value.trim()) ? parseInt(node.value, 10) : null);
       if (parsed === null) { node.classList.add('bad'); return; }
       let n = parsed;
@@ -2667,7 +2671,7 @@ function controlFor(c) {
       else if (e.key === 'Escape') { show(); node.blur(); }
     };
     node.onblur = () => { if (!node.classList.contains('bad')) commit(); };
-    node.oninput = () => node.classList.remove('bad');
+    node.oninput = () => { node.classList.remove('bad'); edited = true; };
   }
 
   controlNodes.set(id, { set });
