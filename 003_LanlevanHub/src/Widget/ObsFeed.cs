@@ -66,12 +66,14 @@ public sealed class ObsFeed : IDisposable
                     continue;
                 }
 
-                // Disposed when the inner loop throws out of the block, so each retry opens a new
+                // Disposed when the inner loop leaves the block, so each retry opens a new
                 // connection.
                 await using var obs = await ObsSocket.ConnectAsync(settings.Port, settings.Password, ct);
                 told = false;
                 while (!ct.IsCancellationRequested)
                 {
+                    var now = ObsConfig.Read();
+                    if (now is not { Enabled: true } || now.Port != settings.Port || now.Password != settings.Password) break;
                     Publish(await ReadAsync(obs));
                     await Task.Delay(Every, ct);
                 }
