@@ -567,6 +567,11 @@ internal static class PackRuntime
                   const text = JSON.stringify({ cmd: 'files', id, op, path: path || '', names: names || [] });
                   if (socket && socket.readyState === WebSocket.OPEN) socket.send(text);
                   else fileQueue.push(text);
+                  setTimeout(() => {
+                    if (!fileAsks[id]) return;
+                    delete fileAsks[id];
+                    reject(new Error('timeout'));
+                  }, 60000);
                 });
               }
               function bytes(b64) {
