@@ -38,7 +38,7 @@ public static partial class UserFiles
 
     /// <summary>What a name from a layout is allowed to be before it's used as a path: only what the
     /// hash and an extension could have made, so no name can point outside the folder.</summary>
-    [GeneratedRegex("^[0-9a-f]{16}\\.[a-z0-9]{2,9}$")]
+    [GeneratedRegex("^[0-9a-f]{16}\\.[a-z0-9]{1,9}$")]
     private static partial Regex NamePattern();
 
     /// <summary>
