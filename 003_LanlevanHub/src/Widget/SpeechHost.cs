@@ -247,6 +247,7 @@ public static class SpeechHost
             for (var attempt = 0; attempt < 2; attempt++)
             {
                 // A child that has exited is replaced by a new one.
+                if (_process is { HasExited: true }) Stop();
                 var process = _process is { HasExited: false } existing ? existing : Start();
                 if (process is null) return null;
                 try
