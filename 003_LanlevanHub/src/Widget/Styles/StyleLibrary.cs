@@ -87,8 +87,8 @@ public sealed partial class StyleLibrary
    /// </summary>
    private const long MaxPackageBytes = 20 * 1024 * 1024;
    /// <summary>
-   /// Caps the sum of the declared sizes of the entries Unpack keeps, so a small archive cannot
-   /// expand without bound.
+   /// Caps the sum of the declared sizes of the entries Unpack keeps, or Extract copies, so a small
+   /// archive cannot expand without bound.
    /// </summary>
    private const long MaxUnpackedBytes = 50 * 1024 * 1024;
 
@@ -647,7 +647,8 @@ public sealed partial class StyleLibrary
          }
          // Removes earlier versions of this preview, ignoring ones that cannot be deleted.
          foreach (var old in Directory.GetDirectories(kindFolder, entry.Id + "-*"))
-            if (!string.Equals(old, folder, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(old, folder, StringComparison.OrdinalIgnoreCase)
+               && int.TryParse(Path.GetFileName(old)[(entry.Id.Length + 1)..], out _))
                try { Directory.Delete(old, true); } catch (Exception) { }
          // The unpacked manifest must match the entry's kind and id, or nothing is previewed.
          if (LoadFolder(folder) is not { } style || style.Manifest.Kind != kind || style.Id != entry.Id)
@@ -731,6 +732,7 @@ public sealed partial class StyleLibrary
    /// </summary>
    private static byte[] Extract(ZipArchive zip, string prefix)
    {
+      long unpacked = 0;
       using var buffer = new MemoryStream();
       using (var inner = new ZipArchive(buffer, ZipArchiveMode.Create, leaveOpen: true))
          foreach (var entry in zip.Entries)
@@ -738,6 +740,8 @@ public sealed partial class StyleLibrary
             var name = Normal(entry);
             // Skips files outside the prefix, the prefix folder itself and other folder entries.
             if (!name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) || name.Length == prefix.Length || name.EndsWith('/')) continue;
+            unpacked += entry.Length;
+            if (unpacked > MaxUnpackedBytes) throw new InvalidOperationException("The style package unpacks too large.");
             using var source = entry.Open();
             using var target = inner.CreateEntry(name[prefix.Length..]).Open();
             source.CopyTo(target);
