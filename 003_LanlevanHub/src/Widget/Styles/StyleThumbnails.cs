@@ -185,8 +185,19 @@ public sealed class StyleThumbnails
     {
         var web = await BrowserAsync(width, height);
 
-        var loaded = new TaskCompletionSource();
-        void done(object? s, CoreWebView2NavigationCompletedEventArgs e) => loaded.TrySetResult();
+        var loaded = new TaskCompletionSource<bool>();
+        ulong? navigation = null;
+        // Only the completion of this page's own navigation counts; a blank page still loading from
+        // an earlier use is skipped.
+        void starting(object? s, CoreWebView2NavigationStartingEventArgs e)
+        {
+            if (e.Uri != "about:blank") navigation = e.NavigationId;
+        }
+        void done(object? s, CoreWebView2NavigationCompletedEventArgs e)
+        {
+            if (e.NavigationId == navigation) loaded.TrySetResult(e.IsSuccess);
+        }
+        web.CoreWebView2.NavigationStarting += starting;
         web.CoreWebView2.NavigationCompleted += done;
         try
         {
@@ -197,8 +208,12 @@ public sealed class StyleThumbnails
         }
         finally
         {
+            web.CoreWebView2.NavigationStarting -= starting;
             web.CoreWebView2.NavigationCompleted -= done;
         }
+
+        if (loaded.Task.IsCompleted && !loaded.Task.Result)
+            throw new InvalidOperationException($"Style page did not load: {url}");
 
         await Task.Delay(SettleMs);
 
