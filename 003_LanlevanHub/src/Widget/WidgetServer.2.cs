@@ -263,6 +263,8 @@ public sealed partial class WidgetServer : IAsyncDisposable
             // Only the message is logged, without a stack trace; the method then returns normally,
             // so the failure never reaches its caller.
             _log.Warn("Widget request failed: " + e.Message);
+            // The response is dropped so the client is not left waiting on an unfinished answer.
+            try { context.Response.Abort(); } catch (Exception) { }
         }
     }
 }
