@@ -346,7 +346,7 @@ public sealed partial class WidgetServer : IAsyncDisposable
 		// Otherwise the installed widget for this kind, found by kind.Id, is shown with the skin
 		// unless the skin is built-in.
 		var widgetStyles = _packs.Find(kind.Id);
-		return widgetStyles is null ? null : BuildPackPage(widgetStyles, null, preview, style.BuiltIn ? null : style, thumbnail);
+		return widgetStyles is null ? null : BuildPackPage(widgetStyles, null, preview, style is { BuiltIn: false } ? style : null, thumbnail);
 	}
 
 	private string BuildPackPage(InstalledPack pack, string? profile, bool preview, InstalledStyle? style, bool thumbnail, bool overlay = false)
