@@ -3,8 +3,8 @@
  * relay on 127.0.0.1 (named in relay-servers.json in the data folder): pairing and refusal, a
  * paired Companion's move that gets there before the Hub's room, an effect answered with an ack
  * (one that could not start, with the reason), a streamer file fetched into the cache, logs on
- * request. Then CompanionFiles' own rules: in-order chunks with a re-ask after silence, and the
- * cache trim.
+ * request. Then CompanionFiles' own rules: in-order chunks with a re-ask after silence, a fetch
+ * that comes while a bad copy is thrown away, and the cache trim.
  */
 using System.IO;
 using System.Net;
@@ -150,6 +150,28 @@ public class CompanionTests(CompanionTests.LoopbackRelay relay)
         Assert.Equal(bytes, await File.ReadAllBytesAsync(path!));
         Assert.Equal(path, files.PathOf(file));
         File.Delete(path!);
+    }
+
+    [Fact]
+    public async Task A_fetch_while_a_bad_copy_is_thrown_away_leaves_the_next_download_whole()
+    {
+        var log = new AppLog();
+        var files = new CompanionFiles(log, _ => Task.FromResult(true));
+        var bytes = RandomNumberGenerator.GetBytes(1000);
+        var file = Describe(bytes, ".mp3");
+        // The same file asked for again while the bad copy is still being dealt with.
+        log.Entry += entry => { if (entry.Message.Contains("did not match")) files.FetchAsync(file); };
+
+        var first = files.FetchAsync(file);
+        Chunk(files, file, RandomNumberGenerator.GetBytes(1000), 0, 1000);
+        Assert.Null(await first.WaitAsync(Patience));
+        var again = files.FetchAsync(file);
+        Chunk(files, file, bytes, 0, bytes.Length);
+
+        var path = await again.WaitAsync(Patience);
+        Assert.NotNull(path);
+        Assert.Equal(bytes, await File.ReadAllBytesAsync(path));
+        File.Delete(path);
     }
 
     [Fact]
