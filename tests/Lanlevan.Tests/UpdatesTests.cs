@@ -101,4 +101,59 @@ public sealed class UpdatesTests : IDisposable
         }
         finally { File.Delete(left); }
     }
+
+    [Fact]
+    public async Task A_server_that_ignores_the_range_and_sends_no_length_gives_the_whole_file_once()
+    {
+        var release = RandomNumberGenerator.GetBytes(4096);
+        var result = await DownloadFrom(async context =>
+        {
+            context.Response.SendChunked = true;
+            await context.Response.OutputStream.WriteAsync(release);
+        });
+
+        Assert.True(result.Complete);
+        Assert.Equal(release, File.ReadAllBytes(_file));
+    }
+
+    [Fact]
+    public async Task A_piece_whose_full_length_is_not_known_yet_does_not_end_the_download()
+    {
+        // Longer than the first piece; the server knows the whole length only after that piece.
+        var release = RandomNumberGenerator.GetBytes(600 * 1024);
+        var result = await DownloadFrom(async context =>
+        {
+            var range = RangeHeaderValue.Parse(context.Request.Headers["Range"]).Ranges.Single();
+            long from = range.From ?? 0, to = Math.Min(range.To ?? long.MaxValue, release.Length - 1);
+            context.Response.StatusCode = 206;
+            context.Response.AddHeader("Content-Range", $"bytes {from}-{to}/{(from == 0 ? "*" : release.Length)}");
+            context.Response.ContentLength64 = to - from + 1;
+            await context.Response.OutputStream.WriteAsync(release.AsMemory((int)from, (int)(to - from + 1)));
+        });
+
+        Assert.True(result.Complete);
+        Assert.Equal(release, File.ReadAllBytes(_file));
+    }
+
+    /// <summary>Downloads into _file from a loopback server that answers every request through
+    /// <paramref name="answer"/>; a download still running after ten seconds is cancelled.</summary>
+    private async Task<PieceDownloadResult> DownloadFrom(Func<HttpListenerContext, Task> answer)
+    {
+        using var server = new HttpListener();
+        var url = $"http://127.0.0.1:{Loopback.FreePort()}/";
+        server.Prefixes.Add(url);
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var context = await server.GetContextAsync();
+                await answer(context);
+                context.Response.Close();
+            }
+        });
+        using var http = new HttpClient();
+        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        return await new PieceDownloader(() => http, () => { }).DownloadAsync(url, _file, ct: limit.Token);
+    }
 }
