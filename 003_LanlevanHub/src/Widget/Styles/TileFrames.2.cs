@@ -73,7 +73,7 @@ public static partial class TileFrames
     {
         if (Window.GetWindow(image) is not { } owner) { return Task.FromResult<StreamPlayback?>(null); }
         // The same browser folder and switches as the Hub's own previews, so the two share one browser.
-        _clips ??= new StyleThumbnails(owner, () => _clipBrowser ??= CoreWebView2Environment.CreateAsync(
+        _clips ??= new StyleThumbnails(owner, () => _clipBrowser = _clipBrowser is { IsFaulted: false, IsCanceled: false } cached ? cached : CoreWebView2Environment.CreateAsync(
             null, Path.Combine(LanlevanPaths.DataDirectory, "webview"),
             new CoreWebView2EnvironmentOptions("--autoplay-policy=no-user-gesture-required")), log);
 
