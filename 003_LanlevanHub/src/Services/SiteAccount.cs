@@ -84,9 +84,11 @@ public sealed class SiteAccount : AccountLink
             byte[]? image = null;
             string? type = null;
             // A picture is kept only when both "data" and "type" are strings and the type starts
-            // with "image/"; otherwise image and type stay null.
+            // with "image/" and is not SVG, which would run as a page on the hub's own address;
+            // otherwise image and type stay null.
             if (preview.TryGetProperty("image", out var picture) && picture.ValueKind == JsonValueKind.Object
-                && Text(picture, "data") is { } data && Text(picture, "type") is { } kind && kind.StartsWith("image/", StringComparison.OrdinalIgnoreCase))
+                && Text(picture, "data") is { } data && Text(picture, "type") is { } kind && kind.StartsWith("image/", StringComparison.OrdinalIgnoreCase)
+                && !kind.Contains("svg", StringComparison.OrdinalIgnoreCase))
             {
                 // Malformed base64 is swallowed, and the preview is still returned without a
                 // picture.
