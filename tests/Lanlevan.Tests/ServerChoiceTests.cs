@@ -146,6 +146,18 @@ public class ServerChoiceTests(RelayServers servers) : IClassFixture<RelayServer
         Assert.Equal(["slow>fast", "fast>slow", "slow>fast"], _moves);
     }
 
+    [Fact]
+    public void A_companion_that_could_follow_leaves_without_moving_the_room()
+    {
+        var choice = Choice(premium: false);
+
+        choice.CompanionSeen(1, "1.2.0");
+        choice.CompanionGone(1);
+
+        Assert.Equal(servers.Id("slow"), choice.Current.Id);
+        Assert.Empty(_moves);
+    }
+
     [Theory]
     [InlineData("1.1.0", true)]
     [InlineData("1.2.1-beta.1", true)]

@@ -66,6 +66,14 @@ public class ThemesTests
     }
 
     [Fact]
+    public void A_theme_whose_background_is_its_preview_picture_installs()
+    {
+        var installed = Library(Index).InstallFile(ThemeFile(Manifest("sky", "", """{"image":"preview.png"}"""), ("preview.png", "png")))!;
+
+        Assert.Equal(Path.Combine(installed.Folder, "preview.png"), ThemeLibrary.OwnPreview(installed));
+    }
+
+    [Fact]
     public void An_unlisted_theme_file_is_offered_from_the_files_and_replaced_only_when_agreed()
     {
         var themes = Library(Index);

@@ -57,6 +57,14 @@ public class WatcherTests
         finally { Directory.Delete(folder, true); }
     }
 
+    [Fact]
+    public void NormalizeImage_LeavesAFlatPictureAtZeroWithNoFloor()
+    {
+        float[] flat = [100, 100, 100];
+        WatcherModel.NormalizeImage(flat, 0);
+        Assert.Equal([0f, 0f, 0f], flat);
+    }
+
     /// <summary>A picture that changes smoothly but never repeats: red across, green down.</summary>
     private static RegionImage Picture(int width, int height, int left = 0, int top = 0)
     {
