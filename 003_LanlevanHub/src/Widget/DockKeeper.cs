@@ -329,7 +329,8 @@ internal static class DockKeeper
             try { Respond(context, isMain, stop, launched, setLaunched, light, logo); }
             catch (Exception)
             {
-                // A half-asked question: nothing to be done for it.
+                // A half-asked question: its answer is dropped, so the client is not left waiting.
+                try { context.Response.Abort(); } catch (Exception) { }
             }
         }
     }
