@@ -2637,14 +2637,15 @@ function controlFor(c) {
     node.className = 'wide';
     node.spellcheck = false;
     node.maxLength = 200;
-    let value = '';
+    let value = '', edited = false;
     set = v => { value = v; if (document.activeElement !== node) node.value = v; };
-    const commit = () => { if (node.value !== value) { value = node.value; sendSetting(c, value); } };
+    const commit = () => { if (!edited) node.value = value; else if (node.value !== value) { value = node.value; sendSetting(c, value); } edited = false; };
     node.onkeydown = e => {
       if (e.key === 'Enter') { commit(); node.blur(); }
       else if (e.key === 'Escape') { node.value = value; node.blur(); }
     };
     node.onblur = commit;
+    node.oninput = () => { edited = true; };
   } else {
     // duration or int: a box, sent on Enter or when it loses focus.
     const duration = c.type === 'duration';
