@@ -81,6 +81,8 @@ public sealed class PlaceFeed : IDisposable
 
                 while (!ct.IsCancellationRequested)
                 {
+                    var now = ObsConfig.Read();
+                    if (now is not { Enabled: true } || now.Port != obsSettings.Port || now.Password != obsSettings.Password) break;
                     var slots = _server.SlotsUsing(Feed);
                     // OBS is not queried while no instance uses the feed.
                     if (slots.Count == 0)
