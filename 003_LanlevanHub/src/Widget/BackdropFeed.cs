@@ -78,11 +78,14 @@ public sealed class BackdropFeed : IDisposable
                     await Task.Delay(ObsRetry, ct);
                     continue;
                 }
-                // The connection is reused for every recheck until a call throws. The connection
-                // is then dropped, and the loop retries after the delay.
+                // The connection is reused for every recheck until a call throws, or OBS's settings
+                // change. The connection is then dropped, and the loop retries (after the delay if a
+                // call threw).
                 await using var obs = await ObsSocket.ConnectAsync(settings.Port, settings.Password, ct);
                 while (!ct.IsCancellationRequested)
                 {
+                    var now = ObsConfig.Read();
+                    if (now is not { Enabled: true } || now.Port != settings.Port || now.Password != settings.Password) break;
                     await FindAsync(obs);
                     // Cleared only after a successful lookup, which lets the screen loop resume
                     // sampling.
