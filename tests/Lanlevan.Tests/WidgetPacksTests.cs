@@ -103,6 +103,15 @@ public class WidgetPacksTests
         Directory.Delete(Path.GetDirectoryName(source)!, true);
     }
 
+    [Fact]
+    public void A_file_with_a_one_letter_extension_is_found_again_after_import()
+    {
+        var source = Path.Combine(Directory.CreateTempSubdirectory("lanlevan-import-").FullName, "notes.z");
+        File.WriteAllBytes(source, [8, 9]);
+        Assert.NotNull(UserFiles.PathOf(UserFiles.Import(source)));
+        Directory.Delete(Path.GetDirectoryName(source)!, true);
+    }
+
     [Theory]
     [InlineData("9F64A747E1B97F13.mp3")]
     [InlineData("../9f64a747e1b97f13.mp3")]
