@@ -364,7 +364,12 @@ public partial class App : System.Windows.Application
         Logo.Changed += () =>
         {
             // Skipped while exiting, because the icon is already hidden and is disposed in OnExit.
-            if (_tray is not null && !_exiting) _tray.Icon = LoadTrayIcon();
+            if (_tray is not null && !_exiting)
+            {
+                var previous = _tray.Icon;
+                _tray.Icon = LoadTrayIcon();
+                if (previous is not null && !ReferenceEquals(previous, System.Drawing.SystemIcons.Application)) previous.Dispose();
+            }
         };
     }
 
