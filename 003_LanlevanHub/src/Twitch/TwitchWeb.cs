@@ -70,8 +70,8 @@ public sealed class TwitchWeb
 
     public TwitchWeb(AppLog log) => _log = log;
 
-    private Task<CoreWebView2Environment> EnvironmentAsync() => _environment ??=
-        CoreWebView2Environment.CreateAsync(null, Folder);
+    private Task<CoreWebView2Environment> EnvironmentAsync() => _environment =
+        _environment is { IsFaulted: false, IsCanceled: false } cached ? cached : CoreWebView2Environment.CreateAsync(null, Folder);
 
     private async Task<CoreWebView2> HiddenAsync()
     {
