@@ -119,6 +119,8 @@ internal static class DockKeeper
         // this process has at most one keeper.
         var running = _child;
         if (running is { HasExited: false }) return;
+        _child = null;
+        running?.Dispose();
 
         try
         {
@@ -327,7 +329,8 @@ internal static class DockKeeper
             try { Respond(context, isMain, stop, launched, setLaunched, light, logo); }
             catch (Exception)
             {
-                // A half-asked question: nothing to be done for it.
+                // A half-asked question: its answer is dropped, so the client is not left waiting.
+                try { context.Response.Abort(); } catch (Exception) { }
             }
         }
     }
