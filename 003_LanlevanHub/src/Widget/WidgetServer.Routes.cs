@@ -1,8 +1,8 @@
 /*
  * Answers each request to the local widget listener by its path alone. The embed port's gate comes
  * first. Then come the live-update socket, the API, user files, pictures, fonts and theme files,
- * pack widgets and thumbnails, and two pages carried whole in this file: the layout viewer and the
- * dock. Both pages call back into routes here (/font/huninn.ttf, /title-logo.png, /w/..., /ws), so
+ * pack widgets and thumbnails, and two pages: the layout viewer (PreviewViewer.Html) and the dock
+ * (DockPage.Html). Both pages call back into routes here (/font/huninn.ttf, /title-logo.png, /w/..., /ws), so
  * those spellings must not change. Routes are tried in order and the first match ends the request.
  * A path nothing claims falls to the Poll or History pack, or to an empty page.
  */
