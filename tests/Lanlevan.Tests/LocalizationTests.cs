@@ -86,8 +86,8 @@ public class LocalizationTests
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "Lanlevan.slnx"))) root = Path.GetDirectoryName(root)!;
-        var window = File.ReadAllText(Path.Combine(root, "003_LanlevanHub", "src", "MainWindow.xaml"));
-        var missing = new[] { "002_LanlevanCore", "001_LanlevanSplash" }
+        var window = File.ReadAllText(Path.Combine(root, "Lanlevan.Hub", "src", "MainWindow.xaml"));
+        var missing = new[] { "Lanlevan.Core", "Lanlevan.Splash" }
             .SelectMany(part => Directory.EnumerateFiles(Path.Combine(root, part), "*.cs", SearchOption.AllDirectories))
             .Where(file => !file.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}"))
             .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"Strings\.(?:Get|Format)\(""([^""]+)""").Select(m => m.Groups[1].Value))
