@@ -42,7 +42,7 @@ public sealed partial class HubService : IAsyncDisposable
                 // The callback runs once the stream is up: it logs only on the change into ok and
                 // sends the donation menu without awaiting it. The returned status picks the state
                 // and back-off: 401 gives noaccount and 30 s, 404 gives off and 60 s, and anything
-                // else gives connecting and 2 s if it equals PromptLimit, else 5 s.
+                // else gives connecting and 2 s if it is 200, else 5 s.
                 var status = await Account.ListenForDonationsAsync(() =>
                 {
                     if (_donationsState != "ok") Log.Info("Donations: listening for tips from tips.example.");
@@ -53,7 +53,7 @@ public sealed partial class HubService : IAsyncDisposable
                 {
                     401 => ("noaccount", TimeSpan.FromSeconds(30)),
                     404 => ("off", TimeSpan.FromSeconds(60)),
-                    _ => ("connecting", TimeSpan.FromSeconds(status == PromptLimit ? 2 : 5)),
+                    _ => ("connecting", TimeSpan.FromSeconds(status == 200 ? 2 : 5)),
                 };
                 // After cancellation the state is left as it was.
                 if (!ct.IsCancellationRequested) SetDonationsState(state);

@@ -437,11 +437,11 @@ public sealed partial class HubService : IAsyncDisposable
         if (state == "ok" && reply["images"] is JsonArray images)
         {
             // At most MaxSitePictures image paths are followed, each non-empty, no longer than
-            // PromptLimit, and split on dots into steps.
+            // 200 characters, and split on dots into steps.
             foreach (var image in images.Take(MaxSitePictures))
             {
                 if (image is JsonValue value && value.TryGetValue<string>(out var picturePath)
-                    && picturePath.Length > 0 && picturePath.Length <= PromptLimit)
+                    && picturePath.Length > 0 && picturePath.Length <= 200)
                     LinkPictures(data, picturePath.Split('.'), 0);
             }
         }

@@ -107,9 +107,9 @@ public sealed partial class HubService : IAsyncDisposable
             if (!force && text == _menuSent
                 || _menuSent is null && !force && !SellsEffects()) return;
 
-            // A status equal to PromptLimit is the only case handled as success.
+            // A status of 200 is the only case handled as success.
             var (status, paymentUrl, tokensOnly) = await Account.SendDonationMenuAsync(menu);
-            if (status == PromptLimit)
+            if (status == 200)
             {
                 // The page settings change when a non-null URL differs from the current one or the
                 // tokens-only flag differs, and DonationsChanged fires once for both.

@@ -778,9 +778,9 @@ public sealed partial class HubService : IAsyncDisposable
     /// <summary>Percent, 0..200: past 100 amplifies. Saves the file only when asked to.</summary>
     public void SetMasterVolume(int percent, bool save)
     {
-        // The percent is clamped to 0..PromptLimit, and the sound effects master is then set as a
+        // The percent is clamped to 0..200, and the sound effects master is then set as a
         // fraction: 80 gives 0.8.
-        Config.MasterVolume = Math.Clamp(percent, 0, PromptLimit);
+        Config.MasterVolume = Math.Clamp(percent, 0, 200);
         Lanlevan.Core.Effects.Runtime.SoundEffects.Master = Config.MasterVolume / 100.0;
         // The widget is refreshed on every call, but the file is written only when save is true,
         // so a drag can pass false until it ends.

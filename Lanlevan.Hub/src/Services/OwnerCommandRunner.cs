@@ -39,8 +39,8 @@ public sealed class OwnerCommandRunner
     private readonly Func<string, TargetSlot?> findPlayer;
     private readonly Func<TargetSlot, string> nameFor;
     /// <summary>
-    /// Called with a message key, the owner's name and a success flag at every exit path of
-    /// Execute.
+    /// Called with a message key, the owner's name and a success flag when Execute stops everything
+    /// or ends without firing; a fired effect reaches the dock's history through the pipeline.
     /// </summary>
     private readonly Action<string, string, bool> note;
 
