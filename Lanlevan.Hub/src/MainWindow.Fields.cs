@@ -1,7 +1,7 @@
 /*
  * Builds the behaviour behind the hub window's pack settings page: each nested class holds the
  * state for one kind of control and writes edits back through the hub. Hotkey buttons take turns
- * capturing a chord, and dsl._binding marks the button that is waiting. The field classes parse,
+ * capturing a chord, and owner._binding marks the button that is waiting. The field classes parse,
  * clamp and reformat typed values, then pass them to an OptionSink along with a save flag. Style
  * scopes write options into _hub.Styles, publish them, and rebuild the chosen pack's settings when
  * a change can alter which controls appear. Input consent checkboxes ask for confirmation before
@@ -29,7 +29,7 @@ namespace Lanlevan.Hub;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class jp
+    private sealed partial class KeyBindButton
     {
         /// <summary>
         /// Reads the stored chord for this pack, profile, option and action and shows it after
@@ -38,59 +38,59 @@ public partial class MainWindow : Window
         /// </summary>
         internal void ShowBinding()
         {
-            string text = dsl._hub.Packs.BindingOf(pack, profile, option.Key, action);
+            string text = owner._hub.Packs.BindingOf(pack, profile, option.Key, action);
             button.Content = prefix + (text ?? Strings.Get("bind.none"));
-            button.Foreground = (Brush)dsl.FindResource(text == null ? "TextFootnote" : "Text");
+            button.Foreground = (Brush)owner.FindResource(text == null ? "TextFootnote" : "Text");
         }
 
         internal void OnKeyDown(object sender, KeyEventArgs e)
         {
             // Marks keys as handled only while this button is the one capturing, so they stop
             // routing onward during a capture.
-            e.Handled = dsl._binding == button;
+            e.Handled = owner._binding == button;
         }
 
         internal void OnClick(object s, RoutedEventArgs ev)
         {
             // Clicking the button that is already waiting does nothing, so its capture isn't
             // restarted.
-            if (dsl._binding == button)
+            if (owner._binding == button)
             {
                 return;
             }
             // Only one capture runs at a time, so a capture started by another button is cancelled
             // before this one takes over.
-            if (dsl._binding != null)
+            if (owner._binding != null)
             {
-                dsl._hub.Hotkeys.CancelCapture();
+                owner._hub.Hotkeys.CancelCapture();
             }
             // The previous button is swapped out before its Tag action runs, so its ShowBinding
             // restores that button's stored label.
-            Button val = dsl._binding;
-            dsl._binding = button;
+            Button val = owner._binding;
+            owner._binding = button;
             (val?.Tag as Action)?.Invoke();
             // Tag holds this button's restore action, which is used the same way when a later
             // click on another button takes the capture away.
             button.Tag = new Action(ShowBinding);
             button.Content = prefix + Strings.Get("bind.waiting");
-            button.Foreground = (Brush)dsl.FindResource("Text");
-            // The callback is created once and kept in dsm, so repeated clicks pass the same
+            button.Foreground = (Brush)owner.FindResource("Text");
+            // The callback is created once and kept in onCapture, so repeated clicks pass the same
             // delegate instance.
-            dsl._hub.Hotkeys.Capture(dsm ??= delegate(Chord c, bool cleared)
+            owner._hub.Hotkeys.Capture(onCapture ??= delegate(Chord c, bool cleared)
             {
                 // A callback that arrives after this button lost the capture is ignored, so a
                 // cancelled capture can't overwrite the binding.
-                if (dsl._binding == button)
+                if (owner._binding == button)
                 {
-                    dsl._binding = null;
+                    owner._binding = null;
                     // Nothing changes when no chord came and cleared is false. With cleared true
                     // and no chord, c?.ToString() stores null. Saving and applying follow so the
                     // new value is persisted and takes effect.
                     if (c != null || cleared)
                     {
-                        dsl._hub.Packs.SetBinding(pack, profile, option.Key, action, c?.ToString());
-                        dsl._hub.SaveConfig();
-                        dsl._hub.ApplyBindings();
+                        owner._hub.Packs.SetBinding(pack, profile, option.Key, action, c?.ToString());
+                        owner._hub.SaveConfig();
+                        owner._hub.ApplyBindings();
                     }
                     ShowBinding();
                 }

@@ -21,16 +21,16 @@ public partial class MainWindow
 {
     /// <summary>What one key button of a setting binds: the window, the pack, profile, option and
     /// action, the button and its label prefix, and the capture callback (kept once made).</summary>
-    private sealed partial class jp
+    private sealed partial class KeyBindButton
     {
-        public MainWindow dsl;
+        public MainWindow owner;
         public InstalledPack pack;
         public string profile;
         public StyleOption option;
         public string action;
         public Button button;
         public string prefix;
-        public Action<Chord?, bool> dsm;
+        public Action<Chord?, bool> onCapture;
     }
 
     /// <summary>The timing shared by the parts of one cascade.</summary>
