@@ -66,9 +66,9 @@ public partial class MainWindow : Window
             }
             // The previous button is swapped out before its Tag action runs, so its ShowBinding
             // restores that button's stored label.
-            Button val = owner._binding;
+            Button previous = owner._binding;
             owner._binding = button;
-            (val?.Tag as Action)?.Invoke();
+            (previous?.Tag as Action)?.Invoke();
             // Tag holds this button's restore action, which is used the same way when a later
             // click on another button takes the capture away.
             button.Tag = new Action(ShowBinding);
@@ -113,8 +113,8 @@ public partial class MainWindow : Window
         {
             // Keeps the header lit while its own choices popup is open. For example, with index 2,
             // _dockSectionOpen 2 and the popup open, a mouse leave still paints DockHover.
-            bool num = owner._dockSectionOpen == index && owner.DockSlotPopup.IsOpen;
-            header.Background = (on || num) ? DockHover : Brushes.Transparent;
+            bool popupOpen = owner._dockSectionOpen == index && owner.DockSlotPopup.IsOpen;
+            header.Background = (on || popupOpen) ? DockHover : Brushes.Transparent;
         }
 
         internal void OnMouseEnter(object sender, MouseEventArgs e)
@@ -277,14 +277,14 @@ public partial class MainWindow : Window
         internal void ShowAlways()
         {
             // The null checks let this run when the always controls were never created.
-            Visibility val = (box.IsChecked == true) ? Visibility.Visible : Visibility.Collapsed;
+            Visibility shown = (box.IsChecked == true) ? Visibility.Visible : Visibility.Collapsed;
             if (alwaysText != null)
             {
-                alwaysText.Visibility = val;
+                alwaysText.Visibility = shown;
             }
             if (always != null)
             {
-                always.Visibility = val;
+                always.Visibility = shown;
             }
         }
     }
@@ -307,17 +307,16 @@ public partial class MainWindow : Window
         /// </summary>
         internal Button AddButton(string text)
         {
-            Button val = new Button
+            Button button = new Button
             {
                 Content = text
             };
-            val.Style = (Style)owner.FindResource("Btn");
-            val.FontSize = 11.0;
-            val.Padding = new Thickness(LibraryGap, 3.0, LibraryGap, 3.0);
-            val.Margin = new Thickness(0.0, 0.0, 4.0, 0.0);
-            Button result = val;
-            panel.Children.Add(result);
-            return result;
+            button.Style = (Style)owner.FindResource("Btn");
+            button.FontSize = 11.0;
+            button.Padding = new Thickness(LibraryGap, 3.0, LibraryGap, 3.0);
+            button.Margin = new Thickness(0.0, 0.0, 4.0, 0.0);
+            panel.Children.Add(button);
+            return button;
         }
 
         internal async void OnPick(object sender, RoutedEventArgs _)
@@ -378,7 +377,7 @@ public partial class MainWindow : Window
             }
         }
 
-        internal void OnReset(object _, RoutedEventArgs _2)
+        internal void OnReset(object _, RoutedEventArgs e)
         {
             // Writes option.Default back and saves it, then rebuilds so the controls show the
             // default.
@@ -390,7 +389,7 @@ public partial class MainWindow : Window
             }
         }
 
-        internal void OnPlay(object _, RoutedEventArgs _2)
+        internal void OnPlay(object _, RoutedEventArgs e)
         {
             if (current == null)
             {
@@ -409,10 +408,9 @@ public partial class MainWindow : Window
             {
                 url = "http://localhost:" + owner._hub.Widget.Port + "/files/" + current;
             }
-            string url2 = url;
-            if (url2 != null)
+            if (url != null)
             {
-                owner.PlaySound(url2);
+                owner.PlaySound(url);
             }
         }
     }
@@ -430,8 +428,8 @@ public partial class MainWindow : Window
 
         internal void Commit()
         {
-            int? num = ParseClock(box.Text);
-            if (!num.HasValue)
+            int? parsed = ParseClock(box.Text);
+            if (!parsed.HasValue)
             {
                 box.Text = FormatClock(seconds);
             }
@@ -439,7 +437,7 @@ public partial class MainWindow : Window
             {
                 // A parsed value is clamped to the option's range, reformatted and saved, so the
                 // box always shows exactly what was stored.
-                seconds = PackLibrary.Clamp(option, num.GetValueOrDefault());
+                seconds = PackLibrary.Clamp(option, parsed.GetValueOrDefault());
                 box.Text = FormatClock(seconds);
                 apply.Invoke(option.Key, JsonSerializer.SerializeToElement(seconds), true);
             }
@@ -519,19 +517,19 @@ public partial class MainWindow : Window
 
         internal Button StepButton(string glyph, int by)
         {
-            Button val = new Button();
-            val.Style = (Style)owner.FindResource("Btn");
-            val.Content = glyph;
-            val.Width = 34.0;
-            val.Padding = new Thickness(0.0, 5.0, 0.0, 5.0);
-            val.Margin = new Thickness(0.0);
-            val.Click += delegate
+            Button button = new Button();
+            button.Style = (Style)owner.FindResource("Btn");
+            button.Content = glyph;
+            button.Width = 34.0;
+            button.Padding = new Thickness(0.0, 5.0, 0.0, 5.0);
+            button.Margin = new Thickness(0.0);
+            button.Click += delegate
             {
                 // Steps from the stored value, not the box text, so unsaved typing is replaced.
                 // With 5 stored and by set to 1, Set(6) runs and then clamps.
                 Set(Value() + by);
             };
-            return val;
+            return button;
         }
 
         internal void Commit()
@@ -604,19 +602,19 @@ public partial class MainWindow : Window
 
         internal Button StepButton(string glyph, int by)
         {
-            Button val = new Button();
-            val.Style = (Style)owner.FindResource("Btn");
-            val.Content = glyph;
-            val.Width = 34.0;
-            val.Padding = new Thickness(0.0, 5.0, 0.0, 5.0);
-            val.Margin = new Thickness(0.0);
-            val.Click += delegate
+            Button button = new Button();
+            button.Style = (Style)owner.FindResource("Btn");
+            button.Content = glyph;
+            button.Width = 34.0;
+            button.Padding = new Thickness(0.0, 5.0, 0.0, 5.0);
+            button.Margin = new Thickness(0.0);
+            button.Click += delegate
             {
                 // by is multiplied by step, so with step 0.25 and by -1, a value of 1.0 becomes
                 // 0.75 before clamping.
                 Set(Value() + by * step);
             };
-            return val;
+            return button;
         }
 
         internal void Commit()
@@ -713,7 +711,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed partial class lb
+    private sealed partial class ListRows
     {
         public StyleOption option;
         public bool rowIds;
@@ -738,33 +736,33 @@ public partial class MainWindow : Window
         /// </summary>
         internal JsonObject NewRow(JsonElement? from)
         {
-            JsonObject val = new JsonObject();
+            JsonObject row = new JsonObject();
             foreach (StyleOption item in option.Fields)
             {
                 JsonElement value;
                 if (from.HasValue && from.GetValueOrDefault().ValueKind == JsonValueKind.Object && from.GetValueOrDefault().TryGetProperty(item.Key, out value) && PackLibrary.Accepts(item, value))
                 {
                     // Values are reparsed from raw text so the row owns its own nodes.
-                    val[item.Key] = JsonNode.Parse(value.GetRawText(), null, default(JsonDocumentOptions));
+                    row[item.Key] = JsonNode.Parse(value.GetRawText(), null, default(JsonDocumentOptions));
                 }
                 else if (!from.HasValue && item != null && item.Random && item.Type == "color")
                 {
-                    val[item.Key] = PackLibrary.RandomColour();
+                    row[item.Key] = PackLibrary.RandomColour();
                 }
                 else
                 {
-                    val[item.Key] = JsonNode.Parse(item.Default.GetRawText(), null, default(JsonDocumentOptions));
+                    row[item.Key] = JsonNode.Parse(item.Default.GetRawText(), null, default(JsonDocumentOptions));
                 }
             }
             // With rowIds, an existing string "_row" is kept so per-row keys stay stable, and
             // other rows get a new id.
             if (rowIds)
             {
-                JsonElement value2;
-                string id = (from.HasValue && from.GetValueOrDefault().ValueKind == JsonValueKind.Object && from.GetValueOrDefault().TryGetProperty("_row", out value2) && value2.ValueKind == JsonValueKind.String) ? value2.GetString() : PackLibrary.NewRowId();
-                val["_row"] = id;
+                JsonElement rowId;
+                string id = (from.HasValue && from.GetValueOrDefault().ValueKind == JsonValueKind.Object && from.GetValueOrDefault().TryGetProperty("_row", out rowId) && rowId.ValueKind == JsonValueKind.String) ? rowId.GetString() : PackLibrary.NewRowId();
+                row["_row"] = id;
             }
-            return val;
+            return row;
         }
 
         /// <summary>

@@ -401,7 +401,7 @@ public partial class MainWindow
         }
 
         // The rows' own keys and values, and their save (through apply), as the list keeps them.
-        var list = new lb { option = option!, rowIds = rowIds, apply = apply!, rows = rows };
+        var list = new ListRows { option = option!, rowIds = rowIds, apply = apply!, rows = rows };
 
         // The first build; every later one comes from a handler.
         RebuildRows();
