@@ -33,8 +33,8 @@ namespace Lanlevan.Hub
     {
         void AnimateIn(FrameworkElement shown, int direction, BitmapSource before)
         {
-            string a = TabAnimation;
-            CubicEase b = new CubicEase
+            string mode = TabAnimation;
+            CubicEase ease = new CubicEase
             {
                 EasingMode = EasingMode.EaseOut
             };
@@ -43,61 +43,59 @@ namespace Lanlevan.Hub
             shown.BeginAnimation(UIElement.OpacityProperty, null);
             shown.RenderTransform = Transform.Identity;
             // With "none" the reset above is all that happens, so the tab appears at once.
-            if (a == "none")
+            if (mode == "none")
             {
                 return;
             }
-            if (a == "cascade")
+            if (mode == "cascade")
             {
                 // The cascade computes its own end time, and the previews are held for that
                 // instead of a fixed length.
-                HoldPreviews(Cascade(shown, b));
+                HoldPreviews(Cascade(shown, ease));
                 return;
             }
             // Lengths: fade 170 ms, fadeUp 240 ms, crossfade 230 ms; slide, zoom and any unknown
             // name get 220 ms.
-            TimeSpan ts;
-            switch (a)
+            TimeSpan length;
+            switch (mode)
             {
                 case "fade":
-                    ts = TimeSpan.FromMilliseconds(170, 0L);
+                    length = TimeSpan.FromMilliseconds(170);
                     break;
                 case "fadeUp":
-                    ts = TimeSpan.FromMilliseconds(240, 0L);
+                    length = TimeSpan.FromMilliseconds(240);
                     break;
                 case "crossfade":
-                    ts = TimeSpan.FromMilliseconds(230, 0L);
+                    length = TimeSpan.FromMilliseconds(230);
                     break;
                 default:
-                    ts = TimeSpan.FromMilliseconds(220, 0L);
+                    length = TimeSpan.FromMilliseconds(220);
                     break;
             }
-            TimeSpan c = ts;
-            HoldPreviews(c);
+            HoldPreviews(length);
             // Every mode here fades in from 0 to 1. FillBehavior.Stop makes opacity fall back to
             // the element's own value when the fade ends instead of staying pinned by the
             // animation.
-            shown.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0.0, 1.0, c)
+            shown.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0.0, 1.0, length)
             {
-                EasingFunction = b,
+                EasingFunction = ease,
                 FillBehavior = FillBehavior.Stop
             });
             // After the fade, motion is added by mode: fadeUp rises 12 px, slide moves sideways,
             // zoom grows from 0.975, and crossfade overlays the old still. Plain "fade" and
             // unknown names get opacity only.
-            string text = a;
-            if (!(text == "fadeUp"))
+            if (!(mode == "fadeUp"))
             {
-                if (!(text == "slide"))
+                if (!(mode == "slide"))
                 {
-                    if (!(text == "zoom"))
+                    if (!(mode == "zoom"))
                     {
-                        if (text == "crossfade")
+                        if (mode == "crossfade")
                         {
                             // Without a captured still, a crossfade is just a fade-in.
                             if (before != null)
                             {
-                                FadeOutOver(shown, before, c);
+                                FadeOutOver(shown, before, length);
                             }
                         }
                     }
@@ -118,9 +116,9 @@ namespace Lanlevan.Hub
                         for (int d = 0; d < properties.Length; d++)
                         {
                             DependencyProperty property = properties[d];
-                            scaleTransform.BeginAnimation(property, new DoubleAnimation(0.975, 1.0, c)
+                            scaleTransform.BeginAnimation(property, new DoubleAnimation(0.975, 1.0, length)
                             {
-                                EasingFunction = b,
+                                EasingFunction = ease,
                                 FillBehavior = FillBehavior.Stop
                             });
                         }
@@ -129,11 +127,11 @@ namespace Lanlevan.Hub
                 }
                 // The offset is 28 px times direction. For example, direction -1 starts the tab at
                 // -28 and slides it to 0.
-                Move(shown, new TranslateTransform(), TranslateTransform.XProperty, 28 * direction, c, b);
+                Move(shown, new TranslateTransform(), TranslateTransform.XProperty, 28 * direction, length, ease);
             }
             else
             {
-                Move(shown, new TranslateTransform(), TranslateTransform.YProperty, 12.0, c, b);
+                Move(shown, new TranslateTransform(), TranslateTransform.YProperty, 12.0, length, ease);
             }
         }
         /// <summary>
@@ -162,9 +160,9 @@ namespace Lanlevan.Hub
         void HoldPreviews(TimeSpan time)
         {
             // A 40 ms margin keeps the previews held until just after the animation has finished.
-            TimeSpan ts = time + TimeSpan.FromMilliseconds(40, 0L);
-            PackPreviewHold.Hold("transition", ts);
-            ScPreviewHold.Hold("transition", ts);
+            TimeSpan held = time + TimeSpan.FromMilliseconds(40);
+            PackPreviewHold.Hold("transition", held);
+            ScPreviewHold.Hold("transition", held);
         }
         /// <summary>
         /// Fades and lifts each section of the new tab in turn, and returns the moment the last one
@@ -185,28 +183,28 @@ namespace Lanlevan.Hub
                 // If no sections are found, the whole element cascades as a single part.
                 list = new List<FrameworkElement> { shown };
             }
-            cascadeTo.each = TimeSpan.FromMilliseconds(260, 0L);
+            cascadeTo.each = TimeSpan.FromMilliseconds(260);
             // Each part runs 260 ms and starts one step after the previous one: 70 ms apart, or 55
             // ms when there are more than 8 parts. Delay is step × min(i, 10), so parts from the
             // eleventh on start together. Example: 5 parts give delays 0, 70, 140, 210 and 280 ms,
             // so end = 540 ms. 12 parts end at 550 + 260 = 810 ms.
-            TimeSpan step = TimeSpan.FromMilliseconds((list.Count > 8) ? 55 : 70, 0L);
+            TimeSpan step = TimeSpan.FromMilliseconds((list.Count > 8) ? 55 : 70);
             TimeSpan end = TimeSpan.Zero;
             for (int i = 0; i < list.Count; i++)
             {
                 MainWindow.Part part = new MainWindow.Part
                 {
-                    part = list[i],
-                    delay = TimeSpan.FromTicks(step.Ticks * (long)Math.Min(i, 10))
+                    element = list[i],
+                    delay = TimeSpan.FromTicks(step.Ticks * Math.Min(i, 10))
                 };
                 // Delays never decrease, so the end set by the last part is the latest.
                 end = part.delay + cascadeTo.each;
-                part.part.BeginAnimation(UIElement.OpacityProperty, part.Animate(0.0, 1.0, ref cascadeTo));
+                part.element.BeginAnimation(UIElement.OpacityProperty, part.Animate(0.0, 1.0, ref cascadeTo));
                 // A part that already has a frozen transform, or a non-translate one, keeps it and
                 // only fades. Otherwise its transform is replaced with a fresh TranslateTransform.
-                if (part.part.RenderTransform != null && part.part.RenderTransform != Transform.Identity)
+                if (part.element.RenderTransform != null && part.element.RenderTransform != Transform.Identity)
                 {
-                    Transform renderTransform = part.part.RenderTransform;
+                    Transform renderTransform = part.element.RenderTransform;
                     if (!(renderTransform is TranslateTransform) || renderTransform.IsFrozen)
                     {
                         continue;
@@ -215,14 +213,14 @@ namespace Lanlevan.Hub
                 MainWindow.Rise rise = new MainWindow.Rise
                 {
                     part = part,
-                    rise = new TranslateTransform()
+                    shift = new TranslateTransform()
                 };
-                rise.part.part.RenderTransform = rise.rise;
+                rise.part.element.RenderTransform = rise.shift;
                 // The part rises from 16 px below its place to 0, on the same delay and timing as
                 // its fade.
                 DoubleAnimationUsingKeyFrames doubleAnimationUsingKeyFrames = rise.part.Animate(16.0, 0.0, ref cascadeTo);
-                doubleAnimationUsingKeyFrames.Completed += new EventHandler(rise.Cleared);
-                rise.rise.BeginAnimation(TranslateTransform.YProperty, doubleAnimationUsingKeyFrames);
+                doubleAnimationUsingKeyFrames.Completed += rise.Cleared;
+                rise.shift.BeginAnimation(TranslateTransform.YProperty, doubleAnimationUsingKeyFrames);
             }
             return end;
         }
@@ -233,13 +231,13 @@ namespace Lanlevan.Hub
         /// </summary>
         static List<FrameworkElement> Sections(DependencyObject root)
         {
-            DependencyObject dependencyObject = root;
+            DependencyObject at = root;
             for (int depth = 0; depth < 14; depth++)
             {
                 List<FrameworkElement> list = new List<FrameworkElement>();
-                for (int i = 0; i < VisualTreeHelper.GetChildrenCount(dependencyObject); i++)
+                for (int i = 0; i < VisualTreeHelper.GetChildrenCount(at); i++)
                 {
-                    if (VisualTreeHelper.GetChild(dependencyObject, i) is FrameworkElement frameworkElement
+                    if (VisualTreeHelper.GetChild(at, i) is FrameworkElement frameworkElement
                         && frameworkElement.Visibility == Visibility.Visible
                         && frameworkElement.ActualHeight > 0.0)
                     {
@@ -252,13 +250,13 @@ namespace Lanlevan.Hub
                 {
                     return new List<FrameworkElement>();
                 }
-                if (list.Count > 1 && dependencyObject is Panel)
+                if (list.Count > 1 && at is Panel)
                 {
                     return list;
                 }
                 // With one child the walk goes into it. With several children under a non-Panel,
                 // it goes into the largest by area (width × height).
-                dependencyObject = (list.Count == 1) ? list[0] : list.OrderByDescending((FrameworkElement c) => c.ActualWidth * c.ActualHeight).First<FrameworkElement>();
+                at = (list.Count == 1) ? list[0] : list.OrderByDescending((FrameworkElement c) => c.ActualWidth * c.ActualHeight).First<FrameworkElement>();
             }
             // An empty list here means no such level was found within 14 levels.
             return new List<FrameworkElement>();
@@ -464,12 +462,12 @@ namespace Lanlevan.Hub
         {
             get
             {
-                InstalledPack c = _menuPack;
-                if (c == null)
+                InstalledPack pack = _menuPack;
+                if (pack == null)
                 {
                     return null;
                 }
-                return OpenProfileOf(c);
+                return OpenProfileOf(pack);
             }
         }
         // The Widgets menu opened onto this pack's styles: the URL, OBS and size

@@ -43,7 +43,7 @@ public partial class MainWindow
     /// <summary>One section of a page coming in, after its delay.</summary>
     private sealed class Part
     {
-        public FrameworkElement part;
+        public FrameworkElement element;
         public TimeSpan delay;
 
         /// <summary>Holds <paramref name="from"/> until the delay, then eases to <paramref name="to"/>
@@ -62,11 +62,11 @@ public partial class MainWindow
     private sealed class Rise
     {
         public Part part;
-        public TranslateTransform rise;
+        public TranslateTransform shift;
 
         internal void Cleared(object? sender, EventArgs e)
         {
-            if (ReferenceEquals(part.part.RenderTransform, rise)) part.part.RenderTransform = Transform.Identity;
+            if (ReferenceEquals(part.element.RenderTransform, shift)) part.element.RenderTransform = Transform.Identity;
         }
     }
 
