@@ -24,7 +24,6 @@ using Lanlevan.Hub.Widget.Packs;
 using Lanlevan.Hub.Widget.Styles;
 using Lanlevan.Core.Accounts;
 using Lanlevan.Core.Localization;
-using Lanlevan.Core.Logging;
 using Lanlevan.Core.Ui;
 
 namespace Lanlevan.Hub
@@ -146,7 +145,7 @@ namespace Lanlevan.Hub
                 EasingFunction = ease,
                 FillBehavior = FillBehavior.Stop
             };
-            doubleAnimation.Completed += (object _, EventArgs _) =>
+            doubleAnimation.Completed += (_, _) =>
             {
                 // The transform is cleared only if the element still holds this one, so a newer
                 // transition that has already installed its own transform is not undone.
@@ -256,7 +255,7 @@ namespace Lanlevan.Hub
                 }
                 // With one child the walk goes into it. With several children under a non-Panel,
                 // it goes into the largest by area (width × height).
-                at = (list.Count == 1) ? list[0] : list.OrderByDescending((FrameworkElement c) => c.ActualWidth * c.ActualHeight).First<FrameworkElement>();
+                at = (list.Count == 1) ? list[0] : list.OrderByDescending(c => c.ActualWidth * c.ActualHeight).First();
             }
             // An empty list here means no such level was found within 14 levels.
             return new List<FrameworkElement>();
@@ -395,13 +394,13 @@ namespace Lanlevan.Hub
             };
             textBlock.SetResourceReference(TextBlock.ForegroundProperty, "TextSecondary");
             textBlock.Inlines.Add(new Run(Strings.Get("voice.more") + " "));
-            textBlock.Inlines.Add(Link(Strings.Get("voice.more.windows"), new Action(voices.OpenWindows)));
+            textBlock.Inlines.Add(Link(Strings.Get("voice.more.windows"), voices.OpenWindows));
             textBlock.Inlines.Add(new Run(" · "));
-            textBlock.Inlines.Add(Link(Strings.Get("voice.more.edge"), new Action(voices.OpenEdge)));
+            textBlock.Inlines.Add(Link(Strings.Get("voice.more.edge"), voices.OpenEdge));
             textBlock.Inlines.Add(new Run(" · "));
-            textBlock.Inlines.Add(Link(Strings.Get("voice.more.rhvoice"), new Action(voices.OpenRhVoice)));
+            textBlock.Inlines.Add(Link(Strings.Get("voice.more.rhvoice"), voices.OpenRhVoice));
             textBlock.Inlines.Add(new Run(" · "));
-            textBlock.Inlines.Add(Link(Strings.Get("voice.more.refresh"), new Action(voices.Refresh)));
+            textBlock.Inlines.Add(Link(Strings.Get("voice.more.refresh"), voices.Refresh));
             voices.panel.Children.Add(textBlock);
             return voices.panel;
         }
@@ -424,7 +423,7 @@ namespace Lanlevan.Hub
             }
             // Only a non-empty saved id is checked, and current must not be null here. An empty
             // one is Automatic, which is already first.
-            if (current.Length > 0 && list.All((StyleChoice c) => c.Value != current))
+            if (current.Length > 0 && list.All(c => c.Value != current))
             {
                 list.Add(Choice(current, Strings.Get("voice.missing")));
             }
@@ -477,7 +476,7 @@ namespace Lanlevan.Hub
         {
             // The state is set first because RefreshWidgetMenu returns early unless _menuOpen is
             // set, and only rebuilds sizes and tiles when _menuKind has a value.
-            _menuKind = new WidgetKind?(kind);
+            _menuKind = kind;
             _menuOpen = true;
             _menuPack = pack;
             WmIcon.Data = (Geometry)FindResource("IconEffects");
@@ -633,11 +632,9 @@ namespace Lanlevan.Hub
         void OnWidgetUrlCopyClick(object sender, RoutedEventArgs e)
         {
             Clipboard.SetText(WmUrl.Text);
-            AppLog appLog = _hub.Log;
-            WidgetKind? widgetKind = _menuKind;
             // The log hint follows the copied URL: dock URLs go under Docks, widget URLs into a
             // browser source.
-            appLog.Info((widgetKind == null) ? "Dock URL copied - add it in OBS under Docks, Custom Browser Docks." : $"{_menuKind} widget URL copied - paste it into an OBS browser source.");
+            _hub.Log.Info((_menuKind == null) ? "Dock URL copied - add it in OBS under Docks, Custom Browser Docks." : $"{_menuKind} widget URL copied - paste it into an OBS browser source.");
         }
         void OnWidgetWidthCopyClick(object sender, RoutedEventArgs e)
         {

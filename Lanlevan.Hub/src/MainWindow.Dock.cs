@@ -127,7 +127,7 @@ public partial class MainWindow
             "rate" => (Strings.Get("dock.perMinute").Replace("{0}", "12"), DockGrey, (Brush)Palette.Text),
             "follows" => ("5", DockGrey, (Brush)Palette.Text),
             "bots" => ("7", DockGrey, (Brush)Palette.Text),
-            _ => ("2", DockYellow, (Brush)DockYellow),
+            _ => ("2", DockYellow, DockYellow),
         };
         into.Children.Add(DockSlotIcon(kind, icon));
         into.Children.Add(DockSlotText(count, name, false, font));
@@ -138,7 +138,7 @@ public partial class MainWindow
     {
         // Uniform stretch scales the icon geometry into the 14 by 14 box and keeps its
         // proportions.
-        var icon = new System.Windows.Shapes.Path
+        return new System.Windows.Shapes.Path
         {
             Data = System.Windows.Media.Geometry.Parse(DockSlotIcons[kind]),
             Fill = brush,
@@ -147,7 +147,6 @@ public partial class MainWindow
             Stretch = System.Windows.Media.Stretch.Uniform,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        return icon;
     }
     /// Opens the slot's kind picker: one small card per kind, each with its name and
     /// description, the current kind highlighted.

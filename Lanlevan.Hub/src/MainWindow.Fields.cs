@@ -335,7 +335,7 @@ public partial class MainWindow : Window
             }
             // The filter shows the label, then the extensions in parentheses, then the patterns.
             // For ".png" and ".jpg" the pattern part is "*.png;*.jpg".
-            string text = string.Join(";", source.Select((string e) => "*" + e));
+            string text = string.Join(";", source.Select(e => "*" + e));
             string key = (option.Type == "file") ? "packs.fileFiles" : (broad ? "packs.fileImages" : "packs.fileSounds");
             Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog
             {
@@ -743,7 +743,7 @@ public partial class MainWindow : Window
                 if (from.HasValue && from.GetValueOrDefault().ValueKind == JsonValueKind.Object && from.GetValueOrDefault().TryGetProperty(item.Key, out value) && PackLibrary.Accepts(item, value))
                 {
                     // Values are reparsed from raw text so the row owns its own nodes.
-                    row[item.Key] = JsonNode.Parse(value.GetRawText(), null, default(JsonDocumentOptions));
+                    row[item.Key] = JsonNode.Parse(value.GetRawText());
                 }
                 else if (!from.HasValue && item != null && item.Random && item.Type == "color")
                 {
@@ -751,7 +751,7 @@ public partial class MainWindow : Window
                 }
                 else
                 {
-                    row[item.Key] = JsonNode.Parse(item.Default.GetRawText(), null, default(JsonDocumentOptions));
+                    row[item.Key] = JsonNode.Parse(item.Default.GetRawText());
                 }
             }
             // With rowIds, an existing string "_row" is kept so per-row keys stay stable, and
@@ -793,7 +793,7 @@ public partial class MainWindow : Window
         {
             // Each row is deep-cloned because a JsonNode can have only one parent, and the rows
             // list keeps its own nodes. The whole array is then saved as the option value.
-            apply.Invoke(option.Key, JsonSerializer.SerializeToElement(new JsonArray(rows.Select((JsonObject r) => r.DeepClone()).ToArray())), true);
+            apply.Invoke(option.Key, JsonSerializer.SerializeToElement(new JsonArray(rows.Select(r => r.DeepClone()).ToArray())), true);
         }
     }
 }
