@@ -40,7 +40,7 @@ public partial class MainWindow
             Data = System.Windows.Media.Geometry.Parse(DockSlotChevron),
             Stroke = DockGrey,
             StrokeThickness = 1.5,
-            Width = LibraryGap,
+            Width = 10,
             Height = 6,
             Margin = new Thickness(0, 1, 0, 0),
             VerticalAlignment = VerticalAlignment.Center,

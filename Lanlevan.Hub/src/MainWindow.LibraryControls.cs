@@ -413,11 +413,11 @@ public partial class MainWindow : Window
 
         var listing = ListingOf(id);
         var info = SortInfoOf(id);
-        // Sums ten times RecommendScore, a release-freshness term that uses MarkerSize as both its
+        // Sums ten times RecommendScore, a release-freshness term that uses 30 as both its
         // maximum and its half-life, an update bonus only when the update came more than an hour
         // after release, and the boost clamped to -100..100.
         double score = 10 * RecommendScore(listing?.Recommend, fit)
-            + Fresh(info.Released, now, MarkerSize, MarkerSize)
+            + Fresh(info.Released, now, 30, 30)
             + (info.Updated > info.Released.AddHours(1) ? Fresh(info.Updated, now, 15, 14) : 0)
             + Math.Clamp(listing?.Boost ?? 0, -100, 100);
         // Packs that are not installed get 10 extra points.

@@ -167,7 +167,7 @@ public partial class MainWindow
                     var glyph = new System.Windows.Shapes.Path
                     {
                         Data = (System.Windows.Media.Geometry)FindResource("IconCollapse"),
-                        Width = LibraryGap, Height = LibraryGap, Stretch = System.Windows.Media.Stretch.Uniform,
+                        Width = 10, Height = 10, Stretch = System.Windows.Media.Stretch.Uniform,
                         RenderTransformOrigin = new System.Windows.Point(0.5, 0.5),
                         RenderTransform = new System.Windows.Media.RotateTransform(open ? 90 : 0),
                         VerticalAlignment = System.Windows.VerticalAlignment.Center,
