@@ -167,7 +167,7 @@ public partial class MainWindow
             // Keeps each icon's own left and right margins, such as the live dot's 2 and 3, and
             // moves it 3 down to line up with the name line.
             icon.Margin = new Thickness(icon.Margin.Left, 3, icon.Margin.Right, 0);
-            var text = new StackPanel { Margin = new(LibraryGap, 0, 0, 0) };
+            var text = new StackPanel { Margin = new(10, 0, 0, 0) };
             text.Children.Add(new TextBlock
             {
                 Text = Strings.Get("dock.slot." + kind), FontSize = 13,

@@ -313,7 +313,7 @@ public partial class MainWindow : Window
             };
             button.Style = (Style)owner.FindResource("Btn");
             button.FontSize = 11.0;
-            button.Padding = new Thickness(LibraryGap, 3.0, LibraryGap, 3.0);
+            button.Padding = new Thickness(10.0, 3.0, 10.0, 3.0);
             button.Margin = new Thickness(0.0, 0.0, 4.0, 0.0);
             panel.Children.Add(button);
             return button;

@@ -77,7 +77,7 @@ public partial class MainWindow
                 {
                     Orientation = System.Windows.Controls.Orientation.Horizontal,
                     VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                    Margin = new System.Windows.Thickness(8, 0, LibraryGap, 0)
+                    Margin = new System.Windows.Thickness(8, 0, 10, 0)
                 };
                 // The actions are docked right and added before the lead run, so the lead, added
                 // last, fills the space that LastChildFill leaves.
@@ -171,7 +171,7 @@ public partial class MainWindow
                         RenderTransformOrigin = new System.Windows.Point(0.5, 0.5),
                         RenderTransform = new System.Windows.Media.RotateTransform(open ? 90 : 0),
                         VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                        Margin = new System.Windows.Thickness(0, 0, LibraryGap, 0)
+                        Margin = new System.Windows.Thickness(0, 0, 10, 0)
                     };
                     glyph.SetResourceReference(System.Windows.Shapes.Path.FillProperty, "TextSecondary");
                     lead.Children.Add(glyph);
@@ -182,7 +182,7 @@ public partial class MainWindow
                     CornerRadius = Palette.Corner(11),
                     Padding = new System.Windows.Thickness(6, 0, 6, 0),
                     VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                    Margin = new System.Windows.Thickness(0, 0, LibraryGap, 0),
+                    Margin = new System.Windows.Thickness(0, 0, 10, 0),
                     Child = new System.Windows.Controls.TextBlock
                     {
                         Text = (index + 1).ToString(), FontSize = 11,
@@ -241,7 +241,7 @@ public partial class MainWindow
 
                     var body = new System.Windows.Controls.WrapPanel
                     {
-                        Margin = new System.Windows.Thickness(6, 8, 6, LibraryGap)
+                        Margin = new System.Windows.Thickness(6, 8, 6, 10)
                     };
                     // A snapshot of every field's value in this row, read by the showWhen and
                     // activeWhen checks; it is not refreshed on edits, which is why FieldChanged
