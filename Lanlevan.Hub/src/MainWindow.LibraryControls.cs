@@ -24,7 +24,7 @@ namespace Lanlevan.Hub;
 
 public partial class MainWindow : Window
 {
-    /// <summary>زر أيقونة مسطّح: أيقونة + منطقة ضغط، بدون إطار.</summary>
+    /// <summary>A flat icon button: an icon plus a click area, with no frame.</summary>
     private FrameworkElement IconButton(string tip, string icon, Action click)
     {
         // The icon is scaled uniformly into an 18-pixel box inside a 28-pixel border whose
@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         return box;
     }
 
-    /// <summary>موضع كل بطاقة في اللوحة قبل تغيّر المحتوى، بإحداثيات اللوحة.</summary>
+    /// <summary>Each card's position in the panel before the content changes, in panel coordinates.</summary>
     private static Dictionary<string, Point> CardPositions(Panel panel)
     {
         var map = new Dictionary<string, Point>();
@@ -68,12 +68,12 @@ public partial class MainWindow : Window
         return map;
     }
 
-    /// <summary>الإزاحة الأهمّ لنا: البطاقات الباقية تطفو من مكانها السابق إلى الجديد،
-    /// والجديدة تتجلّى، والمحذوفة قد خرجت قبل التحديث — فلا حشو ولا اختفاء فجأة.</summary>
+    /// <summary>The movement that matters most: cards that stay glide from their old place to the new one,
+    /// new cards fade in, and removed ones left before the update, so nothing jumps in or vanishes at once.</summary>
     private static void AnimateCards(Panel panel, Dictionary<string, Point> before)
     {
         if (!panel.IsVisible) return;
-        panel.UpdateLayout(); // استنتاج الموضع الجديد قبل متابعة الرسم
+        panel.UpdateLayout(); // works out the new positions before drawing goes on
         var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
         var move = TimeSpan.FromMilliseconds(260);
         // Counts new cards in panel order to set each one's stagger.
@@ -83,7 +83,7 @@ public partial class MainWindow : Window
             if (child is not FrameworkElement element || element.Tag is not string id) continue;
             if (before.TryGetValue(id, out var was))
             {
-                // الباقية: نبدأ من موضعها السابق فور إعادة الرسم ثم ننزلق إلى موضعها الجديد.
+                // A card that stays starts at its old position as soon as it is redrawn, then slides to its new one.
                 var now = element.TranslatePoint(new Point(), panel);
                 // The offset is the old position minus the new one, so a transform starting there
                 // draws the card where it was, and animating it to zero brings it to its new place
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
                 // Clearing the opacity animation makes a card that is still fading in from an
                 // earlier pass fully visible instead of letting that fade finish.
                 element.BeginAnimation(OpacityProperty, null);
-                if (Math.Abs(from.X) < 0.5 && Math.Abs(from.Y) < 0.5) continue; // لم يتغيّر موضعها
+                if (Math.Abs(from.X) < 0.5 && Math.Abs(from.Y) < 0.5) continue; // its position has not changed
                 var translate = new TranslateTransform(from.X, from.Y);
                 // A fresh transform replaces any earlier one, so an in-flight slide or scale is
                 // dropped and the new slide starts from the recorded position.
@@ -104,7 +104,7 @@ public partial class MainWindow : Window
             }
             else
             {
-                // جديدة: تبدأ من مقياس صغير قليلًا وشفافة، مع تأخير متدرّج لا يتجاوز ٢٢٠مم.
+                // A new card starts slightly scaled down and transparent, with a stagger of at most 220 ms.
                 var delay = TimeSpan.FromMilliseconds(Math.Min(appeared++ * 22, 220));
                 // The stagger grows by 22 ms per new card and is capped at 220 ms, so the eleventh
                 // new card and all later ones share the same delay.
@@ -162,7 +162,7 @@ public partial class MainWindow : Window
         return button;
     }
 
-    /// <summary>تشغيل وإيقاف دوران زر التحديث، ولا يتوقف إلا بعد استكمال دورته.</summary>
+    /// <summary>Starts and stops the refresh buttons' spin; a spin stops only once its turn is complete.</summary>
     private void ShowRefreshing()
     {
         foreach (var (button, turn) in _refreshButtons)
@@ -185,7 +185,7 @@ public partial class MainWindow : Window
         }
         else if (!_packsBusy && wasBusy)
         {
-            // لا تُقطع الدورة عند منتصف الطريق: تُكمل إلى آخرها ثم تتوقف عند الصفر.
+            // The turn is not cut off halfway: it runs to its end and then stops at zero.
             var angle = turn.Angle % 360;
             // Angle returns the animated value, so the remainder is measured from where the icon
             // is drawn right now.
@@ -268,7 +268,7 @@ public partial class MainWindow : Window
         return dock;
     }
 
-    /// <summary>تعبئة المكتبة بالمثبت + المفتوح (مضافة وقابلة للإزالة) + المتاح في الفهرس.</summary>
+    /// <summary>Fills the library with the installed packs + the opened ones (added and removable) + what the catalog offers.</summary>
     private List<LibraryItem> LibraryItems()
     {
         var items = new List<LibraryItem>();
@@ -309,8 +309,8 @@ public partial class MainWindow : Window
         return SortedPacks(items, static i => i.Id).ToList();
     }
 
-    /// <summary>ما يقرّره الفرز عن القطعة: الحال والاسم والمؤلف، وتاريخا النشر والتحديث
-    /// والحجم على القرص — البيانات التي ينقلها المسجّل إلى الفهرس، مع رجوع للمجلّد حين يغيب بعضها.</summary>
+    /// <summary>What the sort goes by for a pack: its state, name and author, its release and update dates
+    /// and its size on disk - the data the registry carries into the catalog, with the folder as the fallback when some is missing.</summary>
     private PackSortInfo SortInfoOf(string id)
     {
         var local = _hub.Packs.Find(id);
@@ -352,12 +352,12 @@ public partial class MainWindow : Window
         return new PackSortInfo(name, author, released, updated, size, catalog < 0 ? int.MaxValue : catalog);
     }
 
-    /// <summary>ترتيب محتوى المكتبة والمثبتات حسب ما اختاره المستخدم.</summary>
+    /// <summary>Orders the library's content and the installed packs by what the user chose.</summary>
     private IEnumerable<T> SortedPacks<T>(IEnumerable<T> items, Func<T, string> idOf)
     {
         string mode = _hub.Config.WidgetPacks.Sort;
         bool down = _hub.Config.WidgetPacks.SortDescending;
-        // كل حالة تؤخذ بحكمها: الاسم والمؤلف أبجديًا، والتاريخ والحجم رقميًا، والموصى به بدرجته.
+        // Each mode goes by its own rule: name and author alphabetically, dates and size by value, recommended by its score.
         var by = items.ToList();
         // Any mode outside the five named ones, including an empty or unknown value, sorts by
         // recommendation.
@@ -425,7 +425,7 @@ public partial class MainWindow : Window
         return score;
     }
 
-    /// <summary>إن كان في الفهرس نُسخته الحالية هي، وإلا فما يستند إليه أصله.</summary>
+    /// <summary>The catalog's current entry for the pack if it is listed there, otherwise the entry its installed copy rests on.</summary>
     private PackCatalogEntry? ListingOf(string id)
         => _hub.Packs.Listed(id) ?? _hub.Packs.Find(id)?.Listing;
 }
