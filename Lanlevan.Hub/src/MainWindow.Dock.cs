@@ -40,7 +40,7 @@ public partial class MainWindow
             Data = System.Windows.Media.Geometry.Parse(DockSlotChevron),
             Stroke = DockGrey,
             StrokeThickness = 1.5,
-            Width = LibraryGap,
+            Width = 10,
             Height = 6,
             Margin = new Thickness(0, 1, 0, 0),
             VerticalAlignment = VerticalAlignment.Center,
@@ -127,7 +127,7 @@ public partial class MainWindow
             "rate" => (Strings.Get("dock.perMinute").Replace("{0}", "12"), DockGrey, (Brush)Palette.Text),
             "follows" => ("5", DockGrey, (Brush)Palette.Text),
             "bots" => ("7", DockGrey, (Brush)Palette.Text),
-            _ => ("2", DockYellow, (Brush)DockYellow),
+            _ => ("2", DockYellow, DockYellow),
         };
         into.Children.Add(DockSlotIcon(kind, icon));
         into.Children.Add(DockSlotText(count, name, false, font));
@@ -138,7 +138,7 @@ public partial class MainWindow
     {
         // Uniform stretch scales the icon geometry into the 14 by 14 box and keeps its
         // proportions.
-        var icon = new System.Windows.Shapes.Path
+        return new System.Windows.Shapes.Path
         {
             Data = System.Windows.Media.Geometry.Parse(DockSlotIcons[kind]),
             Fill = brush,
@@ -147,7 +147,6 @@ public partial class MainWindow
             Stretch = System.Windows.Media.Stretch.Uniform,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        return icon;
     }
     /// Opens the slot's kind picker: one small card per kind, each with its name and
     /// description, the current kind highlighted.
@@ -168,7 +167,7 @@ public partial class MainWindow
             // Keeps each icon's own left and right margins, such as the live dot's 2 and 3, and
             // moves it 3 down to line up with the name line.
             icon.Margin = new Thickness(icon.Margin.Left, 3, icon.Margin.Right, 0);
-            var text = new StackPanel { Margin = new(LibraryGap, 0, 0, 0) };
+            var text = new StackPanel { Margin = new(10, 0, 0, 0) };
             text.Children.Add(new TextBlock
             {
                 Text = Strings.Get("dock.slot." + kind), FontSize = 13,

@@ -1,7 +1,7 @@
 /*
  * Builds the behaviour behind the hub window's pack settings page: each nested class holds the
  * state for one kind of control and writes edits back through the hub. Hotkey buttons take turns
- * capturing a chord, and dsl._binding marks the button that is waiting. The field classes parse,
+ * capturing a chord, and owner._binding marks the button that is waiting. The field classes parse,
  * clamp and reformat typed values, then pass them to an OptionSink along with a save flag. Style
  * scopes write options into _hub.Styles, publish them, and rebuild the chosen pack's settings when
  * a change can alter which controls appear. Input consent checkboxes ask for confirmation before
@@ -29,7 +29,7 @@ namespace Lanlevan.Hub;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class jp
+    private sealed partial class KeyBindButton
     {
         /// <summary>
         /// Reads the stored chord for this pack, profile, option and action and shows it after
@@ -38,59 +38,59 @@ public partial class MainWindow : Window
         /// </summary>
         internal void ShowBinding()
         {
-            string text = dsl._hub.Packs.BindingOf(pack, profile, option.Key, action);
+            string text = owner._hub.Packs.BindingOf(pack, profile, option.Key, action);
             button.Content = prefix + (text ?? Strings.Get("bind.none"));
-            button.Foreground = (Brush)dsl.FindResource(text == null ? "TextFootnote" : "Text");
+            button.Foreground = (Brush)owner.FindResource(text == null ? "TextFootnote" : "Text");
         }
 
         internal void OnKeyDown(object sender, KeyEventArgs e)
         {
             // Marks keys as handled only while this button is the one capturing, so they stop
             // routing onward during a capture.
-            e.Handled = dsl._binding == button;
+            e.Handled = owner._binding == button;
         }
 
         internal void OnClick(object s, RoutedEventArgs ev)
         {
             // Clicking the button that is already waiting does nothing, so its capture isn't
             // restarted.
-            if (dsl._binding == button)
+            if (owner._binding == button)
             {
                 return;
             }
             // Only one capture runs at a time, so a capture started by another button is cancelled
             // before this one takes over.
-            if (dsl._binding != null)
+            if (owner._binding != null)
             {
-                dsl._hub.Hotkeys.CancelCapture();
+                owner._hub.Hotkeys.CancelCapture();
             }
             // The previous button is swapped out before its Tag action runs, so its ShowBinding
             // restores that button's stored label.
-            Button val = dsl._binding;
-            dsl._binding = button;
-            (val?.Tag as Action)?.Invoke();
+            Button previous = owner._binding;
+            owner._binding = button;
+            (previous?.Tag as Action)?.Invoke();
             // Tag holds this button's restore action, which is used the same way when a later
             // click on another button takes the capture away.
             button.Tag = new Action(ShowBinding);
             button.Content = prefix + Strings.Get("bind.waiting");
-            button.Foreground = (Brush)dsl.FindResource("Text");
-            // The callback is created once and kept in dsm, so repeated clicks pass the same
+            button.Foreground = (Brush)owner.FindResource("Text");
+            // The callback is created once and kept in onCapture, so repeated clicks pass the same
             // delegate instance.
-            dsl._hub.Hotkeys.Capture(dsm ??= delegate(Chord c, bool cleared)
+            owner._hub.Hotkeys.Capture(onCapture ??= delegate(Chord c, bool cleared)
             {
                 // A callback that arrives after this button lost the capture is ignored, so a
                 // cancelled capture can't overwrite the binding.
-                if (dsl._binding == button)
+                if (owner._binding == button)
                 {
-                    dsl._binding = null;
+                    owner._binding = null;
                     // Nothing changes when no chord came and cleared is false. With cleared true
                     // and no chord, c?.ToString() stores null. Saving and applying follow so the
                     // new value is persisted and takes effect.
                     if (c != null || cleared)
                     {
-                        dsl._hub.Packs.SetBinding(pack, profile, option.Key, action, c?.ToString());
-                        dsl._hub.SaveConfig();
-                        dsl._hub.ApplyBindings();
+                        owner._hub.Packs.SetBinding(pack, profile, option.Key, action, c?.ToString());
+                        owner._hub.SaveConfig();
+                        owner._hub.ApplyBindings();
                     }
                     ShowBinding();
                 }
@@ -113,8 +113,8 @@ public partial class MainWindow : Window
         {
             // Keeps the header lit while its own choices popup is open. For example, with index 2,
             // _dockSectionOpen 2 and the popup open, a mouse leave still paints DockHover.
-            bool num = owner._dockSectionOpen == index && owner.DockSlotPopup.IsOpen;
-            header.Background = (on || num) ? DockHover : Brushes.Transparent;
+            bool popupOpen = owner._dockSectionOpen == index && owner.DockSlotPopup.IsOpen;
+            header.Background = (on || popupOpen) ? DockHover : Brushes.Transparent;
         }
 
         internal void OnMouseEnter(object sender, MouseEventArgs e)
@@ -277,14 +277,14 @@ public partial class MainWindow : Window
         internal void ShowAlways()
         {
             // The null checks let this run when the always controls were never created.
-            Visibility val = (box.IsChecked == true) ? Visibility.Visible : Visibility.Collapsed;
+            Visibility shown = (box.IsChecked == true) ? Visibility.Visible : Visibility.Collapsed;
             if (alwaysText != null)
             {
-                alwaysText.Visibility = val;
+                alwaysText.Visibility = shown;
             }
             if (always != null)
             {
-                always.Visibility = val;
+                always.Visibility = shown;
             }
         }
     }
@@ -307,17 +307,16 @@ public partial class MainWindow : Window
         /// </summary>
         internal Button AddButton(string text)
         {
-            Button val = new Button
+            Button button = new Button
             {
                 Content = text
             };
-            val.Style = (Style)owner.FindResource("Btn");
-            val.FontSize = 11.0;
-            val.Padding = new Thickness(LibraryGap, 3.0, LibraryGap, 3.0);
-            val.Margin = new Thickness(0.0, 0.0, 4.0, 0.0);
-            Button result = val;
-            panel.Children.Add(result);
-            return result;
+            button.Style = (Style)owner.FindResource("Btn");
+            button.FontSize = 11.0;
+            button.Padding = new Thickness(10.0, 3.0, 10.0, 3.0);
+            button.Margin = new Thickness(0.0, 0.0, 4.0, 0.0);
+            panel.Children.Add(button);
+            return button;
         }
 
         internal async void OnPick(object sender, RoutedEventArgs _)
@@ -336,7 +335,7 @@ public partial class MainWindow : Window
             }
             // The filter shows the label, then the extensions in parentheses, then the patterns.
             // For ".png" and ".jpg" the pattern part is "*.png;*.jpg".
-            string text = string.Join(";", source.Select((string e) => "*" + e));
+            string text = string.Join(";", source.Select(e => "*" + e));
             string key = (option.Type == "file") ? "packs.fileFiles" : (broad ? "packs.fileImages" : "packs.fileSounds");
             Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog
             {
@@ -378,7 +377,7 @@ public partial class MainWindow : Window
             }
         }
 
-        internal void OnReset(object _, RoutedEventArgs _2)
+        internal void OnReset(object _, RoutedEventArgs e)
         {
             // Writes option.Default back and saves it, then rebuilds so the controls show the
             // default.
@@ -390,7 +389,7 @@ public partial class MainWindow : Window
             }
         }
 
-        internal void OnPlay(object _, RoutedEventArgs _2)
+        internal void OnPlay(object _, RoutedEventArgs e)
         {
             if (current == null)
             {
@@ -409,10 +408,9 @@ public partial class MainWindow : Window
             {
                 url = "http://localhost:" + owner._hub.Widget.Port + "/files/" + current;
             }
-            string url2 = url;
-            if (url2 != null)
+            if (url != null)
             {
-                owner.PlaySound(url2);
+                owner.PlaySound(url);
             }
         }
     }
@@ -430,8 +428,8 @@ public partial class MainWindow : Window
 
         internal void Commit()
         {
-            int? num = ParseClock(box.Text);
-            if (!num.HasValue)
+            int? parsed = ParseClock(box.Text);
+            if (!parsed.HasValue)
             {
                 box.Text = FormatClock(seconds);
             }
@@ -439,7 +437,7 @@ public partial class MainWindow : Window
             {
                 // A parsed value is clamped to the option's range, reformatted and saved, so the
                 // box always shows exactly what was stored.
-                seconds = PackLibrary.Clamp(option, num.GetValueOrDefault());
+                seconds = PackLibrary.Clamp(option, parsed.GetValueOrDefault());
                 box.Text = FormatClock(seconds);
                 apply.Invoke(option.Key, JsonSerializer.SerializeToElement(seconds), true);
             }
@@ -519,19 +517,19 @@ public partial class MainWindow : Window
 
         internal Button StepButton(string glyph, int by)
         {
-            Button val = new Button();
-            val.Style = (Style)owner.FindResource("Btn");
-            val.Content = glyph;
-            val.Width = 34.0;
-            val.Padding = new Thickness(0.0, 5.0, 0.0, 5.0);
-            val.Margin = new Thickness(0.0);
-            val.Click += delegate
+            Button button = new Button();
+            button.Style = (Style)owner.FindResource("Btn");
+            button.Content = glyph;
+            button.Width = 34.0;
+            button.Padding = new Thickness(0.0, 5.0, 0.0, 5.0);
+            button.Margin = new Thickness(0.0);
+            button.Click += delegate
             {
                 // Steps from the stored value, not the box text, so unsaved typing is replaced.
                 // With 5 stored and by set to 1, Set(6) runs and then clamps.
                 Set(Value() + by);
             };
-            return val;
+            return button;
         }
 
         internal void Commit()
@@ -604,19 +602,19 @@ public partial class MainWindow : Window
 
         internal Button StepButton(string glyph, int by)
         {
-            Button val = new Button();
-            val.Style = (Style)owner.FindResource("Btn");
-            val.Content = glyph;
-            val.Width = 34.0;
-            val.Padding = new Thickness(0.0, 5.0, 0.0, 5.0);
-            val.Margin = new Thickness(0.0);
-            val.Click += delegate
+            Button button = new Button();
+            button.Style = (Style)owner.FindResource("Btn");
+            button.Content = glyph;
+            button.Width = 34.0;
+            button.Padding = new Thickness(0.0, 5.0, 0.0, 5.0);
+            button.Margin = new Thickness(0.0);
+            button.Click += delegate
             {
                 // by is multiplied by step, so with step 0.25 and by -1, a value of 1.0 becomes
                 // 0.75 before clamping.
                 Set(Value() + by * step);
             };
-            return val;
+            return button;
         }
 
         internal void Commit()
@@ -713,7 +711,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed partial class lb
+    private sealed partial class ListRows
     {
         public StyleOption option;
         public bool rowIds;
@@ -738,33 +736,33 @@ public partial class MainWindow : Window
         /// </summary>
         internal JsonObject NewRow(JsonElement? from)
         {
-            JsonObject val = new JsonObject();
+            JsonObject row = new JsonObject();
             foreach (StyleOption item in option.Fields)
             {
                 JsonElement value;
                 if (from.HasValue && from.GetValueOrDefault().ValueKind == JsonValueKind.Object && from.GetValueOrDefault().TryGetProperty(item.Key, out value) && PackLibrary.Accepts(item, value))
                 {
                     // Values are reparsed from raw text so the row owns its own nodes.
-                    val[item.Key] = JsonNode.Parse(value.GetRawText(), null, default(JsonDocumentOptions));
+                    row[item.Key] = JsonNode.Parse(value.GetRawText());
                 }
                 else if (!from.HasValue && item != null && item.Random && item.Type == "color")
                 {
-                    val[item.Key] = PackLibrary.RandomColour();
+                    row[item.Key] = PackLibrary.RandomColour();
                 }
                 else
                 {
-                    val[item.Key] = JsonNode.Parse(item.Default.GetRawText(), null, default(JsonDocumentOptions));
+                    row[item.Key] = JsonNode.Parse(item.Default.GetRawText());
                 }
             }
             // With rowIds, an existing string "_row" is kept so per-row keys stay stable, and
             // other rows get a new id.
             if (rowIds)
             {
-                JsonElement value2;
-                string id = (from.HasValue && from.GetValueOrDefault().ValueKind == JsonValueKind.Object && from.GetValueOrDefault().TryGetProperty("_row", out value2) && value2.ValueKind == JsonValueKind.String) ? value2.GetString() : PackLibrary.NewRowId();
-                val["_row"] = id;
+                JsonElement rowId;
+                string id = (from.HasValue && from.GetValueOrDefault().ValueKind == JsonValueKind.Object && from.GetValueOrDefault().TryGetProperty("_row", out rowId) && rowId.ValueKind == JsonValueKind.String) ? rowId.GetString() : PackLibrary.NewRowId();
+                row["_row"] = id;
             }
-            return val;
+            return row;
         }
 
         /// <summary>
@@ -795,7 +793,7 @@ public partial class MainWindow : Window
         {
             // Each row is deep-cloned because a JsonNode can have only one parent, and the rows
             // list keeps its own nodes. The whole array is then saved as the option value.
-            apply.Invoke(option.Key, JsonSerializer.SerializeToElement(new JsonArray(rows.Select((JsonObject r) => r.DeepClone()).ToArray())), true);
+            apply.Invoke(option.Key, JsonSerializer.SerializeToElement(new JsonArray(rows.Select(r => r.DeepClone()).ToArray())), true);
         }
     }
 }

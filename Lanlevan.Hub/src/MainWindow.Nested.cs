@@ -21,16 +21,16 @@ public partial class MainWindow
 {
     /// <summary>What one key button of a setting binds: the window, the pack, profile, option and
     /// action, the button and its label prefix, and the capture callback (kept once made).</summary>
-    private sealed partial class jp
+    private sealed partial class KeyBindButton
     {
-        public MainWindow dsl;
+        public MainWindow owner;
         public InstalledPack pack;
         public string profile;
         public StyleOption option;
         public string action;
         public Button button;
         public string prefix;
-        public Action<Chord?, bool> dsm;
+        public Action<Chord?, bool> onCapture;
     }
 
     /// <summary>The timing shared by the parts of one cascade.</summary>
@@ -43,7 +43,7 @@ public partial class MainWindow
     /// <summary>One section of a page coming in, after its delay.</summary>
     private sealed class Part
     {
-        public FrameworkElement part;
+        public FrameworkElement element;
         public TimeSpan delay;
 
         /// <summary>Holds <paramref name="from"/> until the delay, then eases to <paramref name="to"/>
@@ -62,11 +62,11 @@ public partial class MainWindow
     private sealed class Rise
     {
         public Part part;
-        public TranslateTransform rise;
+        public TranslateTransform shift;
 
         internal void Cleared(object? sender, EventArgs e)
         {
-            if (ReferenceEquals(part.part.RenderTransform, rise)) part.part.RenderTransform = Transform.Identity;
+            if (ReferenceEquals(part.element.RenderTransform, shift)) part.element.RenderTransform = Transform.Identity;
         }
     }
 
