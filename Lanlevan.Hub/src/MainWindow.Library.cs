@@ -30,8 +30,7 @@ namespace Lanlevan.Hub;
 public partial class MainWindow
 {
     /// <summary>
-    /// Spacing to the right of and below each card, the bottom margin of the text box, and also the
-    /// size of the installed badge's check mark.
+    /// Spacing to the right of and below each card and the bottom margin of the text box.
     /// </summary>
     private const double LibraryGap = 10;
     /// <summary>
@@ -152,7 +151,7 @@ public partial class MainWindow
                         new Path
                         {
                             Data = Geometry.Parse("M 5,12.5 L 10,17 L 19,7"),
-                            Width = LibraryGap, Height = LibraryGap,
+                            Width = 10, Height = 10,
                             Stretch = Stretch.Uniform, StrokeThickness = 2,
                             StrokeLineJoin = PenLineJoin.Round,
                             StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round,

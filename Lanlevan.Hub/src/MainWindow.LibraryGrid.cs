@@ -186,13 +186,13 @@ public partial class MainWindow : Window
   {
     if (content is FrameworkElement chipContent)
       chipContent.VerticalAlignment = VerticalAlignment.Center;
-    // Height is 2.6 gaps and the corner radius is half of that, giving a pill shape. The
+    // Height is 26 and the corner radius is half of that, giving a pill shape. The
     // background is the wash (or Active) only when the chip is on.
     var chip = new Border
     {
       Child = content,
-      Height = LibraryGap * 2.6,
-      CornerRadius = Palette.Corner(LibraryGap * 2.6 / 2),
+      Height = 26,
+      CornerRadius = Palette.Corner(13),
       Padding = new Thickness(10, 0, 10, 1),
       Margin = new Thickness(0, 0, 6, 8),
       BorderThickness = new Thickness(1.5),

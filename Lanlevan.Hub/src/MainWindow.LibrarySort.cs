@@ -62,9 +62,9 @@ public partial class MainWindow : Window
             // highest possible score is 2+2+1+1+1 = 7.
             if (rules.Categories.Any(c => p.Categories.Any(s => Pct(p, s) >= 1 && s.Name.Equals(c.Trim(), StringComparison.OrdinalIgnoreCase)))) score += 2;
             if (rules.Apps.Any(a => p.Apps.Contains(a, StringComparer.OrdinalIgnoreCase))) score += 2;
-            // A null chat rate skips this rule. "busy" needs at least LibraryGap messages a minute
+            // A null chat rate skips this rule. "busy" needs at least 10 messages a minute
             // and "quiet" needs fewer than 2. Any other Chat value adds nothing.
-            if (p.ChatPerMinute is double chat && ((rules.Chat == "busy" && chat >= LibraryGap) || (rules.Chat == "quiet" && chat < 2))) score++;
+            if (p.ChatPerMinute is double chat && ((rules.Chat == "busy" && chat >= 10) || (rules.Chat == "quiet" && chat < 2))) score++;
             if (rules.Platforms.Any(fit.Platforms.Contains)) score++;
             // A MinHours of zero or less is ignored, so such a rule never gives every streamer a
             // point.
@@ -163,7 +163,7 @@ public partial class MainWindow : Window
             // Only the file name without its extension is shown, so "C:\Apps\obs64.exe" reads
             // "obs64".
             if (app != null) return string.Format(Strings.Get("packs.stat.youUse"), Path.GetFileNameWithoutExtension(app));
-            if (p.ChatPerMinute is double cpm && rules.Chat == "busy" && cpm >= LibraryGap) return Strings.Get("packs.stat.busyChat");
+            if (p.ChatPerMinute is double cpm && rules.Chat == "busy" && cpm >= 10) return Strings.Get("packs.stat.busyChat");
             if (p.ChatPerMinute is double cpm2 && rules.Chat == "quiet" && cpm2 < 2) return Strings.Get("packs.stat.quietChat");
             string platform = rules.Platforms.FirstOrDefault(fit.Platforms.Contains);
             // Platform ids map to display names, and any id other than youtube or kick is shown as

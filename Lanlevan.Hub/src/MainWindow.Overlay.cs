@@ -153,7 +153,7 @@ public partial class MainWindow
         {
             Foreground = (Brush)FindResource("TextSecondary"),
             FontSize = 12,
-            Margin = new Thickness(0, LibraryGap, 0, 0),
+            Margin = new Thickness(0, 10, 0, 0),
             TextWrapping = TextWrapping.Wrap,
         };
         enable.Children.Add(_overlayStatus);

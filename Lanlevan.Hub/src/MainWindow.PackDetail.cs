@@ -219,7 +219,7 @@ namespace Lanlevan.Hub
         }
 
         // Chips drawn inside a sentence: the same ink, slightly smaller than a chip's text so it reads with the line
-        static UIElement TagContent(TagView tag) => TagContent(tag, LibraryGap, LibraryGap, new(0, 0, 3, 0));
+        static UIElement TagContent(TagView tag) => TagContent(tag, 10, 10, new(0, 0, 3, 0));
 
         // A tag by itself: one restrained surface holding icon + label together. The ink is the tag's own; the pill only tints behind it.
         static Border Pill(TagView tag, Thickness margin)
@@ -245,7 +245,7 @@ namespace Lanlevan.Hub
             var text = new TextBlock { Text = tag.Text, FontSize = fontSize, Foreground = tag.Foreground, VerticalAlignment = VerticalAlignment.Center };
             if (tag.Icon is null) return text;
             var image = new System.Windows.Controls.Image { Source = tag.Icon, Height = iconSize, Margin = iconMargin, VerticalAlignment = VerticalAlignment.Center };
-            // High-quality scaling keeps small icons readable when shrunk to 11 or LibraryGap
+            // High-quality scaling keeps small icons readable when shrunk to 11 or 10
             // pixels.
             RenderOptions.SetBitmapScalingMode(image, BitmapScalingMode.HighQuality);
             var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };

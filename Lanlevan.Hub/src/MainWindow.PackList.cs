@@ -93,7 +93,7 @@ public partial class MainWindow : Window
 
         var bar = new DockPanel
         {
-            Margin = new Thickness(2, 0, 0, LibraryGap),
+            Margin = new Thickness(2, 0, 0, 10),
         };
 
         // Docked rather than ordered, so a long filter that has to squeeze the clear link
@@ -103,7 +103,7 @@ public partial class MainWindow : Window
             Style = (Style)FindResource("Btn"),
             Content = Strings.Get("packs.filterClear"),
             FontSize = 11,
-            Padding = new Thickness(LibraryGap, 3, LibraryGap, 3),
+            Padding = new Thickness(10, 3, 10, 3),
             Margin = new Thickness(8, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Center,
         };
@@ -136,7 +136,7 @@ public partial class MainWindow : Window
         stacked.Children.Add(new TextBlock
         {
             Text = Strings.Get("packs.filterNone"), FontSize = 12,
-            Margin = new Thickness(2, 0, 0, LibraryGap), TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(2, 0, 0, 10), TextWrapping = TextWrapping.Wrap,
             Foreground = (Brush)FindResource("TextSecondary"),
         });
         return stacked;
@@ -202,7 +202,7 @@ public partial class MainWindow : Window
             Background = (Brush)FindResource(id == _packId ? "Active" : "Bg"),
             BorderBrush = locked ? BinRed : (Brush)FindResource(id == _packId ? "OutlineChosen" : "Outline"),
             BorderThickness = new Thickness(1.5), CornerRadius = Palette.Corner(8),
-            Padding = new Thickness(12, 9, 12, LibraryGap), Margin = new Thickness(0, 0, 0, 8),
+            Padding = new Thickness(12, 9, 12, 10), Margin = new Thickness(0, 0, 0, 8),
             Cursor = System.Windows.Input.Cursors.Hand,
         };
 
@@ -447,7 +447,7 @@ public partial class MainWindow : Window
         Background = (Brush)FindResource(open ? "Active" : "Bg"),
         BorderBrush = (Brush)FindResource(open ? "OutlineChosen" : "Outline"),
         BorderThickness = new Thickness(1.5), CornerRadius = Palette.Corner(8),
-        Padding = new Thickness(LibraryGap, 4, LibraryGap, 5), Margin = new Thickness(0, 0, 6, 6),
+        Padding = new Thickness(10, 4, 10, 5), Margin = new Thickness(0, 0, 6, 6),
         MinHeight = MarkerSize,
         Child = content,
     };

@@ -164,7 +164,7 @@ public partial class MainWindow
     /// <summary>The name box of a new profile: Enter adds it, Escape or leaving it closes it.</summary>
     private UIElement NewProfileBox(InstalledPack pack)
     {
-        var box = new TextBox { MinWidth = 120, Height = LibraryGap * 2.6, VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 8) };
+        var box = new TextBox { MinWidth = 120, Height = 26, VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 8) };
         void Close()
         {
             _addingProfile = false;

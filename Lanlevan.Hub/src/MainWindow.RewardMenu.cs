@@ -124,7 +124,7 @@ public partial class MainWindow : Window
 
         var active = new Border
         {
-            CornerRadius = Palette.Corner(LibraryGap),
+            CornerRadius = Palette.Corner(10),
             Padding = new Thickness(16),
             BorderThickness = new Thickness(1)
         };
@@ -135,7 +135,7 @@ public partial class MainWindow : Window
         var activeBody = new DockPanel();
         active.Child = activeBody;
         var activeLabel = Secondary(Strings.Get("reward.active"), 12);
-        activeLabel.Margin = new Thickness(0, 0, 0, LibraryGap);
+        activeLabel.Margin = new Thickness(0, 0, 0, 10);
         DockPanel.SetDock(activeLabel, Dock.Top);
         activeBody.Children.Add(activeLabel);
         var none = new Button

@@ -338,7 +338,7 @@ namespace Lanlevan.Hub
                 // Fades in only when the previewed id changes, so redrawing the same reward does
                 // not replay the animation.
                 if (shown != id)
-                    FadeInUp(preview.Root, TimeSpan.Zero, LibraryGap, 320d);
+                    FadeInUp(preview.Root, TimeSpan.Zero, 10d, 320d);
                 shown = id;
             }
 
@@ -404,7 +404,7 @@ namespace Lanlevan.Hub
                     TextBlock empty = window.Secondary(Strings.Get(window._hub.CanUseRewards ? "reward.listEmpty" : "reward.notConnected"), 12d);
                     body.Children.Add(empty);
                     if (animate)
-                        FadeInUp(empty, TimeSpan.Zero, LibraryGap, 320d);
+                        FadeInUp(empty, TimeSpan.Zero, 10d, 320d);
                 }
                 int index = 0;
                 // Ordering by a bool puts rewards that have a Widget first, since false sorts
@@ -429,7 +429,7 @@ namespace Lanlevan.Hub
                     }, reward.Editable ? () => ShowEditor(reward) : null);
                     body.Children.Add(row);
                     if (animate)
-                        FadeInUp((FrameworkElement)row, TimeSpan.FromMilliseconds(Math.Min(index * 45, 540)), LibraryGap, 320d);
+                        FadeInUp((FrameworkElement)row, TimeSpan.FromMilliseconds(Math.Min(index * 45, 540)), 10d, 320d);
                     index++;
                 }
             }
@@ -479,7 +479,7 @@ namespace Lanlevan.Hub
                 // the first load; setting it to null afterwards makes the next ShowPreview see a
                 // change and fade in.
                 if (shown != null || preview.Root.Opacity == 0d)
-                    FadeInUp(preview.Root, TimeSpan.Zero, LibraryGap, 320d);
+                    FadeInUp(preview.Root, TimeSpan.Zero, 10d, 320d);
                 shown = null;
 
                 // MaxLength stops typing at 45 characters; Problem still validates the draft
@@ -560,7 +560,7 @@ namespace Lanlevan.Hub
 
                 // Form rows stagger by 30 ms each, capped at 300 ms from the eleventh child on.
                 for (int k = 0; k < body.Children.Count; k++)
-                    FadeInUp((FrameworkElement)body.Children[k], TimeSpan.FromMilliseconds(Math.Min(k * 30, 300)), LibraryGap, 320d);
+                    FadeInUp((FrameworkElement)body.Children[k], TimeSpan.FromMilliseconds(Math.Min(k * 30, 300)), 10d, 320d);
                 editor.title.Focus();
             }
 

@@ -527,7 +527,7 @@ public partial class MainWindow : Window
         row.Children.Add(code);
 
         Button? button = null;
-        button = new Button { Style = (Style)FindResource("Btn"), Content = row, Padding = new Thickness(6, 5, LibraryGap, 5), HorizontalAlignment = HorizontalAlignment.Left };
+        button = new Button { Style = (Style)FindResource("Btn"), Content = row, Padding = new Thickness(6, 5, 10, 5), HorizontalAlignment = HorizontalAlignment.Left };
         button.Click += (_, _) =>
         {
             // The picker starts from the code text, which holds the last chosen value rather than

@@ -359,7 +359,7 @@ namespace Lanlevan.Hub
                 FontSize = 12,
                 LineHeight = 18,
                 TextWrapping = TextWrapping.Wrap,
-                Margin = new Thickness(0, LibraryGap, 0, 0),
+                Margin = new Thickness(0, 10, 0, 0),
             };
             steps.SetResourceReference(TextBlock.ForegroundProperty, "TextSecondary");
             // The steps text is set through Emphasis rather than through Text directly.
@@ -369,7 +369,7 @@ namespace Lanlevan.Hub
             var status = new TextBlock
             {
                 FontSize = 12,
-                Margin = new Thickness(0, LibraryGap, 0, 0),
+                Margin = new Thickness(0, 10, 0, 0),
                 HorizontalAlignment = HorizontalAlignment.Left,
             };
             panel.Children.Add(status);

@@ -90,7 +90,7 @@ public partial class MainWindow : Window
             Root = new StackPanel();
             _tile = new Tile(TileHeight);
             _cost = new TextBlock { FontSize = 13, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 8, 0, 0) };
-            _heading = new TextBlock { FontSize = 17, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, LibraryGap, 0, 0) };
+            _heading = new TextBlock { FontSize = 17, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 0) };
             _prompt = new TextBlock { FontSize = 12.5, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
             _facts = new WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 12, 0, 0) };
             _tile.Root.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;

@@ -251,7 +251,7 @@ public partial class MainWindow: Window
 
         foreach (string phrase in phrases)
         {
-            Button remove = new() { Content = "✕", FontSize = LibraryGap, Padding = new Thickness(6, 2, 6, 2),
+            Button remove = new() { Content = "✕", FontSize = 10, Padding = new Thickness(6, 2, 6, 2),
                 Margin = new Thickness(6, 0, -4, 0), Foreground = (Brush)FindResource("TextSecondary"),
                 Cursor = Cursors.Hand, VerticalAlignment = VerticalAlignment.Center,
                 ToolTip = Strings.Get("voice.phrases.remove"), Template = BareButton() };
