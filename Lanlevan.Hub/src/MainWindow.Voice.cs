@@ -71,12 +71,12 @@ public partial class MainWindow: Window
         EditTimeSlider.ValueChanged += (_, _) => EditTimeText.Text = ((int)EditTimeSlider.Value) + Strings.Get("unit.s");
         EditTimeSlider.Committed += (_, _) =>
         {
-            // The edit time is kept between 3 seconds and MarkerSize, both on save and on load
+            // The edit time is kept between 3 and 30 seconds, both on save and on load
             // below.
-            _hub.Config.Voice.EditSeconds = Math.Clamp(EditTimeSlider.Value, 3, MarkerSize);
+            _hub.Config.Voice.EditSeconds = Math.Clamp(EditTimeSlider.Value, 3, 30);
             _hub.SaveConfig();
         };
-        EditTimeSlider.Value = Math.Clamp(_hub.Config.Voice.EditSeconds, 3, MarkerSize);
+        EditTimeSlider.Value = Math.Clamp(_hub.Config.Voice.EditSeconds, 3, 30);
         EditTimeText.Text = ((int)EditTimeSlider.Value) + Strings.Get("unit.s");
 
         // Twitch's website connection: the window signs in, the button signs out.
