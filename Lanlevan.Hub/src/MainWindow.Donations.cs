@@ -15,6 +15,7 @@ using System.Windows.Input;
 using Lanlevan.Core.Effects;
 using Lanlevan.Core.Localization;
 using Lanlevan.Core.Targeting;
+using Lanlevan.Hub.Services;
 
 namespace Lanlevan.Hub;
 
@@ -137,7 +138,7 @@ public partial class MainWindow
     private void OnDonationRulesChanged(object sender, RoutedEventArgs e)
     {
         if (_loadingDonations) return;
-        var defaultCooldown = ParseOr(DonationCooldownBox, _hub.Config.DefaultDonationCooldown, 0, 3600);
+        var defaultCooldown = ParseOr(DonationCooldownBox, _hub.Config.DefaultDonationCooldown, 0, HubService.MaxDonationCooldown);
         // The box is rewritten with the parsed value, so it always shows what is applied.
         DonationCooldownBox.Text = defaultCooldown.ToString();
         // An unchanged value skips the save and the grid refresh.
@@ -244,7 +245,7 @@ public partial class MainWindow
         // The number is clamped to 0 to 3600, so "5000" becomes 3600. An empty box passes null,
         // and text that does not parse keeps the current value.
         int? cooldown = text.Length == 0 ? null
-            : int.TryParse(text, out var parsed) ? Math.Clamp(parsed, 0, 3600) : current;
+            : int.TryParse(text, out var parsed) ? Math.Clamp(parsed, 0, HubService.MaxDonationCooldown) : current;
         if (cooldown != current) _hub.SetDonationCooldown(row.Effect, cooldown);
         // The box shows the computed cooldown, not one read back from the config.
         row.CooldownText = cooldown?.ToString() ?? "";

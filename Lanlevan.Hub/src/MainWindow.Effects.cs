@@ -525,7 +525,7 @@ public partial class MainWindow : Window
     {
         if (_loadingVoting) return;
         // Clamped to 0 through one week (604800 s). For example, "900000" becomes 604800.
-        var seconds = ParseOr(RewardCooldownBox, _hub.Config.DefaultRewardCooldown, 0, 3600 * 24 * 7);
+        var seconds = ParseOr(RewardCooldownBox, _hub.Config.DefaultRewardCooldown, 0, HubService.MaxRewardCooldown);
         // The box is normalized even when the value is unchanged.
         RewardCooldownBox.Text = seconds.ToString();
         if (seconds == _hub.Config.DefaultRewardCooldown) return;

@@ -489,7 +489,7 @@ namespace Lanlevan.Hub
                 body.Children.Add(window.FormRow(Strings.Get("reward.f.title"), "", editor.title, null));
 
                 // NumberBox's range arguments limit cost to 1 through 1000000000.
-                TextBox cost = window.NumberBox(editor.draft.Cost, 1, 1000000000, editor.OnCostChanged);
+                TextBox cost = window.NumberBox(editor.draft.Cost, 1, HubService.MaxRewardCost, editor.OnCostChanged);
                 body.Children.Add(window.FormRow(Strings.Get("reward.f.cost"), "", cost, DockSwitch("cost")));
 
                 // A StyleOption keyed "color" lets the shared colour control be reused here; its
@@ -514,7 +514,7 @@ namespace Lanlevan.Hub
 
                 // Zero is allowed for these limits, and the hint text labels it as off.
                 body.Children.Add(window.FormRow(Strings.Get("reward.f.cooldown"), Strings.Get("reward.f.zeroOff"),
-                    window.NumberBox(editor.draft.Cooldown, 0, 604800, editor.OnCooldownChanged), DockSwitch("cooldown")));
+                    window.NumberBox(editor.draft.Cooldown, 0, HubService.MaxRewardCooldown, editor.OnCooldownChanged), DockSwitch("cooldown")));
                 body.Children.Add(window.FormRow(Strings.Get("reward.f.maxStream"), Strings.Get("reward.f.zeroOff"),
                     window.NumberBox(editor.draft.MaxPerStream, 0, 1000000, editor.OnMaxPerStreamChanged), DockSwitch("maxPerStream")));
                 body.Children.Add(window.FormRow(Strings.Get("reward.f.maxUser"), Strings.Get("reward.f.zeroOff"),
