@@ -23,7 +23,6 @@ using Lanlevan.Hub.Services;
 using Lanlevan.Hub.Widget.Packs;
 using Lanlevan.Hub.Widget.Styles;
 using Microsoft.Web.WebView2.Core;
-using WpfBrush = System.Windows.Media.Brush;
 using WpfColor = System.Windows.Media.Color;
 using WpfComboBox = System.Windows.Controls.ComboBox;
 using WpfColors = System.Windows.Media.Colors;
@@ -45,7 +44,7 @@ public partial class MainWindow : Window
         var template = RewardDraft.From(Localized(option.Reward), RewardDraft.Blank with { Title = option.Label.Current });
 
         // Shares the overlay chassis with the setup menu: the scrim spans the menu's own cells.
-        var overlay = new Grid { Background = (WpfBrush)Palette.Get("Scrim") };
+        var overlay = new Grid { Background = Palette.Get("Scrim") };
         // Copying the widget menu's row, row span, column span and margin makes the scrim cover
         // exactly the menu's area. Math.Max keeps the column span at least one.
         Grid.SetRow(overlay, Grid.GetRow(WidgetMenu));
