@@ -71,12 +71,12 @@ public partial class MainWindow: Window
         EditTimeSlider.ValueChanged += (_, _) => EditTimeText.Text = ((int)EditTimeSlider.Value) + Strings.Get("unit.s");
         EditTimeSlider.Committed += (_, _) =>
         {
-            // The edit time is kept between 3 seconds and MarkerSize, both on save and on load
+            // The edit time is kept between 3 and 30 seconds, both on save and on load
             // below.
-            _hub.Config.Voice.EditSeconds = Math.Clamp(EditTimeSlider.Value, 3, MarkerSize);
+            _hub.Config.Voice.EditSeconds = Math.Clamp(EditTimeSlider.Value, 3, 30);
             _hub.SaveConfig();
         };
-        EditTimeSlider.Value = Math.Clamp(_hub.Config.Voice.EditSeconds, 3, MarkerSize);
+        EditTimeSlider.Value = Math.Clamp(_hub.Config.Voice.EditSeconds, 3, 30);
         EditTimeText.Text = ((int)EditTimeSlider.Value) + Strings.Get("unit.s");
 
         // Twitch's website connection: the window signs in, the button signs out.
@@ -251,7 +251,7 @@ public partial class MainWindow: Window
 
         foreach (string phrase in phrases)
         {
-            Button remove = new() { Content = "✕", FontSize = LibraryGap, Padding = new Thickness(6, 2, 6, 2),
+            Button remove = new() { Content = "✕", FontSize = 10, Padding = new Thickness(6, 2, 6, 2),
                 Margin = new Thickness(6, 0, -4, 0), Foreground = (Brush)FindResource("TextSecondary"),
                 Cursor = Cursors.Hand, VerticalAlignment = VerticalAlignment.Center,
                 ToolTip = Strings.Get("voice.phrases.remove"), Template = BareButton() };
