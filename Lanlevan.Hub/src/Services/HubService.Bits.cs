@@ -85,9 +85,9 @@ public sealed partial class HubService : IAsyncDisposable
             // connection setup, so it is reported apart from the best time.
             using (var response = await http.GetAsync(server.HttpBase + "/health", HttpCompletionOption.ResponseHeadersRead, ct))
             {
-                // A status at or above ChatMessageLimit reports DOWN with the code and skips
+                // A status at or above 500 reports DOWN with the code and skips
                 // timing.
-                if ((int)response.StatusCode >= ChatMessageLimit)
+                if ((int)response.StatusCode >= 500)
                     return (server, $"DOWN - answered {(int)response.StatusCode}");
             }
             var firstMs = first.ElapsedMilliseconds;

@@ -35,10 +35,10 @@ public sealed partial class HubService : IAsyncDisposable
     /// takes away again when its time runs out — at most twenty a minute per widget.</summary>
     private async Task<object?> ModerationCallAsync(string widgetId, string name, JsonElement args)
     {
-        // The user must be a non-empty run of ASCII digits no longer than MaxSitePictures;
+        // The user must be a non-empty run of ASCII digits no longer than 32;
         // anything else, a login name included, is refused before Twitch is asked.
         string user = Text(args, "user")?.Trim() ?? "";
-        if (user.Length == 0 || user.Length > MaxSitePictures
+        if (user.Length == 0 || user.Length > 32
             || !user.All(char.IsAsciiDigit))
             throw new ArgumentException("Whom? Pass { user }, the viewer's Twitch user id.");
         // A missing broadcaster id means there is no Twitch connection; the streamer may never be
@@ -225,15 +225,15 @@ public sealed partial class HubService : IAsyncDisposable
             seconds = w;
         else if (kind == "followers" && data.ValueKind == JsonValueKind.Object &&
                  data.TryGetProperty("follow_duration_minutes", out var fw) &&
-                 fw.TryGetInt32(out int m)) seconds = m * TwitchCooldownMinimum;
+                 fw.TryGetInt32(out int m)) seconds = m * 60;
         // Within two seconds of whole minutes is taken as whole minutes.
-        if (seconds is int raw && raw > TwitchCooldownMinimum)
+        if (seconds is int raw && raw > 60)
         {
-            // Rounds raw plus 2 down to a multiple of TwitchCooldownMinimum and keeps it only
+            // Rounds raw plus 2 down to a multiple of 60 and keeps it only
             // within two seconds of raw, so a value two short or two past a multiple lands on it
-            // and anything further off is kept as is. Values not above TwitchCooldownMinimum are
+            // and anything further off is kept as is. Values not above 60 are
             // never changed.
-            int whole = (raw + 2) / TwitchCooldownMinimum * TwitchCooldownMinimum;
+            int whole = (raw + 2) / 60 * 60;
             if (Math.Abs(whole - raw) <= 2) seconds = whole;
         }
         // Only deletes, term changes and unban requests carry a detail; term lists are joined with
