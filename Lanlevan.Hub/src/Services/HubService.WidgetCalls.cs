@@ -436,7 +436,7 @@ public sealed partial class HubService : IAsyncDisposable
                 JsonElement? data = args.TryGetProperty("data", out JsonElement d) ? d.Clone() : null;
                 // The limit is measured on the length of the raw JSON text in characters, 16,384
                 // at most.
-                if (data is { } den && den.GetRawText().Length > 16384)
+                if (data is { } given && given.GetRawText().Length > 16384)
                 {
                     throw new ArgumentException("too-big: a message carries up to 16 KB.");
                 }

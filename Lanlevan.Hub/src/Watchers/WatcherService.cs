@@ -495,8 +495,8 @@ public sealed class WatcherService : IDisposable
             // entries that aren't objects. For example, a line of 8 entries whose first 2 are
             // strings gives 4 spans. A color is kept only if ImageMath.TryParseColor accepts it,
             // "since" only if it is a number, and the icon only if IconPath accepts it.
-            if (root.TryGetProperty("lines", out var lol) && lol.ValueKind == JsonValueKind.Array)
-                foreach (var line in lol.EnumerateArray().Take(4))
+            if (root.TryGetProperty("lines", out var lineArray) && lineArray.ValueKind == JsonValueKind.Array)
+                foreach (var line in lineArray.EnumerateArray().Take(4))
                     if (line.ValueKind == JsonValueKind.Array)
                         lines.Add([.. line.EnumerateArray()
                             .Take(6)
@@ -511,8 +511,8 @@ public sealed class WatcherService : IDisposable
             var buttons = new List<DockButton>();
             // Looks at only the first 4 entries, then drops those that aren't objects. A button
             // with a missing or empty id is skipped, and a button's label falls back to its id.
-            if (root.TryGetProperty("buttons", out var bol) && bol.ValueKind == JsonValueKind.Array)
-                foreach (var button in bol.EnumerateArray().Take(4)
+            if (root.TryGetProperty("buttons", out var buttonArray) && buttonArray.ValueKind == JsonValueKind.Array)
+                foreach (var button in buttonArray.EnumerateArray().Take(4)
                                           .Where(e => e.ValueKind == JsonValueKind.Object))
                 {
                     string? id = Cap(button, "id", 40);
