@@ -28,7 +28,6 @@ using Point = System.Windows.Point;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using Path = System.IO.Path;
 using Brush = System.Windows.Media.Brush;
-using RegionText = System.Windows.Controls.TextBlock;
 using ToggleButton = System.Windows.Controls.Primitives.ToggleButton;
 using Window = System.Windows.Window;
 using Lanlevan.Core.Ui;
@@ -50,12 +49,12 @@ internal sealed class WatcherViewWindow : Window
     /// Canvas elements for one region, kept in _boxes by region name and reused across passes, so a
     /// redraw only changes their position, size and colours.
     /// </summary>
-    sealed record RegionBox(Rectangle Box, Rectangle Grip, RegionText Label);
+    sealed record RegionBox(Rectangle Box, Rectangle Grip, TextBlock Label);
     /// <summary>
     /// Side-column controls for one captured region; BuildPanels rebuilds them only when the panel
     /// signature changes, and otherwise RenderPanels refreshes them in place.
     /// </summary>
-    sealed record RegionPanel(RegionText Header, RegionText Geometry, Image Picture,
+    sealed record RegionPanel(TextBlock Header, TextBlock Geometry, Image Picture,
                               TextBox OutWidth, TextBox OutHeight, ComboBox Target);
 
     /// <summary>
@@ -246,7 +245,7 @@ internal sealed class WatcherViewWindow : Window
     /// they arrive.
     /// </summary>
     void OnDebugFrame(WatcherDebugFrame frame) =>
-        Dispatcher.BeginInvoke((Action)(() => Add(frame)));
+        Dispatcher.BeginInvoke(() => Add(frame));
 
     void Add(WatcherDebugFrame frame)
     {
@@ -578,8 +577,8 @@ internal sealed class WatcherViewWindow : Window
             // Null when a captured image has no region of that name in the pass; its size boxes
             // then start empty and Apply does nothing for it.
             WatchRegion? watched = shown.Regions.FirstOrDefault(region => region.Name == name);
-            RegionText header = new() { FontSize = 13, Margin = new(0, 12, 0, 2), TextWrapping = TextWrapping.Wrap };
-            RegionText geometry = new() { FontSize = 11, Foreground = (Brush)FindResource("TextSecondary"), Margin = new(0, 0, 0, 4) };
+            TextBlock header = new() { FontSize = 13, Margin = new(0, 12, 0, 2), TextWrapping = TextWrapping.Wrap };
+            TextBlock geometry = new() { FontSize = 11, Foreground = (Brush)FindResource("TextSecondary"), Margin = new(0, 0, 0, 4) };
             Image picture = new() { Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Left };
             // Nearest-neighbour scaling keeps enlarged capture pixels sharp instead of blurred.
             RenderOptions.SetBitmapScalingMode(picture, BitmapScalingMode.NearestNeighbor);
