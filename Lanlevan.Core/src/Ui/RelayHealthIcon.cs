@@ -151,7 +151,7 @@ public sealed class RelayHealthIcon : Border
 
         // Everything is drawn in a 24-unit box centred on 12,12: a 9.5-radius circle, two curved
         // meridians and three straight parallels, scaled uniformly into 16px.
-        var globe = new Path
+        _globe = new Path
         {
             Data = Geometry.Parse(
                 "M 12,2.5 A 9.5,9.5 0 1 1 11.99,2.5 Z " +
@@ -162,7 +162,6 @@ public sealed class RelayHealthIcon : Border
             StrokeLineJoin = PenLineJoin.Round, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round,
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center,
         };
-        _globe = globe;
         Child = _globe;
 
         // The picker opens directly below the badge; the 4px top margin on its border leaves a

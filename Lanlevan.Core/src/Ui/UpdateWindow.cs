@@ -345,7 +345,7 @@ public static class UpdateWindow
         // Covers the card exactly.
         var overlay = new Border
         {
-            Background = (Brush)Palette.Get("ScrimStrong"),
+            Background = Palette.Get("ScrimStrong"),
             CornerRadius = Palette.Corner(10),
             Visibility = Visibility.Collapsed,
         };

@@ -531,7 +531,7 @@ public sealed partial class HubService
                 ["state"] = r["state"]?.DeepClone(), ["game"] = game, ["link"] = link,
                 ["stale"] = r["stale"]?.DeepClone(),
             };
-            if ((JsonNode?)r["data"] is JsonObject body)
+            if (r["data"] is JsonObject body)
                 foreach (var kv in body)
                     data[kv.Key] = kv.Value?.DeepClone();
             Widget.SetFeed("faceit-" + game, data);

@@ -242,8 +242,7 @@ public sealed class StyleThumbnails
             // EnsureHandle supplies a window handle even before the owner is shown, and the
             // controller has to be parented to one.
             nint parent = new WindowInteropHelper(_owner).EnsureHandle();
-            var web = await (await _environment()).CreateCoreWebView2ControllerAsync(parent);
-            _browser = web;
+            _browser = await (await _environment()).CreateCoreWebView2ControllerAsync(parent);
             // With the scale fixed at 1 and monitor changes ignored, a 420 by 560 request captures
             // exactly 420 by 560 pixels at any display scaling.
             _browser.ShouldDetectMonitorScaleChanges = false;
