@@ -213,18 +213,18 @@ public sealed class CustomEffectWire
     /// </summary>
     public CustomEffectWire Cleaned() => new()
     {
-        Id = RelayLimits.Clean(Id, 64),
-        Action = RelayLimits.Clean(Action, 64),
+        Id = RelayLimits.Clean(Id, RelayLimits.MaxShortText),
+        Action = RelayLimits.Clean(Action, RelayLimits.MaxShortText),
         Key = Math.Clamp(Key, 0, 255),
         Key2 = Math.Clamp(Key2, 0, 255),
         Seconds = (int)RelayLimits.CleanSeconds(Seconds),
         ExtraKeys = ExtraKeys?.Take(8).Select(k => Math.Clamp(k, 0, 255)).ToList(),
-        Name = RelayLimits.Clean(Name, 64),
-        NameRu = RelayLimits.Clean(NameRu, 64),
+        Name = RelayLimits.Clean(Name, RelayLimits.MaxShortText),
+        NameRu = RelayLimits.Clean(NameRu, RelayLimits.MaxShortText),
         File = File?.Cleaned(),
         Sound = Sound?.Cleaned(),
         Volume = Unit(Volume),
-        MediaFade = RelayLimits.Clean(MediaFade, 64),
+        MediaFade = RelayLimits.Clean(MediaFade, RelayLimits.MaxShortText),
         MediaOpacity = Unit(MediaOpacity),
         MediaFill = MediaFill,
         MediaStretch = MediaStretch,
@@ -304,10 +304,10 @@ public sealed class CrashReportWire
     /// </summary>
     public CrashReportWire Cleaned() => new()
     {
-        Id = RelayLimits.Clean(Id, 64),
-        Kind = RelayLimits.Clean(Kind, 64),
-        App = RelayLimits.Clean(App, 64),
-        AppVersion = RelayLimits.Clean(AppVersion, 64),
+        Id = RelayLimits.Clean(Id, RelayLimits.MaxShortText),
+        Kind = RelayLimits.Clean(Kind, RelayLimits.MaxShortText),
+        App = RelayLimits.Clean(App, RelayLimits.MaxShortText),
+        AppVersion = RelayLimits.Clean(AppVersion, RelayLimits.MaxShortText),
         Type = RelayLimits.Clean(Type, RelayLimits.MaxCommandText),
         HResult = HResult,
         Message = Cut(Message, 2_000),
