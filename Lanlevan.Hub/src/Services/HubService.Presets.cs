@@ -32,7 +32,7 @@ namespace Lanlevan.Hub.Services;
 
 public sealed partial class HubService : IAsyncDisposable
 {
-    // ----- presets (#178, #179) -----
+    // ----- presets -----
 
     /// <summary>Puts a preset back to the revision it came from; a preset without an origin stays as it is.</summary>
     public void ResetPreset(string id)
@@ -50,7 +50,7 @@ public sealed partial class HubService : IAsyncDisposable
         preset.OriginRevision = origin.Revision;
         if (id == Presets.ActiveId)
         {
-            // The active preset answers live: its effects leave first, then its contents go in (#179)
+            // The active preset answers live: its effects leave first, then its contents go in
             var keep = preset.Contents.Effects.Select(e => e.Id).ToHashSet(StringComparer.Ordinal);
             // Only custom effects that the restored contents no longer define are stopped; effects
             // that survive the reset keep running.
@@ -87,7 +87,7 @@ public sealed partial class HubService : IAsyncDisposable
             ? $" - without its {removed} sound effect(s), whose files stay on this PC." : "."));
     }
 
-    /// <summary>Brings a preset file into the list - checked, renamed and added, the active one untouched (#179).</summary>
+    /// <summary>Brings a preset file into the list - checked, renamed and added, the active one untouched.</summary>
     public Lanlevan.Hub.Presets.UserPreset ImportPreset(string path)
     {
         // Malformed JSON throws from the deserializer. A document that deserializes to null
@@ -134,7 +134,7 @@ public sealed partial class HubService : IAsyncDisposable
         Config.CustomEffects.Any(c => c.Files.Contains(sound)) ||
         Presets.Presets.Any(p => (p.Contents.Effects ?? []).Any(c => c.Files.Contains(sound)));
 
-    /// <summary>Deletes the sounds of replaced effects that nothing uses any more (#178).</summary>
+    /// <summary>Deletes the sounds of replaced effects that nothing uses any more.</summary>
     private void DeleteUnusedSounds(IEnumerable<CustomEffect>? effects)
     {
         // Distinct stops a file shared by several effects from being handled twice.
@@ -147,7 +147,7 @@ public sealed partial class HubService : IAsyncDisposable
         }
     }
 
-    // ----- the shipped presets: cached, fetched, merged (#179) -----
+    // ----- the shipped presets: cached, fetched, merged -----
 
     private static LanlevanPresetList LoadCachedLanlevanPresets()
     {
@@ -162,7 +162,7 @@ public sealed partial class HubService : IAsyncDisposable
         catch (Exception) { return new LanlevanPresetList(); }
     }
 
-    /// <summary>The built-in presets, each replaced by a fetched one only where that is newer - the default one first (#179).</summary>
+    /// <summary>The built-in presets, each replaced by a fetched one only where that is newer - the default one first.</summary>
     private void MergeLanlevanPresets(LanlevanPresetList fetched)
     {
         // Starts from the built-in presets keyed by id, so every built-in preset stays present
@@ -207,9 +207,9 @@ public sealed partial class HubService : IAsyncDisposable
         }
     }
 
-    // ----- settings saved with the account (#163) -----
+    // ----- settings saved with the account -----
 
-    /// <summary>The configuration saved with the lanlevan account, ready to offer (#163).</summary>
+    /// <summary>The configuration saved with the lanlevan account, ready to offer.</summary>
     public event Action<JsonObject>? SavedSettingsFound;
 
     /// <summary>The settings that travel with the account - without the local-only keys and the feed token.</summary>
@@ -324,7 +324,7 @@ public sealed partial class HubService : IAsyncDisposable
         }
     }
 
-    // ----- widget data (#162) -----
+    // ----- widget data -----
 
     private void WireSiteData()
     {

@@ -11,17 +11,17 @@ using Lanlevan.Hub.Widget.Styles;
 
 namespace Lanlevan.Hub.Widget;
 
-/// <summary>The widget dock window size a style or page picks for its current options (issue #11).</summary>
+/// <summary>The widget dock window size a style or page picks for its current options.</summary>
 public static class WidgetSizes
 {
-    /// Issue #11: pick the size for `style` given the installed style's current `options`. Walks
+    /// Pick the size for `style` given the installed style's current `options`. Walks
     /// `style.Manifest.Sizes` in order and returns the first whose `when` matches (every pair's
     /// JSON value compares deep-equal to the current option value); falls through to
     /// `style.Manifest.Size`; falls through to a default `StyleSize` when the manifest has no `size`.
     public static (int Width, int Height) For(InstalledStyle style, IReadOnlyDictionary<string, JsonElement> options)
         => Pick(style.Manifest.Size, style.Manifest.Sizes, options);
 
-    /// Pack-tile analogue (issue #11): pick the size for the pack homepage tile given the user's
+    /// Pack-tile analogue: pick the size for the pack homepage tile given the user's
     /// `settings` for that pack. Same matching rule as `For(InstalledStyle, …)` — see its summary.
     public static (int Width, int Height) For(InstalledPack pack, IReadOnlyDictionary<string, JsonElement> settings)
         => Pick(pack.Manifest.Size, pack.Manifest.Sizes, settings);
