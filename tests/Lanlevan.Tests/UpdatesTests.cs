@@ -69,25 +69,16 @@ public sealed class UpdatesTests : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(left)!);
         // A left file of the release's size but another SHA-256 (an older build): downloaded afresh.
         File.WriteAllBytes(left, RandomNumberGenerator.GetBytes(release.Length));
-        using var server = new HttpListener();
-        var url = $"http://127.0.0.1:{Loopback.FreePort()}/";
-        server.Prefixes.Add(url);
-        server.Start();
-        _ = Task.Run(async () =>
+        using var server = Serve(out var url, async context =>
         {
-            while (server.IsListening)
+            var range = RangeHeaderValue.Parse(context.Request.Headers["Range"]).Ranges.Single();
+            long from = range.From ?? 0, to = Math.Min(range.To ?? long.MaxValue, release.Length - 1);
+            if (from >= release.Length) context.Response.StatusCode = 416;
+            else
             {
-                var context = await server.GetContextAsync();
-                var range = RangeHeaderValue.Parse(context.Request.Headers["Range"]).Ranges.Single();
-                long from = range.From ?? 0, to = Math.Min(range.To ?? long.MaxValue, release.Length - 1);
-                if (from >= release.Length) context.Response.StatusCode = 416;
-                else
-                {
-                    context.Response.StatusCode = 206;
-                    context.Response.AddHeader("Content-Range", $"bytes {from}-{to}/{release.Length}");
-                    await context.Response.OutputStream.WriteAsync(release.AsMemory((int)from, (int)(to - from + 1)));
-                }
-                context.Response.Close();
+                context.Response.StatusCode = 206;
+                context.Response.AddHeader("Content-Range", $"bytes {from}-{to}/{release.Length}");
+                await context.Response.OutputStream.WriteAsync(release.AsMemory((int)from, (int)(to - from + 1)));
             }
         });
         try
@@ -135,12 +126,11 @@ public sealed class UpdatesTests : IDisposable
         Assert.Equal(release, File.ReadAllBytes(_file));
     }
 
-    /// <summary>Downloads into _file from a loopback server that answers every request through
-    /// <paramref name="answer"/>; a download still running after ten seconds is cancelled.</summary>
-    private async Task<PieceDownloadResult> DownloadFrom(Func<HttpListenerContext, Task> answer)
+    /// <summary>A loopback server that answers every request through <paramref name="answer"/>.</summary>
+    private static HttpListener Serve(out string url, Func<HttpListenerContext, Task> answer)
     {
-        using var server = new HttpListener();
-        var url = $"http://127.0.0.1:{Loopback.FreePort()}/";
+        var server = new HttpListener();
+        url = $"http://127.0.0.1:{Loopback.FreePort()}/";
         server.Prefixes.Add(url);
         server.Start();
         _ = Task.Run(async () =>
@@ -152,6 +142,14 @@ public sealed class UpdatesTests : IDisposable
                 context.Response.Close();
             }
         });
+        return server;
+    }
+
+    /// <summary>Downloads into _file from a loopback server that answers every request through
+    /// <paramref name="answer"/>; a download still running after ten seconds is cancelled.</summary>
+    private async Task<PieceDownloadResult> DownloadFrom(Func<HttpListenerContext, Task> answer)
+    {
+        using var server = Serve(out var url, answer);
         using var http = new HttpClient();
         using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         return await new PieceDownloader(() => http, () => { }).DownloadAsync(url, _file, ct: limit.Token);
