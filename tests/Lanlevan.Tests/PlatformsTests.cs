@@ -26,6 +26,9 @@ public class PlatformsTests
         room.Add(fake);
         var pinsChanged = 0;
         room.PinsChanged += () => pinsChanged++;
+        // A listener may hand the pins to another thread and wait for it.
+        var readElsewhere = true;
+        room.PinsChanged += () => readElsewhere &= Task.Run(room.Pins).Wait(TimeSpan.FromSeconds(5));
 
         fake.Chat(Line("a", "u1", 10));
         fake.Chat(Line("b", "u1", 20));
@@ -41,6 +44,7 @@ public class PlatformsTests
         Assert.All(room.Removed(), r => Assert.Same(timeout, r.Removal));
         Assert.Empty(room.Pins());
         Assert.Equal(2, pinsChanged);
+        Assert.True(readElsewhere);
 
         // Backlog is sorted in by time and capped, keeping the latest.
         fake.Backlog([.. Enumerable.Range(0, 60).Select(i => Line("old" + i, "u3", i - 100))]);

@@ -111,8 +111,8 @@ public sealed class PlatformHub
 					// The with expression copies the pin and replaces only its Message.
 					_pins[platform.Id] = known is null ? pin : pin with { Message = known };
 				}
-				PinsChanged?.Invoke();
 			}
+			PinsChanged?.Invoke();
 		};
 		// Backlog is stored without raising ChatReceived; listeners see it only through Recent.
 		platform.BacklogReceived += RememberBacklog;
